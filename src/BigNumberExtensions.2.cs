@@ -1,0 +1,7 @@
+internal static partial class BigNumberExtensions
+{
+    public static bool IsNonNegative(this BigNumber value)
+    {
+        return !value.qao;
+    }
+}

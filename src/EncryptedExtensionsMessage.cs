@@ -1,0 +1,136 @@
+using Rebex.Net.Tls13.HandshakeProtocol.Extensions;
+using System.Collections.Generic;
+
+/// <summary>
+/// EncryptedExtensions message; every collection member checks disposal first and then forwards to
+/// the wrapped collection.
+/// </summary>
+internal class EncryptedExtensionsMessage : HandshakeMessage3, IExtensionCollection
+{
+    public const string EncryptedExtensionsLabel = "EncryptedExtensions";
+
+    private IExtensionCollection extensions;
+
+    public EncryptedExtensionsMessage(MessageHeader header, IExtensionCollection extensions)
+        : base(header)
+    {
+        if (!(extensions is object))
+            throw new System.ArgumentNullException("extensions");
+
+        // A header is optional but must carry the matching type when given.
+        if (header is object)
+        {
+            if (header.MessageType != HandshakeType2.EncryptedExtensions)
+                throw new System.ArgumentException("header");
+        }
+
+        this.extensions = extensions;
+    }
+
+    public EncryptedExtensionsMessage(IExtensionCollection extensions)
+        : this(null, extensions)
+    { }
+
+    public IEnumerable<HandshakeExtension> ExtensionItems
+    {
+        get
+        {
+            EnsureNotDisposed();
+            return extensions.ExtensionItems;
+        }
+    }
+
+    public Optional<HandshakeExtension> ExtensionCollection
+    {
+        get
+        {
+            EnsureNotDisposed();
+            return extensions.ExtensionCollection;
+        }
+    }
+
+    public int ExtensionCount
+    {
+        get
+        {
+            EnsureNotDisposed();
+            return extensions.ExtensionCount;
+        }
+    }
+
+    public Optional<HandshakeExtension> GetExtensions(ExtensionType extensionType)
+    {
+        EnsureNotDisposed();
+        return extensions.GetExtensions(extensionType);
+    }
+
+    public int GetExtensionsLength()
+    {
+        EnsureNotDisposed();
+        return extensions.GetExtensionsLength();
+    }
+
+    public bool HasExtension(ExtensionType extensionType)
+    {
+        EnsureNotDisposed();
+        return extensions.HasExtension(extensionType);
+    }
+
+    public void AddExtension(HandshakeExtension extension)
+    {
+        EnsureNotDisposed();
+        extensions.AddExtension(extension);
+    }
+
+    public void ClearExtensions()
+    {
+        EnsureNotDisposed();
+        extensions.ClearExtensions();
+    }
+
+    public override string GetName()
+    {
+        EnsureNotDisposed();
+        return EncryptedExtensionsLabel;
+    }
+
+    public override string ToString()
+    {
+        EnsureNotDisposed();
+        return HandshakeMessageWriter.SerializeEncryptedExtensions(this, new CodeWriter()).ToString();
+    }
+
+    protected override Tls13Result<NextState> Accept(Certificate2 connectionState)
+    {
+        return connectionState.Visit(this);
+    }
+
+    protected override int GetBodyLength()
+    {
+        // 2-byte extensions length prefix plus the extension bytes.
+        return 2 + GetExtensionsLength();
+    }
+
+    protected override HandshakeType2 GetMessageType()
+    {
+        return HandshakeType2.EncryptedExtensions;
+    }
+
+    protected override void Dispose(bool disposing)
+    {
+        if (disposing)
+        {
+            IExtensionCollection current = extensions;
+
+            if (current is object)
+            {
+                // Only the caller that swaps the field to null disposes the collection, so it is
+                // disposed at most once.
+                if (System.Threading.Interlocked.CompareExchange(ref this.extensions, null, current) != null)
+                    current.Dispose();
+            }
+        }
+
+        base.Dispose(disposing);
+    }
+}

@@ -1,0 +1,9 @@
+/// <summary>
+/// Adds no members; all behavior comes from OcspNodeBase.
+/// </summary>
+internal class OcspEmptyNodeTwo : OcspNodeBase
+{
+	public OcspEmptyNodeTwo()
+	{
+	}
+}

@@ -1,0 +1,17 @@
+namespace Rebex.TlsProxy.ConsoleApp.Cli;
+
+using Rebex.CmdParse;
+using Rebex.TlsProxy.Cli;
+using Rebex.TlsProxy.Misc;
+
+/// <summary>
+/// Represents options for "TlsProxy.exe uninstall" command.
+/// </summary>
+[Verb("uninstall")]
+public class UninstallCliOptions
+    : VerbOptionsBase
+{
+    /// <inheritdoc/>
+    public override string ManPageFileName =>
+        "TlsProxy-uninstall";
+}

@@ -1,0 +1,6 @@
+internal class SmtpProxyLink : TunnelChannel
+{
+    public SmtpProxyLink(string hostname, TlsSocket endpoint, int timeout)
+        : base(hostname, endpoint, timeout)
+    { }
+}
