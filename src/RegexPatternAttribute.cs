@@ -1,3 +1,4 @@
+using System;
 using System.ComponentModel.DataAnnotations;
 using System.Diagnostics;
 using System.Text.RegularExpressions;
@@ -38,6 +39,17 @@ internal partial class RegexPatternAttribute : ValidationAttribute
 	public RegexPatternAttribute( string pattern ) :
 		this( pattern, RegexOptions.IgnoreCase )
 	{
+	}
+
+
+	/// <summary>
+	/// Initializes a new instance of the <see cref="RegexPatternAttribute"/> class.
+	/// </summary>
+	/// <param name="pattern">Regular expression pattern.</param>
+	/// <param name="options">Regular expression options.</param>
+	public RegexPatternAttribute( string pattern, RegexOptions options )
+	{
+		this.regex = new Regex( pattern, options );
 	}
 
 

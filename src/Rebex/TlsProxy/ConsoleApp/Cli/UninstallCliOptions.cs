@@ -2,7 +2,6 @@ namespace Rebex.TlsProxy.ConsoleApp.Cli;
 
 using Rebex.CmdParse;
 using Rebex.TlsProxy.Cli;
-using Rebex.TlsProxy.Misc;
 
 /// <summary>
 /// Represents options for "TlsProxy.exe uninstall" command.
