@@ -18,6 +18,7 @@ namespace Rebex.MarkMan
 
         private static readonly Regex HeadingLine = new Regex(@"^(#{1,6})\s+(.*?)\s*#*\s*$");
         private static readonly Regex ListLine = new Regex(@"^(\s*)([-*+]|[0-9]+[.)])\s+(.*)$");
+        private static readonly Regex TermItem = new Regex(@"^((?:`[^`]+`(?:,\s*)?)+(?:\s*\([^)]*\))?)\s+-\s+(.*)$");
         private static readonly Regex InlineCode = new Regex(@"`([^`]*)`");
         private static readonly Regex Link = new Regex(@"\[([^\]]+)\]\(([^)]+)\)");
         private static readonly Regex Strong = new Regex(@"(\*\*|__)(?=\S)(.+?)(?<=\S)\1");
@@ -42,10 +43,19 @@ namespace Rebex.MarkMan
                 if (paragraph.Count == 0)
                     return;
 
-                var text = FormatInline(string.Join(" ", paragraph));
+                var raw = string.Join(" ", paragraph);
+                var term = listMarker == "-" ? TermItem.Match(raw) : Match.Empty;
+                var text = FormatInline(raw);
                 if (listMarker == null)
                 {
                     WriteWrapped(writer, text, Indent, Indent, width);
+                }
+                else if (term.Success)
+                {
+                    // "- `-x`, `--xyz <value>` - description": the option on its own line, the
+                    // description indented below it, as man pages list options
+                    WriteWrapped(writer, FormatInline(term.Groups[1].Value), Indent + listIndent, Indent * 2 + listIndent, width);
+                    WriteWrapped(writer, FormatInline(term.Groups[2].Value), Indent * 2 + listIndent, Indent * 2 + listIndent, width);
                 }
                 else
                 {
