@@ -1,0 +1,1 @@
+internal delegate TResult Callback<in T, out TResult>(T arg);
