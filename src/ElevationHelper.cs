@@ -1,4 +1,7 @@
+using System;
+using System.Collections.Generic;
 using System.Diagnostics;
+using System.Linq;
 using System.Security.Principal;
 
 
@@ -30,7 +33,7 @@ internal static class ElevationHelper
 		{
 			// Inside an active elevation scope no relaunch happens, which keeps an already
 			// relaunched process from relaunching again.
-			if ( !ResourceScope.IsActive( ProcessingStep.Elevation ) )
+			if ( !ResourceScope.IsActive( ProcessingStep.Elevated ) )
 			{
 				string a = Process.GetCurrentProcess().MainModule.FileName;
 				IEnumerable<string> b = Environment.GetCommandLineArgs();

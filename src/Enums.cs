@@ -50,6 +50,7 @@ internal enum ProcessingStep : int
     Basic = 1,
     Standard = 2,
     Elevated = 3,
+    uuk = 4,
 }
 
 /// <summary>

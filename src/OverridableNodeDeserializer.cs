@@ -27,9 +27,9 @@ internal class OverridableNodeDeserializer<T> : INodeDeserializer
                 .GetValue(objectNodeDeserializer);
         }
 
-        objectFactory = GetPrivateField<IObjectFactory>("_objectFactory");
-        typeDescriptor = GetPrivateField<ITypeInspector>("_typeDescriptor");
-        ignoreUnmatched = GetPrivateField<bool>("_ignoreUnmatched");
+        objectFactory = GetPrivateField<IObjectFactory>("objectFactory");
+        typeDescriptor = GetPrivateField<ITypeInspector>("typeDescriptor");
+        ignoreUnmatched = GetPrivateField<bool>("ignoreUnmatched");
         this.nodeOverride = nodeOverride;
     }
 

@@ -7,7 +7,7 @@ using Rebex.TlsProxy.Service;
 /// </summary>
 [System.Runtime.Versioning.SupportedOSPlatform("windows")]
 // ReSharper disable once ClassNeverInstantiated.Global
-internal class ServiceControlBase
+internal partial class ServiceControlBase
 {
     /// <summary>
     /// The layout follows QUERY_SERVICE_CONFIG, so fields must stay in this order with Unicode

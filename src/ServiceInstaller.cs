@@ -104,9 +104,9 @@ internal class ServiceInstaller
         if (!ConsoleUi.RunWithCheck("Checking access to config folder for " + user, () =>
             {
                 var mask = WindowsAuthzHelper.CheckAccessToFolder(sid, AppPaths.ConfigDirectory);
-                // HasFlag on the combined value is true only when both ReadData and Write are
+                // HasFlag on the combined value is true only when both ReadData and WriteData are
                 // granted; either one alone counts as missing access.
-                return mask.HasFlag(ShareOptions.ReadData | ShareOptions.Write);
+                return mask.HasFlag(ShareOptions.ReadData | ShareOptions.WriteData);
             },
             r => r))
         {

@@ -1,4 +1,4 @@
-using NetTools;
+using IPAddressRange = IpAddressRange;
 using System;
 using System.Reflection;
 using YamlDotNet.Core;

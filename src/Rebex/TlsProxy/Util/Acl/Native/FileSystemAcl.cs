@@ -31,6 +31,34 @@ internal static class LsaRightsGranter
 	}
 
 	/// <summary>
+	/// Rights the account holds; an account that holds none gives an empty array.
+	/// </summary>
+	public static string[] GetRights(SecurityIdentifier sid)
+	{
+		IntPtr handle = OpenPolicy();
+		try {
+			uint result = LsaFunctions.LsaEnumerateAccountRights(handle, GetBinaryForm(sid), out IntPtr rights, out uint count);
+			// STATUS_OBJECT_NAME_NOT_FOUND: the account holds no rights at all.
+			if (result == 0xC0000034)
+				return new string[0];
+			NtStatusToException(result);
+			try {
+				var names = new string[count];
+				int size = Marshal.SizeOf<LSA_UNICODE_STRING>();
+				for (int i = 0; i < count; i++) {
+					var s = Marshal.PtrToStructure<LSA_UNICODE_STRING>(rights + i * size);
+					names[i] = s.Buffer.Substring(0, s.Length / 2);
+				}
+				return names;
+			} finally {
+				LsaFunctions.LsaFreeMemory(rights);
+			}
+		} finally {
+			NtStatusToException(LsaFunctions.LsaClose(handle));
+		}
+	}
+
+	/// <summary>
 	/// LSA calls return NTSTATUS codes, which are mapped to Win32 error codes so Win32Exception
 	/// gives a readable message.
 	/// </summary>
