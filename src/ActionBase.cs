@@ -1,0 +1,17 @@
+using System.Threading.Tasks;
+
+/// <summary>
+/// A unit of work that a dataflow channel runs in turn with its reads and sends.
+/// </summary>
+internal interface ActionBase
+{
+    SchedulerPriority Priority { get; }
+
+    CompletionSource<int> Progress { get; }
+
+    Task RunAsync();
+
+    void OnCompleted();
+
+    IContext GetContext();
+}
