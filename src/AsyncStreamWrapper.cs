@@ -23,7 +23,7 @@ internal class AsyncStreamWrapper : IChannel, IAsyncReadWriter, IBufferedChannel
 
     public async Task<int> ReadAsync(ArraySegment<byte> buffer)
     {
-        this.m_gate.ThrowIfClosed();
+        this.m_gate.CheckNotDisposed();
         // Returns 0 at end of stream, following Stream.ReadAsync.
         int num = await this.m_stream.ReadAsync(buffer.Array, buffer.Offset, buffer.Count).ConfigureAwait(false);
         return num;
@@ -31,8 +31,8 @@ internal class AsyncStreamWrapper : IChannel, IAsyncReadWriter, IBufferedChannel
 
     public async Task<int> WriteAsync(ArraySegment<byte> buffer)
     {
-        this.m_gate.ThrowIfClosed();
-        this.m_gate.Touch();
+        this.m_gate.CheckNotDisposed();
+        this.m_gate.CheckCanSend();
         await this.m_stream.WriteAsync(buffer.Array, buffer.Offset, buffer.Count).ConfigureAwait(false);
         // The stream writes the whole segment or throws, so the full count is reported.
         return buffer.Count;
@@ -40,9 +40,10 @@ internal class AsyncStreamWrapper : IChannel, IAsyncReadWriter, IBufferedChannel
 
     public async Task FlushAsync()
     {
-        this.m_gate.ThrowIfClosed();
-        this.m_gate.Touch();
-        await this.m_gate.WaitAsync().ConfigureAwait(false);
+        this.m_gate.CheckNotDisposed();
+        // The stream has no half-close: flushing it ends the sending side, and only the first
+        // flush runs.
+        await this.m_gate.ShutdownAsync(new Func<Task>(this.m_stream.FlushAsync)).ConfigureAwait(false);
     }
 
     public async ValueTask DisposeAsync()

@@ -29,9 +29,9 @@ internal class NetworkChannel : AsyncStreamWrapper, ITransport2 {
   }
 
   /// <summary>
-  /// Always reports open; disposal does not change this value.
+  /// Always reports connected; disposal does not change this value.
   /// </summary>
-  public bool IsOpen => true;
+  public bool IsConnected => true;
 
   public EndPoint LocalEndPoint => _localEndPoint;
 

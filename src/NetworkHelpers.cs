@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
+using Rebex.Net.Server;
 
 /// <summary>
 /// Shared helpers for preparing request contexts, resolving hosts and upgrading transports to TLS.
@@ -144,7 +145,7 @@ internal static class NetworkHelpers
 		while (ex != null)
 		{
 			if (ex is TimeoutException) return true;
-			if (ex is Rebex.Net.NetworkSessionException nse && nse.Category == ErrorCategory.TimedOut) return true;
+			if (ex is Rebex.Net.NetworkSessionException nse && nse.Category == ErrorCategory.Timeout) return true;
 			if (ex is System.Net.Sockets.SocketException sockEx)
 			{
 				if (NetResolver.GetErrorCode(sockEx) == 10060) // WSAETIMEDOUT
@@ -204,6 +205,6 @@ internal static class NetworkHelpers
 		if (secureStream == null)
 			throw new InvalidOperationException("Unable to acquire custom secure transport stream.");
 
-		return new SocketChannelAdapter(new AsyncStreamWrapper(secureStream), transport.RemoteEndPoint, transport.LocalEndPoint);
+		return new SocketChannelAdapter(new AsyncStreamWrapper(secureStream), transport.LocalEndPoint, transport.RemoteEndPoint);
 	}
 }

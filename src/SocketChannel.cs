@@ -65,7 +65,7 @@ internal class SocketChannel:
     /// <exclude/>
     public virtual Task<int> ReadAsync(ArraySegment<byte> buffer)
     {
-        _gate.EnsureNotDisposed();
+        _gate.CheckNotDisposed();
 
         var tcs = new TaskCompletionSource<int>();
         // Only the latest pending read is kept for CancelPendingOperations. One receive event-args
@@ -82,8 +82,8 @@ internal class SocketChannel:
     /// <exclude/>
     public virtual Task<int> WriteAsync(ArraySegment<byte> buffer)
     {
-        _gate.EnsureNotDisposed();
-        _gate.EnsureCanSend();
+        _gate.CheckNotDisposed();
+        _gate.CheckCanSend();
 
         var tcs = new TaskCompletionSource<int>();
         // Only one send may be outstanding, since every send reuses _sendEventArgs.
@@ -99,7 +99,7 @@ internal class SocketChannel:
     /// <exclude/>
     public virtual Task FlushAsync()
     {
-        _gate.EnsureNotDisposed();
+        _gate.CheckNotDisposed();
         return ShutdownInternalSafeAsync();
     }
 
@@ -282,7 +282,7 @@ internal class SocketChannel:
             {
                 if (abort)
                 {
-                    queue.TrySetCanceled();
+                    queue.TryCancel();
                 }
                 else if (ex != null)
                 {
@@ -405,7 +405,7 @@ internal class SocketChannel:
 
                 if (abort)
                 {
-                    queue.TrySetCanceled();
+                    queue.TryCancel();
                 }
                 else if (ex != null)
                 {
@@ -443,7 +443,7 @@ internal class SocketChannel:
         }
     }
 
-    private Task ShutdownInternalSafeAsync() => _gate.OfferShutdownAsync(ShutdownSend);
+    private Task ShutdownInternalSafeAsync() => _gate.ShutdownAsync(ShutdownSend);
 
     private async ValueTask DisposeInternalAsync()
     {
@@ -472,16 +472,16 @@ internal class SocketChannel:
 
         var receiveQueue = _receiveQueue;
         if (receiveQueue != null)
-            receiveQueue.TrySetCanceled();
+            receiveQueue.TryCancel();
 
         var sendQueue = _sendQueue;
         if (sendQueue != null)
-            sendQueue.TrySetCanceled();
+            sendQueue.TryCancel();
     }
 
     public override string ToString()
     {
-        _gate.EnsureNotDisposed();
+        _gate.CheckNotDisposed();
         return StringFormatter.Format("Channel Info: {0}", _gate);
     }
 
@@ -496,9 +496,9 @@ internal class SocketChannel:
         get => (Optional<Socket>)_socket;
     }
 
-    ResultAwaiter<int> AeadCipher.BeginReceive(ArraySegment<byte> buffer)
+    ResultAwaiter<int> AeadCipher.mek(ArraySegment<byte> buffer)
     {
-        _gate.EnsureNotDisposed();
+        _gate.CheckNotDisposed();
 
         // The same awaiter object is returned for every receive, so it is reset before reuse; the
         // previous result must already have been consumed.
@@ -508,9 +508,9 @@ internal class SocketChannel:
         return _receiveQueue;
     }
 
-    ResultAwaiter<int> AeadCipher.BeginSend(ArraySegment<byte> buffer)
+    ResultAwaiter<int> AeadCipher.mel(ArraySegment<byte> buffer)
     {
-        _gate.EnsureNotDisposed();
+        _gate.CheckNotDisposed();
 
         _sendQueue.Reset();
         BeginAsync(_sendQueue, buffer, __socketSendAsync, _sendEventArgs);
@@ -533,7 +533,7 @@ internal class SocketChannel:
 
     int IConnectionStream.Receive(byte[] buffer, int offset, int count)
     {
-        _gate.EnsureNotDisposed();
+        _gate.CheckNotDisposed();
 
         try
         {
@@ -549,9 +549,9 @@ internal class SocketChannel:
 
     int IConnectionStream.Send(byte[] buffer, int offset, int count)
     {
-        _gate.EnsureNotDisposed();
+        _gate.CheckNotDisposed();
         // Sending is refused once the sending side has been shut down through the gate.
-        _gate.EnsureCanSend();
+        _gate.CheckCanSend();
 
         return _socket.Send(buffer, offset, count, SocketFlags.None);
     }
@@ -576,7 +576,7 @@ internal class SocketChannel:
         _sendEventArgs = null;
     }
 
-    private Task OfferRefuseAsync() => _gate.OfferRefuseAsync(RefuseInternalSafeAsync);
+    private Task OfferRefuseAsync() => _gate.CloseAsync(RefuseInternalSafeAsync);
 
     private Task RefuseInternalSafeAsync()
     {

@@ -109,12 +109,12 @@ internal sealed class SocketChannel2 : IChannel, IAsyncReadWriter, IBufferedChan
 
     private Task ShutdownSendAsync() => _gate.ShutdownAsync(new Func<Task>(ShutdownSendCore));
 
-    public Optional<ITransport2> SocketValue
+    public Optional<ITransport2> Transport
     {
         get => OptionalFactory.Of<ITransport2>(_socket);
     }
 
-    public Optional<Socket> NullSocket
+    public Optional<Socket> Socket
     {
         get => Optional<Socket>.None;
     }

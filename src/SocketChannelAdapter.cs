@@ -50,7 +50,7 @@ internal class SocketChannelAdapter : ITransport2, IConnectionStream, IDisposabl
 
 	public bool Poll(int microSeconds)
 	{
-		return WaitForData(microSeconds, SelectMode2.Default2);
+		return Poll(microSeconds, SelectMode2.Default2);
 	}
 
 	public int Receive(byte[] buffer, int offset, int count)
@@ -82,7 +82,7 @@ internal class SocketChannelAdapter : ITransport2, IConnectionStream, IDisposabl
 		}
 	}
 
-	public bool CanRead
+	public bool IsConnected
 	{
 		get
 		{
@@ -109,7 +109,7 @@ internal class SocketChannelAdapter : ITransport2, IConnectionStream, IDisposabl
 		}
 	}
 
-	public bool WaitForData(int microSeconds, SelectMode2 mode)
+	public bool Poll(int microSeconds, SelectMode2 mode)
 	{
 		EnsureNotDisposed();
 
@@ -133,7 +133,7 @@ internal class SocketChannelAdapter : ITransport2, IConnectionStream, IDisposabl
 		}
 		
 		// Starts a background read into the internal buffer; Receive later collects its result.
-		_readTask = _channel.ReceiveAsync((ArraySegment<byte>)_readBuffer);
+		_readTask = _channel.ReadAsync((ArraySegment<byte>)_readBuffer);
 
 		return IsReadReady(microSeconds);
 	}
@@ -155,7 +155,7 @@ internal class SocketChannelAdapter : ITransport2, IConnectionStream, IDisposabl
 		EnsureNotDisposed();
 
 		var arraySegment = new ArraySegment<byte>(buffer, offset, count);
-		Task<int> task = WithTimeout(_channel.SendAsync(arraySegment));
+		Task<int> task = WithTimeout(_channel.WriteAsync(arraySegment));
 		TaskExtensions.WaitRethrowFirst(task);
 
 		return task.Result;
@@ -178,7 +178,7 @@ internal class SocketChannelAdapter : ITransport2, IConnectionStream, IDisposabl
 		// here does not mark end of stream.
 		if (_readTask == null)
 		{
-			Task<int> task = WithTimeout(_channel.ReceiveAsync((ArraySegment<byte>)target));
+			Task<int> task = WithTimeout(_channel.ReadAsync((ArraySegment<byte>)target));
 			TaskExtensions.WaitRethrowFirst(task);
 
 			return task.Result;
@@ -211,7 +211,7 @@ internal class SocketChannelAdapter : ITransport2, IConnectionStream, IDisposabl
 		// until done.
 		if (how == SocketShutdown.Receive) return;
 
-		_channel.Close().Wait();
+		_channel.DisposeAsync().AsTask().Wait();
 	}
 
 	public void Close()

@@ -12,17 +12,17 @@ internal class SocketTransport : IConnectionStream
 
     public int Timeout
     {
-        get => transport.ynf;
-        set => transport.ynf = value;
+        get => transport.Timeout;
+        set => transport.Timeout = value;
     }
 
     public void Close() => transport.Close();
 
-    public bool Poll(int timeout) => transport.ygh(timeout, SelectMode2.Default2);
+    public bool Poll(int timeout) => transport.Poll(timeout, SelectMode2.Default2);
 
-    public int Receive(byte[] buffer, int offset, int count) => transport.ygn(buffer, offset, count, SocketFlags.None);
+    public int Receive(byte[] buffer, int offset, int count) => transport.Receive(buffer, offset, count, SocketFlags.None);
 
-    public int Send(byte[] buffer, int offset, int count) => transport.ygt(buffer, offset, count, SocketFlags.None);
+    public int Send(byte[] buffer, int offset, int count) => transport.Send(buffer, offset, count, SocketFlags.None);
 
     /// <summary>
     /// Returns the same wrapped instance, so callers share its state.

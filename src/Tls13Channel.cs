@@ -219,7 +219,7 @@ internal class Tls13Channel :
     {
         // The session supplies sender, receiver and handshake controller together, so all three
         // belong to the same TLS session.
-        session = dataFlowEntryNodesFactory.CreateNodesAndOodm(lnr, ChannelId, logger, channelSettings);
+        session = dataFlowEntryNodesFactory.CreateHandshakeChannel(lnr, ChannelId, logger, channelSettings);
 
         this.sender = session.Sender;
         this.receiver = session.Receiver;
@@ -292,21 +292,21 @@ internal class Tls13Channel :
     /// </summary>
     public Task<StateId> NegotiatedParameters => controller.GetNegotiatedParametersAsync();
 
-    Optional<ITransport2> IEntryProvider.EntryNodes
+    Optional<ITransport2> IEntryProvider.Transport
     {
         get
         {
             // Flatten collapses the nested optional, so None results whether the lower layer lacks
             // a provider or the provider itself has no entry nodes.
-            return MaybeExtensions.Flatten(MaybeExtensions.Select(GetEntryProvider(), provider => provider.EntryNodes));
+            return MaybeExtensions.Flatten(MaybeExtensions.Select(GetEntryProvider(), provider => provider.Transport));
         }
     }
 
-    Optional<Socket> IEntryProvider.EntrySockets
+    Optional<Socket> IEntryProvider.Socket
     {
         get
         {
-            return MaybeExtensions.Flatten(MaybeExtensions.Select(GetEntryProvider(), provider => provider.EntrySockets));
+            return MaybeExtensions.Flatten(MaybeExtensions.Select(GetEntryProvider(), provider => provider.Socket));
         }
     }
 

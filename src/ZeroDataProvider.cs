@@ -19,7 +19,7 @@ internal class ZeroDataProvider : IReadableFlow
 
     public static ZeroDataProvider Instance => instance;
 
-    public Task<int> ReadAsync() => CompletedTasks.Zero;
+    public Task<int> ReceiveAsync() => CompletedTasks.Zero;
 
     /// <summary>
     /// Reports ProviderName for display, not the class name.

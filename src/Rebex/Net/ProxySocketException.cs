@@ -29,7 +29,7 @@ namespace Rebex.Net
                 return value is ErrorCodes status ? status : ErrorCodes.Success;
             }
             // SetStatus reads Status back from Data, so the store must come first. Every status
-            // change must go through this setter, or StatusCode falls out of step with Status.
+            // change must go through this setter, or Category falls out of step with Status.
             set { Data[PROXY_STATUS] = value; SetStatus(); }
         }
 
@@ -57,7 +57,7 @@ namespace Rebex.Net
         internal ProxySocketException(string message, ErrorCodes status, int errorCode, Exception inner) : base(message, inner)
         {
             // Status is assigned before ProxyErrorCode because its setter also derives the
-            // session-level StatusCode.
+            // session-level Category.
             Status = status;
             ProxyErrorCode = errorCode;
         }
@@ -192,9 +192,9 @@ namespace Rebex.Net
                     code = ErrorCategory.None;
                     break;
             }
-            // StatusCode is set on every Status assignment, so it always matches the latest
+            // Category is set on every Status assignment, so it always matches the latest
             // status.
-            StatusCode = code;
+            Category = code;
         }
     }
 }
