@@ -85,6 +85,11 @@ internal class ResultAwaiter<TResult> : INotifyCompletion
   public bool IsSignaled => _continuation == s_completedSentinel;
 
   /// <summary>
+  /// Lets await read the completion state; the same as IsSignaled.
+  /// </summary>
+  public bool IsCompleted => IsSignaled;
+
+  /// <summary>
   /// Throws InvalidOperationException until a result, exception or cancellation is set.
   /// </summary>
   public TResult GetResult()

@@ -172,7 +172,8 @@ internal class SocketChannelAdapter : ITransport2, IConnectionStream, IDisposabl
 		// Once the channel has returned zero bytes, every later Receive returns 0 without reading.
 		if (_endOfStream.IsClosed) return 0;
 
-		if (_readBuffer.Count != 0) return ConsumeReadBuffer(target);
+		// While a read started by Poll is pending, _readBuffer is that read's target, not data.
+		if (_readTask == null && _readBuffer.Count != 0) return ConsumeReadBuffer(target);
 
 		// With no pending read, data goes straight into the caller's buffer, and a zero result
 		// here does not mark end of stream.
