@@ -5,8 +5,6 @@ using System.Threading.Tasks;
 /// </summary>
 internal interface ActionBase
 {
-    SchedulerPriority Priority { get; }
-
     CompletionSource<int> Progress { get; }
 
     Task RunAsync();

@@ -55,7 +55,7 @@ internal static class AlertPipelines {
 
   private static void SendAlert(ByteSegment<byte> payload, Alert alert, IChannel2 channel, bool closeNotify, Func<Tls13Error, IContext, Task> alertHandler) {
     TaskExtensions.ContinueWithTaskResult<int, Task>(
-      channel.ygv(new ProtocolMessage(payload, ContentType.Alert, alert), Optional<TrafficKeyStateBase>.qfw, Optional<TrafficKeyStateBase>.qfw, closeNotify),
+      channel.WriteAsync(new ProtocolMessage(payload, ContentType.Alert, alert), Optional<TrafficKeyStateBase>.qfw, Optional<TrafficKeyStateBase>.qfw, closeNotify),
       async sendTask => {
         // A failed send reports to the same handler, but with a closed connection instead of the
         // step's context.

@@ -2,17 +2,16 @@ using System;
 using System.Threading.Tasks;
 
 /// <summary>
-/// Drives the handshake of a TLS channel session.
+/// Drives the handshake of a TLS channel session (DataflowHandshakeController); disposing it
+/// shuts it down.
 /// </summary>
 internal interface ControllerBase : IAsyncDisposable
 {
     Task HandshakeTask { get; }
 
-    Task<Tls13Result<TlsVersion>> HandshakeAsync(ClientHelloMessage clientHello);
+    Task<Tls13Result<TlsVersion>> StartHandshakeAsync(ClientHelloMessage handshakeSettings);
 
-    Task ShutdownAsync();
+    Task<StateId> GetHandshakeStateAsync();
 
-    Task<StateId> GetNegotiatedParametersAsync();
-
-    Task ProcessAsync(Tls13Result<IHandshakeState> message, IContext context);
+    Task ProcessHandshakeMessageAsync(Tls13Result<IHandshakeState> message, IContext context);
 }

@@ -105,25 +105,25 @@ internal class DataflowHandshakeController : ControllerBase, IAsyncDisposable, I
 			}
 
 			IHandshakeState handshakeState = message.Value;
-			int count = handshakeState.States.Count;
+			int count = handshakeState.Records.Count;
 
 			for (int i = 0; i < count; i++)
 			{
-				await ProcessRecordAsync((Tls13Result<NextState>)handshakeState.States[i], context).ConfigureAwait(false);
+				await ProcessRecordAsync((Tls13Result<NextState>)handshakeState.Records[i], context).ConfigureAwait(false);
 			}
 
 			if (!HandshakeTask.IsCompleted)
 			{
 				// The request is completed with -2 only while the handshake is still running after
 				// the whole batch of states has been processed.
-				context.Request.Complete(-2);
+				context.Request.SetResult(-2);
 			}
 		}
 		catch (Exception ex)
 		{
-			LogWriter.Write(context.Logger, LogLevel.Error, "TLS", "An error occurred during handshake:", ex);
+			LogWriter.Write(context.Log, LogLevel.Error, "TLS", "An error occurred during handshake:", ex);
 			ReportHandshakeFail(ex);
-			context.Request.Complete(ex);
+			context.Request.SetException(ex);
 		}
 	}
 
@@ -137,12 +137,12 @@ internal class DataflowHandshakeController : ControllerBase, IAsyncDisposable, I
 
 		try
 		{
-			IContext context = await m_tlsDataFlowChannel.GetContextAsync().ConfigureAwait(false);
+			IContext context = await m_tlsDataFlowChannel.ReceiveMessageAsync().ConfigureAwait(false);
 
 			await m_defaultHandshakeMessageNode(OutcomeExtensions.CastValue<HandshakeMessage3>(SessionTicketPseudoMessage.Instance), context)
 				.ConfigureAwait(false);
 
-			await context.Request.CompletionTask.ConfigureAwait(false);
+			await context.Request.Task.ConfigureAwait(false);
 		}
 		catch (Exception ex)
 		{
@@ -224,7 +224,7 @@ internal class DataflowHandshakeController : ControllerBase, IAsyncDisposable, I
 
 	private async Task<Tls13Result<TlsVersion>> StartHandshakeOperationAsync(ClientHelloMessage handshakeSettings)
 	{
-		IContext context = await m_tlsDataFlowChannel.GetContextAsync().ConfigureAwait(false);
+		IContext context = await m_tlsDataFlowChannel.ReceiveMessageAsync().ConfigureAwait(false);
 
 		HandshakeMessage3 startMessage;
 		if (m_endPointRole != EndPointRole.Client)
@@ -289,7 +289,7 @@ internal class DataflowHandshakeController : ControllerBase, IAsyncDisposable, I
 		}
 		catch (Exception ex)
 		{
-			LogWriter.Write(context.Logger, LogLevel.Error, "TLS", "An error occurred during handshake:", ex);
+			LogWriter.Write(context.Log, LogLevel.Error, "TLS", "An error occurred during handshake:", ex);
 			ReportHandshakeFail(ex);
 		}
 	}
@@ -347,7 +347,7 @@ internal class DataflowHandshakeController : ControllerBase, IAsyncDisposable, I
 				return;
 			}
 
-			IContext context = await m_tlsDataFlowChannel.GetContextAsync().ConfigureAwait(false);
+			IContext context = await m_tlsDataFlowChannel.ReceiveMessageAsync().ConfigureAwait(false);
 
 			await m_defaultHandshakeMessageNode(OutcomeExtensions.CastValue<HandshakeMessage3>(new InitKeyUpdatePseudoMessage()), context)
 				.ConfigureAwait(false);
@@ -371,7 +371,7 @@ internal class DataflowHandshakeController : ControllerBase, IAsyncDisposable, I
 				// keeps it.
 				if (m_isServer == false)
 				{
-					context.Release();
+					context.Close();
 				}
 
 				return;
@@ -384,9 +384,9 @@ internal class DataflowHandshakeController : ControllerBase, IAsyncDisposable, I
 				return;
 			}
 
-			context.Release();
+			context.Close();
 
-			await ((ChannelReceiver)m_tlsDataFlowChannel).ReceiveAsync(ChannelOption.Default).ConfigureAwait(false);
+			await ((ChannelReceiver)m_tlsDataFlowChannel).ReadAsync(ChannelOption.Default).ConfigureAwait(false);
 		}
 		catch (Exception ex)
 		{
@@ -401,7 +401,7 @@ internal class DataflowHandshakeController : ControllerBase, IAsyncDisposable, I
 			// This counts down from the request's RecordLimit and returns true on the call that
 			// reaches zero, then clears the count for the next round. For example, a limit of 3
 			// returns false, false, true.
-			m_handshakeTimeoutTimerTaskId = context.Request.RecordLimit;
+			m_handshakeTimeoutTimerTaskId = context.Request.PendingCount;
 		}
 
 		--m_handshakeTimeoutTimerTaskId;
@@ -454,7 +454,7 @@ internal class DataflowHandshakeController : ControllerBase, IAsyncDisposable, I
 			// A failure on a Default2 request while a hello is outstanding does not end the
 			// handshake. Only the first such failure is kept, and a later real failure wraps its
 			// inner exception in an AggregateException.
-			if (request.Role == HandshakeRoles.Default2 &&
+			if (request.Kind == HandshakeRoles.Default2 &&
 				(m_connectionState == StateId.ClientHelloSent || m_connectionState == StateId.ServerHelloSent))
 			{
 				if (m_deferredError is null)
@@ -469,9 +469,9 @@ internal class DataflowHandshakeController : ControllerBase, IAsyncDisposable, I
 			// result rather than as an exception. It first waits for the request's own completion.
 			if (TaskExceptionExtensions.IsDowngradeRequiredFailure(failure))
 			{
-				if (request.CompletionTask is not null)
+				if (request.Task is not null)
 				{
-					await FuncUtils.InvokeSafeAsync<int>(() => request.CompletionTask).ConfigureAwait(false);
+					await FuncUtils.InvokeSafeAsync<int>(() => request.Task).ConfigureAwait(false);
 				}
 
 				m_handshakeTaskLazy.Value.TrySetResult((Tls13Result<TlsVersion>)failure);

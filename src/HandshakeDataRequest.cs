@@ -31,11 +31,11 @@ internal class HandshakeDataRequest : DataRequest, IHandshakeState, HandshakeMes
     /// <summary>
     /// Dispatches back to the channel, which handles this request as a state.
     /// </summary>
-    Task HandshakeMessage4.ProcessAsync(IChannel2 channel) => channel.ProcessStateAsync(this);
+    Task HandshakeMessage4.Accept(IChannel2 channel) => channel.SendAsync(this);
 
     DataRequest IHandshakeState.Request => this;
 
-    ContentType IHandshakeState.ContentType => ContentType.Handshake;
+    ContentType IHandshakeState.LastRecordType => ContentType.Handshake;
 
     /// <summary>
     /// No session exists yet at this stage, so the session is null.
@@ -45,7 +45,7 @@ internal class HandshakeDataRequest : DataRequest, IHandshakeState, HandshakeMes
     /// <summary>
     /// Plaintext with an empty last payload: nothing has been received or protected yet.
     /// </summary>
-    bool IHandshakeState.IsEncrypted => false;
+    private bool IsEncrypted => false;
 
     ByteSegment<byte> IHandshakeState.LastPayload => ByteSegment<byte>.Empty;
 

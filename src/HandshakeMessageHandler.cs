@@ -120,7 +120,7 @@ internal static class HandshakeMessageHandler
 		AeadCipher cipher = context.Cipher;
 		// The cipher may accept only part of the segment, so the loop keeps going until the whole
 		// record is taken.
-		ResultAwaiter<int> awaiter = cipher.mel(data).fef();
+		ResultAwaiter<int> awaiter = cipher.BeginSend(data).GetAwaiter();
 		// Completed results are read right away, so no await is paid when the write finished
 		// synchronously.
 		bool flag2 = !awaiter.IsSignaled;
@@ -128,20 +128,20 @@ internal static class HandshakeMessageHandler
 		{
 			await awaiter;
 		}
-		int bytesWritten = awaiter.fee();
+		int bytesWritten = awaiter.GetResult();
 		// bytesWritten is a running total: for example, 10 then 6 bytes against 16 gives 16 and
 		// ends the loop.
 		while (bytesWritten < data.otu)
 		{
 			data = data.ogc(bytesWritten);
-			awaiter = cipher.mel(data).fef();
+			awaiter = cipher.BeginSend(data).GetAwaiter();
 			flag2 = !awaiter.IsSignaled;
 			if (flag2)
 			{
 				await awaiter;
 			}
 			int num = bytesWritten;
-			bytesWritten = awaiter.fee();
+			bytesWritten = awaiter.GetResult();
 			bytesWritten += num;
 		}
 		HandshakeMessageHandler.LogSent(context.Logger, state);

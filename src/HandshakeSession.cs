@@ -165,7 +165,7 @@ internal class HandshakeSession : DataRequest, IHandshakeState, HandshakeMessage
 		}
 	}
 
-	Task HandshakeMessage4.Accept(IChannel2 channel) => channel.Visit((IHandshakeState)this);
+	Task HandshakeMessage4.Accept(IChannel2 channel) => channel.SendAsync((IHandshakeState)this);
 
 	DataRequest IHandshakeState.Request => this;
 

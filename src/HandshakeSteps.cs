@@ -12,7 +12,7 @@ internal static class HandshakeSteps
         {
             var error = new Tls13Error(alert);
             if (resumed) {
-                context.Complete();
+                context.Close();
             }
             return DeferredExtensions.CreatePair<Tls13Result<HandshakeMessage4>, Unit>(Unit.Default, OutcomeExtensions.CastFailure<HandshakeMessage4>(error));
         };
@@ -23,9 +23,9 @@ internal static class HandshakeSteps
         return (nextState, state, context) =>
         {
             // Assumes the context state is a DataRequest that also implements IHandshakeState.
-            DataRequest request = context.State as DataRequest;
+            DataRequest request = context.Request as DataRequest;
             IHandshakeState handshake = request as IHandshakeState;
-            handshake.NextStates.Add(nextState);
+            handshake.Records.Add(nextState);
 
             // While more than one request is pending, one is released and nothing is emitted, so
             // output waits for the last request.
@@ -45,11 +45,11 @@ internal static class HandshakeSteps
     {
         return (record, state, context) =>
         {
-            HandshakeMessage4 message = context.State as HandshakeSession;
+            HandshakeMessage4 message = context.Request as HandshakeSession;
             // A server completes the context on this record, ending the exchange after this
             // message.
             if (isServer) {
-                context.Complete();
+                context.Close();
             }
             return DeferredExtensions.CreatePair<Tls13Result<HandshakeMessage4>, Unit>(Unit.Default, OutcomeExtensions.CastValue<HandshakeMessage4>(message));
         };

@@ -2,23 +2,24 @@ using System.Threading.Tasks;
 
 /// <summary>
 /// The TLS dataflow channel as seen by the dataflow items and the handshake: it takes back
-/// finished requests and actions, sends protocol messages and swaps keys.
+/// finished requests and actions, sends protocol messages and swaps keys (TlsDataFlowChannelBase).
 /// </summary>
 internal interface IChannel2
 {
-    Task Visit(IHandshakeState state);
+    Task SendAsync(IHandshakeState receivedMessage);
 
-    Task Visit(ActionBase action);
+    Task SendAsync(IOperationHost sendMessage);
 
-    Task ProcessStateAsync(IHandshakeState state);
+    Task SendAsync(ActionBase message);
 
-    Task SendAsync(IOperationHost operation);
+    Task<int> WriteAsync(ProtocolMessage message, Optional<TrafficKeyStateBase> readKeys, Optional<TrafficKeyStateBase> writeKeys);
 
-    Task<int> SendAsync(ProtocolMessage message, Optional<TrafficKeyStateBase> readKeys, Optional<TrafficKeyStateBase> writeKeys);
+    Task<int> WriteAsync(ProtocolMessage message, Optional<TrafficKeyStateBase> readKeys, Optional<TrafficKeyStateBase> writeKeys, bool flush);
 
-    Task<int> ygv(ProtocolMessage message, Optional<TrafficKeyStateBase> readKeys, Optional<TrafficKeyStateBase> writeKeys, bool flush);
+    /// <summary>
+    /// Swaps in new output keys.
+    /// </summary>
+    Task CloseAsync(Optional<TrafficKeyStateBase> segments);
 
-    Task AwaitKeyChangeAsync(Optional<TrafficKeyStateBase> keys);
-
-    Task<IContext> GetContextAsync();
+    Task<IContext> ReceiveMessageAsync();
 }

@@ -1,23 +1,14 @@
-using System.Collections.Concurrent;
-
 /// <summary>
-/// Per-request context of the dataflow (Connection, NullConnection).
+/// Per-request context of the dataflow (Connection, NullConnection). Close releases the caller's
+/// reference to it.
 /// </summary>
 internal interface IContext
 {
-    int ConnectionId { get; }
-
-    string NetworkProtocol { get; }
+    IDataRequest Request { get; }
 
     IScopedLogger Log { get; }
 
-    IDataRequest Request { get; }
-
-    ConcurrentDictionary<object, object> Properties { get; }
-
     bool IsNull { get; }
-
-    int Poll();
 
     int Close();
 }

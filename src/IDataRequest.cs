@@ -1,16 +1,15 @@
 using System;
 using System.Threading;
+using System.Threading.Tasks;
 
 /// <summary>
-/// A read or send request moving through the dataflow.
+/// A read or send request moving through the dataflow (DataRequest).
 /// </summary>
 internal interface IDataRequest
 {
     HandshakeRoles Kind { get; }
 
     long Id { get; }
-
-    int ConnectionId { get; }
 
     ByteSegment<byte> Segment { get; }
 
@@ -22,9 +21,17 @@ internal interface IDataRequest
 
     CancellationTokenSource DataFlowSource { get; }
 
+    Task<int> Task { get; }
+
+    int PendingCount { get; }
+
     void SetResult(int value);
 
     void SetException(Exception exception);
 
     void AddException(Exception exception);
+
+    void Cancel();
+
+    void Reset();
 }

@@ -1,7 +1,8 @@
 using System.Collections.Generic;
 
 /// <summary>
-/// A received handshake or record session, as the channel and the handshake controller read it.
+/// A received handshake or record session, as the channel and the handshake controller read it
+/// (HandshakeSession, HandshakeDataRequest).
 /// </summary>
 internal interface IHandshakeState
 {
@@ -9,11 +10,9 @@ internal interface IHandshakeState
 
     HandshakeSession Session { get; }
 
-    ContentType PayloadType { get; }
+    ContentType LastRecordType { get; }
 
-    ByteSegment<byte> Payload { get; }
-
-    bool IsEncrypted { get; }
+    ByteSegment<byte> LastPayload { get; }
 
     bool IsCompleted { get; }
 

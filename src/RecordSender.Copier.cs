@@ -77,7 +77,7 @@ internal static class RecordSender
                     // gone out, placing ChangeCipherSpec between the first and second records.
                     trySendChangeCipherStateAsync(dataFlowChannel, state);
 
-                    var dataSendTask = dataFlowChannel.SendAsync(
+                    var dataSendTask = dataFlowChannel.WriteAsync(
                         new(data, ContentType.Handshake, act, !state.HasSentRecord),
                         conn,
                         keys);
@@ -93,7 +93,7 @@ internal static class RecordSender
             // channel instead.
             if (allowSkipChangeCipherSpec)
             {
-                var changeCipherReceiveTask = dataFlowChannel.AwaitKeyChangeAsync(next.Keys);
+                var changeCipherReceiveTask = dataFlowChannel.CloseAsync(next.Keys);
                 state.PendingTasks.Add(changeCipherReceiveTask);
             }
 
@@ -116,7 +116,7 @@ internal static class RecordSender
             return;
         }
 
-        var sendTask = dataFlowChannel.SendAsync(
+        var sendTask = dataFlowChannel.WriteAsync(
             new(Rebex.Net.Tls13.Compatibility.ChangeCipherSpec.ChangeCipherSpec.Instance.RawData, ContentType.ChangeCipherSpec),
             Optional<TrafficKeyStateBase>.None,
             Optional<TrafficKeyStateBase>.None);

@@ -92,7 +92,7 @@ internal class SendOperation : DataRequest, IOperationHost, HandshakeMessage4
     }
     protected override void OnStart()
             => Bytes = ByteSegment<byte>.Empty;
-    Task HandshakeMessage4.DispatchAsync(IChannel2 channel)
+    Task HandshakeMessage4.Accept(IChannel2 channel)
         => channel.SendAsync(this);
     SendOperation IOperationHost.Self => this;
     int IOperationHost.Length => Segment.Length;

@@ -496,7 +496,7 @@ internal class SocketChannel:
         get => (Optional<Socket>)_socket;
     }
 
-    ResultAwaiter<int> AeadCipher.mek(ArraySegment<byte> buffer)
+    ResultAwaiter<int> AeadCipher.BeginReceive(ArraySegment<byte> buffer)
     {
         _gate.CheckNotDisposed();
 
@@ -508,7 +508,7 @@ internal class SocketChannel:
         return _receiveQueue;
     }
 
-    ResultAwaiter<int> AeadCipher.mel(ArraySegment<byte> buffer)
+    ResultAwaiter<int> AeadCipher.BeginSend(ArraySegment<byte> buffer)
     {
         _gate.CheckNotDisposed();
 

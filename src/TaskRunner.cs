@@ -51,7 +51,7 @@ internal class TaskRunner : ActionBase, HandshakeMessage4
 
 	public IContext GetContext() => NullConnection.Empty;
 
-	public virtual Task Accept(IChannel2 channel) => channel.Visit(this);
+	public virtual Task Accept(IChannel2 channel) => channel.SendAsync(this);
 
 	/// <summary>
 	/// Lets a Func&lt;Task&gt; be passed wherever a TaskRunner is expected; null is rejected here

@@ -54,9 +54,9 @@ internal class Tls13Channel :
         this.isDisposed = false;
     }
 
-    public virtual Task<Tls13Result<TlsVersion>> HandshakeAsync(ClientHelloMessage clientHello) => controller.HandshakeAsync(clientHello);
+    public virtual Task<Tls13Result<TlsVersion>> HandshakeAsync(ClientHelloMessage clientHello) => controller.StartHandshakeAsync(clientHello);
 
-    public Task ShutdownAsync() => controller.ShutdownAsync();
+    public Task ShutdownAsync() => controller.DisposeAsync().AsTask();
 
     /// <summary>
     /// Every read waits for the handshake first; a faulted handshake propagates its exception to
@@ -290,7 +290,7 @@ internal class Tls13Channel :
     /// <summary>
     /// Information about channel parameters.
     /// </summary>
-    public Task<StateId> NegotiatedParameters => controller.GetNegotiatedParametersAsync();
+    public Task<StateId> NegotiatedParameters => controller.GetHandshakeStateAsync();
 
     Optional<ITransport2> IEntryProvider.Transport
     {

@@ -16,7 +16,7 @@ internal sealed class TlsChannelWrapper : IChannel, IObjectResolver
             throw new ArgumentNullException(nameof(inner));
 
         _inner = inner;
-        _received = (ArraySegment<byte>)receivedData;
+        _received = receivedData.GetSegment();
     }
 
     /// <summary>

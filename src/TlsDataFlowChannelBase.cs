@@ -247,6 +247,13 @@ internal abstract class TlsDataFlowChannelBase : IChannel2, IChannel, IAsyncRead
 		return WriteRecordAsync(ByteSegment<byte>.Empty, option, CancellationToken.None, timeout);
 	}
 
+	// A read with no destination: the received data stays buffered in the channel.
+	Task<int> ChannelReceiver.ReadAsync(ChannelOption option) => SendEmptyAsync(option);
+
+	Task<int> ChannelReceiver.ReadAsync(ChannelOption option, TimeSpan timeout) => SendEmptyAsync(option, timeout);
+
+	Task<int> IReadableFlow.ReceiveAsync() => ReleaseAsync();
+
 	/// <summary>
 	/// Completes a receive-side session. Application data is either buffered or copied into the
 	/// request. Empty or content-bearing records on an encrypted channel start another record read.
@@ -274,10 +281,10 @@ internal abstract class TlsDataFlowChannelBase : IChannel2, IChannel, IAsyncRead
 		{
 			flowState.HasSent = true;
 
-			ByteSegment<byte> payload = receivedMessage.Payload;
+			ByteSegment<byte> payload = receivedMessage.LastPayload;
 			int result = 0;
 
-			if (receivedMessage.PayloadType == ContentType.ApplicationPayload)
+			if (receivedMessage.LastRecordType == ContentType.ApplicationPayload)
 			{
 				if (payload.IsEmpty)
 				{
@@ -355,13 +362,13 @@ internal abstract class TlsDataFlowChannelBase : IChannel2, IChannel, IAsyncRead
 		if (sendMessage == null)
 			throw new ArgumentNullException(nameof(sendMessage));
 
-		SendOperation operation = sendMessage.Operation;
+		SendOperation operation = sendMessage.Self;
 
 		Exception exc = null;
 		try
 		{
 			flowState.HasSent = true;
-			operation.SetResult(sendMessage.Result);
+			operation.SetResult(sendMessage.Length);
 		}
 		catch (Exception exc2)
 		{
@@ -749,7 +756,7 @@ internal abstract class TlsDataFlowChannelBase : IChannel2, IChannel, IAsyncRead
 	/// </summary>
 	protected async Task ProcessHandshakeAsync(Tls13Result<HandshakeMessage4> result, IContext context)
 	{
-		DataRequest request = context.Target as DataRequest;
+		DataRequest request = context.Request as DataRequest;
 		Exception exc = null;
 
 		try

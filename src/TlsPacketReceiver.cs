@@ -12,7 +12,7 @@ internal static class TlsPacketReceiver
 		return delegate (ByteSegment<byte> dpwBuffer, EarlyDataState? isContinuedDecryption, IContext readContext)
 		{
 			var readInfo = isContinuedDecryption ?? new EarlyDataState();
-			var tlsConnectionState = readContext.qoh as HandshakeSession;
+			var tlsConnectionState = readContext.Request as HandshakeSession;
 			var resultTlsRawAlignedMessage = deserializer.uii(dpwBuffer, Optional<RecordHeader>.qfw, tlsConnectionState.KeyMaterial, tlsConnectionState.SecretState);
 
 			// a record protected with handshake keys ends the early data phase

@@ -88,7 +88,7 @@ internal static class TlsReceiveSupport
 		// reads the record header first, then the rest of the record
 		while (rstRawLength > 0)
 		{
-			int rcwBytesReceived = await handshakeReader.mek(rstRaw);
+			int rcwBytesReceived = await handshakeReader.BeginReceive(rstRaw);
 			if (rcwBytesReceived == 0)
 			{
 				// Zero bytes means the peer closed the channel mid-record. A default context is

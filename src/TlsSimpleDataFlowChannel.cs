@@ -91,7 +91,7 @@ internal class TlsSimpleDataFlowChannel : TlsDataFlowChannelBase
     {
         using (await actorLock.LockAsync().ConfigureAwait(false))
         {
-            await message.ApplyAsync(this).ConfigureAwait(false);
+            await message.Accept(this).ConfigureAwait(false);
             return await completion.Task.ConfigureAwait(false);
         }
     }
@@ -137,7 +137,7 @@ internal class TlsSimpleDataFlowChannel : TlsDataFlowChannelBase
             if (context.Request.Kind == HandshakeRoles.Handshake || context.Request.Kind == HandshakeRoles.Renegotiate)
             {
                 IHandshakeState state = (IHandshakeState)message;
-                if (state.PendingMessages.Count > 0)
+                if (state.Records.Count > 0)
                     return RunHandshakeAsync(state, context);
             }
 
@@ -153,7 +153,7 @@ internal class TlsSimpleDataFlowChannel : TlsDataFlowChannelBase
     {
         // With no pending messages there is nothing for the controller to do, so the state is sent
         // straight away.
-        if (state.PendingMessages.Count <= 0)
+        if (state.Records.Count <= 0)
             return SendAsync(state);
         return RunHandshakeAsync(state, context);
     }
@@ -163,7 +163,7 @@ internal class TlsSimpleDataFlowChannel : TlsDataFlowChannelBase
         // The base handling runs first, then the controller is told of the same error as a failed
         // result.
         await base.ProcessExceptionAsync(error, request, context).ConfigureAwait(false);
-        await handshakeController.ProcessAsync(OutcomeExtensions.CastFailure<IHandshakeState>(error), context)
+        await handshakeController.ProcessHandshakeMessageAsync(OutcomeExtensions.CastFailure<IHandshakeState>(error), context)
             .ConfigureAwait(false);
     }
 
@@ -268,7 +268,9 @@ internal class TlsSimpleDataFlowChannel : TlsDataFlowChannelBase
     /// </summary>
     protected override async Task<Task> RunLoopAsync()
     {
-        if (!FlowState.TryBeginShutdown())
+        // Its own gate: FlushAsync below takes the shutdown gate and would otherwise wait for
+        // this very method.
+        if (!FlowState.TryBeginDispose())
             return FlowState.ShutdownTask;
 
         try
@@ -350,8 +352,12 @@ internal class TlsSimpleDataFlowChannel : TlsDataFlowChannelBase
 
     private async Task RunHandshakeAsync(IHandshakeState state, IContext context)
     {
-        await handshakeController.ProcessAsync(OutcomeExtensions.CastValue<IHandshakeState>(state), context)
+        await handshakeController.ProcessHandshakeMessageAsync(OutcomeExtensions.CastValue<IHandshakeState>(state), context)
             .ConfigureAwait(false);
+        // A handshake that ended with a version (not a failure) lets shutdown send a close-notify.
+        if (handshakeController.HandshakeTask is Task<Tls13Result<TlsVersion>> handshake &&
+            handshake.Status == TaskStatus.RanToCompletion && handshake.Result.HasValue)
+            FlowState.Handshake.Complete();
         // The controller may finish the request by itself. Sending happens only if it has not.
         if (!state.Request.IsCompleted)
             await SendAsync(state).ConfigureAwait(false);
