@@ -29,6 +29,8 @@ internal class SocketTransport2 : ITransport2, IEntryProvider, IDisposable
     /// </summary>
     public Socket Socket => _socket;
 
+    public Socket GetSocket() => _socket;
+
     public void CreateSocket(AddressFamily addressFamily)
     {
         if (_socket != null)
@@ -71,13 +73,13 @@ internal class SocketTransport2 : ITransport2, IEntryProvider, IDisposable
 
     public void Connect(string serverName, int serverPort) => Connect(new DnsEndPoint(serverName, serverPort));
 
-    public bool Poll(int microSeconds, SelectMode2 mode) => GetSocket().Poll(microSeconds, mode.GetSelectMode());
+    public bool Poll(int microSeconds, SelectMode2 mode) => RequireSocket().Poll(microSeconds, mode.GetSelectMode());
 
-    public int Receive(byte[] buffer, int offset, int size, SocketFlags socketFlags) => GetSocket().Receive(buffer, offset, size, socketFlags);
+    public int Receive(byte[] buffer, int offset, int size, SocketFlags socketFlags) => RequireSocket().Receive(buffer, offset, size, socketFlags);
 
-    public int Send(byte[] buffer, int offset, int size, SocketFlags socketFlags) => GetSocket().Send(buffer, offset, size, socketFlags);
+    public int Send(byte[] buffer, int offset, int size, SocketFlags socketFlags) => RequireSocket().Send(buffer, offset, size, socketFlags);
 
-    public void Shutdown(SocketShutdown how) => GetSocket().Shutdown(how);
+    public void Shutdown(SocketShutdown how) => RequireSocket().Shutdown(how);
 
     public void Close()
     {
@@ -92,7 +94,7 @@ internal class SocketTransport2 : ITransport2, IEntryProvider, IDisposable
 
     Optional<Socket> IEntryProvider.Socket => _socket != null ? OptionalFactory.Some(_socket) : Optional<Socket>.None;
 
-    private Socket GetSocket()
+    private Socket RequireSocket()
     {
         Socket socket = _socket;
         if (socket == null)

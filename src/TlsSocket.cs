@@ -84,7 +84,7 @@ public class TlsSocket : ITransport2, IConnectionStream, IAsyncSocket, IChannel,
 		_sendGate = new AccessGate();
 	}
 
-	public TlsSocket() : this((ITransport2)new SocketTransport2())
+	public TlsSocket() : this((ITransport2)new PlainSocket())
 	{
 	}
 
@@ -94,7 +94,7 @@ public class TlsSocket : ITransport2, IConnectionStream, IAsyncSocket, IChannel,
 	{
 	}
 
-	public TlsSocket(Socket socket) : this((ITransport2)new SocketTransport2(socket))
+	public TlsSocket(Socket socket) : this((ITransport2)new PlainSocket(socket))
 	{
 		// These checks run after the base constructor has already wrapped the socket, so an
 		// unsupported socket still causes a TlsSocket to be built before the exception.
