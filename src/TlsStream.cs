@@ -731,11 +731,11 @@ internal class TlsStream : Stream, IInformationSource, ISignatureCodec, IDataSin
         }
     }
 
-    bool IInformationSource.HasMessageReceivedHandlers => MessageReceived != null;
+    bool IInformationSource.HasSubscribers => MessageReceived != null;
 
-    void IInformationSource.OnMessageReceived(InformationEventArgs e) => RaiseMessageReceived(e);
+    void IInformationSource.OnInformationReceived(InformationEventArgs e) => RaiseMessageReceived(e);
 
-    SessionCache IInformationSource.Options => options;
+    SessionCache IInformationSource.Cache => options;
 
     LogWriter2 IDataSink.Logger => logWriter;
 
@@ -797,7 +797,7 @@ internal class TlsStream : Stream, IInformationSource, ISignatureCodec, IDataSin
 
     private class DefaultOptions : SessionCache
     {
-        internal override SessionKey CreateSpecification() => null;
+        internal override SessionKey GetSessionKey() => null;
     }
 
     private class TimeoutSettings

@@ -103,7 +103,7 @@ internal class TunnelFactory : IConnectionFactory
 
 		if (request.IsFallback)
 		{
-			_in_tunnel.SecurityParams.AllowedVersions = TlsVersionSet.Any;
+			_in_tunnel.SecurityParams.Versions = TlsVersionSet.Any;
 			_in_tunnel.SecurityParams.CertificateValidator = FallbackValidator.Instance;
 		}
 
@@ -192,7 +192,7 @@ internal class TunnelFactory : IConnectionFactory
 		_out_tunnel.SecurityParams.CertificateValidator = new RuleBasedCertificateValidator(null, request.ValidationOptions ?? _settings.Globals.DefaultValidationOptions);
 
 		if (request.OutContext != null)
-			_out_tunnel.SecurityParams.ClientCertificateHandler = ClientCertificateHandler.FromChain(request.OutContext);
+			_out_tunnel.SecurityParams.ClientCertificateHandler = CertificateRequestHandler.FromChain(request.OutContext);
 
 		// A non-empty override wins over preserving the client's name. With neither, no server
 		// name is set.

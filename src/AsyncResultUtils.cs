@@ -1,0 +1,51 @@
+using System;
+using System.Threading.Tasks;
+
+/// <summary>
+/// Exposes a task through the Begin/End (IAsyncResult) pattern.
+/// </summary>
+internal static class AsyncResultUtils
+{
+	/// <summary>
+	/// Returns an IAsyncResult for the task that carries the given state; the callback runs once
+	/// the task has completed.
+	/// </summary>
+	public static IAsyncResult Begin(AsyncCallback callback, object state, Task task)
+	{
+		if (task == null)
+			throw new ArgumentNullException("task");
+
+		var source = new TaskCompletionSource<object>(state);
+		task.ContinueWith(t =>
+		{
+			if (t.IsFaulted)
+				source.TrySetException(t.Exception.InnerExceptions);
+			else if (t.IsCanceled)
+				source.TrySetCanceled();
+			else
+				source.TrySetResult(t is Task<int> counted ? (object)counted.Result : null);
+
+			if (callback != null)
+				callback(source.Task);
+		}, TaskScheduler.Default);
+		return source.Task;
+	}
+
+	public static IAsyncResult ToAsyncResult(AsyncCallback callback, object state, Task task) => Begin(callback, state, task);
+
+	/// <summary>
+	/// Waits for the operation and rethrows its exception, if any, unwrapped.
+	/// </summary>
+	public static void End(IAsyncResult asyncResult) => EndCore(asyncResult);
+
+	public static int EndInt32(IAsyncResult asyncResult) => (int)EndCore(asyncResult);
+
+	private static object EndCore(IAsyncResult asyncResult)
+	{
+		var task = asyncResult as Task<object>;
+		if (task == null)
+			throw new ArgumentException("Invalid async result.", "asyncResult");
+
+		return task.GetAwaiter().GetResult();
+	}
+}
