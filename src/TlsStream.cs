@@ -50,7 +50,7 @@ internal class TlsStream : Stream, IInformationSource, ISignatureCodec, IDataSin
         // ConnectionTarget that does not carry this Version value.
         configuration = new ConnectionTarget
         {
-            Version = Rebex.Net.TlsVersion.TLS10 | Rebex.Net.TlsVersion.TLS11 | Rebex.Net.TlsVersion.TLS12 | Rebex.Net.TlsVersion.TLS13
+            AllowedVersions = Rebex.Net.TlsVersion.TLS10 | Rebex.Net.TlsVersion.TLS11 | Rebex.Net.TlsVersion.TLS12 | Rebex.Net.TlsVersion.TLS13
         };
     }
 
@@ -699,7 +699,7 @@ internal class TlsStream : Stream, IInformationSource, ISignatureCodec, IDataSin
             if (serverSettings.Callbacks != null)
                 parameters.Certificates = new CertificateChain[] { serverSettings.Callbacks };
             if (serverSettings.Protocol.HasValue)
-                parameters.Protocol = serverSettings.Protocol.Value;
+                parameters.Versions = serverSettings.Protocol.Value;
             if (serverSettings.Extensions != null)
                 parameters.Extensions = serverSettings.Extensions;
         }

@@ -1,0 +1,47 @@
+/// <summary>
+/// States of the TLS 1.0-1.2 handshake state machine (HandshakeStateMachine), for the client and
+/// the server end, in the order of a full handshake followed by the abbreviated (resumed) one.
+/// </summary>
+internal enum HandshakeState
+{
+	ClientStart,
+	ClientHelloSent,
+	ServerHelloReceived,
+	ServerCertificateReceived,
+	CertificateStatusReceived,
+	ServerKeyExchangeReceived,
+	CertificateRequestReceived,
+	ServerHelloDoneReceived,
+	ClientCertificateSent,
+	ClientKeyExchangeSent,
+	ClientCertificateVerifySent,
+	ClientChangeCipherSpecSend,
+	ClientFinishedSent,
+	ServerChangeCipherSpecReceived,
+	AbbreviatedServerHelloReceived,
+	ServerAbbreviatedChangeCipherSpecReceived,
+	AbbreviatedServerFinishedReceived,
+	ClientAbbreviatedChangeCipherSpecSend,
+	ClientConnected,
+	ClientClosed,
+
+	ServerStart,
+	HelloRequestSent,
+	ClientHelloReceived,
+	ServerHelloSent,
+	ServerCertificateSent,
+	ServerKeyExchangeSent,
+	CertificateRequestSent,
+	ServerHelloDoneSent,
+	ClientCertificateReceived,
+	ClientKeyExchangeReceived,
+	ClientCertificateVerifyReceived,
+	ClientChangeCipherSpecReceived,
+	ClientFinishedReceived,
+	ServerChangeCipherSpecSend,
+	ServerAbbreviatedChangeCipherSpecSend,
+	AbbreviatedServerFinishedSent,
+	ClientAbbreviatedChangeCipherSpecReceived,
+	ServerConnected,
+	ServerClosed,
+}
