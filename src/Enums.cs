@@ -32,7 +32,7 @@ public enum ToggleMode : int
 
 public enum ResultCode : int
 {
-    SwitchingProtocols = 101,
+    MemoryPort = 101,
 }
 
 public enum Priority : int

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Net.Sockets;
 using System.Threading.Tasks;
 using Rebex;
+using Rebex.TlsProxy;
 
 public interface IStringMapper
 {

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Reactive.Linq;
 using Rebex.TlsProxy.Config;
-using Rebex.TlsProxy.Message;
 using Serilog.Events;
 
 /// <summary>

@@ -7,6 +7,7 @@ using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 using Rebex;
+using Rebex.TlsProxy;
 using Rebex.TlsProxy.Core;
 
 internal sealed class TlsProxyServer : IDisposable, ITunnelProvider

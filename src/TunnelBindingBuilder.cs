@@ -2,6 +2,7 @@ using FluentValidation;
 using Rebex.Net;
 using Rebex.Security.Certificates;
 using Rebex.Security.Cryptography;
+using Rebex.TlsProxy;
 using Rebex.TlsProxy.Cli;
 using Rebex.TlsProxy.Config;
 using Rebex.TlsProxy.ConsoleApp.Cli;
