@@ -21,12 +21,14 @@ internal abstract class TlsCoreBase : ITlsCore, ISignatureCodec, IDisposable, IA
 	private ConnectionTarget _tlsSettings;
 	private int _sendBufferSize;
 	private int _receiveBufferSize;
+	private int _timeout;
 
 	protected TlsCoreBase()
 	{
 		_tlsSettings = new ConnectionTarget();
 		_sendBufferSize = -1;
 		_receiveBufferSize = -1;
+		_timeout = -1;
 	}
 
 	protected TlsCoreBase(ITransport2 transport) : this()
@@ -54,10 +56,19 @@ internal abstract class TlsCoreBase : ITlsCore, ISignatureCodec, IDisposable, IA
 
 	#region settings
 
+	/// <summary>
+	/// The transport's time limit; a core without a transport keeps the value itself.
+	/// </summary>
 	public virtual int Timeout
 	{
-		get => _transport.Timeout;
-		set => _transport.Timeout = value;
+		get => _transport != null ? _transport.Timeout : _timeout;
+		set
+		{
+			if (_transport != null)
+				_transport.Timeout = value;
+			else
+				_timeout = value;
+		}
 	}
 
 	public virtual int SendBufferSize
@@ -223,14 +234,14 @@ internal abstract class TlsCoreBase : ITlsCore, ISignatureCodec, IDisposable, IA
 		return AsyncResultUtils.Begin(callback, state, Task.Run(() => Send(buffer, offset, size, socketFlags)));
 	}
 
-	public virtual int EndSend(IAsyncResult asyncResult) => AsyncResultUtils.EndInt32(asyncResult);
+	public virtual int EndSend(IAsyncResult asyncResult) => AsyncResultUtils.End<int>(asyncResult);
 
 	public virtual IAsyncResult BeginReceive(byte[] buffer, int offset, int size, SocketFlags socketFlags, AsyncCallback callback, object state)
 	{
 		return AsyncResultUtils.Begin(callback, state, Task.Run(() => Receive(buffer, offset, size, socketFlags)));
 	}
 
-	public virtual int EndReceive(IAsyncResult asyncResult) => AsyncResultUtils.EndInt32(asyncResult);
+	public virtual int EndReceive(IAsyncResult asyncResult) => AsyncResultUtils.End<int>(asyncResult);
 
 	public virtual Task<int> ReadAsync(ArraySegment<byte> buffer) => GetChannel().ReadAsync(buffer);
 
