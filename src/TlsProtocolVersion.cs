@@ -10,6 +10,6 @@ public enum TlsProtocolVersion
 	Tls11 = 0x0302,
 	Tls12 = 0x0303,
 	Tls13 = 0x0304,
-	/// <summary>The version a connection offers when nothing else is set.</summary>
-	Preferred = Tls12,
+	/// <summary>The version a socket tries first; the peer may ask for an older one.</summary>
+	Preferred = Tls13,
 }
