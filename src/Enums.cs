@@ -486,6 +486,10 @@ public enum HandshakeStage : int
     KeyExchange = 2,
     Authentication = 3,
     Finished = 4,
+    /// <summary>
+    /// An alert was sent or received (ChallengeInfo built from ChallengeData).
+    /// </summary>
+    kwt = 5,
 }
 
 [Flags]
