@@ -32,7 +32,7 @@ public enum ToggleMode : int
 
 public enum ResultCode : int
 {
-    SwitchingProtocols = 101,
+    MemoryPort = 101,
 }
 
 public enum Priority : int
@@ -486,6 +486,10 @@ public enum HandshakeStage : int
     KeyExchange = 2,
     Authentication = 3,
     Finished = 4,
+    /// <summary>
+    /// An alert was sent or received (ChallengeInfo built from ChallengeData).
+    /// </summary>
+    kwt = 5,
 }
 
 [Flags]
