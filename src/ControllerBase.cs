@@ -1,5 +1,6 @@
 using System;
 using System.Threading.Tasks;
+using Rebex.Net;
 
 /// <summary>
 /// Drives the handshake of a TLS channel session (DataflowHandshakeController); disposing it
