@@ -439,6 +439,24 @@ internal interface IBinaryReader : IDisposable
 
     int Position { get; set; }
 
+    int rhe { get; }
+
+    int rhf { get; set; }
+
+    ByteSegment<byte> hre();
+
+    void hql(int count);
+
+    byte hqm();
+
+    ushort hqx();
+
+    uint hqv();
+
+    byte[] hqo(int count);
+
+    byte[] hqy();
+
     void Skip(int count);
 
     byte ReadByte();

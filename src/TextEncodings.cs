@@ -1,0 +1,30 @@
+using System.Text;
+
+/// <summary>
+/// The text encodings shared by the protocol code.
+/// </summary>
+internal static class TextEncodings
+{
+    public static readonly Encoding Ascii = Encoding.ASCII;
+
+    public static readonly Encoding AsciiEncoding = Encoding.ASCII;
+
+    /// <summary>
+    /// UTF-8 without a byte order mark.
+    /// </summary>
+    public static readonly Encoding Utf8 = new UTF8Encoding(false);
+
+    public static readonly Encoding Default = Utf8;
+
+    /// <summary>
+    /// ASCII, for protocol tokens such as host names.
+    /// </summary>
+    public static readonly Encoding dqp = Encoding.ASCII;
+
+    /// <summary>
+    /// UTF-8, for names, comments and passwords.
+    /// </summary>
+    public static readonly Encoding dqs = Utf8;
+
+    public static Encoding jah(int codePage) => Encoding.GetEncoding(codePage);
+}
