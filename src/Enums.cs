@@ -298,6 +298,11 @@ public enum KeyUsageFlags : int
     OcspSigning = 32768,
     SmartCardLogon = 512,
     EncryptingFileSystem = 256,
+    // Private key storage options used when loading certificates with keys.
+    Exportable = 0x100000,
+    Persist = 0x200000,
+    PreferCng = 0x400000,
+    Tls13 = 0x800000,
 }
 
 public enum HashKind : int
@@ -305,6 +310,9 @@ public enum HashKind : int
     Sha1 = 1,
     Sha256 = 2,
     Sha384 = 3,
+    // Certificate file formats: DER certificate and PKCS#12 with the private key.
+    Cert = 4,
+    Pfx = 5,
 }
 
 public enum ChainEngineMode : int
@@ -320,6 +328,10 @@ public enum ChainEngineMode : int
     /// None is -1, so a zero default selects Default rather than no chain engine.
     /// </summary>
     None = -1,
+    /// <summary>
+    /// The platform's own chain engine.
+    /// </summary>
+    Machine = 3,
 }
 
 [Flags]
@@ -331,6 +343,7 @@ public enum AccessFlags : long
     Write = 4L,
     Execute = 8L,
     Delete = 16L,
+    All = 31L,
 }
 
 [Flags]
@@ -342,6 +355,8 @@ public enum ReservedOptions : long
 public enum ScheduleState : int
 {
     None = 0,
+    // The default certificate store ("My").
+    Default = 0,
     Queued = 1,
     Scheduled = 2,
     Running = 3,
@@ -357,6 +372,7 @@ public enum ConnectionState2 : int
 {
     Closed = 0,
     Open = 1,
+    ReadOnly = 2,
 }
 
 internal enum ContentKind : int
@@ -396,6 +412,16 @@ public enum ExtensionFlags : int
     /// Has the same value as Bit28; either name tests and sets the same bit.
     /// </summary>
     Bit28Alias = 268435456,
+    // Validation option names used by the chain validation callers.
+    Default = None,
+    IgnoreTimeNotValid = Bit0,
+    IgnoreCnNotMatch = Bit1,
+    IgnoreWrongUsage = Bit2,
+    AllowUnknownCa = Bit3,
+    AllowEndEntityAsCA = Bit4,
+    SkipRevocationCheck = Bit8,
+    ServerAuthentication = Bit28,
+    ClientAuthentication = Bit29,
 }
 
 internal enum NegotiationState : int

@@ -2,6 +2,7 @@ using System;
 using System.ComponentModel;
 using System.Security.Cryptography;
 using Rebex;
+using Rebex.Security.Cryptography.Asn1;
 
 /// <summary>
 /// Holds a dotted OID string; a null or empty value is kept as an empty identifier without
