@@ -11,7 +11,7 @@ using Rebex.Security.Cryptography.Pkcs;
 /// public key. Reads PKCS#8 (plain or password-protected), PKCS#1 RSA and SEC1 EC keys, in DER
 /// or PEM, and writes PKCS#8.
 /// </summary>
-public class AsymmetricPrivateKey
+public partial class AsymmetricPrivateKey
 {
 	private const string OidPbes2 = "1.2.840.113549.1.5.13";
 	private const string OidPbkdf2 = "1.2.840.113549.1.5.12";

@@ -69,7 +69,7 @@ internal static class CertificateSelection
 
         if (found == null)
         {
-            var issuerMatches = allCerts.Where(it => string.Equals(it.GetSubject(), certName, StringComparison.Ordinal));
+            var issuerMatches = allCerts.Where(it => string.Equals(it.GetSubject().ToString(), certName, StringComparison.Ordinal));
             found = FindBestCertificate(issuerMatches, includeCommonName, includeSigningCert);
         }
 

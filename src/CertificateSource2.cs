@@ -1,3 +1,4 @@
+using Rebex.Security.Cryptography.Asn1;
 using System.Security.Cryptography.X509Certificates;
 
 internal struct CertificateSource2

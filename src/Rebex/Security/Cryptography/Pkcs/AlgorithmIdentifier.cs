@@ -7,7 +7,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 	/// <summary>
 	/// PKCS AlgorithmIdentifier: SEQUENCE { algorithm OBJECT IDENTIFIER, parameters ANY OPTIONAL }.
 	/// </summary>
-	public class AlgorithmIdentifier : IAsn1Node
+	public partial class AlgorithmIdentifier : IAsn1Node
 	{
 		private Asn1Codec _algorithm;
 		private Asn1Sequence _parameters;
