@@ -613,11 +613,14 @@ internal enum EncryptionPadding : int
 }
 
 /// <summary>
-/// None is -1 so that 0 cannot be mistaken for an unset value.
+/// None is -1 so that 0 cannot be mistaken for an unset value; NotApplicable and auj name the
+/// same no-padding value.
 /// </summary>
 internal enum KeyExchangeStatus : int
 {
     None = -1,
+    NotApplicable = -1,
+    auj = -1,
     Pkcs1 = 1,
     Pss2 = 2,
 }
