@@ -7,14 +7,15 @@ internal struct Triplet
 }
 
 /// <summary>
-/// Holds each direction's key and IV apart; client and server must not be swapped.
+/// Finite-field Diffie-Hellman key: prime (blt), generator (blu), private value (blv) and public
+/// value (blw), all big-endian.
 /// </summary>
 public struct KeyMaterial
 {
-    public byte[] ClientKey;
-    public byte[] ServerKey;
-    public byte[] ClientIV;
-    public byte[] ServerIV;
+    public byte[] blt;
+    public byte[] blu;
+    public byte[] blv;
+    public byte[] blw;
 }
 
 internal struct KeyExchangeResult
