@@ -231,11 +231,18 @@ internal enum Confirmation : int
     Yes = 1,
 }
 
+/// <summary>
+/// wpo, wpn and wpm are further names of Unknown (support depends on the platform), Supported and
+/// NotSupported.
+/// </summary>
 internal enum AlgorithmSupportResult : int
 {
     Unknown = 0,
     Supported = 1,
     NotSupported = 2,
+    wpo = 0,
+    wpn = 1,
+    wpm = 2,
 }
 
 /// <summary>
