@@ -15,7 +15,7 @@ namespace Rebex.Security.Cryptography
 	/// <summary>
 	/// Hash or HMAC of one algorithm, computed by the platform's System.Security.Cryptography.
 	/// </summary>
-	public class HashingAlgorithm : IDisposable
+	public partial class HashingAlgorithm : IDisposable
 	{
 		private readonly HashingAlgorithmId _algorithm;
 		private HashingAlgorithmKeyMode _keyMode;
@@ -63,7 +63,7 @@ namespace Rebex.Security.Cryptography
 			}
 		}
 
-		internal IHashAlgorithm CreateTransform()
+		internal Transform CreateTransform()
 		{
 			if (_disposed)
 				throw new ObjectDisposedException(GetType().Name);
@@ -187,8 +187,9 @@ namespace Rebex.Security.Cryptography
 
 		/// <summary>
 		/// Incremental hash or HMAC; GetHash returns the value and starts over with the same key.
+		/// It is the IHashAlgorithm of the callers (see HashingAlgorithm.Transform.cs).
 		/// </summary>
-		private sealed class Transform : IHashAlgorithm
+		internal sealed partial class Transform
 		{
 			private readonly IncrementalHash _hash;
 			private readonly int _hashSize;

@@ -1,0 +1,9 @@
+namespace Rebex.Security.Cryptography
+{
+	public partial class HashingAlgorithm
+	{
+		internal sealed partial class Transform : IHashAlgorithm
+		{
+		}
+	}
+}
