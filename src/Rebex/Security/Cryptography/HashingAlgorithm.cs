@@ -189,7 +189,7 @@ namespace Rebex.Security.Cryptography
 		/// Incremental hash or HMAC; GetHash returns the value and starts over with the same key.
 		/// It is the IHashAlgorithm of the callers (see HashingAlgorithm.Transform.cs).
 		/// </summary>
-		internal sealed partial class Transform
+		internal sealed partial class Transform : IDisposable
 		{
 			private readonly IncrementalHash _hash;
 			private readonly int _hashSize;
