@@ -55,7 +55,7 @@ internal class AesGcmBCryptAlgorithm : BCryptSymmetricAlgorithmBase, ICipherFact
         set { associatedData = value; }
     }
 
-    public virtual IEncryptor CreateEncryptor(byte[] rgbKey, AesGcmCryptoTransformationParameters parameters)
+    public virtual IEncryptor CreateEncryptor(byte[] rgbKey, CipherParameters parameters)
     {
         // The encryptor passes RecordState.Decrypt. createCryptoTransform maps Decrypt to the
         // Encrypt cipher-mode type, and the decryptor paths invert the same way. Both sides must
@@ -63,16 +63,16 @@ internal class AesGcmBCryptAlgorithm : BCryptSymmetricAlgorithmBase, ICipherFact
         return createGcmTransform<IEncryptor>(RecordState.Decrypt, rgbKey, parameters);
     }
 
-    public virtual IDecryptor CreateDecryptor(byte[] rgbKey, AesGcmCryptoTransformationParameters parameters)
+    public virtual IDecryptor CreateDecryptor(byte[] rgbKey, CipherParameters parameters)
     {
         return createGcmTransform<IDecryptor>(RecordState.Encrypt, rgbKey, parameters);
     }
 
-    public ISimpleEncryptor CreateSimpleEncryptor(byte[] rgbKey, AesGcmCryptoTransformationParameters parameters)
+    public ISimpleEncryptor CreateSimpleEncryptor(byte[] rgbKey, CipherParameters parameters)
     {
         return createGcmTransform<ISimpleEncryptor>(RecordState.Decrypt, rgbKey, parameters);
     }
-    public ISimpleDecryptor CreateSimpleDecryptor(byte[] rgbKey, AesGcmCryptoTransformationParameters parameters)
+    public ISimpleDecryptor CreateSimpleDecryptor(byte[] rgbKey, CipherParameters parameters)
     {
         return createGcmTransform<ISimpleDecryptor>(RecordState.Encrypt, rgbKey, parameters);
     }
@@ -112,7 +112,7 @@ internal class AesGcmBCryptAlgorithm : BCryptSymmetricAlgorithmBase, ICipherFact
         AuthTag = null;
         PreferredAuthTagSizeInBytes = 16;
     }
-    private TGcmTransform createGcmTransform<TGcmTransform>(RecordState transformMode, byte[] rgbKey, AesGcmCryptoTransformationParameters parameters)
+    private TGcmTransform createGcmTransform<TGcmTransform>(RecordState transformMode, byte[] rgbKey, CipherParameters parameters)
         where TGcmTransform : class
     {
         if (rgbKey == null)
