@@ -54,9 +54,9 @@ internal class Tls13Channel :
         this.isDisposed = false;
     }
 
-    public virtual Task<Tls13Result<TlsVersion>> HandshakeAsync(ClientHelloMessage clientHello) => controller.HandshakeAsync(clientHello);
+    public virtual Task<Tls13Result<TlsVersion>> HandshakeAsync(ClientHelloMessage clientHello) => controller.StartHandshakeAsync(clientHello);
 
-    public Task ShutdownAsync() => controller.ShutdownAsync();
+    public Task ShutdownAsync() => controller.DisposeAsync().AsTask();
 
     /// <summary>
     /// Every read waits for the handshake first; a faulted handshake propagates its exception to
@@ -219,7 +219,7 @@ internal class Tls13Channel :
     {
         // The session supplies sender, receiver and handshake controller together, so all three
         // belong to the same TLS session.
-        session = dataFlowEntryNodesFactory.CreateNodesAndOodm(lnr, ChannelId, logger, channelSettings);
+        session = dataFlowEntryNodesFactory.CreateHandshakeChannel(lnr, ChannelId, logger, channelSettings);
 
         this.sender = session.Sender;
         this.receiver = session.Receiver;
@@ -290,23 +290,23 @@ internal class Tls13Channel :
     /// <summary>
     /// Information about channel parameters.
     /// </summary>
-    public Task<StateId> NegotiatedParameters => controller.GetNegotiatedParametersAsync();
+    public Task<StateId> NegotiatedParameters => controller.GetHandshakeStateAsync();
 
-    Optional<ITransport2> IEntryProvider.EntryNodes
+    Optional<ITransport2> IEntryProvider.Transport
     {
         get
         {
             // Flatten collapses the nested optional, so None results whether the lower layer lacks
             // a provider or the provider itself has no entry nodes.
-            return MaybeExtensions.Flatten(MaybeExtensions.Select(GetEntryProvider(), provider => provider.EntryNodes));
+            return MaybeExtensions.Flatten(MaybeExtensions.Select(GetEntryProvider(), provider => provider.Transport));
         }
     }
 
-    Optional<Socket> IEntryProvider.EntrySockets
+    Optional<Socket> IEntryProvider.Socket
     {
         get
         {
-            return MaybeExtensions.Flatten(MaybeExtensions.Select(GetEntryProvider(), provider => provider.EntrySockets));
+            return MaybeExtensions.Flatten(MaybeExtensions.Select(GetEntryProvider(), provider => provider.Socket));
         }
     }
 
