@@ -13,7 +13,7 @@ internal class ClientCertificateHandler : HandshakeConnectionState
     HandshakeContext3 context,
     MessageSerializer serializer,
     HandshakeConnectionState previous)
-    : base(context, serializer, previous, StateId.WaitCertificate)
+    : base(context, serializer, previous, StateId.WaitClientCertificate)
     { }
 
     protected override Tls13Result<NextState> DispatchMessage(CertificateMessage2 certificate)

@@ -92,7 +92,7 @@ internal class EncryptedExtensionsHandler : HandshakeConnectionState
 	{
 		// With a pre-shared key the server sends no certificate, so the client goes straight to
 		// waiting for Finished.
-		return StateFactory.yse(this, (!UsesPreSharedKey(serverHello)) ? StateId.WaitCertificateRequest : StateId.WaitFinished, Profile);
+		return StateFactory.yse(this, (!UsesPreSharedKey(serverHello)) ? StateId.WaitCertificateRequest : StateId.ClientWaitForFinished, Profile);
 	}
 
 	private static bool UsesPreSharedKey(ServerHelloMessage2 serverHello)

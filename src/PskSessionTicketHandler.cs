@@ -15,7 +15,7 @@ internal class PskSessionTicketHandler : HandshakeConnectionState
     /// Initializes a new instance of the <see cref="PskSessionTicketHandler"/> class.
     /// </summary>
     public PskSessionTicketHandler(HandshakeContext3 context, MessageSerializer serializer, ClockSource pskSessionTicketService, int ticketLimit)
-        : base(context, serializer, EndPointRole.Server, StateId.Start, ticketLimit, Optional<HashService>.None)
+        : base(context, serializer, EndPointRole.Server, StateId.ServerStart, ticketLimit, Optional<HashService>.None)
     {
         if (pskSessionTicketService == null)
             throw new ArgumentNullException(nameof(pskSessionTicketService));
