@@ -143,8 +143,8 @@ internal static class CertificateAuthMessages
         // carries a non-empty context; otherwise the hash service is left unchanged here.
         if (certificateRequest.HasValue && certificateRequest.GetValue().HasContext())
         {
-            hashService.Update(certificateRequest.GetValue().Payload);
-            hashService.Update(certificateMessage.Payload);
+            hashService.AppendData(certificateRequest.GetValue().Payload);
+            hashService.AppendData(certificateMessage.Payload);
         }
 
         Tls13Result<HandshakeMessage3> serializedCertificate = state.SerializeMessage(certificateMessage);
@@ -242,7 +242,7 @@ internal static class CertificateAuthMessages
         Rebex.Net.Tls13.CryptoServices.TranscriptHashSignatureAlgorithmPair sig = certificateSigner.SignTranscriptHash(
            selectedCertificate.GetValue().LeafCertificate,
            intersectedAlgorithms,
-           hashService.CurrentHash,
+           hashService.Hash,
            state.EndPointRole);
 
         if (LogWriter.IsEnabled(log, Rebex.LogLevel.Debug))
@@ -281,7 +281,7 @@ internal static class CertificateAuthMessages
         // non-empty, which keeps both messages consistent.
         if (certificateRequest.GetValue().HasContext())
         {
-            hashService.Update(certificateVerifyMessage.Payload);
+            hashService.AppendData(certificateVerifyMessage.Payload);
         }
 
         return Unit.Value;
@@ -321,7 +321,7 @@ internal static class CertificateAuthMessages
         // server secret for any other role.
         Secret clientApplicationTrafficSecret = trustType == EndPointRole.Client ? secrets.ClientSecret : secrets.ServerSecret;
 
-        var hash = hashService.CurrentHash;
+        var hash = hashService.Hash;
 
         // The verify data uses the hash as it stands now, so the Finished message itself is not
         // included in it.

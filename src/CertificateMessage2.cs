@@ -65,7 +65,7 @@ internal class CertificateMessage2 : HandshakeMessage3
     }
 
     /// <inheritdoc />
-    protected override Tls13Result<NextState> Accept(Certificate2 visitor) => visitor.Visit(this);
+    protected override Tls13Result<NextState> Accept(Certificate2 visitor) => visitor.ProcessMessage(this);
 
     public override string ToString() => HandshakeMessageWriter.SerializeCertificate(this, new CodeWriter()).ToString();
 }

@@ -123,7 +123,7 @@ internal class CertificateRequestMessage2 : HandshakeMessage3, IExtensionCollect
     }
 
     /// <inheritdoc />
-    protected override Tls13Result<NextState> Accept(Certificate2 visitor) => visitor.Visit(this);
+    protected override Tls13Result<NextState> Accept(Certificate2 visitor) => visitor.ProcessMessage(this);
 
     /// <inheritdoc />
     protected override int GetBodyLength() => 1 + RequestContext.Length + 2 + GetExtensionsLength();

@@ -106,7 +106,7 @@ internal class CertificateState : HandshakeConnectionState
         // Only the sending keys advance here, because this side started the update; the receiving
         // keys wait for the peer's own update.
         TrafficKeyStateBase keySchedule = RemoveKeySchedule(KeyScheduleType.Application).GetValue();
-        ActiveKeySchedule = (Optional<TrafficKeyStateBase>)_keyScheduleService.UpdateSendingKeys(keySchedule);
+        ActiveKeySchedule = (Optional<TrafficKeyStateBase>)_keyScheduleService.UpdateClientTrafficKeys(keySchedule);
         return (Tls13Result<TrafficKeyStateBase>)keySchedule;
     }
 
@@ -116,7 +116,7 @@ internal class CertificateState : HandshakeConnectionState
         // when the ticket arrives.
         SessionTicket ticket = _pskSessionTicketService.CreateSessionTicket(message.ToTicketData(), ActiveKeySchedule.GetValue(), Context);
         // A newer ticket replaces any ticket stored before it.
-        _tlsConnectionInfo.SessionTicket = ticket;
+        _tlsConnectionInfo.Context = ticket;
         return (Tls13Result<SessionTicket>)ticket;
     }
 
@@ -144,7 +144,7 @@ internal class CertificateState : HandshakeConnectionState
     {
         // Only the receiving keys advance, matching the peer's change of its sending keys.
         TrafficKeyStateBase keySchedule = RemoveKeySchedule(KeyScheduleType.Application).GetValue();
-        ActiveKeySchedule = (Optional<TrafficKeyStateBase>)_keyScheduleService.UpdateReceivingKeys(keySchedule);
+        ActiveKeySchedule = (Optional<TrafficKeyStateBase>)_keyScheduleService.UpdateServerTrafficKeys(keySchedule);
         return Optional<HandshakeState2>.None;
     }
 
@@ -165,7 +165,7 @@ internal class CertificateState : HandshakeConnectionState
         // removed is what goes back to the caller.
         Optional<TrafficKeyStateBase> keySchedule = RemoveKeySchedule(KeyScheduleType.Application);
         // If there is no active schedule, Map leaves it empty and nothing is updated.
-        ActiveKeySchedule = MaybeExtensions.Map<TrafficKeyStateBase, TrafficKeyStateBase>(ActiveKeySchedule, current => _keyScheduleService.UpdateKeys(current));
+        ActiveKeySchedule = MaybeExtensions.Map<TrafficKeyStateBase, TrafficKeyStateBase>(ActiveKeySchedule, current => _keyScheduleService.UpdateTrafficKeys(current));
         // GetValue runs on the removed schedule, so an absent application schedule is not turned
         // into an error result here.
         return (Tls13Result<TrafficKeyStateBase>)keySchedule.GetValue();
@@ -190,8 +190,8 @@ internal class CertificateState : HandshakeConnectionState
         Optional<CertificateChain> copy = MaybeExtensions.Map<CertificateChain, CertificateChain>(RemoteSecret, current => current.Clone());
         // Only the second member of the earlier pair is carried over; its first member is replaced
         // by the new copy.
-        Optional<CertificateChain> previous = MaybeExtensions.Flatten<CertificateChain>(MaybeExtensions.Map<StorePair, Optional<CertificateChain>>(_tlsConnectionInfo.CertificateStores, pair => pair.Second));
-        _tlsConnectionInfo.CertificateStores = (Optional<StorePair>)new StorePair(copy, previous);
+        Optional<CertificateChain> previous = MaybeExtensions.Flatten<CertificateChain>(MaybeExtensions.Map<StorePair, Optional<CertificateChain>>(_tlsConnectionInfo.ResumptionKey, pair => pair.Second));
+        _tlsConnectionInfo.ResumptionKey = (Optional<StorePair>)new StorePair(copy, previous);
         return (Tls13Result<Unit>)Unit.Default;
     }
 }

@@ -52,7 +52,7 @@ internal class CertificateVerifyHandler : HandshakeConnectionState
             x => StoreClientChain(x.chain),
             (x, stored) => x);
 
-        return OutcomeExtensions.Map(execute, x => new NextState(StateFactory.Create(this, StateId.WaitFinished, Profile)));
+        return OutcomeExtensions.Map(execute, x => new NextState(StateFactory.CreateNextState(this, StateId.WaitFinished, Profile)));
     }
 
     /// <summary>
@@ -62,9 +62,9 @@ internal class CertificateVerifyHandler : HandshakeConnectionState
     Tls13Result<Unit> StoreClientChain(CertificateChain chain)
     {
         RemoteSecret = chain.Clone();
-        tlsConnectionInfo.CertificateChains = new StorePair(
+        tlsConnectionInfo.ResumptionKey = new StorePair(
             chain.Clone(),
-            MaybeExtensions.Flatten(MaybeExtensions.Select(tlsConnectionInfo.CertificateChains, pair => pair.Second)));
+            MaybeExtensions.Flatten(MaybeExtensions.Select(tlsConnectionInfo.ResumptionKey, pair => pair.Second)));
         return Unit.Value;
     }
 

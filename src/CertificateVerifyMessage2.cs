@@ -63,5 +63,5 @@ internal class CertificateVerifyMessage2 : HandshakeMessage3
     protected override HandshakeType2 GetMessageType() => HandshakeType2.CertificateVerify;
 
     /// <inheritdoc />
-    protected override Tls13Result<NextState> Accept(Certificate2 visitor) => visitor.Visit(this);
+    protected override Tls13Result<NextState> Accept(Certificate2 visitor) => visitor.ProcessMessage(this);
 }

@@ -49,6 +49,6 @@ internal class ClientCertificateHandler : HandshakeConnectionState
         // An empty list skips CertificateVerify, because there is no key to check a signature
         // against.
         StateId next = certificate.CertificateEntries.IsEmpty ? StateId.WaitFinished : StateId.WaitCertificateVerify;
-        return OutcomeExtensions.CastValue(StateFactory.Create(this, next, Profile));
+        return OutcomeExtensions.CastValue(StateFactory.CreateNextState(this, next, Profile));
     }
 }

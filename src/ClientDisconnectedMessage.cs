@@ -21,7 +21,7 @@ internal class ClientDisconnectedMessage : HandshakeMessage3
     }
 
     /// <inheritdoc />
-    protected override Tls13Result<NextState> Accept(Certificate2 visitor) => visitor.Visit(this);
+    protected override Tls13Result<NextState> Accept(Certificate2 visitor) => visitor.ProcessMessage(this);
 
     /// <inheritdoc />
     protected override int GetBodyLength() => 0;

@@ -36,8 +36,8 @@ internal class ClientHelloHandler : HandshakeConnectionState
             || (sent.IsArray && sent.AsView.Any(state => state.Message.Header.Type == HandshakeType2.CertificateRequest));
 
         Certificate2 next = certificateRequested
-            ? StateFactory.Create(this, StateId.WaitClientCertificate, Profile)
-            : StateFactory.Create(this, StateId.WaitFinished, Profile);
+            ? StateFactory.CreateNextState(this, StateId.WaitClientCertificate, Profile)
+            : StateFactory.CreateNextState(this, StateId.WaitFinished, Profile);
 
         return OutcomeExtensions.CastValue(next);
     }

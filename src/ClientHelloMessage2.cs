@@ -314,7 +314,7 @@ internal class ClientHelloMessage2 : HandshakeMessage3, IExtensionCollection
 
     protected override Tls13Result<NextState> Accept(Certificate2 connectionState)
     {
-        return connectionState.Visit(this);
+        return connectionState.ProcessMessage(this);
     }
 
     protected override int GetBodyLength()

@@ -70,7 +70,7 @@ internal class ClientKeyShareHandshake : HandshakeConnectionState
 
 		var withState = OutcomeExtensions.Map(
 			recorded,
-			nested => new ResultValue<NestedValue<TripleValue<PairValue<HandshakeMessage3, ClientHelloMessage2>, HandshakeMessage3>, HandshakeMessage3>, Certificate2>(nested, StateFactory.Create(this, StateId.WaitServerHello, Profile)));
+			nested => new ResultValue<NestedValue<TripleValue<PairValue<HandshakeMessage3, ClientHelloMessage2>, HandshakeMessage3>, HandshakeMessage3>, Certificate2>(nested, StateFactory.CreateNextState(this, StateId.WaitServerHello, Profile)));
 
 		// Only the serialized ClientHello is forwarded for sending; the other values in the chain
 		// are kept only to carry them along the pipeline.
@@ -105,7 +105,7 @@ internal class ClientKeyShareHandshake : HandshakeConnectionState
 					continue;
 
 				generated++;
-				EphemeralKey key = keyPairGenerator.Generate(selection.Group);
+				EphemeralKey key = keyPairGenerator.GenerateKey(selection.Group);
 				// Every generated key pair is stored on the message so a later state can match the
 				// server's chosen group to its private key.
 				message.AddSessionTicket(key);

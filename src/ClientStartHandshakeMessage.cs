@@ -100,7 +100,7 @@ internal class ClientStartHandshakeMessage : HandshakeMessage3
     }
 
     /// <inheritdoc />
-    protected override Tls13Result<NextState> Accept(Certificate2 visitor) => visitor.Visit(this);
+    protected override Tls13Result<NextState> Accept(Certificate2 visitor) => visitor.ProcessMessage(this);
 
     /// <inheritdoc />
     protected override int GetBodyLength() => 0;

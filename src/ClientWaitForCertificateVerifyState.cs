@@ -57,7 +57,7 @@ internal class ClientWaitForCertificateVerifyState : HandshakeConnectionState
             (chain, unit) => unit);
         var nextState = OutcomeExtensions.Map(
             stored,
-            unit => StateFactory.Create((Certificate2)this, StateId.ClientWaitForFinished, Profile));
+            unit => StateFactory.CreateNextState((Certificate2)this, StateId.ClientWaitForFinished, Profile));
         return OutcomeExtensions.Map(nextState, state => new NextState(state));
     }
 
@@ -120,10 +120,10 @@ internal class ClientWaitForCertificateVerifyState : HandshakeConnectionState
         // LocalSecret and ServerCertificates each get their own clone, so disposing one holder
         // never invalidates the other.
         LocalSecret = (Optional<CertificateChain>)certificateChain.Clone();
-        var previous = m_tlsConnectionInfo.ServerCertificates;
+        var previous = m_tlsConnectionInfo.ResumptionKey;
         // Only the second half of the pair is replaced; the first half is carried over from any
         // earlier pair, or stays empty when there was none.
-        m_tlsConnectionInfo.ServerCertificates = (Optional<StorePair>)new StorePair(
+        m_tlsConnectionInfo.ResumptionKey = (Optional<StorePair>)new StorePair(
             MaybeExtensions.Flatten(MaybeExtensions.Map(previous, x => x.First)),
             (Optional<CertificateChain>)certificateChain.Clone());
         return (Tls13Result<Unit>)Unit.Default;

@@ -37,7 +37,7 @@ internal class ClientWaitForFinishedState : HandshakeConnectionState
             .BindThenMap(verified => HandleMessage(message), (verified, handled) => new { verified, handled })
             .BindThenMap(processed => UpdateKeySchedule(), (processed, keys) => new { processed, keys })
             .BindThenMap(updated => RestoreResumedCertificates(), (updated, restored) => new { updated, restored })
-            .Map(done => new { done, next = StateFactory.Create(this, StateId.CONNECTED, Profile) })
+            .Map(done => new { done, next = StateFactory.CreateNextState(this, StateId.CONNECTED, Profile) })
             .Map(result => new NextState(result.next));
     }
 
@@ -61,9 +61,9 @@ internal class ClientWaitForFinishedState : HandshakeConnectionState
             RemoteSecret = certificates.Clone();
             // Only the first entry of the store is replaced; the existing second entry is kept, or
             // left empty when no store is set.
-            _tlsConnectionInfo.CertificateStore = new StorePair(
+            _tlsConnectionInfo.ResumptionKey = new StorePair(
                 certificates.Clone(),
-                _tlsConnectionInfo.CertificateStore.Map(store => store.Second).Flatten());
+                _tlsConnectionInfo.ResumptionKey.Map(store => store.Second).Flatten());
         }
 
         return Unit.Value;
@@ -72,7 +72,7 @@ internal class ClientWaitForFinishedState : HandshakeConnectionState
     private Tls13Result<TrafficKeyStateBase> DeriveMasterSecret()
     {
         TrafficKeyStateBase current = ActiveKeySchedule.GetValue();
-        TrafficKeyStateBase derived = _keyScheduleService.DeriveMasterSecret(current);
+        TrafficKeyStateBase derived = _keyScheduleService.GetApplicationSecretsEncryptor(current);
         ActiveKeySchedule = derived;
         return derived;
     }
@@ -82,7 +82,7 @@ internal class ClientWaitForFinishedState : HandshakeConnectionState
         ByteSegment<byte> clientVerifyData = finished.VerifyData;
 
         HashService transcript = Transcript.GetValue();
-        TranscriptHash transcriptHash = transcript.TranscriptHash;
+        TranscriptHash transcriptHash = transcript.Hash;
 
         TrafficKeyStateBase handshakeKeys = GetKeySchedule(KeyScheduleType.Handshake).GetValue();
 
@@ -104,5 +104,5 @@ internal class ClientWaitForFinishedState : HandshakeConnectionState
 
     private Optional<HashService> GetTranscript(TrafficKeyStateBase keySchedule) => Transcript;
 
-    private TrafficKeyStateBase ApplyTranscript(TrafficKeyStateBase keySchedule, HashService transcript) => _keyScheduleService.UpdateTranscript(keySchedule, transcript);
+    private TrafficKeyStateBase ApplyTranscript(TrafficKeyStateBase keySchedule, HashService transcript) => _keyScheduleService.DeriveApplicationSecrets(keySchedule, transcript);
 }

@@ -132,7 +132,7 @@ internal class ClientWaitForServerHelloState : HandshakeConnectionState
                 logNegotiatingMessage(serverKeyShareData, serverHelloVersion, namedGroup, selectedCipherSuite);
 
                 return publishTlsCipher(serverHelloVersion, namedGroup, selectedCipherSuite)
-                    .Map(_7 => new NextState(StateFactory.Create(this, StateId.WaitForEncryptedExtensions, Profile)));
+                    .Map(_7 => new NextState(StateFactory.CreateNextState(this, StateId.WaitForEncryptedExtensions, Profile)));
             })))))))))))))));
     }
 
@@ -293,7 +293,7 @@ internal class ClientWaitForServerHelloState : HandshakeConnectionState
         var selectedGroup = retryKeyShare.SelectedGroup;
 
         var clientStart = GetMessage<ClientStartHandshakeMessage>(HandshakeType2.ClientStartHandshake).GetValue();
-        var ephemeralKey = _keyPairGenerator.GenerateKeyPair(selectedGroup);
+        var ephemeralKey = _keyPairGenerator.GenerateKey(selectedGroup);
         clientStart.AddSessionTicket(ephemeralKey);
 
         var extensions = ExtensionCollection.Rent();
@@ -480,7 +480,7 @@ internal class ClientWaitForServerHelloState : HandshakeConnectionState
         else
         {
             var salt = new HkdfSalt(HashingAlgorithmIdExtensions.GetHashSizePlaceholder(hashService.HashingAlgorithmId));
-            earlySecret = _keyScheduleService.GenerateEarlySecret(EndPointRole, salt, hashService,
+            earlySecret = _keyScheduleService.DeriveEarlyDataSecrets(EndPointRole, salt, hashService,
                 handshakeSettings.GetOptions());
         }
 
@@ -528,7 +528,7 @@ internal class ClientWaitForServerHelloState : HandshakeConnectionState
 
             var keyShare = keyShareItem.GetValue().AsType<ServerKeyShare>();
 
-            if (!_keyPairGenerator.IsValidPublicKey(keyShare.ServerShare.Group, keyShare.ServerShare.KeyExchange))
+            if (!_keyPairGenerator.ValidateKey(keyShare.ServerShare.Group, keyShare.ServerShare.KeyExchange))
                 return Tls13Error.IllegalParameter(
                     "ClientWaitForServerHelloState/parseServerKeyShare - " + InvalidKeyShareExtensionPublicKeyErrorMessage);
 

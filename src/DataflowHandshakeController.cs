@@ -421,7 +421,7 @@ internal class DataflowHandshakeController : ControllerBase, IAsyncDisposable, I
 		{
 			case StateId.ClientConnected:
 			case StateId.ServerConnected:
-				m_tlsConnectionInfo.MarkEstablished();
+				m_tlsConnectionInfo.TryAcquire();
 
 				// MarkEstablished runs before the result is set. If the task had already
 				// completed, the connection is marked failed only when that earlier outcome was a
@@ -433,7 +433,7 @@ internal class DataflowHandshakeController : ControllerBase, IAsyncDisposable, I
 
 				if (m_handshakeTaskLazy.Value.Task.IsFaulted || m_handshakeTaskLazy.Value.Task.IsCanceled)
 				{
-					m_tlsConnectionInfo.MarkFailed();
+					m_tlsConnectionInfo.TryRelease();
 				}
 				return;
 

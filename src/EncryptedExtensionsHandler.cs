@@ -63,7 +63,7 @@ internal class EncryptedExtensionsHandler : HandshakeConnectionState
 		{
 			return Tls13Error.IllegalParameter("ClientWaitForEncryptedExtensionsState/getSelectedApplicationProtocol - " + UnadvertisedProtocolMessage);
 		}
-		connectionInfo.vha = text;
+		connectionInfo.IdentityLabel = text;
 		return Unit.fir;
 	}
 
@@ -92,7 +92,7 @@ internal class EncryptedExtensionsHandler : HandshakeConnectionState
 	{
 		// With a pre-shared key the server sends no certificate, so the client goes straight to
 		// waiting for Finished.
-		return StateFactory.yse(this, (!UsesPreSharedKey(serverHello)) ? StateId.WaitCertificateRequest : StateId.ClientWaitForFinished, Profile);
+		return StateFactory.CreateNextState(this, (!UsesPreSharedKey(serverHello)) ? StateId.WaitCertificateRequest : StateId.ClientWaitForFinished, Profile);
 	}
 
 	private static bool UsesPreSharedKey(ServerHelloMessage2 serverHello)

@@ -102,7 +102,7 @@ internal class EncryptedExtensionsMessage : HandshakeMessage3, IExtensionCollect
 
     protected override Tls13Result<NextState> Accept(Certificate2 connectionState)
     {
-        return connectionState.Visit(this);
+        return connectionState.ProcessMessage(this);
     }
 
     protected override int GetBodyLength()

@@ -29,6 +29,6 @@ internal class EndOfEarlyDataMessage : HandshakeMessage3
     }
     protected override Tls13Result<NextState> Accept(Certificate2 connectionState)
     {
-        return connectionState.Visit(this);
+        return connectionState.ProcessMessage(this);
     }
 }

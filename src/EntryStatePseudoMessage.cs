@@ -43,6 +43,6 @@ internal class EntryStatePseudoMessage : HandshakeMessage3
 
     protected override Tls13Result<NextState> Accept(Certificate2 connectionState)
     {
-        return connectionState.Visit(this);
+        return connectionState.ProcessMessage(this);
     }
 }

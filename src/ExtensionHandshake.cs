@@ -24,5 +24,5 @@ internal class ExtensionHandshake : HandshakeConnectionState
 
 
 	private ExtensionValue<HandshakeMessage3, Certificate2> AttachNextState(HandshakeMessage3 handled)
-		=> new ExtensionValue<HandshakeMessage3, Certificate2>(handled, StateFactory.Create(this, StateId.ClientWaitForCertificateVerify, Profile));
+		=> new ExtensionValue<HandshakeMessage3, Certificate2>(handled, StateFactory.CreateNextState(this, StateId.ClientWaitForCertificateVerify, Profile));
 }

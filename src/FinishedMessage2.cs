@@ -51,6 +51,6 @@ internal class FinishedMessage2 : HandshakeMessage3
     }
     protected override Tls13Result<NextState> Accept(Certificate2 connectionState)
     {
-        return connectionState.Visit(this);
+        return connectionState.ProcessMessage(this);
     }
 }

@@ -692,7 +692,7 @@ internal abstract class HandshakeConnectionState : Certificate2, IDisposable, IE
 	/// </summary>
 	/// <param name="message">ClientDisconnected message.</param>
 	/// <returns>Next connection state.</returns>
-	protected virtual Tls13Result<NextState> DispatchMessage(ClientDisconnectedMessage message) => StateId == StateId.Closed ? new NextState(this) : new NextState(StateFactory.CreateState(this, StateId.Closed, Profile));
+	protected virtual Tls13Result<NextState> DispatchMessage(ClientDisconnectedMessage message) => StateId == StateId.Closed ? new NextState(this) : new NextState(StateFactory.CreateNextState(this, StateId.Closed, Profile));
 
 	// ------------------------------------- Default handshake message handlers --------------------------------
 

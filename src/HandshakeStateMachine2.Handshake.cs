@@ -20,7 +20,7 @@ internal static class HandshakeStateMachine2
 
         // Entering the initial state once up front lets a bad starting state fail at construction
         // instead of on the first message.
-        var initialStateResult = initialState.Apply(EntryStatePseudoMessage.Instance);
+        var initialStateResult = EntryStatePseudoMessage.Instance.Dispatch(initialState);
 
         if (initialStateResult.HasError)
         {
@@ -54,7 +54,7 @@ internal static class HandshakeStateMachine2
                 var next = nextResult.Value;
                 var candidateState = next.Next;
 
-                if (!handshakeStateMachineDescriptor.IsAllowed(bestState, candidateState, current))
+                if (!handshakeStateMachineDescriptor.IsValid(bestState, candidateState, current))
                 {
                     nextResult = CreateInvalidTransitionError(bestState, candidateState, current);
                     // Here the failed state is taken from the candidate, not the previous state,
@@ -107,22 +107,22 @@ internal static class HandshakeStateMachine2
     {
         // Already failed states are returned as they are, so repeated errors do not change state
         // again.
-        if (state.Id == StateId.Failed)
+        if (state.StateId == StateId.Failed)
             return state;
 
         // A client moves to AlertPending instead of Failed directly.
-        if (state.Role == EndPointRole.Client)
+        if (state.EndPointRole == EndPointRole.Client)
         {
-            state = context.ChangeState(state, StateId.AlertPending);
+            state = context.CreateNextState(state, StateId.AlertPending);
         }
         else
         {
-            state = context.ChangeState(state, StateId.Failed);
+            state = context.CreateNextState(state, StateId.Failed);
         }
 
         var handshakeFailure = new NextState(state);
         // The result of the entry is discarded; only the changed state is returned.
-        state.Apply(new EntryStatePseudoMessage(handshakeFailure));
+        new EntryStatePseudoMessage(handshakeFailure).Dispatch(state);
         return state;
     }
 
@@ -133,7 +133,7 @@ internal static class HandshakeStateMachine2
     {
         return OutcomeExtensions.CastFailure<NextState>(Tls13Error.InternalError(
             new Rebex.Net.Tls13.Tls13HandshakeException(
-                StringFormatter.Format(InvalidTransitionMessage, initialState.Id, targetState.Id, message.GetName()))));
+                StringFormatter.Format(InvalidTransitionMessage, initialState.StateId, targetState.StateId, message.GetName()))));
     }
 
     /// <summary>

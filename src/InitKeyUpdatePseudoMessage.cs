@@ -13,7 +13,7 @@ internal class InitKeyUpdatePseudoMessage : HandshakeMessage3
 
     protected override Tls13Result<NextState> Accept(Certificate2 connectionState)
     {
-        return connectionState.Visit(this);
+        return connectionState.ProcessMessage(this);
     }
 
     protected override int GetBodyLength()

@@ -50,6 +50,6 @@ internal class KeyUpdateMessage : HandshakeMessage3
 
     protected override Tls13Result<NextState> Accept(Certificate2 connectionState)
     {
-        return connectionState.Visit(this);
+        return connectionState.ProcessMessage(this);
     }
 }

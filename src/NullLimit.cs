@@ -25,27 +25,27 @@ internal class NullLimit : TlsConnectionInfo
     /// Every getter, setter and method throws. A missing registration therefore surfaces on first
     /// use instead of yielding default values.
     /// </summary>
-    public Optional<StorePair> Inbound { get => throw createInvalidInstanceException(); set => throw createInvalidInstanceException(); }
+    public Optional<StorePair> ResumptionKey { get => throw createInvalidInstanceException(); set => throw createInvalidInstanceException(); }
 
     public Optional<TlsCipher> Cipher { get => throw createInvalidInstanceException(); set => throw createInvalidInstanceException(); }
 
-    public SynchronizedList<SessionTicket> Outbound => throw createInvalidInstanceException();
+    public SynchronizedList<SessionTicket> Identities => throw createInvalidInstanceException();
 
-    public SessionTicket Current { get => throw createInvalidInstanceException(); set => throw createInvalidInstanceException(); }
+    public SessionTicket Context { get => throw createInvalidInstanceException(); set => throw createInvalidInstanceException(); }
 
-    public bool IsEncrypted => throw createInvalidInstanceException();
+    public bool IsLocked => throw createInvalidInstanceException();
 
-    public string Label { get => throw createInvalidInstanceException(); set => throw createInvalidInstanceException(); }
+    public string IdentityLabel { get => throw createInvalidInstanceException(); set => throw createInvalidInstanceException(); }
 
-    public ByteSegment<byte> Secret { get => throw createInvalidInstanceException(); set => throw createInvalidInstanceException(); }
+    public ByteSegment<byte> Ticket { get => throw createInvalidInstanceException(); set => throw createInvalidInstanceException(); }
 
-    public int Index { get => throw createInvalidInstanceException(); set => throw createInvalidInstanceException(); }
+    public int SelectedIdentityIndex { get => throw createInvalidInstanceException(); set => throw createInvalidInstanceException(); }
 
-    public int? MaxIndex { get => throw createInvalidInstanceException(); set => throw createInvalidInstanceException(); }
+    public int? TicketAge { get => throw createInvalidInstanceException(); set => throw createInvalidInstanceException(); }
 
-    public bool Reset() => throw createInvalidInstanceException();
+    public bool TryAcquire() => throw createInvalidInstanceException();
 
-    public bool Advance() => throw createInvalidInstanceException();
+    public bool TryRelease() => throw createInvalidInstanceException();
 
     /// <summary>
     /// A fresh exception per call avoids sharing one exception object, and its stack trace, across

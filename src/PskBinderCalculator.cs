@@ -33,7 +33,7 @@ internal class PskBinderCalculator: BinderEntryService, IDisposable
         {
             TranscriptHash transcriptHash;
 
-            hashService.Update(transcriptRawData);
+            hashService.AppendData(transcriptRawData);
             transcriptHash = hashService.Hash;
 
             result = new OpaqueValue(VerifyDataCalculator.CalculateVerifyData(

@@ -51,7 +51,7 @@ internal class PskSessionTicketHandler : HandshakeConnectionState
             // ClientHello does not create a second state. SingleOrDefault throws if the history
             // holds more than one.
             Certificate2 next = StateHistory.SingleOrDefault(state => state.StateId == StateId.ReceivedClientHello)
-                ?? StateFactory.Create(this, StateId.ReceivedClientHello, Profile);
+                ?? StateFactory.CreateNextState(this, StateId.ReceivedClientHello, Profile);
             return new NextState(next);
         });
     }

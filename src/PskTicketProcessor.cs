@@ -90,8 +90,8 @@ internal class PskTicketProcessor
         {
             // The hash is fed the client hello before the schedule is computed, because the
             // schedule reads the transcript from this service before it is disposed.
-            hashService.Update(clientHello);
-            earlySecret = _keyScheduleService.CalculateEarlyDataKeySchedule(
+            hashService.AppendData(clientHello);
+            earlySecret = _keyScheduleService.DeriveEarlyDataSecrets(
                   EndPointRole.Server
                 , (HkdfSalt) ticketCandidate.Psk
                 , hashService

@@ -74,7 +74,7 @@ internal class ServerHandshakeStartMessage : HandshakeMessage3
 
 	protected override Tls13Result<NextState> Accept(Certificate2 visitor)
 	{
-		return visitor.Visit(this);
+		return visitor.ProcessMessage(this);
 	}
 
 	/// <summary>

@@ -258,7 +258,7 @@ internal class ServerHelloMessage2 : HandshakeMessage3, IExtensionCollection, ID
 
 	protected override Tls13Result<NextState> Accept(Certificate2 visitor)
 	{
-		return visitor.Visit(this);
+		return visitor.ProcessMessage(this);
 	}
 
 	/// <summary>

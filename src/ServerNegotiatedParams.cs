@@ -255,7 +255,7 @@ internal class ServerNegotiatedParams : HandshakeMessage3
 
 	protected override Tls13Result<NextState> Accept(Certificate2 visitor)
 	{
-		return visitor.Visit(this);
+		return visitor.ProcessMessage(this);
 	}
 
 	/// <summary>

@@ -367,7 +367,7 @@ internal class ServerReceivedClientHelloState : HandshakeConnectionState
 			alpnExt.ServerName,
 			alpnExt.ApplicationProtocols);
 
-		return new NextState(StateFactory.Create(this, StateId.ServerNegotiated, Profile), serverNegotiatedParams);
+		return new NextState(StateFactory.CreateNextState(this, StateId.ServerNegotiated, Profile), serverNegotiatedParams);
 	}
 
 	private static HandshakeMessage createAlpnExt(Optional<ServerNameListExtension> sniExtension, Optional<AlpnExtension> alpnExtension, Optional<PskTicketBinding> selectedPskSessionTicket)
@@ -616,7 +616,7 @@ internal class ServerReceivedClientHelloState : HandshakeConnectionState
 		var key = keyShares.Single();
 		// The client's public key is checked before use; an invalid share ends the handshake with
 		// an illegal-parameter error.
-		if (keyPairGenerator.ValidatePublicKey(key.Group, key.KeyExchange) == false)
+		if (keyPairGenerator.ValidateKey(key.Group, key.KeyExchange) == false)
 		{
 			return Tls13Error.IllegalParameter($"{nameof(ServerReceivedClientHelloState)}/{nameof(selectNamedGroup)} - {SupportedGroupsInvalidKeyShare}");
 		}

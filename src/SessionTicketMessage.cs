@@ -187,7 +187,7 @@ internal class SessionTicketMessage : HandshakeMessage3, IExtensionCollection, I
 
 	protected override Tls13Result<NextState> Accept(Certificate2 visitor)
 	{
-		return visitor.Visit(this);
+		return visitor.ProcessMessage(this);
 	}
 
 	/// <summary>

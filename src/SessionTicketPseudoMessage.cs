@@ -30,7 +30,7 @@ internal class SessionTicketPseudoMessage : HandshakeMessage3
 
 	protected override Tls13Result<NextState> Accept(Certificate2 visitor)
 	{
-		return visitor.Visit(this);
+		return visitor.ProcessMessage(this);
 	}
 
 	protected override int GetBodyLength()

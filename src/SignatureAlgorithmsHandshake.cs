@@ -37,7 +37,7 @@ internal class SignatureAlgorithmsHandshake : ExtensionHandshake
 
 		var withState = OutcomeExtensions.Map(
 			handled,
-			pair => new SignatureResultValue<ContextPair<SignaturePair<Unit, Unit>, HandshakeMessage3>, Certificate2>(pair, StateFactory.Create(this, StateId.WaitCertificate, Profile)));
+			pair => new SignatureResultValue<ContextPair<SignaturePair<Unit, Unit>, HandshakeMessage3>, Certificate2>(pair, StateFactory.CreateNextState(this, StateId.WaitCertificate, Profile)));
 
 		return OutcomeExtensions.Map(withState, result => new NextState(result.Second));
 	}

@@ -27,7 +27,7 @@ class StateFactory : HandshakeContext3, IDisposable
 
         // The record limit is passed on together with an optional second limit, which is taken
         // only when a connection-info provider is present; otherwise null is passed.
-        state.ConfigureRecordLimits(limit, (providers.Compressor.qfv ? providers.Compressor.jsp().vhd : default(int?)));
+        state.ConfigureRecordLimits(limit, (providers.Compressor.qfv ? providers.Compressor.jsp().TicketAge : default(int?)));
         state.Logger = log;
         return state;
     }
@@ -41,7 +41,7 @@ class StateFactory : HandshakeContext3, IDisposable
         // same way the client path relies on its own cast.
         var state = CreateState(null, StateId.sar, providers) as PskSessionTicketHandler;
 
-        state.SetTicketLimits(limit, (providers.Compressor.qfv ? providers.Compressor.jsp().vhd : default(int?)));
+        state.SetTicketLimits(limit, (providers.Compressor.qfv ? providers.Compressor.jsp().TicketAge : default(int?)));
         state.Logger = log;
         return state;
     }
@@ -193,7 +193,7 @@ class StateFactory : HandshakeContext3, IDisposable
         handler = providers.Padding.jst(new SpecificImplementationBase());
         keyPairGenerator = providers.Records.jst(new KeyShareGenerator());
         handshakeMessage = providers.Packer.jst(new TlsCertificateVerify());
-        connectionInfo = providers.Compressor.jst(NullLimit.vkn);
+        connectionInfo = providers.Compressor.jst(NullLimit.Instance);
         disposed = false;
     }
 

@@ -30,8 +30,6 @@ internal enum StateId
 	sba,	// client after the handshake
 
 	Closing,
-	Failed,
-	AlertPending,
 	ClientFailed,
 	ServerFailed,
 
@@ -47,6 +45,8 @@ internal enum StateId
 	ClientWaitForCertificateVerify = sao,
 	ClientConnected = sap,
 	Closed = saq,
+	Failed = saq,
+	AlertPending = saq,
 
 	ServerStart = sar,
 	ReceivedClientHello = sas,

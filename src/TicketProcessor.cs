@@ -110,7 +110,7 @@ internal class ServerKeySchedule : HandshakeConnectionState
     {
         Optional<TrafficKeyStateBase> removed = RemoveKeySchedule(KeyScheduleType.Application);
         TrafficKeyStateBase keys = removed.GetValue();
-        ActiveKeySchedule = _keyScheduleService.DeriveNextSendKeys(keys);
+        ActiveKeySchedule = _keyScheduleService.UpdateClientTrafficKeys(keys);
         return keys;
     }
 
@@ -162,7 +162,7 @@ internal class ServerKeySchedule : HandshakeConnectionState
     {
         Optional<TrafficKeyStateBase> removed = RemoveKeySchedule(KeyScheduleType.Application);
         TrafficKeyStateBase keys = removed.GetValue();
-        ActiveKeySchedule = _keyScheduleService.DeriveNextReceiveKeys(keys);
+        ActiveKeySchedule = _keyScheduleService.UpdateServerTrafficKeys(keys);
         // The old receive keys are disposed once the next keys are derived from them, since
         // nothing else holds them after removal.
         keys.Dispose();
@@ -189,7 +189,7 @@ internal class ServerKeySchedule : HandshakeConnectionState
         Optional<TrafficKeyStateBase> removed = RemoveKeySchedule(KeyScheduleType.Application);
         // The next keys are derived from the active schedule after the application entry is
         // removed; if no schedule is active, the transform leaves it empty.
-        ActiveKeySchedule = MaybeExtensions.Transform(ActiveKeySchedule, keys => _keyScheduleService.DeriveNextKeys(keys));
+        ActiveKeySchedule = MaybeExtensions.Transform(ActiveKeySchedule, keys => _keyScheduleService.UpdateTrafficKeys(keys));
         return removed.GetValue();
     }
 

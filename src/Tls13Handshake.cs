@@ -93,8 +93,8 @@ internal class Tls13Handshake : EntryNodesFactory, IAsyncDisposable
 
 		// The endpoint role decides whether client or server handshake states are created.
 		var states = channelSettings.EndPointRole == EndPointRole.Client
-			? stateFactory.CreateClientStates(protocolVersion, channelSettings.ScopedServices, log)
-			: stateFactory.CreateServerStates(protocolVersion, channelSettings.ScopedServices, log);
+			? stateFactory.CreateClientState(protocolVersion, channelSettings.ScopedServices, log)
+			: stateFactory.CreateServerState(protocolVersion, channelSettings.ScopedServices, log);
 
 		var receiveHandler = TlsReceiveSupport.CreateReceiver(lowerLayerChannel);
 		var handshakeHandler = HandshakeMessageHandler.CreateHandler(lowerLayerChannel, log);
@@ -110,14 +110,14 @@ internal class Tls13Handshake : EntryNodesFactory, IAsyncDisposable
 
 		// A session ticket is put in place when none is set, so the controller below always
 		// receives connection info.
-		if (channelSettings.ScopedServices.ConnectionInfo.IsNone)
-			channelSettings.ScopedServices.ConnectionInfo = new PskSessionTicket();
+		if (channelSettings.ScopedServices.Compressor.IsNone)
+			channelSettings.ScopedServices.Compressor = new PskSessionTicket();
 
 		var channel = new DataflowHandshakeController(
 			dataFlowChannel,
 			dataFlowChannel.ProcessHandshakeMessage,
 			channelSettings.EndPointRole,
-			channelSettings.ScopedServices.ConnectionInfo.ValueOrDefault(),
+			channelSettings.ScopedServices.Compressor.ValueOrDefault(),
 			true);
 
 		var alertReceiver = TlsReceiver.CreateReceiver(alertDeserializer, log);

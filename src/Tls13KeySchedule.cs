@@ -53,7 +53,7 @@ internal sealed class Tls13KeySchedule : IKeyScheduleService, IDisposable
             throw new ArgumentNullException(nameof(hashService));
         }
 
-        OptionalInt hashSizeInBytes = hashService.HashSizeInBytes;
+        OptionalInt hashSizeInBytes = hashService.HashSize;
         PreBaseSecret initialSecret = PreBaseSecret.Empty(hashService.HashingAlgorithmId);
         ByteSegment<byte> pskBytes = psk.Bytes;
         // An empty PSK is replaced by a placeholder salt sized to the hash, so Extract always gets
@@ -65,7 +65,7 @@ internal sealed class Tls13KeySchedule : IKeyScheduleService, IDisposable
         BaseSecret earlySecret = new BaseSecret(Hkdf.Extract((ByteSegment<byte>)initialSecret, salt, (int)hashSizeInBytes, hashService.HashingAlgorithmId), hashSizeInBytes);
         // The client early traffic secret is bound to the current transcript, so the hash service
         // must already hold the ClientHello when this is called.
-        ClientSecret clientEarlyTrafficSecret = new ClientSecret(KeySchedule2.DeriveSecret((Secret)earlySecret, Tls13Labels.ClientEarlyTrafficLabel, hashService.Transcript, hashService.HashingAlgorithmId), hashSizeInBytes);
+        ClientSecret clientEarlyTrafficSecret = new ClientSecret(KeySchedule2.DeriveSecret((Secret)earlySecret, Tls13Labels.ClientEarlyTrafficLabel, hashService.Hash, hashService.HashingAlgorithmId), hashSizeInBytes);
         // The binder key uses the empty-transcript hash, not the running transcript, so it stays
         // independent of the handshake messages.
         BinderSecret binderKey = new BinderSecret(KeySchedule2.DeriveSecret((Secret)earlySecret, Tls13Labels.ResumptionBinderLabel, hashService.EmptyHash, hashService.HashingAlgorithmId), hashSizeInBytes);
@@ -99,7 +99,7 @@ internal sealed class Tls13KeySchedule : IKeyScheduleService, IDisposable
 
         TrafficSecrets lastSecrets = lastKeyScheduleResult.KeyScheduleSecrets;
 
-        ResumptionSecret resumptionMasterSecret = new ResumptionSecret(KeySchedule2.DeriveSecret((Secret)lastSecrets.BaseSecret, Tls13Labels.ResumptionMasterLabel, hashService.Transcript, hashService.HashingAlgorithmId), hashService.HashSizeInBytes);
+        ResumptionSecret resumptionMasterSecret = new ResumptionSecret(KeySchedule2.DeriveSecret((Secret)lastSecrets.BaseSecret, Tls13Labels.ResumptionMasterLabel, hashService.Hash, hashService.HashingAlgorithmId), hashService.HashSize);
 
         var secrets = new TrafficSecrets(lastSecrets.BaseSecret, lastSecrets.ClientSecret, lastSecrets.ServerSecret, lastSecrets.HandshakeSecret, resumptionMasterSecret);
 
@@ -207,7 +207,7 @@ internal sealed class Tls13KeySchedule : IKeyScheduleService, IDisposable
         // extracted with a zero-length-equivalent placeholder as IKM salt.
         PreBaseSecret derivedSecret = DeriveSecret(lastKeyScheduleResult.KeyScheduleSecrets.BaseSecret, hashService);
 
-        BaseSecret baseSecret = new BaseSecret(Hkdf.Extract((ByteSegment<byte>)derivedSecret, new HkdfSalt(HashingAlgorithmIdExtensions.GetHashSizePlaceholder(hashService.HashingAlgorithmId)), (int)hashService.HashSizeInBytes, hashService.HashingAlgorithmId), hashService.HashSizeInBytes);
+        BaseSecret baseSecret = new BaseSecret(Hkdf.Extract((ByteSegment<byte>)derivedSecret, new HkdfSalt(HashingAlgorithmIdExtensions.GetHashSizePlaceholder(hashService.HashingAlgorithmId)), (int)hashService.HashSize, hashService.HashingAlgorithmId), hashService.HashSize);
 
         return CreateKeyScheduleResult(lastKeyScheduleResult, KeyScheduleType.Application, hashService, lastKeyScheduleResult.CipherSuite, baseSecret, Tls13Labels.ClientApplicationTrafficLabel, Tls13Labels.ServerApplicationTrafficLabel);
     }
@@ -358,10 +358,10 @@ internal sealed class Tls13KeySchedule : IKeyScheduleService, IDisposable
     private TrafficKeyStateBase CreateKeyScheduleResult(TrafficKeyStateBase lastKeyScheduleResult, KeyScheduleType keyScheduleType,
         HashService hashService, StandardCipherSuite cipherSuite, BaseSecret newBaseSecret, TlsLabel clientLabel, TlsLabel serverLabel)
     {
-        var hashSizeInBytes = hashService.HashSizeInBytes;
+        var hashSizeInBytes = hashService.HashSize;
 
-        var clientTrafficSecret = new ClientSecret(KeySchedule2.DeriveSecret((Secret)newBaseSecret, clientLabel, hashService.Transcript, hashService.HashingAlgorithmId), hashSizeInBytes);
-        var serverTrafficSecret = new ServerSecret(KeySchedule2.DeriveSecret((Secret)newBaseSecret, serverLabel, hashService.Transcript, hashService.HashingAlgorithmId), hashSizeInBytes);
+        var clientTrafficSecret = new ClientSecret(KeySchedule2.DeriveSecret((Secret)newBaseSecret, clientLabel, hashService.Hash, hashService.HashingAlgorithmId), hashSizeInBytes);
+        var serverTrafficSecret = new ServerSecret(KeySchedule2.DeriveSecret((Secret)newBaseSecret, serverLabel, hashService.Hash, hashService.HashingAlgorithmId), hashSizeInBytes);
 
         return GenerateCalculationResultWithServerClientKeys(lastKeyScheduleResult, keyScheduleType, cipherSuite, newBaseSecret, clientTrafficSecret, serverTrafficSecret);
     }
@@ -476,9 +476,9 @@ internal sealed class Tls13KeySchedule : IKeyScheduleService, IDisposable
     private static ByteSegment<byte> GenerateKey(Secret trafficSecret, HashingAlgorithmId hashingAlgorithmId, KeySize2 keySize) => (ByteSegment<byte>)KeySchedule2.ExpandLabel(trafficSecret, Tls13Labels.KeyLabel, new LabelContext(ByteSegment<byte>.Empty), keySize.KeySizeInBytes, hashingAlgorithmId);
 
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
-    private static PreBaseSecret DeriveSecret(BaseSecret initializationalSecret, HashService hashService) => new PreBaseSecret(KeySchedule2.DeriveSecret((Secret)initializationalSecret, Tls13Labels.DerivedLabel, hashService.EmptyHash, hashService.HashingAlgorithmId), hashService.HashSizeInBytes);
+    private static PreBaseSecret DeriveSecret(BaseSecret initializationalSecret, HashService hashService) => new PreBaseSecret(KeySchedule2.DeriveSecret((Secret)initializationalSecret, Tls13Labels.DerivedLabel, hashService.EmptyHash, hashService.HashingAlgorithmId), hashService.HashSize);
 
-    private static Secret DeriveHandshakeSecret(HashService hashService, PreBaseSecret initializationalSecret) => (Secret)Hkdf.Extract((ByteSegment<byte>)initializationalSecret, new HkdfSalt(HashingAlgorithmIdExtensions.GetHashSizePlaceholder(hashService.HashingAlgorithmId)), (int)hashService.HashSizeInBytes, hashService.HashingAlgorithmId);
+    private static Secret DeriveHandshakeSecret(HashService hashService, PreBaseSecret initializationalSecret) => (Secret)Hkdf.Extract((ByteSegment<byte>)initializationalSecret, new HkdfSalt(HashingAlgorithmIdExtensions.GetHashSizePlaceholder(hashService.HashingAlgorithmId)), (int)hashService.HashSize, hashService.HashingAlgorithmId);
 
     /// <summary>
     /// The shared secret from the key exchange is combined by the deriver, using the derived secret
@@ -488,7 +488,7 @@ internal sealed class Tls13KeySchedule : IKeyScheduleService, IDisposable
     private Secret Calculate(HashService hashService, KeyMaterial2 privatePublicKeyPair, NamedGroup2 namedGroup, PreBaseSecret initializationalSecret)
     {
         using ISecretDeriver deriver = handshakeSecretDeriverProvider.CreateDeriver(namedGroup, privatePublicKeyPair.PrivateKey);
-        return deriver.DeriveHandshakeSecret(privatePublicKeyPair.PublicKey, new KeyDerivationParameters
+        return deriver.DeriveSharedKey(privatePublicKeyPair.PublicKey, new KeyDerivationParameters
         {
             HashAlgorithm = hashService.HashingAlgorithmId,
             Salt = initializationalSecret.Value.ToArray(),
@@ -510,7 +510,7 @@ internal sealed class Tls13KeySchedule : IKeyScheduleService, IDisposable
             ? Calculate(hashService, privatePublicKeyPair.GetValue(), namedGroup.Value, derivedSecret)
             : DeriveHandshakeSecret(hashService, derivedSecret);
 
-        var baseSecret = new BaseSecret((HkdfKey)initializationalSecret, hashService.HashSizeInBytes);
+        var baseSecret = new BaseSecret((HkdfKey)initializationalSecret, hashService.HashSize);
 
         return CreateKeyScheduleResult(lastKeyScheduleResult, keyScheduleType, hashService, cipherSuite, baseSecret, Tls13Labels.ClientHandshakeTrafficLabel, Tls13Labels.ServerHandshakeTrafficLabel);
     }

@@ -137,7 +137,7 @@ internal class Tls13ServerHandshake : HandshakeConnectionState
       (state, done) => state);
     var withNextState = OutcomeExtensions.Map(
       connectionInfoApplied,
-      state => new { state.Messages, Next = this.StateFactory.Create((Certificate2) this, StateId.WaitClientFinished, this.Profile) });
+      state => new { state.Messages, Next = this.StateFactory.CreateNextState((Certificate2) this, StateId.WaitClientFinished, this.Profile) });
     return OutcomeExtensions.Map(
       withNextState,
       state => new NextState(state.Next, (OneOrMany<HandshakeState2>) state.Messages.ToArray()));
@@ -154,30 +154,30 @@ internal class Tls13ServerHandshake : HandshakeConnectionState
       return (Tls13Result<Unit>) Unit.Value;
     CertificateChain chain = certificate.GetValue();
     this.LocalSecret = (Optional<CertificateChain>) chain.Clone();
-    Optional<StorePair> certificates = this.tlsConnectionInfo.Certificates;
+    Optional<StorePair> certificates = this.tlsConnectionInfo.ResumptionKey;
     Optional<CertificateChain> first = MaybeExtensions.Flatten<CertificateChain>(MaybeExtensions.Map<StorePair, Optional<CertificateChain>>(certificates, pair => pair.First));
     Optional<CertificateChain> local = MaybeExtensions.Map<CertificateChain, CertificateChain>(this.LocalSecret, item => item.Clone());
-    this.tlsConnectionInfo.Certificates = (Optional<StorePair>) new StorePair(first, local);
+    this.tlsConnectionInfo.ResumptionKey = (Optional<StorePair>) new StorePair(first, local);
     return (Tls13Result<Unit>) Unit.Value;
   }
 
   private Tls13Result<Unit> ApplyConnectionInfo(ServerNegotiatedParams message)
   {
-    this.tlsConnectionInfo.ApplicationProtocol = message.ApplicationProtocol;
+    this.tlsConnectionInfo.IdentityLabel = message.ApplicationProtocol;
     Rebex.Net.TlsCipher cipher = TlsHelpers.GetTlsCipher(message.Version, message.SelectedKeyShareGroup, message.SelectedCipherSuite);
     this.tlsConnectionInfo.Cipher = (Optional<Rebex.Net.TlsCipher>) cipher;
     // Only a resumed handshake has a session ticket to report.
     if (message.HasPskSessionTicket)
     {
       PskTicketBinding binding = message.PskSessionTickets.GetValue();
-      this.tlsConnectionInfo.SessionTicket = binding.SessionTicket;
+      this.tlsConnectionInfo.Context = binding.SessionTicket;
     }
     return (Tls13Result<Unit>) Unit.Value;
   }
 
   private Tls13Result<TrafficKeyStateBase> ComputeApplicationSecrets(TrafficKeyStateBase handshakeSecrets, TrafficKeyStateBase masterSecret)
   {
-    TrafficKeyStateBase applicationSecrets = this.keyScheduleService.CreateApplicationSecrets(handshakeSecrets, masterSecret);
+    TrafficKeyStateBase applicationSecrets = this.keyScheduleService.CreateMasterSecrets(handshakeSecrets, masterSecret);
     // The application keys replace the handshake keys as the active schedule.
     this.ActiveKeySchedule = (Optional<TrafficKeyStateBase>) applicationSecrets;
     return (Tls13Result<TrafficKeyStateBase>) applicationSecrets;
@@ -254,7 +254,7 @@ internal class Tls13ServerHandshake : HandshakeConnectionState
     HkdfSalt salt = message.PskSessionTickets.Match<HkdfSalt>(
       binding => new HkdfSalt(binding.SessionTicket.Psk.Bytes),
       () => new HkdfSalt(HashingAlgorithmIdExtensions.GetHashSizePlaceholder(hashService.HashingAlgorithmId)));
-    return (Tls13Result<TrafficKeyStateBase>) this.keyScheduleService.CreateEarlySecret(this.EndPointRole, salt, hashService, message.StartPseudoMessage.ClientHello.GetKeyExchangeMode());
+    return (Tls13Result<TrafficKeyStateBase>) this.keyScheduleService.DeriveEarlyDataSecrets(this.EndPointRole, salt, hashService, message.StartPseudoMessage.ClientHello.GetKeyExchangeMode());
   }
 
   private Tls13Result<Unit> ValidatePskBinder(ServerNegotiatedParams message, TrafficKeyStateBase earlySecret)
@@ -327,7 +327,7 @@ internal class Tls13ServerHandshake : HandshakeConnectionState
     // schedule needs one and the client offered shares.
     if (!message.HasPskSessionTicket || (message.PskSessionTickets.GetValue().KeySchedule.RequiresKeyShare() && message.ClientKeyShares.HasValue))
     {
-      EphemeralKey key = this.keyPairGenerator.Generate(message.SelectedKeyShareGroup);
+      EphemeralKey key = this.keyPairGenerator.GenerateKey(message.SelectedKeyShareGroup);
       // The generated key is stored on the message so that ComputeHandshakeSecrets can find the
       // private key for this group.
       message.AddExtensionResult(key);
@@ -362,5 +362,5 @@ internal class Tls13ServerHandshake : HandshakeConnectionState
 
   private Optional<HashService> GetTranscript(TrafficKeyStateBase keySchedule) => this.Transcript;
 
-  private TrafficKeyStateBase CreateMasterSecret(TrafficKeyStateBase keySchedule, HashService hashService) => this.keyScheduleService.CreateMasterSecret(keySchedule, hashService);
+  private TrafficKeyStateBase CreateMasterSecret(TrafficKeyStateBase keySchedule, HashService hashService) => this.keyScheduleService.DeriveApplicationKeySchedule(keySchedule, hashService);
 }
