@@ -19,7 +19,7 @@ internal static class AlertExtensions
 
         Optional<Alert> alert = tlsex.Tls13Alert;
         // Falls back to InternalError when the exception carries no alert.
-        return alert.jsu<Rebex.Net.Tls13.AlertProtocol.AlertDescription>(p => p.cry, () => Rebex.Net.Tls13.AlertProtocol.AlertDescription.InternalError);
+        return alert.jsu<Rebex.Net.Tls13.AlertProtocol.AlertDescription>(p => p.Description, () => Rebex.Net.Tls13.AlertProtocol.AlertDescription.InternalError);
     }
 
 }

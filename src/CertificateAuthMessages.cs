@@ -129,7 +129,7 @@ internal static class CertificateAuthMessages
 
         ////// Certificate //////
 
-        ByteSegment<CertificateEntry> certificate = chosenCertificateFormat.HasValue ? certificateSigner.CreateCertificateEntries(chosenCertificateFormat.GetValue()) : ByteSegment<CertificateEntry>.Empty;
+        ByteSegment<CertificateEntry> certificate = chosenCertificateFormat.HasValue ? certificateSigner.BuildCertificateChain(chosenCertificateFormat.GetValue()) : ByteSegment<CertificateEntry>.Empty;
 
         // The Certificate message echoes the request's context, and uses an empty context when no
         // request exists.
@@ -181,7 +181,7 @@ internal static class CertificateAuthMessages
         // ignores any certificate request.
         if (role != EndPointRole.Client)
         {
-            return certificateSigner.SelectByAlgorithms(knownCertificateFormats, keyExchangeAuthenticationSignatureAlgorithms, remoteSignatureAlgorithms);
+            return certificateSigner.BuildChainFromCertificates(knownCertificateFormats, keyExchangeAuthenticationSignatureAlgorithms, remoteSignatureAlgorithms);
         }
 
         Optional<HandshakeExtension> clientCertificateAuthenticationExtension = messageCertificateRequest.HasValue ? messageCertificateRequest.GetValue().FindExtensions(Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType.CertificateAuthorities) : Optional<HandshakeExtension>.None;
@@ -190,7 +190,7 @@ internal static class CertificateAuthMessages
         // the selector.
         ByteSegment<DistinguishedName> distinguishedNames = clientCertificateAuthenticationExtension.HasValue ? clientCertificateAuthenticationExtension.GetValue().AsType<CertificateAuthoritiesExtension>().Authorities : ByteSegment<DistinguishedName>.Empty;
 
-        return certificateSigner.SelectByAuthorities(distinguishedNames);
+        return certificateSigner.ParseCertificateList(distinguishedNames);
     }
 
     /// <summary>

@@ -67,23 +67,23 @@ internal struct CertificateEntry : IEquatable<CertificateEntry>, IExtensionColle
         return CertificateData;
     }
 
-    public IEnumerable<HandshakeExtension> ExtensionItems => _extensions.ExtensionItems;
+    public IEnumerable<HandshakeExtension> ExtensionItems => _extensions.Extensions;
 
-    public Optional<HandshakeExtension> ExtensionGroup => _extensions.ExtensionGroup;
+    public Optional<HandshakeExtension> ExtensionGroup => _extensions.Last;
 
     public int ExtensionCount => _extensions.ExtensionCount;
 
     public IExtensionCollection ExtensionSet => _extensions;
 
-    public Optional<HandshakeExtension> FindExtensions(ExtensionType type) => ExtensionSet.FindExtensions(type);
+    public Optional<HandshakeExtension> FindExtensions(ExtensionType type) => ExtensionSet.Find(type);
 
-    public int CountExtensions() => ExtensionSet.CountExtensions();
+    public int CountExtensions() => ExtensionSet.GetEncodedLength();
 
-    public bool HasExtension(ExtensionType src) => ExtensionSet.HasExtension(src);
+    public bool HasExtension(ExtensionType src) => ExtensionSet.Contains(src);
 
-    public void AddExtension(HandshakeExtension srl) => _extensions.AddExtension(srl);
+    public void AddExtension(HandshakeExtension srl) => _extensions.Replace(srl);
 
-    public void ClearExtensions() => _extensions.ClearExtensions();
+    public void ClearExtensions() => _extensions.InvalidateLength();
 
     public bool Equals(CertificateEntry other)
     {

@@ -57,7 +57,7 @@ internal class CertificateRequestMessage2 : HandshakeMessage3, IExtensionCollect
         get
         {
             EnsureNotDisposed();
-            return _extensions.ExtensionEntries;
+            return _extensions.Last;
         }
     }
 
@@ -73,31 +73,31 @@ internal class CertificateRequestMessage2 : HandshakeMessage3, IExtensionCollect
     public Optional<HandshakeExtension> FindExtensions(ExtensionType extensionType)
     {
         EnsureNotDisposed();
-        return _extensions.FindExtensions(extensionType);
+        return _extensions.Find(extensionType);
     }
 
     public int GetExtensionsLength()
     {
         EnsureNotDisposed();
-        return _extensions.GetExtensionsLength();
+        return _extensions.GetEncodedLength();
     }
 
     public bool HasExtension(ExtensionType extensionType)
     {
         EnsureNotDisposed();
-        return _extensions.HasExtension(extensionType);
+        return _extensions.Contains(extensionType);
     }
 
     public void AddExtension(HandshakeExtension extension)
     {
         EnsureNotDisposed();
-        _extensions.AddExtension(extension);
+        _extensions.Replace(extension);
     }
 
     public void ClearExtensions()
     {
         EnsureNotDisposed();
-        _extensions.ClearExtensions();
+        _extensions.InvalidateLength();
     }
 
     /// <summary>

@@ -72,7 +72,7 @@ internal class CertificateVerifyHandler : HandshakeConnectionState
     {
         // Last() uses the most recent Certificate message if there is more than one.
         CertificateMessage2 certificate = GetMessages<CertificateMessage2>().Last();
-        Optional<CertificateChain> built = serverIdentificationValidation.BuildChain(certificate.CertificateEntries);
+        Optional<CertificateChain> built = serverIdentificationValidation.ParseCertificateEntries(certificate.CertificateEntries);
         if (built.IsNone)
             return Tls13Error.DecodeError("ServerWaitForCertificateVerifyState/parseCertificate - " + FailCertificateChainBuilding);
 
@@ -98,7 +98,7 @@ internal class CertificateVerifyHandler : HandshakeConnectionState
 
         // No server name is passed, because a client certificate is not matched against a host
         // name.
-        TlsCertificateAcceptance acceptance = validator.Validate(certificate, default(ServerName2));
+        TlsCertificateAcceptance acceptance = validator.ValidateServerCertificate(certificate, default(ServerName2));
         LogWriter.WriteFormat(Logger, LogLevel.Debug, "TLS", "Certificate verification result: {0}.", acceptance);
 
         // Any result other than Accept fails the handshake, with an alert derived from that
@@ -121,7 +121,7 @@ internal class CertificateVerifyHandler : HandshakeConnectionState
 
         // The role value selects the context string used for the signed content. Passing the wrong
         // role would make every valid signature fail.
-        if (!serverIdentificationValidation.VerifySignature(
+        if (!serverIdentificationValidation.VerifyTranscriptHash(
                 certificate.LeafCertificate, certificateVerify.Signature, certificateVerify.Algorithm, Transcript.GetValue().Hash, EndPointRole.Server))
             return Tls13Error.DecryptError("ServerWaitForCertificateVerifyState/validateSignature - " + FailClientCertificateVerifySignature);
 

@@ -78,14 +78,14 @@ internal class ClientHelloMessage2 : HandshakeMessage3, IExtensionCollection
     public ByteSegment<byte> SessionId { get { EnsureNotDisposed(); return sessionId; } }
     public ByteSegment<ushort> CipherSuite { get { EnsureNotDisposed(); return cipherSuite; } }
     public ByteSegment<byte> LegacyCompressionMethods { get { EnsureNotDisposed(); return legacyCompressionMethods; } }
-    public IEnumerable<HandshakeExtension> ExtensionItems { get { EnsureNotDisposed(); return extensions.ExtensionItems; } }
-    public Optional<HandshakeExtension> ExtensionCollection { get { EnsureNotDisposed(); return extensions.ExtensionCollection; } }
+    public IEnumerable<HandshakeExtension> ExtensionItems { get { EnsureNotDisposed(); return extensions.Extensions; } }
+    public Optional<HandshakeExtension> ExtensionCollection { get { EnsureNotDisposed(); return extensions.Last; } }
     public int ExtensionCount { get { EnsureNotDisposed(); return extensions.ExtensionCount; } }
-    public Optional<HandshakeExtension> GetExtensions(ExtensionType extensionType) { EnsureNotDisposed(); return extensions.GetExtensions(extensionType); }
-    public int GetExtensionsLength() { EnsureNotDisposed(); return extensions.GetExtensionsLength(); }
-    public bool HasExtension(ExtensionType extensionType) { EnsureNotDisposed(); return extensions.HasExtension(extensionType); }
-    public void AddExtension(HandshakeExtension extension) { EnsureNotDisposed(); extensions.AddExtension(extension); }
-    public void ClearExtensions() { EnsureNotDisposed(); extensions.ClearExtensions(); }
+    public Optional<HandshakeExtension> GetExtensions(ExtensionType extensionType) { EnsureNotDisposed(); return extensions.Find(extensionType); }
+    public int GetExtensionsLength() { EnsureNotDisposed(); return extensions.GetEncodedLength(); }
+    public bool HasExtension(ExtensionType extensionType) { EnsureNotDisposed(); return extensions.Contains(extensionType); }
+    public void AddExtension(HandshakeExtension extension) { EnsureNotDisposed(); extensions.Replace(extension); }
+    public void ClearExtensions() { EnsureNotDisposed(); extensions.InvalidateLength(); }
     /// <summary>
     /// Only WithSynteticTranscriptHash sets syntheticPayload, so a non-empty one marks a message
     /// replaced by its message_hash form.
@@ -130,7 +130,7 @@ internal class ClientHelloMessage2 : HandshakeMessage3, IExtensionCollection
             // The last extension is the PSK one, so dropping binderLength bytes from the end
             // removes just the binders. For example, a 512-byte payload with 35 binder bytes
             // yields 477 bytes.
-            binderLength = extensions.ExtensionCollection.GetValue().AsType<PreSharedKeyExtension>().GetBinderLength();
+            binderLength = extensions.Last.GetValue().AsType<PreSharedKeyExtension>().GetBinderLength();
             payload = this.Payload;
             truncated = payload.Slice(0, (payload.Length - binderLength));
 
@@ -170,7 +170,7 @@ internal class ClientHelloMessage2 : HandshakeMessage3, IExtensionCollection
             EnsureNotDisposed();
             // Only meaningful while the PSK extension is still inside the collection. GetValue
             // assumes at least one extension exists.
-            return HasPreSharedKeyExtension ? false : extensions.ExtensionCollection.GetValue().ExtensionType == ExtensionType.PreSharedKey;
+            return HasPreSharedKeyExtension ? false : extensions.Last.GetValue().ExtensionType == ExtensionType.PreSharedKey;
         }
     }
 
@@ -215,7 +215,7 @@ internal class ClientHelloMessage2 : HandshakeMessage3, IExtensionCollection
         if (fullPresharedKeyExtension.IsSelected)
             throw new System.ArgumentException("fullPresharedKeyExtension");
 
-        extensions.AddExtension(fullPresharedKeyExtension);
+        extensions.Replace(fullPresharedKeyExtension);
         preSharedKeyExtension = Optional<PreSharedKeyExtension>.None;
 
         return this;

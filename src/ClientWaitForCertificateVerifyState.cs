@@ -78,12 +78,12 @@ internal class ClientWaitForCertificateVerifyState : HandshakeConnectionState
             return (Tls13Result<CertificateChain>)Tls13Error.IllegalParameter($"ClientWaitForCertificateVerifyState/parseCertificate  - {err_SignatureAlgorithmNotInClientHello}");
         // Even an offered algorithm can still be refused here if the signer reports it as not
         // valid for this protocol.
-        if (!m_certificateService.IsSignatureAlgorithmValid(signatureAlgorithm))
+        if (!m_certificateService.IsSupportedSignatureAlgorithm(signatureAlgorithm))
             return (Tls13Result<CertificateChain>)Tls13Error.IllegalParameter($"ClientWaitForCertificateVerifyState/parseCertificate  - {err_forbiddenSignatureSignature}");
 
         // No chain from the received entries ends the handshake with DecodeError before any key
         // checks.
-        var chain = m_certificateService.BuildValidCertificateChain(certificateMessage.CertificateEntries);
+        var chain = m_certificateService.ParseCertificateEntries(certificateMessage.CertificateEntries);
         if (chain.IsNone)
             return (Tls13Result<CertificateChain>)Tls13Error.DecodeError($"ClientWaitForCertificateVerifyState/parseCertificate  - {err_unableToBuildChain}");
 
@@ -92,7 +92,7 @@ internal class ClientWaitForCertificateVerifyState : HandshakeConnectionState
         using var certificateChain = chain.GetValue();
         // The algorithm must also suit the chain's public key, so a key of one type cannot carry a
         // signature of another scheme.
-        if (!m_certificateService.IsKeyCertSignAlgorithmValid(certificateChain, signatureAlgorithm))
+        if (!m_certificateService.HasSignatureAlgorithm(certificateChain, signatureAlgorithm))
         {
             return (Tls13Result<CertificateChain>)Tls13Error.IllegalParameter($"ClientWaitForCertificateVerifyState/parseCertificate  - {err_incompatibleSignatures}");
         }
@@ -143,7 +143,7 @@ internal class ClientWaitForCertificateVerifyState : HandshakeConnectionState
             LogWriter.Write(Logger, LogLevel.Debug, "TLS", "Verifying server certificate ('{0}').", cert.LeafCertificate.GetDisplayName());
         }
 
-        var res = certificateService.GetServerCertificateValidationResult(cert, serverName);
+        var res = certificateService.ValidateServerCertificate(cert, serverName);
         LogWriter.Write(Logger, LogLevel.Debug, "TLS", "Certificate verification result: {0}.", res);
         // Any acceptance result other than Accept is turned into the matching alert description
         // and fails the step.
@@ -164,7 +164,7 @@ internal class ClientWaitForCertificateVerifyState : HandshakeConnectionState
         }
         // The signature is checked against the leaf certificate's key over the transcript hash,
         // with the server as the signing role; a mismatch yields DecryptError.
-        if (!m_certificateService.VerifySignature(publicKey.LeafCertificate, message.Signature, message.Algorithm, exportedContext, EndPointRole.Server))
+        if (!m_certificateService.VerifyTranscriptHash(publicKey.LeafCertificate, message.Signature, message.Algorithm, exportedContext, EndPointRole.Server))
         {
             return (Tls13Result<Unit>)Tls13Error.DecryptError($"ClientWaitForCertificateVerifyState/validateSignature - {err_verificationSignatureBad}");
         }

@@ -637,7 +637,7 @@ internal class ClientWaitForServerHelloState : HandshakeConnectionState
             newClientHelloExtensions,
             pskExtension);
 
-        newClientHello.TruncatedBinders = MessageSerializer.SerializeTruncated(newClientHello);
+        newClientHello.TruncatedBinders = MessageSerializer.Serialize(newClientHello);
 
         var synteticTranscript = ArrayFactory.Concat(oldClientHello.Payload, hrrMessage.Payload);
 

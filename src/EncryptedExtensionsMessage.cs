@@ -36,7 +36,7 @@ internal class EncryptedExtensionsMessage : HandshakeMessage3, IExtensionCollect
         get
         {
             EnsureNotDisposed();
-            return extensions.ExtensionItems;
+            return extensions.Extensions;
         }
     }
 
@@ -45,7 +45,7 @@ internal class EncryptedExtensionsMessage : HandshakeMessage3, IExtensionCollect
         get
         {
             EnsureNotDisposed();
-            return extensions.ExtensionCollection;
+            return extensions.Last;
         }
     }
 
@@ -61,31 +61,31 @@ internal class EncryptedExtensionsMessage : HandshakeMessage3, IExtensionCollect
     public Optional<HandshakeExtension> GetExtensions(ExtensionType extensionType)
     {
         EnsureNotDisposed();
-        return extensions.GetExtensions(extensionType);
+        return extensions.Find(extensionType);
     }
 
     public int GetExtensionsLength()
     {
         EnsureNotDisposed();
-        return extensions.GetExtensionsLength();
+        return extensions.GetEncodedLength();
     }
 
     public bool HasExtension(ExtensionType extensionType)
     {
         EnsureNotDisposed();
-        return extensions.HasExtension(extensionType);
+        return extensions.Contains(extensionType);
     }
 
     public void AddExtension(HandshakeExtension extension)
     {
         EnsureNotDisposed();
-        extensions.AddExtension(extension);
+        extensions.Replace(extension);
     }
 
     public void ClearExtensions()
     {
         EnsureNotDisposed();
-        extensions.ClearExtensions();
+        extensions.InvalidateLength();
     }
 
     public override string GetName()

@@ -195,7 +195,7 @@ internal class Tls13ServerHandshake : HandshakeConnectionState
     // The signature algorithms listed in the request are the ones the client offered in its hello.
     SignatureAlgorithmsExtension signatureAlgorithmsExtension = new SignatureAlgorithmsExtension(ExtensionType.SignatureAlgorithms, signatureAlgorithms, HandshakeType2.CertificateRequest);
     extensions.Add2(signatureAlgorithmsExtension);
-    ByteSegment<DistinguishedName> authorities = this.certificateService.GetAcceptedAuthorities(clientHello.CertificateAuthorities);
+    ByteSegment<DistinguishedName> authorities = this.certificateService.GetCertificateRequestExtensions(clientHello.CertificateAuthorities);
     // The certificate_authorities extension is left out when no authorities are accepted.
     if (!authorities.IsEmpty)
     {
