@@ -24,7 +24,7 @@ internal static class CertificateAuthMessages
     /// <returns>Empty result or error message.</returns>
     public static Tls13Result<Unit> CheckSignatureAlgorithmsExtension(CertificateRequestMessage2 message)
     {
-        Optional<HandshakeExtension> signatureAlgorithmsExtension = message.FindExtensions(Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType.SignatureAlgorithms);
+        Optional<HandshakeExtension> signatureAlgorithmsExtension = message.Find(Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType.SignatureAlgorithms);
 
         // A missing SignatureAlgorithms extension causes an IllegalParameter error.
         if (signatureAlgorithmsExtension.IsNone)

@@ -52,7 +52,7 @@ internal class CertificateRequestMessage2 : HandshakeMessage3, IExtensionCollect
         }
     }
 
-    public Optional<HandshakeExtension> ExtensionEntries
+    public Optional<HandshakeExtension> Last
     {
         get
         {
@@ -70,31 +70,31 @@ internal class CertificateRequestMessage2 : HandshakeMessage3, IExtensionCollect
         }
     }
 
-    public Optional<HandshakeExtension> FindExtensions(ExtensionType extensionType)
+    public Optional<HandshakeExtension> Find(ExtensionType extensionType)
     {
         EnsureNotDisposed();
         return _extensions.Find(extensionType);
     }
 
-    public int GetExtensionsLength()
+    public int GetEncodedLength()
     {
         EnsureNotDisposed();
         return _extensions.GetEncodedLength();
     }
 
-    public bool HasExtension(ExtensionType extensionType)
+    public bool Contains(ExtensionType extensionType)
     {
         EnsureNotDisposed();
         return _extensions.Contains(extensionType);
     }
 
-    public void AddExtension(HandshakeExtension extension)
+    public void Replace(HandshakeExtension extension)
     {
         EnsureNotDisposed();
         _extensions.Replace(extension);
     }
 
-    public void ClearExtensions()
+    public void InvalidateLength()
     {
         EnsureNotDisposed();
         _extensions.InvalidateLength();

@@ -78,14 +78,14 @@ internal class ClientHelloMessage2 : HandshakeMessage3, IExtensionCollection
     public ByteSegment<byte> SessionId { get { EnsureNotDisposed(); return sessionId; } }
     public ByteSegment<ushort> CipherSuite { get { EnsureNotDisposed(); return cipherSuite; } }
     public ByteSegment<byte> LegacyCompressionMethods { get { EnsureNotDisposed(); return legacyCompressionMethods; } }
-    public IEnumerable<HandshakeExtension> ExtensionItems { get { EnsureNotDisposed(); return extensions.Extensions; } }
-    public Optional<HandshakeExtension> ExtensionCollection { get { EnsureNotDisposed(); return extensions.Last; } }
+    public IEnumerable<HandshakeExtension> Extensions { get { EnsureNotDisposed(); return extensions.Extensions; } }
+    public Optional<HandshakeExtension> Last { get { EnsureNotDisposed(); return extensions.Last; } }
     public int ExtensionCount { get { EnsureNotDisposed(); return extensions.ExtensionCount; } }
-    public Optional<HandshakeExtension> GetExtensions(ExtensionType extensionType) { EnsureNotDisposed(); return extensions.Find(extensionType); }
-    public int GetExtensionsLength() { EnsureNotDisposed(); return extensions.GetEncodedLength(); }
-    public bool HasExtension(ExtensionType extensionType) { EnsureNotDisposed(); return extensions.Contains(extensionType); }
-    public void AddExtension(HandshakeExtension extension) { EnsureNotDisposed(); extensions.Replace(extension); }
-    public void ClearExtensions() { EnsureNotDisposed(); extensions.InvalidateLength(); }
+    public Optional<HandshakeExtension> Find(ExtensionType extensionType) { EnsureNotDisposed(); return extensions.Find(extensionType); }
+    public int GetEncodedLength() { EnsureNotDisposed(); return extensions.GetEncodedLength(); }
+    public bool Contains(ExtensionType extensionType) { EnsureNotDisposed(); return extensions.Contains(extensionType); }
+    public void Replace(HandshakeExtension extension) { EnsureNotDisposed(); extensions.Replace(extension); }
+    public void InvalidateLength() { EnsureNotDisposed(); extensions.InvalidateLength(); }
     /// <summary>
     /// Only WithSynteticTranscriptHash sets syntheticPayload, so a non-empty one marks a message
     /// replaced by its message_hash form.

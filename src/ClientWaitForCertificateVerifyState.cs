@@ -71,7 +71,7 @@ internal class ClientWaitForCertificateVerifyState : HandshakeConnectionState
 
         // The server's algorithm must appear in the list this client offered in its ClientHello;
         // any other value is rejected with IllegalParameter.
-        var signatureAlgorithms = clientHello.GetExtensions(ExtensionType.SignatureAlgorithms)
+        var signatureAlgorithms = clientHello.Find(ExtensionType.SignatureAlgorithms)
             .GetValue().AsType<SignatureAlgorithmsExtension>().SupportedSignatureAlgorithms;
 
         if (!signatureAlgorithms.Any(x => x == signatureAlgorithm))

@@ -113,7 +113,7 @@ internal class ClientWaitForServerHelloState : HandshakeConnectionState
             checkServerRespectsClientPskExchangeMode(serverKeyShareData, clientHello).SelectMany(_2 =>
             checkPskHashCompatibility(serverKeyShareData.PskTicket, selectedCipherSuite).SelectMany(_3 =>
             checkServerKeyShare(serverKeyShareData.KeyShare,
-                    clientHello.GetExtensions(ExtensionType.SupportedGroups).GetValue().AsType<SupportedGroups2>())
+                    clientHello.Find(ExtensionType.SupportedGroups).GetValue().AsType<SupportedGroups2>())
                 .SelectMany(_4 =>
             publishAlgorithms(serverKeyShareData.PskTicket).SelectMany(_5 =>
             createHashService(selectedCipherSuite).SelectMany(hashService =>
@@ -145,8 +145,8 @@ internal class ClientWaitForServerHelloState : HandshakeConnectionState
             analyzeServerMessage(helloRetryRequest, clientHello).SelectMany(selectedCipherSuite =>
             parseHelloRetryKeyShare(helloRetryRequest).SelectMany(retryKeyShare =>
             {
-                var clientKeyShare = clientHello.GetExtensions(ExtensionType.KeyShare).GetValue();
-                var supportedGroups = clientHello.GetExtensions(ExtensionType.SupportedGroups).GetValue()
+                var clientKeyShare = clientHello.Find(ExtensionType.KeyShare).GetValue();
+                var supportedGroups = clientHello.Find(ExtensionType.SupportedGroups).GetValue()
                     .AsType<SupportedGroups2>();
 
                 return checkHelloRetryKeyShare(retryKeyShare, supportedGroups).SelectMany(_3 =>
@@ -174,7 +174,7 @@ internal class ClientWaitForServerHelloState : HandshakeConnectionState
         if (serverKeyShareData.PskTicket.IsNone)
             return Unit.Value;
 
-        var pskKeyExchangeModes = clientHello.GetExtensions(ExtensionType.PskKeyExchangeModes).GetValue()
+        var pskKeyExchangeModes = clientHello.Find(ExtensionType.PskKeyExchangeModes).GetValue()
             .AsType<PskKeyExchangeModesExtension>();
         var serverKeyShare = serverKeyShareData.KeyShare;
 
@@ -238,7 +238,7 @@ internal class ClientWaitForServerHelloState : HandshakeConnectionState
             return Tls13Error.IllegalParameter(
                 "ClientWaitForServerHelloState/checkServerHelloVersion - " + UnexpectedServerHelloDowngradeSignalErrorMessage);
 
-        var supportedVersionsItem = serverMessage.GetExtensions(ExtensionType.SupportedVersions);
+        var supportedVersionsItem = serverMessage.Find(ExtensionType.SupportedVersions);
 
         if (supportedVersionsItem.IsNone)
             return Tls13Error.IllegalParameter(
@@ -306,7 +306,7 @@ internal class ClientWaitForServerHelloState : HandshakeConnectionState
             HandshakeType2.ClientHello);
         extensions.Add2(keyShareExtension);
 
-        foreach (var extension in clientHello.ExtensionItems)
+        foreach (var extension in clientHello.Extensions)
         {
             if (extension.ExtensionType == ExtensionType.KeyShare)
                 continue;
@@ -325,7 +325,7 @@ internal class ClientWaitForServerHelloState : HandshakeConnectionState
 
     private static Tls13Result<Optional<CookieExtension>> parseCookie(ServerHelloMessage2 helloRetryRequest)
     {
-        var cookieItem = helloRetryRequest.GetExtensions(ExtensionType.Cookie);
+        var cookieItem = helloRetryRequest.Find(ExtensionType.Cookie);
 
         Optional<CookieExtension> cookie = cookieItem.HasValue
             ? OptionalFactory.Some(cookieItem.GetValue().AsType<CookieExtension>())
@@ -364,7 +364,7 @@ internal class ClientWaitForServerHelloState : HandshakeConnectionState
 
     private static Tls13Result<HelloRetryKeyShare> parseHelloRetryKeyShare(ServerHelloMessage2 helloRetryRequest)
     {
-        var keyShareItem = helloRetryRequest.GetExtensions(ExtensionType.KeyShare);
+        var keyShareItem = helloRetryRequest.Find(ExtensionType.KeyShare);
 
         if (keyShareItem.IsNone)
             return Tls13Error.IllegalParameter(
@@ -492,8 +492,8 @@ internal class ClientWaitForServerHelloState : HandshakeConnectionState
     private Tls13Result<ServerKeyShareData> parseServerKeyShare(ServerHelloMessage2 serverMessage,
         ClientHelloMessage2 clientHello)
     {
-        var keyShareItem = serverMessage.GetExtensions(ExtensionType.KeyShare);
-        var preSharedKeyItem = serverMessage.GetExtensions(ExtensionType.PreSharedKey);
+        var keyShareItem = serverMessage.Find(ExtensionType.KeyShare);
+        var preSharedKeyItem = serverMessage.Find(ExtensionType.PreSharedKey);
         bool hasPreSharedKey = preSharedKeyItem.HasValue;
 
         if (!clientHello.EndsWithPreSharedKey & hasPreSharedKey)
@@ -563,7 +563,7 @@ internal class ClientWaitForServerHelloState : HandshakeConnectionState
 
     private static Tls13Result<Unit> checkAlpnExtensionNotPresent(ServerHelloMessage2 serverMessage)
     {
-        if (serverMessage.HasExtension(ExtensionType.ApplicationLayerProtocolNegotiation))
+        if (serverMessage.Contains(ExtensionType.ApplicationLayerProtocolNegotiation))
             return Tls13Error.IllegalParameter(
                 "ClientWaitForServerHelloState/checkAlpnExtensionNotPresent - " +
                 UnexpectedApplicationLayerProtocolNegotiationExtensionErrorMessage);

@@ -50,13 +50,13 @@ internal class EncryptedExtensionsHandler : HandshakeConnectionState
 	private Tls13Result<Unit> CheckSelectedApplicationProtocol(EncryptedExtensionsMessage encryptedExtensions, ClientHelloMessage2 clientHello)
 	{
 		// A missing ALPN extension is not an error; no protocol is recorded in that case.
-		if (!encryptedExtensions.HasExtension(ExtensionType.ApplicationLayerProtocolNegotiation))
+		if (!encryptedExtensions.Contains(ExtensionType.ApplicationLayerProtocolNegotiation))
 		{
 			return Unit.fir;
 		}
-		Optional<HandshakeExtension> alpn = encryptedExtensions.GetExtensions(ExtensionType.ApplicationLayerProtocolNegotiation);
+		Optional<HandshakeExtension> alpn = encryptedExtensions.Find(ExtensionType.ApplicationLayerProtocolNegotiation);
 		string text = alpn.jsp().AsType<AlpnExtension>().SelectedProtocol;
-		alpn = clientHello.GetExtensions(ExtensionType.ApplicationLayerProtocolNegotiation);
+		alpn = clientHello.Find(ExtensionType.ApplicationLayerProtocolNegotiation);
 		// The selected protocol must appear among the names the client offered; otherwise the
 		// handshake fails with illegal_parameter and nothing is recorded.
 		if (!alpn.jsp().AsType<AlpnExtension>().ProtocolNames.Contains(text))
@@ -70,7 +70,7 @@ internal class EncryptedExtensionsHandler : HandshakeConnectionState
 	private static Tls13Result<Unit> CheckPskEarlyData(EncryptedExtensionsMessage encryptedExtensions, ServerHelloMessage2 serverHello)
 	{
 		// Without early_data in the encrypted extensions there is nothing to validate.
-		if (!encryptedExtensions.HasExtension(ExtensionType.EarlyData))
+		if (!encryptedExtensions.Contains(ExtensionType.EarlyData))
 		{
 			return Unit.fir;
 		}
@@ -78,7 +78,7 @@ internal class EncryptedExtensionsHandler : HandshakeConnectionState
 		{
 			return Tls13Error.IllegalParameter("ClientWaitForEncryptedExtensionsState/checkPskEarlyData - " + MissingPreSharedKeyMessage);
 		}
-		Optional<HandshakeExtension> preSharedKey = serverHello.GetExtensions(ExtensionType.PreSharedKey);
+		Optional<HandshakeExtension> preSharedKey = serverHello.Find(ExtensionType.PreSharedKey);
 		// Early data is only valid when the server accepted the first offered identity; any other
 		// index is rejected even though a pre-shared key was selected.
 		if (preSharedKey.jsp().AsType<PreSharedKeyExtension>().SelectedIdentity != 0)

@@ -31,7 +31,7 @@ internal class EncryptedExtensionsMessage : HandshakeMessage3, IExtensionCollect
         : this(null, extensions)
     { }
 
-    public IEnumerable<HandshakeExtension> ExtensionItems
+    public IEnumerable<HandshakeExtension> Extensions
     {
         get
         {
@@ -40,7 +40,7 @@ internal class EncryptedExtensionsMessage : HandshakeMessage3, IExtensionCollect
         }
     }
 
-    public Optional<HandshakeExtension> ExtensionCollection
+    public Optional<HandshakeExtension> Last
     {
         get
         {
@@ -58,31 +58,31 @@ internal class EncryptedExtensionsMessage : HandshakeMessage3, IExtensionCollect
         }
     }
 
-    public Optional<HandshakeExtension> GetExtensions(ExtensionType extensionType)
+    public Optional<HandshakeExtension> Find(ExtensionType extensionType)
     {
         EnsureNotDisposed();
         return extensions.Find(extensionType);
     }
 
-    public int GetExtensionsLength()
+    public int GetEncodedLength()
     {
         EnsureNotDisposed();
         return extensions.GetEncodedLength();
     }
 
-    public bool HasExtension(ExtensionType extensionType)
+    public bool Contains(ExtensionType extensionType)
     {
         EnsureNotDisposed();
         return extensions.Contains(extensionType);
     }
 
-    public void AddExtension(HandshakeExtension extension)
+    public void Replace(HandshakeExtension extension)
     {
         EnsureNotDisposed();
         extensions.Replace(extension);
     }
 
-    public void ClearExtensions()
+    public void InvalidateLength()
     {
         EnsureNotDisposed();
         extensions.InvalidateLength();

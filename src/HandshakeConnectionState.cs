@@ -797,7 +797,7 @@ internal abstract class HandshakeConnectionState : Certificate2, IDisposable, IE
 		// one found.
 		HandshakeExtension unsupported = null;
 		foreach (var extension in offered.Extensions)
-			if (!supported.HasExtension(extension.ExtensionType))
+			if (!supported.Contains(extension.ExtensionType))
 				unsupported = extension;
 		if (unsupported == null)
 			return Unit.Value;

@@ -24,7 +24,7 @@ internal static class HandshakeMessageWriter
             // list is written in the order the client sent it.
             writer.AppendListWith<ushort>("cipher_suites", msg.CipherSuite, x => TlsHelpers.ToShortString((StandardCipherSuite)x));
             writer.AppendListWith<byte>("legacy_compression_methods", msg.LegacyCompressionMethods, x => TlsHelpers.GetCompressionMethodName((CompressionMethod2)x));
-            writer.AppendBlock<HandshakeExtension>("extensions", msg.ExtensionItems, x => x.SerializeExtension(writer));
+            writer.AppendBlock<HandshakeExtension>("extensions", msg.Extensions, x => x.SerializeExtension(writer));
         }
         return writer.CloseElement();
     }
@@ -37,7 +37,7 @@ internal static class HandshakeMessageWriter
             writer.AppendBytesLine("legacy_session_id_echo", msg.SessionId, CodeWriter.BinaryFormat.Summary);
             writer.AppendFieldLine("cipher_suite", TlsHelpers.ToShortString((StandardCipherSuite)msg.CipherSuite));
             writer.AppendFieldLine("legacy_compression_method", TlsHelpers.GetCompressionMethodName((CompressionMethod2)msg.CompressionMethod));
-            writer.AppendBlock<HandshakeExtension>("extensions", msg.ExtensionItems, x => x.SerializeExtension(writer));
+            writer.AppendBlock<HandshakeExtension>("extensions", msg.Extensions, x => x.SerializeExtension(writer));
         }
         return writer.CloseElement();
     }
@@ -65,7 +65,7 @@ internal static class HandshakeMessageWriter
     {
         writer.OpenElement(msg.GetName());
         {
-            writer.AppendBlock<HandshakeExtension>("extensions", msg.ExtensionItems, x => x.SerializeExtension(writer));
+            writer.AppendBlock<HandshakeExtension>("extensions", msg.Extensions, x => x.SerializeExtension(writer));
         }
         return writer.CloseElement();
     }

@@ -25,7 +25,7 @@ internal static partial class HandshakeReader
 
             // A non-empty remainder means a handshake message is split across records, so the
             // record is flagged as fragmented.
-            if (!state.Remainder.IsEmpty)
+            if (!state.Remaining.IsEmpty)
                 record.MarkKnownFragmentedHandshake();
 
             return DeferredExtensions.CreatePair(state, messages);

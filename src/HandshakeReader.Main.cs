@@ -28,7 +28,7 @@ internal static partial class HandshakeReader
             // A header kept from an earlier record means the body is still incomplete, so only the
             // rest is read against that header.
             var decodeResult = lastNext.PendingHeader.HasValue
-                ? deserializer.DeserializeRest(origBuf, lastNext.PendingHeader.GetValue())
+                ? deserializer.DeserializeWithHeader(origBuf, lastNext.PendingHeader.GetValue())
                 : deserializer.Deserialize(origBuf);
             lastNext = decodeResult;
 
@@ -48,11 +48,11 @@ internal static partial class HandshakeReader
 
                 // After a whole message the pending header is cleared, so the next pass starts
                 // from a fresh header.
-                lastNext = new ItemList<HandshakeMessage3>(Optional<MessageHeader>.None, decodeResult.Remainder);
+                lastNext = new ItemList<HandshakeMessage3>(Optional<MessageHeader>.None, decodeResult.Remaining);
                 parseSucceeded = true;
             }
 
-            origBuf = lastNext.Remainder;
+            origBuf = lastNext.Remaining;
             // A failed parse leaves lastNext as the decoder's partial result, so its header and
             // remainder wait for the next record.
             if (!parseSucceeded || origBuf.IsEmpty || versionsFound)
@@ -86,11 +86,11 @@ internal static partial class HandshakeReader
         DeserializeRecordResult record,
         ItemList<HandshakeMessage3> pending)
     {
-        var origBuf = pending.Remainder;
+        var origBuf = pending.Remaining;
         // Left-over bytes go first so that a split message is rebuilt in order; with nothing left
         // over, the record buffer is used unchanged.
         if (!origBuf.IsEmpty)
-            origBuf = ArrayFactory.Concat(pending.Remainder, record.Remainder);
+            origBuf = ArrayFactory.Concat(pending.Remaining, record.Remainder);
         else
             origBuf = record.Remainder;
 

@@ -123,7 +123,7 @@ internal class ServerReceivedClientHelloState : HandshakeConnectionState
 
 	private static Tls13Result<Optional<ServerNameListExtension>> parseSniExtension(ClientHelloMessage2 message)
 	{
-		var sniExtension = message.GetExtensions(ExtensionType.ServerName);
+		var sniExtension = message.Find(ExtensionType.ServerName);
 
 		if (sniExtension.IsNone)
 		{
@@ -148,7 +148,7 @@ internal class ServerReceivedClientHelloState : HandshakeConnectionState
 
 	private static Tls13Result<Optional<AlpnExtension>> parseAlpnExtension(ClientHelloMessage2 message)
 	{
-		var alpnExtension = message.GetExtensions(ExtensionType.ApplicationLayerProtocolNegotiation);
+		var alpnExtension = message.Find(ExtensionType.ApplicationLayerProtocolNegotiation);
 
 		if (alpnExtension.IsNone)
 		{
@@ -209,7 +209,7 @@ internal class ServerReceivedClientHelloState : HandshakeConnectionState
 			return OptionalFactory.None<PskTicketBinding>();
 		}
 
-		var preSharedKeyExtensionOption = message.GetExtensions(ExtensionType.PreSharedKey);
+		var preSharedKeyExtensionOption = message.Find(ExtensionType.PreSharedKey);
 		if (preSharedKeyExtensionOption.IsNone)
 		{
 			return OptionalFactory.None<PskTicketBinding>();
@@ -217,7 +217,7 @@ internal class ServerReceivedClientHelloState : HandshakeConnectionState
 
 		// ExtensionCollection is compared against PreSharedKey here to enforce that the pre-shared
 		// key extension is the last one in the ClientHello.
-		var tmpExt = message.ExtensionCollection;
+		var tmpExt = message.Last;
 		if (tmpExt.IsNone || tmpExt.Unwrap().ExtensionType != ExtensionType.PreSharedKey)
 		{
 			return Tls13Error.IllegalParameter($"{nameof(ServerReceivedClientHelloState)}/{nameof(trySelectPskSessionTicket)} - {PskExtensionMustBeLast}");
@@ -225,7 +225,7 @@ internal class ServerReceivedClientHelloState : HandshakeConnectionState
 
 		// Offering a pre-shared key without the exchange-modes extension ends the handshake rather
 		// than falling back to a full handshake.
-		var preSharedKeyExchangeModesExtension = message.GetExtensions(ExtensionType.PskKeyExchangeModes);
+		var preSharedKeyExchangeModesExtension = message.Find(ExtensionType.PskKeyExchangeModes);
 		if (preSharedKeyExchangeModesExtension.IsNone)
 		{
 			return Tls13Error.HandshakeFailure($"{nameof(ServerReceivedClientHelloState)}/{nameof(trySelectPskSessionTicket)} - {PskModeInvalidCount}");
@@ -273,7 +273,7 @@ internal class ServerReceivedClientHelloState : HandshakeConnectionState
 
 	private static Tls13Result<ProtocolVersion3> checkSupportedVersionExtension(ClientHelloMessage2 message)
 	{
-		var supportedVersionsExtensions = message.GetExtensions(ExtensionType.SupportedVersions);
+		var supportedVersionsExtensions = message.Find(ExtensionType.SupportedVersions);
 		if (supportedVersionsExtensions.IsNone)
 		{
 			return Tls13Error.MissingExtension($"{nameof(ServerReceivedClientHelloState)}/{nameof(checkSupportedVersionExtension)} - {SupportedVersionExtensionInvalidCount}");
@@ -465,7 +465,7 @@ internal class ServerReceivedClientHelloState : HandshakeConnectionState
 
 	private static Tls13Result<SignatureSelection> selectSignatureAlgorithms(ClientHelloMessage2 message, ClientHelloMessage handshakeSettings)
 	{
-		var sigAlgorithmsExtension = message.GetExtensions(ExtensionType.SignatureAlgorithms);
+		var sigAlgorithmsExtension = message.Find(ExtensionType.SignatureAlgorithms);
 
 		if (sigAlgorithmsExtension.IsNone)
 		{
@@ -490,7 +490,7 @@ internal class ServerReceivedClientHelloState : HandshakeConnectionState
 
 	private static Tls13Result<ByteSegment<SignatureScheme3>> selectCertSignatureAlgorithms(ClientHelloMessage2 message, ByteSegment<SignatureScheme3> signatureAlgorithms)
 	{
-		var sigAlgorithmsExtension = message.GetExtensions(ExtensionType.SignatureAlgorithmsCert);
+		var sigAlgorithmsExtension = message.Find(ExtensionType.SignatureAlgorithmsCert);
 
 		// Without a separate certificate list, the given signature algorithms are also used for
 		// the certificate.
@@ -549,8 +549,8 @@ internal class ServerReceivedClientHelloState : HandshakeConnectionState
 
 	private static Tls13Result<NamedGroupSelection> selectNamedGroup(ClientHelloMessage2 message, ClientHelloMessage handshakeSettings, Optional<PskTicketBinding> selectedPskSessionTicket, KeyPairGenerator keyPairGenerator)
 	{
-		var supportedGroupsExtensionOption = message.GetExtensions(ExtensionType.SupportedGroups);
-		var keyShareExtensionHelloOption = message.GetExtensions(ExtensionType.KeyShare);
+		var supportedGroupsExtensionOption = message.Find(ExtensionType.SupportedGroups);
+		var keyShareExtensionHelloOption = message.Find(ExtensionType.KeyShare);
 
 		if (keyShareExtensionHelloOption.IsNone)
 		{

@@ -13,7 +13,7 @@ internal static class TlsPacketReceiver
 		{
 			var readInfo = isContinuedDecryption ?? new EarlyDataState();
 			var tlsConnectionState = readContext.qoh as HandshakeSession;
-			var resultTlsRawAlignedMessage = deserializer.uii(dpwBuffer, Optional<RecordHeader>.qfw, tlsConnectionState.KeyMaterial, tlsConnectionState.SecretState);
+			var resultTlsRawAlignedMessage = deserializer.Deserialize(dpwBuffer, Optional<RecordHeader>.qfw, tlsConnectionState.KeyMaterial, tlsConnectionState.SecretState);
 
 			// a record protected with handshake keys ends the early data phase
 			if (resultTlsRawAlignedMessage.HasValue && tlsConnectionState.UsesHandshakeKeys)
