@@ -17,7 +17,7 @@ internal static class ClientHelloBuilder
     {
         // One key schedule per ticket, in ticket order; the binders below are matched to
         // identities by that same order.
-        OneOrMany<PskTicketWithKeySchedule> ticketsWithEarlySecrets = clock.CreatePskTickets(tickets, ByteSegment<byte>.Empty, clientHelloMessage.GetMasterSecret());
+        OneOrMany<PskTicketWithKeySchedule> ticketsWithEarlySecrets = clock.CreatePskTickets(tickets, ByteSegment<byte>.Empty, clientHelloMessage.RecordCounter);
 
         var clientHelloMessageResult = AddPskBinders(
             firstClientHelloMessage,

@@ -11,7 +11,7 @@ internal class ClientStartHandshakeMessage : HandshakeMessage3
 
     private readonly ClientHelloMessage _handshakeSettings;
 
-    private SessionTicketCollection _sessionTickets;
+    private EphemeralKeyCollection _sessionTickets;
 
     /// <summary>
     /// Vytvoří novou instanci <see cref="ClientStartHandshakeMessage"/>
@@ -25,7 +25,7 @@ internal class ClientStartHandshakeMessage : HandshakeMessage3
         _handshakeSettings = handshakeSettings;
         // The cipher suite list is read once here; later changes to the settings do not affect it.
         _allowedCipherSuitesIds = HandshakeSettings.RawCipherSuites;
-        _sessionTickets = new SessionTicketCollection();
+        _sessionTickets = new EphemeralKeyCollection();
     }
 
     /// <summary>
@@ -64,7 +64,7 @@ internal class ClientStartHandshakeMessage : HandshakeMessage3
         get
         {
             EnsureNotDisposed();
-            return _sessionTickets.Tickets;
+            return _sessionTickets.Keys;
         }
     }
 

@@ -481,7 +481,7 @@ internal class ClientWaitForServerHelloState : HandshakeConnectionState
         {
             var salt = new HkdfSalt(HashingAlgorithmIdExtensions.GetHashSizePlaceholder(hashService.HashingAlgorithmId));
             earlySecret = _keyScheduleService.DeriveEarlyDataSecrets(EndPointRole, salt, hashService,
-                handshakeSettings.GetOptions());
+                handshakeSettings.RecordCounter);
         }
 
         ActiveKeySchedule = earlySecret;

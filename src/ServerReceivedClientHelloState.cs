@@ -593,7 +593,7 @@ internal class ServerReceivedClientHelloState : HandshakeConnectionState
 		// The group is chosen in the client's preference order, limited to groups enabled in the
 		// settings; the first common one wins even if the client sent a share for a later group.
 		// That case returns no share and leads to a retry request.
-		var supportedNamedGroups = supportedGroupsExtension.Groups.Intersect(handshakeSettings.SupportedNamedGroups).ToArray();
+		var supportedNamedGroups = supportedGroupsExtension.Groups.Intersect(handshakeSettings.SupportedGroups).ToArray();
 		if (supportedNamedGroups.Any() == false)
 		{
 			return Tls13Error.HandshakeFailure($"{nameof(ServerReceivedClientHelloState)}/{nameof(selectNamedGroup)} - {NoCommonNamedGroupMessage}");

@@ -190,7 +190,7 @@ internal class Tls13ServerHandshake : HandshakeConnectionState
     if (!message.RequiresPskKeyShare())
       return (Tls13Result<List<HandshakeState2>>) messages;
     ExtensionCollection extensions = ExtensionCollection.Rent();
-    ClientHelloMessage clientHello = message.StartPseudoMessage.ClientHello;
+    ClientHelloMessage clientHello = message.StartPseudoMessage.Settings;
     ByteSegment<SignatureScheme3> signatureAlgorithms = clientHello.SignatureAlgorithms;
     // The signature algorithms listed in the request are the ones the client offered in its hello.
     SignatureAlgorithmsExtension signatureAlgorithmsExtension = new SignatureAlgorithmsExtension(ExtensionType.SignatureAlgorithms, signatureAlgorithms, HandshakeType2.CertificateRequest);
@@ -254,7 +254,7 @@ internal class Tls13ServerHandshake : HandshakeConnectionState
     HkdfSalt salt = message.PskSessionTickets.Match<HkdfSalt>(
       binding => new HkdfSalt(binding.SessionTicket.Psk.Bytes),
       () => new HkdfSalt(HashingAlgorithmIdExtensions.GetHashSizePlaceholder(hashService.HashingAlgorithmId)));
-    return (Tls13Result<TrafficKeyStateBase>) this.keyScheduleService.DeriveEarlyDataSecrets(this.EndPointRole, salt, hashService, message.StartPseudoMessage.ClientHello.GetKeyExchangeMode());
+    return (Tls13Result<TrafficKeyStateBase>) this.keyScheduleService.DeriveEarlyDataSecrets(this.EndPointRole, salt, hashService, message.StartPseudoMessage.Settings.RecordCounter);
   }
 
   private Tls13Result<Unit> ValidatePskBinder(ServerNegotiatedParams message, TrafficKeyStateBase earlySecret)
