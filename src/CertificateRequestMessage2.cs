@@ -126,7 +126,7 @@ internal class CertificateRequestMessage2 : HandshakeMessage3, IExtensionCollect
     protected override Tls13Result<NextState> Accept(Certificate2 visitor) => visitor.ProcessMessage(this);
 
     /// <inheritdoc />
-    protected override int GetBodyLength() => 1 + RequestContext.Length + 2 + GetExtensionsLength();
+    protected override int GetBodyLength() => 1 + RequestContext.Length + 2 + GetEncodedLength();
 
     /// <inheritdoc />
     protected override HandshakeType2 GetMessageType() => HandshakeType2.CertificateRequest;

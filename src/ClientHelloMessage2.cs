@@ -235,7 +235,7 @@ internal class ClientHelloMessage2 : HandshakeMessage3, IExtensionCollection
 
     public override Optional<ProtocolVersion3> GetSupportedVersions()
     {
-        var supportedVersions = GetExtensions(ExtensionType.SupportedVersions);
+        var supportedVersions = Find(ExtensionType.SupportedVersions);
         if (supportedVersions.IsNone)
             return (ushort)legacyVersion == 0x0304 ? (Optional<ProtocolVersion3>)ProtocolVersion3.Tls12 : legacyVersion;
 
@@ -264,12 +264,12 @@ internal class ClientHelloMessage2 : HandshakeMessage3, IExtensionCollection
             {
                 int paddingLength = targetLength - currentLength;
 
-                var existingPadding = GetExtensions(ExtensionType.Padding);
+                var existingPadding = Find(ExtensionType.Padding);
                 // An existing padding extension is resized in place rather than duplicated.
                 if (existingPadding.HasValue)
                 {
                     existingPadding.GetValue().AsType<PaddingExtension>().SetPaddingLength((ushort)paddingLength);
-                    ClearExtensions();
+                    InvalidateLength();
                     return this;
                 }
 
@@ -278,10 +278,10 @@ internal class ClientHelloMessage2 : HandshakeMessage3, IExtensionCollection
 
                 // pre_shared_key must stay last, so padding is inserted just before it when
                 // present.
-                bool endsWithPsk = ExtensionCollection.HasValue && ExtensionCollection.GetValue().ExtensionType == ExtensionType.PreSharedKey;
+                bool endsWithPsk = Last.HasValue && Last.GetValue().ExtensionType == ExtensionType.PreSharedKey;
                 bool isInserted = false;
 
-                IEnumerator<HandshakeExtension> enumerator = ExtensionItems.GetEnumerator();
+                IEnumerator<HandshakeExtension> enumerator = Extensions.GetEnumerator();
                 try
                 {
                     while (enumerator.MoveNext())
@@ -325,7 +325,7 @@ internal class ClientHelloMessage2 : HandshakeMessage3, IExtensionCollection
         return 2 + 32 + 1 + SessionId.Length    // legacy_session_id
             + 2 + CipherSuite.Length * 2
             + 1 + LegacyCompressionMethods.Length          // legacy_compression_methods
-            + 2 + GetExtensionsLength();           // extensions
+            + 2 + GetEncodedLength();           // extensions
     }
 
     protected override HandshakeType2 GetMessageType()

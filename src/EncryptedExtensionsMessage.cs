@@ -108,7 +108,7 @@ internal class EncryptedExtensionsMessage : HandshakeMessage3, IExtensionCollect
     protected override int GetBodyLength()
     {
         // 2-byte extensions length prefix plus the extension bytes.
-        return 2 + GetExtensionsLength();
+        return 2 + GetEncodedLength();
     }
 
     protected override HandshakeType2 GetMessageType()
