@@ -24,7 +24,7 @@ internal static class CertificateAuthMessages
     /// <returns>Empty result or error message.</returns>
     public static Tls13Result<Unit> CheckSignatureAlgorithmsExtension(CertificateRequestMessage2 message)
     {
-        Optional<HandshakeExtension> signatureAlgorithmsExtension = message.FindExtensions(Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType.SignatureAlgorithms);
+        Optional<HandshakeExtension> signatureAlgorithmsExtension = message.Find(Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType.SignatureAlgorithms);
 
         // A missing SignatureAlgorithms extension causes an IllegalParameter error.
         if (signatureAlgorithmsExtension.IsNone)
@@ -129,7 +129,7 @@ internal static class CertificateAuthMessages
 
         ////// Certificate //////
 
-        ByteSegment<CertificateEntry> certificate = chosenCertificateFormat.HasValue ? certificateSigner.CreateCertificateEntries(chosenCertificateFormat.GetValue()) : ByteSegment<CertificateEntry>.Empty;
+        ByteSegment<CertificateEntry> certificate = chosenCertificateFormat.HasValue ? certificateSigner.BuildCertificateChain(chosenCertificateFormat.GetValue()) : ByteSegment<CertificateEntry>.Empty;
 
         // The Certificate message echoes the request's context, and uses an empty context when no
         // request exists.
@@ -143,8 +143,8 @@ internal static class CertificateAuthMessages
         // carries a non-empty context; otherwise the hash service is left unchanged here.
         if (certificateRequest.HasValue && certificateRequest.GetValue().HasContext())
         {
-            hashService.Update(certificateRequest.GetValue().Payload);
-            hashService.Update(certificateMessage.Payload);
+            hashService.AppendData(certificateRequest.GetValue().Payload);
+            hashService.AppendData(certificateMessage.Payload);
         }
 
         Tls13Result<HandshakeMessage3> serializedCertificate = state.SerializeMessage(certificateMessage);
@@ -181,7 +181,7 @@ internal static class CertificateAuthMessages
         // ignores any certificate request.
         if (role != EndPointRole.Client)
         {
-            return certificateSigner.SelectByAlgorithms(knownCertificateFormats, keyExchangeAuthenticationSignatureAlgorithms, remoteSignatureAlgorithms);
+            return certificateSigner.BuildChainFromCertificates(knownCertificateFormats, keyExchangeAuthenticationSignatureAlgorithms, remoteSignatureAlgorithms);
         }
 
         Optional<HandshakeExtension> clientCertificateAuthenticationExtension = messageCertificateRequest.HasValue ? messageCertificateRequest.GetValue().FindExtensions(Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType.CertificateAuthorities) : Optional<HandshakeExtension>.None;
@@ -190,7 +190,7 @@ internal static class CertificateAuthMessages
         // the selector.
         ByteSegment<DistinguishedName> distinguishedNames = clientCertificateAuthenticationExtension.HasValue ? clientCertificateAuthenticationExtension.GetValue().AsType<CertificateAuthoritiesExtension>().Authorities : ByteSegment<DistinguishedName>.Empty;
 
-        return certificateSigner.SelectByAuthorities(distinguishedNames);
+        return certificateSigner.ParseCertificateList(distinguishedNames);
     }
 
     /// <summary>
@@ -242,7 +242,7 @@ internal static class CertificateAuthMessages
         Rebex.Net.Tls13.CryptoServices.TranscriptHashSignatureAlgorithmPair sig = certificateSigner.SignTranscriptHash(
            selectedCertificate.GetValue().LeafCertificate,
            intersectedAlgorithms,
-           hashService.CurrentHash,
+           hashService.Hash,
            state.EndPointRole);
 
         if (LogWriter.IsEnabled(log, Rebex.LogLevel.Debug))
@@ -281,7 +281,7 @@ internal static class CertificateAuthMessages
         // non-empty, which keeps both messages consistent.
         if (certificateRequest.GetValue().HasContext())
         {
-            hashService.Update(certificateVerifyMessage.Payload);
+            hashService.AppendData(certificateVerifyMessage.Payload);
         }
 
         return Unit.Value;
@@ -321,7 +321,7 @@ internal static class CertificateAuthMessages
         // server secret for any other role.
         Secret clientApplicationTrafficSecret = trustType == EndPointRole.Client ? secrets.ClientSecret : secrets.ServerSecret;
 
-        var hash = hashService.CurrentHash;
+        var hash = hashService.Hash;
 
         // The verify data uses the hash as it stands now, so the Finished message itself is not
         // included in it.

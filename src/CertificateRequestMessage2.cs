@@ -52,12 +52,12 @@ internal class CertificateRequestMessage2 : HandshakeMessage3, IExtensionCollect
         }
     }
 
-    public Optional<HandshakeExtension> ExtensionEntries
+    public Optional<HandshakeExtension> Last
     {
         get
         {
             EnsureNotDisposed();
-            return _extensions.ExtensionEntries;
+            return _extensions.Last;
         }
     }
 
@@ -70,34 +70,34 @@ internal class CertificateRequestMessage2 : HandshakeMessage3, IExtensionCollect
         }
     }
 
-    public Optional<HandshakeExtension> FindExtensions(ExtensionType extensionType)
+    public Optional<HandshakeExtension> Find(ExtensionType extensionType)
     {
         EnsureNotDisposed();
-        return _extensions.FindExtensions(extensionType);
+        return _extensions.Find(extensionType);
     }
 
-    public int GetExtensionsLength()
+    public int GetEncodedLength()
     {
         EnsureNotDisposed();
-        return _extensions.GetExtensionsLength();
+        return _extensions.GetEncodedLength();
     }
 
-    public bool HasExtension(ExtensionType extensionType)
+    public bool Contains(ExtensionType extensionType)
     {
         EnsureNotDisposed();
-        return _extensions.HasExtension(extensionType);
+        return _extensions.Contains(extensionType);
     }
 
-    public void AddExtension(HandshakeExtension extension)
+    public void Replace(HandshakeExtension extension)
     {
         EnsureNotDisposed();
-        _extensions.AddExtension(extension);
+        _extensions.Replace(extension);
     }
 
-    public void ClearExtensions()
+    public void InvalidateLength()
     {
         EnsureNotDisposed();
-        _extensions.ClearExtensions();
+        _extensions.InvalidateLength();
     }
 
     /// <summary>
@@ -123,10 +123,10 @@ internal class CertificateRequestMessage2 : HandshakeMessage3, IExtensionCollect
     }
 
     /// <inheritdoc />
-    protected override Tls13Result<NextState> Accept(Certificate2 visitor) => visitor.Visit(this);
+    protected override Tls13Result<NextState> Accept(Certificate2 visitor) => visitor.ProcessMessage(this);
 
     /// <inheritdoc />
-    protected override int GetBodyLength() => 1 + RequestContext.Length + 2 + GetExtensionsLength();
+    protected override int GetBodyLength() => 1 + RequestContext.Length + 2 + GetEncodedLength();
 
     /// <inheritdoc />
     protected override HandshakeType2 GetMessageType() => HandshakeType2.CertificateRequest;
