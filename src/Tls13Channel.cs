@@ -239,8 +239,8 @@ internal class Tls13Channel :
         // Before the handshake completes, raw reads come from the lower layer; afterwards they
         // come from the TLS receiver. Throws if the chosen side does not implement IReadableFlow.
         return HandshakeTask.IsCompleted
-            ? receiverFlow.GetValueOrThrow(MissingValueReason.NotAvailable)
-            : lowerLayerFlow.GetValueOrThrow(MissingValueReason.NotAvailable);
+            ? receiverFlow.GetValue()
+            : lowerLayerFlow.GetValue();
     }
 
     private Optional<IReadableFlow> CreateLowerLayerFlow()
