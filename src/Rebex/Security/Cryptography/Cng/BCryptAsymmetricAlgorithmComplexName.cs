@@ -1,6 +1,5 @@
 using System;
 using Rebex.Security.Cryptography.Cng;
-using Rebex.Security.Cryptography.Native;
 
 namespace Rebex.Security.Cryptography.Cng
 {
