@@ -50,7 +50,7 @@ internal class TlsStream : Stream, IInformationSource, ISignatureCodec, IDataSin
         // ConnectionTarget that does not carry this Version value.
         configuration = new ConnectionTarget
         {
-            Version = Rebex.Net.TlsVersion.TLS10 | Rebex.Net.TlsVersion.TLS11 | Rebex.Net.TlsVersion.TLS12 | Rebex.Net.TlsVersion.TLS13
+            AllowedVersions = Rebex.Net.TlsVersion.TLS10 | Rebex.Net.TlsVersion.TLS11 | Rebex.Net.TlsVersion.TLS12 | Rebex.Net.TlsVersion.TLS13
         };
     }
 
@@ -699,7 +699,7 @@ internal class TlsStream : Stream, IInformationSource, ISignatureCodec, IDataSin
             if (serverSettings.Callbacks != null)
                 parameters.Certificates = new CertificateChain[] { serverSettings.Callbacks };
             if (serverSettings.Protocol.HasValue)
-                parameters.Protocol = serverSettings.Protocol.Value;
+                parameters.Versions = serverSettings.Protocol.Value;
             if (serverSettings.Extensions != null)
                 parameters.Extensions = serverSettings.Extensions;
         }
@@ -731,11 +731,11 @@ internal class TlsStream : Stream, IInformationSource, ISignatureCodec, IDataSin
         }
     }
 
-    bool IInformationSource.HasMessageReceivedHandlers => MessageReceived != null;
+    bool IInformationSource.HasSubscribers => MessageReceived != null;
 
-    void IInformationSource.OnMessageReceived(InformationEventArgs e) => RaiseMessageReceived(e);
+    void IInformationSource.OnInformationReceived(InformationEventArgs e) => RaiseMessageReceived(e);
 
-    SessionCache IInformationSource.Options => options;
+    SessionCache IInformationSource.Cache => options;
 
     LogWriter2 IDataSink.Logger => logWriter;
 
@@ -797,7 +797,7 @@ internal class TlsStream : Stream, IInformationSource, ISignatureCodec, IDataSin
 
     private class DefaultOptions : SessionCache
     {
-        internal override SessionKey CreateSpecification() => null;
+        internal override SessionKey GetSessionKey() => null;
     }
 
     private class TimeoutSettings
