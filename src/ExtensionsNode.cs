@@ -3,9 +3,7 @@ using System.Security.Cryptography.X509Certificates;
 using Rebex.IO;
 using Rebex.Net;
 using Rebex.Security.Certificates;
-using Rebex.Security.Keys;
-using Rebex.Security.Keys.Converters;
-using Rebex.Security.Policy;
+using Rebex.Security.Cryptography.Asn1;
 
 /// <summary>
 /// Sequence of six optional fields, all of which may be absent.

@@ -7,7 +7,7 @@ namespace Rebex.Security.Cryptography.Asn1
 	/// <summary>
 	/// An ASN.1 element kept as its complete encoding (tag, length and content), whatever its type.
 	/// </summary>
-	public class Asn1Sequence : IAsn1Node
+	internal class Asn1Sequence : IAsn1Node
 	{
 		private byte[] _data;
 		private int _tagClass;
@@ -44,7 +44,7 @@ namespace Rebex.Security.Cryptography.Asn1
 			Asn1Encoder.Decode(node, _data);
 		}
 
-		void IAsn1Node.Begin(Asn1Type type, bool constructed, int tag)
+		public virtual void Begin(Asn1Type type, bool constructed, int tag)
 		{
 			_constructed = constructed;
 			if (type == Asn1Type.Tagged)
@@ -60,18 +60,18 @@ namespace Rebex.Security.Cryptography.Asn1
 			_incoming = new MemoryStream();
 		}
 
-		IAsn1Node IAsn1Node.CreateNode(Asn1Type type, bool constructed, int tag)
+		public virtual IAsn1Node CreateNode(Asn1Type type, bool constructed, int tag)
 		{
 			// the content was already taken whole by GrowNode
 			return null;
 		}
 
-		void IAsn1Node.GrowNode(byte[] buffer, int offset, int count)
+		public virtual void GrowNode(byte[] buffer, int offset, int count)
 		{
 			_incoming.Write(buffer, offset, count);
 		}
 
-		void IAsn1Node.Finish()
+		public virtual void Finish()
 		{
 			byte[] content = _incoming.ToArray();
 			_incoming = null;
@@ -80,14 +80,9 @@ namespace Rebex.Security.Cryptography.Asn1
 			Asn1Writer.WriteLength(ms, content.Length);
 			ms.Write(content, 0, content.Length);
 			_data = ms.ToArray();
-			OnDecoded();
 		}
 
-		internal virtual void OnDecoded()
-		{
-		}
-
-		void IAsn1Node.Save(Asn1Writer writer)
+		public virtual void Save(Asn1Writer writer)
 		{
 			if (_data == null)
 				throw new CryptographicException("ASN.1 element is empty.");
@@ -98,7 +93,7 @@ namespace Rebex.Security.Cryptography.Asn1
 	/// <summary>
 	/// One element of a SET, kept as its encoding.
 	/// </summary>
-	public class SetElement : Asn1Sequence
+	internal class SetElement : Asn1Sequence
 	{
 		public SetElement()
 		{
@@ -147,5 +142,15 @@ namespace Rebex.Security.Cryptography.Asn1
 		}
 
 		public IAsn1Node Value { get { return _value; } }
+	}
+}
+
+namespace Rebex.Security.Cryptography.Asn1
+{
+	/// <summary>
+	/// Subject key identifier alternative of a signer identifier, kept as its encoding.
+	/// </summary>
+	internal class SubjectKeyId : Asn1Sequence
+	{
 	}
 }
