@@ -64,7 +64,7 @@ public enum ToggleMode : int
 
 public enum ResultCode : int
 {
-    SwitchingProtocols = 101,
+    MemoryPort = 101,
 }
 
 public enum Priority : int
@@ -263,11 +263,18 @@ internal enum Confirmation : int
     Yes = 1,
 }
 
+/// <summary>
+/// wpo, wpn and wpm are further names of Unknown (support depends on the platform), Supported and
+/// NotSupported.
+/// </summary>
 internal enum AlgorithmSupportResult : int
 {
     Unknown = 0,
     Supported = 1,
     NotSupported = 2,
+    wpo = 0,
+    wpn = 1,
+    wpm = 2,
 }
 
 /// <summary>
@@ -544,6 +551,10 @@ public enum HandshakeStage : int
     KeyExchange = 2,
     Authentication = 3,
     Finished = 4,
+    /// <summary>
+    /// An alert was sent or received (ChallengeInfo built from ChallengeData).
+    /// </summary>
+    kwt = 5,
 }
 
 [Flags]
@@ -671,11 +682,14 @@ internal enum EncryptionPadding : int
 }
 
 /// <summary>
-/// None is -1 so that 0 cannot be mistaken for an unset value.
+/// None is -1 so that 0 cannot be mistaken for an unset value; NotApplicable and auj name the
+/// same no-padding value.
 /// </summary>
 internal enum KeyExchangeStatus : int
 {
     None = -1,
+    NotApplicable = -1,
+    auj = -1,
     Pkcs1 = 1,
     Pss2 = 2,
 }
