@@ -708,13 +708,6 @@ internal enum TransferDirection : int
     Write = 2,
 }
 
-[Flags]
-internal enum ChannelFactoryKind : int
-{
-    None = 0,
-    Buffered = 1,
-}
-
 internal enum ProtocolVersion2 : int
 {
     Tls10 = 1,

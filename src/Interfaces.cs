@@ -337,23 +337,6 @@ internal interface IPublicKeyCodec
     byte[] ExportPublicKeyBlob(PublicKeyInfo key);
 }
 
-internal interface IAsn1Node
-{
-    /// <summary>
-    /// Begin, CreateNode and GrowNode build the tree in stream order; Finish closes the node before
-    /// Save writes it.
-    /// </summary>
-    void Begin(Rebex.Security.Cryptography.Asn1.Asn1Type type, bool constructed, int position);
-
-    IAsn1Node CreateNode(Rebex.Security.Cryptography.Asn1.Asn1Type type, bool constructed, int position);
-
-    void GrowNode(byte[] buffer, int offset, int count);
-
-    void Finish();
-
-    void Save(Asn1Writer output);
-}
-
 internal interface IConnectionStream
 {
     int Timeout { get; set; }
