@@ -30,28 +30,28 @@ internal class CertInfoHandler
             return;
         }
 
-        if (loc.Parameters.Count > 0)
+        if (loc.UnknownParameters.Count > 0)
         {
             Serilog.Log.Error("Specified URI contains not allowed parameters.");
             // Every offending parameter is listed before returning, not just the first.
-            foreach (var p in loc.Parameters)
+            foreach (var p in loc.UnknownParameters)
             {
                 Serilog.Log.Error("Not allowed parameter: {name:l}={value}.", p.Name, p.Value);
             }
             return;
         }
 
-        switch (loc.Scheme)
+        switch (loc.CertificateProvider)
         {
             case ToggleMode.File:
                 Serilog.Log.Information("Loading certificate from file {location:l} ...", loc.FilePath);
-                if (!string.IsNullOrEmpty(loc.PrivateKeyFilePath))
+                if (!string.IsNullOrEmpty(loc.KeyFilePath))
                 {
-                    Serilog.Log.Information("    and private key from file {key:l} ...", loc.PrivateKeyFilePath);
+                    Serilog.Log.Information("    and private key from file {key:l} ...", loc.KeyFilePath);
                 }
                 break;
             case ToggleMode.Store:
-                Serilog.Log.Information("Loading certificate from Certificate Store /{location}/{store:l} ...", loc.StoreLocation, loc.StoreName);
+                Serilog.Log.Information("Loading certificate from Certificate Store /{location}/{store:l} ...", loc.StoreLocation, loc.StorePath);
                 break;
             // Schemes other than file and store are reported by FilePath.
             default:

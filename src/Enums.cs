@@ -60,6 +60,9 @@ public enum ToggleMode : int
 {
     Off = 0,
     On = 1,
+    // Where a certificate comes from (CertificateUri).
+    File = Off,
+    Store = On,
 }
 
 public enum ResultCode : int
