@@ -52,7 +52,7 @@ internal class CertificateVerifyHandler : HandshakeConnectionState
             x => StoreClientChain(x.chain),
             (x, stored) => x);
 
-        return OutcomeExtensions.Map(execute, x => new NextState(StateFactory.Create(this, StateId.WaitFinished, Profile)));
+        return OutcomeExtensions.Map(execute, x => new NextState(StateFactory.CreateNextState(this, StateId.WaitFinished, Profile)));
     }
 
     /// <summary>
@@ -62,9 +62,9 @@ internal class CertificateVerifyHandler : HandshakeConnectionState
     Tls13Result<Unit> StoreClientChain(CertificateChain chain)
     {
         RemoteSecret = chain.Clone();
-        tlsConnectionInfo.CertificateChains = new StorePair(
+        tlsConnectionInfo.ResumptionKey = new StorePair(
             chain.Clone(),
-            MaybeExtensions.Flatten(MaybeExtensions.Select(tlsConnectionInfo.CertificateChains, pair => pair.Second)));
+            MaybeExtensions.Flatten(MaybeExtensions.Select(tlsConnectionInfo.ResumptionKey, pair => pair.Second)));
         return Unit.Value;
     }
 
@@ -72,7 +72,7 @@ internal class CertificateVerifyHandler : HandshakeConnectionState
     {
         // Last() uses the most recent Certificate message if there is more than one.
         CertificateMessage2 certificate = GetMessages<CertificateMessage2>().Last();
-        Optional<CertificateChain> built = serverIdentificationValidation.BuildChain(certificate.CertificateEntries);
+        Optional<CertificateChain> built = serverIdentificationValidation.ParseCertificateEntries(certificate.CertificateEntries);
         if (built.IsNone)
             return Tls13Error.DecodeError("ServerWaitForCertificateVerifyState/parseCertificate - " + FailCertificateChainBuilding);
 
@@ -98,7 +98,7 @@ internal class CertificateVerifyHandler : HandshakeConnectionState
 
         // No server name is passed, because a client certificate is not matched against a host
         // name.
-        TlsCertificateAcceptance acceptance = validator.Validate(certificate, default(ServerName2));
+        TlsCertificateAcceptance acceptance = validator.ValidateServerCertificate(certificate, default(ServerName2));
         LogWriter.WriteFormat(Logger, LogLevel.Debug, "TLS", "Certificate verification result: {0}.", acceptance);
 
         // Any result other than Accept fails the handshake, with an alert derived from that
@@ -121,7 +121,7 @@ internal class CertificateVerifyHandler : HandshakeConnectionState
 
         // The role value selects the context string used for the signed content. Passing the wrong
         // role would make every valid signature fail.
-        if (!serverIdentificationValidation.VerifySignature(
+        if (!serverIdentificationValidation.VerifyTranscriptHash(
                 certificate.LeafCertificate, certificateVerify.Signature, certificateVerify.Algorithm, Transcript.GetValue().Hash, EndPointRole.Server))
             return Tls13Error.DecryptError("ServerWaitForCertificateVerifyState/validateSignature - " + FailClientCertificateVerifySignature);
 

@@ -13,7 +13,7 @@ internal class ClientCertificateHandler : HandshakeConnectionState
     HandshakeContext3 context,
     MessageSerializer serializer,
     HandshakeConnectionState previous)
-    : base(context, serializer, previous, StateId.WaitCertificate)
+    : base(context, serializer, previous, StateId.WaitClientCertificate)
     { }
 
     protected override Tls13Result<NextState> DispatchMessage(CertificateMessage2 certificate)
@@ -49,6 +49,6 @@ internal class ClientCertificateHandler : HandshakeConnectionState
         // An empty list skips CertificateVerify, because there is no key to check a signature
         // against.
         StateId next = certificate.CertificateEntries.IsEmpty ? StateId.WaitFinished : StateId.WaitCertificateVerify;
-        return OutcomeExtensions.CastValue(StateFactory.Create(this, next, Profile));
+        return OutcomeExtensions.CastValue(StateFactory.CreateNextState(this, next, Profile));
     }
 }

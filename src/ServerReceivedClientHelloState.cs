@@ -123,7 +123,7 @@ internal class ServerReceivedClientHelloState : HandshakeConnectionState
 
 	private static Tls13Result<Optional<ServerNameListExtension>> parseSniExtension(ClientHelloMessage2 message)
 	{
-		var sniExtension = message.GetExtensions(ExtensionType.ServerName);
+		var sniExtension = message.Find(ExtensionType.ServerName);
 
 		if (sniExtension.IsNone)
 		{
@@ -148,7 +148,7 @@ internal class ServerReceivedClientHelloState : HandshakeConnectionState
 
 	private static Tls13Result<Optional<AlpnExtension>> parseAlpnExtension(ClientHelloMessage2 message)
 	{
-		var alpnExtension = message.GetExtensions(ExtensionType.ApplicationLayerProtocolNegotiation);
+		var alpnExtension = message.Find(ExtensionType.ApplicationLayerProtocolNegotiation);
 
 		if (alpnExtension.IsNone)
 		{
@@ -209,7 +209,7 @@ internal class ServerReceivedClientHelloState : HandshakeConnectionState
 			return OptionalFactory.None<PskTicketBinding>();
 		}
 
-		var preSharedKeyExtensionOption = message.GetExtensions(ExtensionType.PreSharedKey);
+		var preSharedKeyExtensionOption = message.Find(ExtensionType.PreSharedKey);
 		if (preSharedKeyExtensionOption.IsNone)
 		{
 			return OptionalFactory.None<PskTicketBinding>();
@@ -217,7 +217,7 @@ internal class ServerReceivedClientHelloState : HandshakeConnectionState
 
 		// ExtensionCollection is compared against PreSharedKey here to enforce that the pre-shared
 		// key extension is the last one in the ClientHello.
-		var tmpExt = message.ExtensionCollection;
+		var tmpExt = message.Last;
 		if (tmpExt.IsNone || tmpExt.Unwrap().ExtensionType != ExtensionType.PreSharedKey)
 		{
 			return Tls13Error.IllegalParameter($"{nameof(ServerReceivedClientHelloState)}/{nameof(trySelectPskSessionTicket)} - {PskExtensionMustBeLast}");
@@ -225,7 +225,7 @@ internal class ServerReceivedClientHelloState : HandshakeConnectionState
 
 		// Offering a pre-shared key without the exchange-modes extension ends the handshake rather
 		// than falling back to a full handshake.
-		var preSharedKeyExchangeModesExtension = message.GetExtensions(ExtensionType.PskKeyExchangeModes);
+		var preSharedKeyExchangeModesExtension = message.Find(ExtensionType.PskKeyExchangeModes);
 		if (preSharedKeyExchangeModesExtension.IsNone)
 		{
 			return Tls13Error.HandshakeFailure($"{nameof(ServerReceivedClientHelloState)}/{nameof(trySelectPskSessionTicket)} - {PskModeInvalidCount}");
@@ -273,7 +273,7 @@ internal class ServerReceivedClientHelloState : HandshakeConnectionState
 
 	private static Tls13Result<ProtocolVersion3> checkSupportedVersionExtension(ClientHelloMessage2 message)
 	{
-		var supportedVersionsExtensions = message.GetExtensions(ExtensionType.SupportedVersions);
+		var supportedVersionsExtensions = message.Find(ExtensionType.SupportedVersions);
 		if (supportedVersionsExtensions.IsNone)
 		{
 			return Tls13Error.MissingExtension($"{nameof(ServerReceivedClientHelloState)}/{nameof(checkSupportedVersionExtension)} - {SupportedVersionExtensionInvalidCount}");
@@ -367,7 +367,7 @@ internal class ServerReceivedClientHelloState : HandshakeConnectionState
 			alpnExt.ServerName,
 			alpnExt.ApplicationProtocols);
 
-		return new NextState(StateFactory.Create(this, StateId.ServerNegotiated, Profile), serverNegotiatedParams);
+		return new NextState(StateFactory.CreateNextState(this, StateId.ServerNegotiated, Profile), serverNegotiatedParams);
 	}
 
 	private static HandshakeMessage createAlpnExt(Optional<ServerNameListExtension> sniExtension, Optional<AlpnExtension> alpnExtension, Optional<PskTicketBinding> selectedPskSessionTicket)
@@ -465,7 +465,7 @@ internal class ServerReceivedClientHelloState : HandshakeConnectionState
 
 	private static Tls13Result<SignatureSelection> selectSignatureAlgorithms(ClientHelloMessage2 message, ClientHelloMessage handshakeSettings)
 	{
-		var sigAlgorithmsExtension = message.GetExtensions(ExtensionType.SignatureAlgorithms);
+		var sigAlgorithmsExtension = message.Find(ExtensionType.SignatureAlgorithms);
 
 		if (sigAlgorithmsExtension.IsNone)
 		{
@@ -490,7 +490,7 @@ internal class ServerReceivedClientHelloState : HandshakeConnectionState
 
 	private static Tls13Result<ByteSegment<SignatureScheme3>> selectCertSignatureAlgorithms(ClientHelloMessage2 message, ByteSegment<SignatureScheme3> signatureAlgorithms)
 	{
-		var sigAlgorithmsExtension = message.GetExtensions(ExtensionType.SignatureAlgorithmsCert);
+		var sigAlgorithmsExtension = message.Find(ExtensionType.SignatureAlgorithmsCert);
 
 		// Without a separate certificate list, the given signature algorithms are also used for
 		// the certificate.
@@ -549,8 +549,8 @@ internal class ServerReceivedClientHelloState : HandshakeConnectionState
 
 	private static Tls13Result<NamedGroupSelection> selectNamedGroup(ClientHelloMessage2 message, ClientHelloMessage handshakeSettings, Optional<PskTicketBinding> selectedPskSessionTicket, KeyPairGenerator keyPairGenerator)
 	{
-		var supportedGroupsExtensionOption = message.GetExtensions(ExtensionType.SupportedGroups);
-		var keyShareExtensionHelloOption = message.GetExtensions(ExtensionType.KeyShare);
+		var supportedGroupsExtensionOption = message.Find(ExtensionType.SupportedGroups);
+		var keyShareExtensionHelloOption = message.Find(ExtensionType.KeyShare);
 
 		if (keyShareExtensionHelloOption.IsNone)
 		{
@@ -593,7 +593,7 @@ internal class ServerReceivedClientHelloState : HandshakeConnectionState
 		// The group is chosen in the client's preference order, limited to groups enabled in the
 		// settings; the first common one wins even if the client sent a share for a later group.
 		// That case returns no share and leads to a retry request.
-		var supportedNamedGroups = supportedGroupsExtension.Groups.Intersect(handshakeSettings.SupportedNamedGroups).ToArray();
+		var supportedNamedGroups = supportedGroupsExtension.Groups.Intersect(handshakeSettings.SupportedGroups).ToArray();
 		if (supportedNamedGroups.Any() == false)
 		{
 			return Tls13Error.HandshakeFailure($"{nameof(ServerReceivedClientHelloState)}/{nameof(selectNamedGroup)} - {NoCommonNamedGroupMessage}");
@@ -616,7 +616,7 @@ internal class ServerReceivedClientHelloState : HandshakeConnectionState
 		var key = keyShares.Single();
 		// The client's public key is checked before use; an invalid share ends the handshake with
 		// an illegal-parameter error.
-		if (keyPairGenerator.ValidatePublicKey(key.Group, key.KeyExchange) == false)
+		if (keyPairGenerator.ValidateKey(key.Group, key.KeyExchange) == false)
 		{
 			return Tls13Error.IllegalParameter($"{nameof(ServerReceivedClientHelloState)}/{nameof(selectNamedGroup)} - {SupportedGroupsInvalidKeyShare}");
 		}
