@@ -54,6 +54,8 @@ public class CertificateChain : IDisposable, IEnumerable<CertificateInfo>
 
 	public CertificateInfo Leaf { get { return LeafCertificate; } }
 
+	public CertificateInfo Info { get { return LeafCertificate; } }
+
 	internal CertificateInfo gsz { get { return LeafCertificate; } }
 
 	/// <summary>

@@ -251,6 +251,11 @@ public class CertificateUri
         };
 
     /// <summary>
+    /// The default selector, under the name the tunnel binding uses.
+    /// </summary>
+    public static ExpressionTransform DefaultChainSelector => DefaultCallback;
+
+    /// <summary>
     /// Parses a certificate URI.
     /// </summary>
     /// <param name="uri">The certificate URI.</param>

@@ -50,12 +50,22 @@ public class DistinguishedName
 		return ToArray();
 	}
 
+	internal byte[] dfy()
+	{
+		return ToArray();
+	}
+
 	/// <summary>
 	/// Gets the value of the first common name (CN) attribute, or null.
 	/// </summary>
 	public string GetCommonName()
 	{
 		return GetAttribute("2.5.4.3");
+	}
+
+	internal string dfu()
+	{
+		return GetCommonName();
 	}
 
 	/// <summary>
