@@ -60,6 +60,9 @@ public enum ToggleMode : int
 {
     Off = 0,
     On = 1,
+    // Where a certificate comes from (CertificateUri).
+    File = Off,
+    Store = On,
 }
 
 public enum ResultCode : int
@@ -706,13 +709,6 @@ internal enum TransferDirection : int
     None = 0,
     Read = 1,
     Write = 2,
-}
-
-[Flags]
-internal enum ChannelFactoryKind : int
-{
-    None = 0,
-    Buffered = 1,
 }
 
 internal enum ProtocolVersion2 : int
