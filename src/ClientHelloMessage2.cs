@@ -78,14 +78,14 @@ internal class ClientHelloMessage2 : HandshakeMessage3, IExtensionCollection
     public ByteSegment<byte> SessionId { get { EnsureNotDisposed(); return sessionId; } }
     public ByteSegment<ushort> CipherSuite { get { EnsureNotDisposed(); return cipherSuite; } }
     public ByteSegment<byte> LegacyCompressionMethods { get { EnsureNotDisposed(); return legacyCompressionMethods; } }
-    public IEnumerable<HandshakeExtension> ExtensionItems { get { EnsureNotDisposed(); return extensions.ExtensionItems; } }
-    public Optional<HandshakeExtension> ExtensionCollection { get { EnsureNotDisposed(); return extensions.ExtensionCollection; } }
+    public IEnumerable<HandshakeExtension> Extensions { get { EnsureNotDisposed(); return extensions.Extensions; } }
+    public Optional<HandshakeExtension> Last { get { EnsureNotDisposed(); return extensions.Last; } }
     public int ExtensionCount { get { EnsureNotDisposed(); return extensions.ExtensionCount; } }
-    public Optional<HandshakeExtension> GetExtensions(ExtensionType extensionType) { EnsureNotDisposed(); return extensions.GetExtensions(extensionType); }
-    public int GetExtensionsLength() { EnsureNotDisposed(); return extensions.GetExtensionsLength(); }
-    public bool HasExtension(ExtensionType extensionType) { EnsureNotDisposed(); return extensions.HasExtension(extensionType); }
-    public void AddExtension(HandshakeExtension extension) { EnsureNotDisposed(); extensions.AddExtension(extension); }
-    public void ClearExtensions() { EnsureNotDisposed(); extensions.ClearExtensions(); }
+    public Optional<HandshakeExtension> Find(ExtensionType extensionType) { EnsureNotDisposed(); return extensions.Find(extensionType); }
+    public int GetEncodedLength() { EnsureNotDisposed(); return extensions.GetEncodedLength(); }
+    public bool Contains(ExtensionType extensionType) { EnsureNotDisposed(); return extensions.Contains(extensionType); }
+    public void Replace(HandshakeExtension extension) { EnsureNotDisposed(); extensions.Replace(extension); }
+    public void InvalidateLength() { EnsureNotDisposed(); extensions.InvalidateLength(); }
     /// <summary>
     /// Only WithSynteticTranscriptHash sets syntheticPayload, so a non-empty one marks a message
     /// replaced by its message_hash form.
@@ -130,7 +130,7 @@ internal class ClientHelloMessage2 : HandshakeMessage3, IExtensionCollection
             // The last extension is the PSK one, so dropping binderLength bytes from the end
             // removes just the binders. For example, a 512-byte payload with 35 binder bytes
             // yields 477 bytes.
-            binderLength = extensions.ExtensionCollection.GetValue().AsType<PreSharedKeyExtension>().GetBinderLength();
+            binderLength = extensions.Last.GetValue().AsType<PreSharedKeyExtension>().GetBinderLength();
             payload = this.Payload;
             truncated = payload.Slice(0, (payload.Length - binderLength));
 
@@ -170,7 +170,7 @@ internal class ClientHelloMessage2 : HandshakeMessage3, IExtensionCollection
             EnsureNotDisposed();
             // Only meaningful while the PSK extension is still inside the collection. GetValue
             // assumes at least one extension exists.
-            return HasPreSharedKeyExtension ? false : extensions.ExtensionCollection.GetValue().ExtensionType == ExtensionType.PreSharedKey;
+            return HasPreSharedKeyExtension ? false : extensions.Last.GetValue().ExtensionType == ExtensionType.PreSharedKey;
         }
     }
 
@@ -215,7 +215,7 @@ internal class ClientHelloMessage2 : HandshakeMessage3, IExtensionCollection
         if (fullPresharedKeyExtension.IsSelected)
             throw new System.ArgumentException("fullPresharedKeyExtension");
 
-        extensions.AddExtension(fullPresharedKeyExtension);
+        extensions.Replace(fullPresharedKeyExtension);
         preSharedKeyExtension = Optional<PreSharedKeyExtension>.None;
 
         return this;
@@ -235,7 +235,7 @@ internal class ClientHelloMessage2 : HandshakeMessage3, IExtensionCollection
 
     public override Optional<ProtocolVersion3> GetSupportedVersions()
     {
-        var supportedVersions = GetExtensions(ExtensionType.SupportedVersions);
+        var supportedVersions = Find(ExtensionType.SupportedVersions);
         if (supportedVersions.IsNone)
             return (ushort)legacyVersion == 0x0304 ? (Optional<ProtocolVersion3>)ProtocolVersion3.Tls12 : legacyVersion;
 
@@ -264,12 +264,12 @@ internal class ClientHelloMessage2 : HandshakeMessage3, IExtensionCollection
             {
                 int paddingLength = targetLength - currentLength;
 
-                var existingPadding = GetExtensions(ExtensionType.Padding);
+                var existingPadding = Find(ExtensionType.Padding);
                 // An existing padding extension is resized in place rather than duplicated.
                 if (existingPadding.HasValue)
                 {
                     existingPadding.GetValue().AsType<PaddingExtension>().SetPaddingLength((ushort)paddingLength);
-                    ClearExtensions();
+                    InvalidateLength();
                     return this;
                 }
 
@@ -278,10 +278,10 @@ internal class ClientHelloMessage2 : HandshakeMessage3, IExtensionCollection
 
                 // pre_shared_key must stay last, so padding is inserted just before it when
                 // present.
-                bool endsWithPsk = ExtensionCollection.HasValue && ExtensionCollection.GetValue().ExtensionType == ExtensionType.PreSharedKey;
+                bool endsWithPsk = Last.HasValue && Last.GetValue().ExtensionType == ExtensionType.PreSharedKey;
                 bool isInserted = false;
 
-                IEnumerator<HandshakeExtension> enumerator = ExtensionItems.GetEnumerator();
+                IEnumerator<HandshakeExtension> enumerator = Extensions.GetEnumerator();
                 try
                 {
                     while (enumerator.MoveNext())
@@ -314,7 +314,7 @@ internal class ClientHelloMessage2 : HandshakeMessage3, IExtensionCollection
 
     protected override Tls13Result<NextState> Accept(Certificate2 connectionState)
     {
-        return connectionState.Visit(this);
+        return connectionState.ProcessMessage(this);
     }
 
     protected override int GetBodyLength()
@@ -325,7 +325,7 @@ internal class ClientHelloMessage2 : HandshakeMessage3, IExtensionCollection
         return 2 + 32 + 1 + SessionId.Length    // legacy_session_id
             + 2 + CipherSuite.Length * 2
             + 1 + LegacyCompressionMethods.Length          // legacy_compression_methods
-            + 2 + GetExtensionsLength();           // extensions
+            + 2 + GetEncodedLength();           // extensions
     }
 
     protected override HandshakeType2 GetMessageType()

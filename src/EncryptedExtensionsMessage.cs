@@ -31,21 +31,21 @@ internal class EncryptedExtensionsMessage : HandshakeMessage3, IExtensionCollect
         : this(null, extensions)
     { }
 
-    public IEnumerable<HandshakeExtension> ExtensionItems
+    public IEnumerable<HandshakeExtension> Extensions
     {
         get
         {
             EnsureNotDisposed();
-            return extensions.ExtensionItems;
+            return extensions.Extensions;
         }
     }
 
-    public Optional<HandshakeExtension> ExtensionCollection
+    public Optional<HandshakeExtension> Last
     {
         get
         {
             EnsureNotDisposed();
-            return extensions.ExtensionCollection;
+            return extensions.Last;
         }
     }
 
@@ -58,34 +58,34 @@ internal class EncryptedExtensionsMessage : HandshakeMessage3, IExtensionCollect
         }
     }
 
-    public Optional<HandshakeExtension> GetExtensions(ExtensionType extensionType)
+    public Optional<HandshakeExtension> Find(ExtensionType extensionType)
     {
         EnsureNotDisposed();
-        return extensions.GetExtensions(extensionType);
+        return extensions.Find(extensionType);
     }
 
-    public int GetExtensionsLength()
+    public int GetEncodedLength()
     {
         EnsureNotDisposed();
-        return extensions.GetExtensionsLength();
+        return extensions.GetEncodedLength();
     }
 
-    public bool HasExtension(ExtensionType extensionType)
+    public bool Contains(ExtensionType extensionType)
     {
         EnsureNotDisposed();
-        return extensions.HasExtension(extensionType);
+        return extensions.Contains(extensionType);
     }
 
-    public void AddExtension(HandshakeExtension extension)
+    public void Replace(HandshakeExtension extension)
     {
         EnsureNotDisposed();
-        extensions.AddExtension(extension);
+        extensions.Replace(extension);
     }
 
-    public void ClearExtensions()
+    public void InvalidateLength()
     {
         EnsureNotDisposed();
-        extensions.ClearExtensions();
+        extensions.InvalidateLength();
     }
 
     public override string GetName()
@@ -102,13 +102,13 @@ internal class EncryptedExtensionsMessage : HandshakeMessage3, IExtensionCollect
 
     protected override Tls13Result<NextState> Accept(Certificate2 connectionState)
     {
-        return connectionState.Visit(this);
+        return connectionState.ProcessMessage(this);
     }
 
     protected override int GetBodyLength()
     {
         // 2-byte extensions length prefix plus the extension bytes.
-        return 2 + GetExtensionsLength();
+        return 2 + GetEncodedLength();
     }
 
     protected override HandshakeType2 GetMessageType()

@@ -22,17 +22,52 @@ public enum StatusCode : int
     NoMedia = 13,
     NoSpaceOnFileSystem = 14,
     QuotaExceeded = 15,
+    // Certificate loading results (CertificateUri); the second name of each pair is the one
+    // CertificateErrorInfo uses.
+    Success = 0,
+    NoError = Success,
+    InvalidFormat = 101,
+    InvalidCertificateUri = InvalidFormat,
+    InvalidStoreLocation = 102,
+    UnknownParameter = 103,
+    NotAllowedParameters = UnknownParameter,
+    DuplicateParameter = 104,
+    DuplicateParameters = DuplicateParameter,
+    NotFound = 105,
+    CertificateNotFound = NotFound,
+    KeyFileNotFound = 106,
+    PrivateKeyNotFound = KeyFileNotFound,
+    CertificateMissing = 107,
+    EmptyCertificateChain = CertificateMissing,
+    CertificateLoadFailed = 108,
+    InvalidCertificateFile = CertificateLoadFailed,
+    KeyLoadFailed = 109,
+    InvalidKeyFile = KeyLoadFailed,
+    PrivateKeyMissing = 110,
+    NoPrivateKey = PrivateKeyMissing,
+    StoreOpenFailed = 111,
+    CannotOpenStore = StoreOpenFailed,
+    StoreReadFailed = 112,
+    CannotIterateStore = StoreReadFailed,
+    ChainBuildFailed = 113,
+    CannotBuildChain = ChainBuildFailed,
+    SearchFailed = 114,
+    UnsupportedCertificateFormat = 115,
+    Error = 116,
 }
 
 public enum ToggleMode : int
 {
     Off = 0,
     On = 1,
+    // Where a certificate comes from (CertificateUri).
+    File = Off,
+    Store = On,
 }
 
 public enum ResultCode : int
 {
-    SwitchingProtocols = 101,
+    MemoryPort = 101,
 }
 
 public enum Priority : int
@@ -232,11 +267,18 @@ internal enum Confirmation : int
     Yes = 1,
 }
 
+/// <summary>
+/// wpo, wpn and wpm are further names of Unknown (support depends on the platform), Supported and
+/// NotSupported.
+/// </summary>
 internal enum AlgorithmSupportResult : int
 {
     Unknown = 0,
     Supported = 1,
     NotSupported = 2,
+    wpo = 0,
+    wpn = 1,
+    wpm = 2,
 }
 
 /// <summary>
@@ -299,6 +341,11 @@ public enum KeyUsageFlags : int
     OcspSigning = 32768,
     SmartCardLogon = 512,
     EncryptingFileSystem = 256,
+    // Private key storage options used when loading certificates with keys.
+    Exportable = 0x100000,
+    Persist = 0x200000,
+    PreferCng = 0x400000,
+    Tls13 = 0x800000,
 }
 
 public enum HashKind : int
@@ -306,6 +353,9 @@ public enum HashKind : int
     Sha1 = 1,
     Sha256 = 2,
     Sha384 = 3,
+    // Certificate file formats: DER certificate and PKCS#12 with the private key.
+    Cert = 4,
+    Pfx = 5,
 }
 
 public enum ChainEngineMode : int
@@ -321,6 +371,10 @@ public enum ChainEngineMode : int
     /// None is -1, so a zero default selects Default rather than no chain engine.
     /// </summary>
     None = -1,
+    /// <summary>
+    /// The platform's own chain engine.
+    /// </summary>
+    Machine = 3,
 }
 
 [Flags]
@@ -332,6 +386,7 @@ public enum AccessFlags : long
     Write = 4L,
     Execute = 8L,
     Delete = 16L,
+    All = 31L,
 }
 
 [Flags]
@@ -343,6 +398,8 @@ public enum ReservedOptions : long
 public enum ScheduleState : int
 {
     None = 0,
+    // The default certificate store ("My").
+    Default = 0,
     Queued = 1,
     Scheduled = 2,
     Running = 3,
@@ -358,6 +415,7 @@ public enum ConnectionState2 : int
 {
     Closed = 0,
     Open = 1,
+    ReadOnly = 2,
 }
 
 internal enum ContentKind : int
@@ -397,6 +455,16 @@ public enum ExtensionFlags : int
     /// Has the same value as Bit28; either name tests and sets the same bit.
     /// </summary>
     Bit28Alias = 268435456,
+    // Validation option names used by the chain validation callers.
+    Default = None,
+    IgnoreTimeNotValid = Bit0,
+    IgnoreCnNotMatch = Bit1,
+    IgnoreWrongUsage = Bit2,
+    AllowUnknownCa = Bit3,
+    AllowEndEntityAsCA = Bit4,
+    SkipRevocationCheck = Bit8,
+    ServerAuthentication = Bit28,
+    ClientAuthentication = Bit29,
 }
 
 internal enum NegotiationState : int
@@ -487,6 +555,10 @@ public enum HandshakeStage : int
     KeyExchange = 2,
     Authentication = 3,
     Finished = 4,
+    /// <summary>
+    /// An alert was sent or received (ChallengeInfo built from ChallengeData).
+    /// </summary>
+    kwt = 5,
 }
 
 [Flags]
@@ -614,11 +686,14 @@ internal enum EncryptionPadding : int
 }
 
 /// <summary>
-/// None is -1 so that 0 cannot be mistaken for an unset value.
+/// None is -1 so that 0 cannot be mistaken for an unset value; NotApplicable and auj name the
+/// same no-padding value.
 /// </summary>
 internal enum KeyExchangeStatus : int
 {
     None = -1,
+    NotApplicable = -1,
+    auj = -1,
     Pkcs1 = 1,
     Pss2 = 2,
 }
@@ -635,13 +710,6 @@ internal enum TransferDirection : int
     None = 0,
     Read = 1,
     Write = 2,
-}
-
-[Flags]
-internal enum ChannelFactoryKind : int
-{
-    None = 0,
-    Buffered = 1,
 }
 
 internal enum ProtocolVersion2 : int

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Net.Sockets;
 using System.Threading.Tasks;
 using Rebex;
+using Rebex.TlsProxy;
 
 public interface IStringMapper
 {
@@ -336,23 +337,6 @@ internal interface IPublicKeyCodec
     byte[] ExportPublicKeyBlob(PublicKeyInfo key);
 }
 
-internal interface IAsn1Node
-{
-    /// <summary>
-    /// Begin, CreateNode and GrowNode build the tree in stream order; Finish closes the node before
-    /// Save writes it.
-    /// </summary>
-    void Begin(Rebex.Security.Cryptography.Asn1.Asn1Type type, bool constructed, int position);
-
-    IAsn1Node CreateNode(Rebex.Security.Cryptography.Asn1.Asn1Type type, bool constructed, int position);
-
-    void GrowNode(byte[] buffer, int offset, int count);
-
-    void Finish();
-
-    void Save(Asn1Writer output);
-}
-
 internal interface IConnectionStream
 {
     int Timeout { get; set; }
@@ -438,6 +422,24 @@ internal interface IBinaryReader : IDisposable
     int Length { get; }
 
     int Position { get; set; }
+
+    int rhe { get; }
+
+    int rhf { get; set; }
+
+    ByteSegment<byte> hre();
+
+    void hql(int count);
+
+    byte hqm();
+
+    ushort hqx();
+
+    uint hqv();
+
+    byte[] hqo(int count);
+
+    byte[] hqy();
 
     void Skip(int count);
 
