@@ -3,6 +3,7 @@ using System.Reflection;
 using YamlDotNet.Core;
 using YamlDotNet.Core.Events;
 using YamlDotNet.Serialization;
+using YamlDotNet.Serialization.NamingConventions;
 using YamlDotNet.Serialization.NodeDeserializers;
 using YamlDotNet.Serialization.Utilities;
 
@@ -70,7 +71,7 @@ internal class OverridableNodeDeserializer<T> : INodeDeserializer
             IValuePromise promise = propertyValue as IValuePromise;
             if (promise == null)
             {
-                object convertedValue = TypeConverter.ChangeType(propertyValue, property.Type);
+                object convertedValue = TypeConverter.ChangeType(propertyValue, property.Type, NullNamingConvention.Instance);
                 // A null converted value leaves the property at the default the object factory
                 // created.
                 if (convertedValue != null)
@@ -83,7 +84,7 @@ internal class OverridableNodeDeserializer<T> : INodeDeserializer
                 // The value is copied into a local so the callback writes to the object that was
                 // being built when the promise was registered.
                 object target = value;
-                promise.ValueAvailable += v => property.Write(target, TypeConverter.ChangeType(v, property.Type));
+                promise.ValueAvailable += v => property.Write(target, TypeConverter.ChangeType(v, property.Type, NullNamingConvention.Instance));
             }
         }
 
