@@ -184,7 +184,7 @@ internal static class CertificateAuthMessages
             return certificateSigner.BuildChainFromCertificates(knownCertificateFormats, keyExchangeAuthenticationSignatureAlgorithms, remoteSignatureAlgorithms);
         }
 
-        Optional<HandshakeExtension> clientCertificateAuthenticationExtension = messageCertificateRequest.HasValue ? messageCertificateRequest.GetValue().FindExtensions(Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType.CertificateAuthorities) : Optional<HandshakeExtension>.None;
+        Optional<HandshakeExtension> clientCertificateAuthenticationExtension = messageCertificateRequest.HasValue ? messageCertificateRequest.GetValue().Find(Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType.CertificateAuthorities) : Optional<HandshakeExtension>.None;
 
         // When no CertificateAuthorities extension is present, an empty list of names is passed to
         // the selector.
@@ -219,8 +219,8 @@ internal static class CertificateAuthMessages
         // from the latest ClientHello; either extension is read with GetValue, so it must already
         // be present.
         Optional<HandshakeExtension> signatureAlgorithmsExtension = certificateRequest.HasValue
-            ? certificateRequest.GetValue().FindExtensions(Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType.SignatureAlgorithms)
-            : state.LatestClientHello.GetValue().GetExtensions(Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType.SignatureAlgorithms);
+            ? certificateRequest.GetValue().Find(Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType.SignatureAlgorithms)
+            : state.LatestClientHello.GetValue().Find(Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType.SignatureAlgorithms);
 
         SignatureAlgorithmsExtension signatureAlgorithms = signatureAlgorithmsExtension.GetValue().AsType<SignatureAlgorithmsExtension>();
 

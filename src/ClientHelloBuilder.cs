@@ -49,11 +49,11 @@ internal static class ClientHelloBuilder
         // there is exactly one binder per ticket.
         OneOrMany<OpaqueValue> binders = ticketsWithEarlySecrets.IsSingle
             ? binderService.CreatePskBinderEntry(
-                ticketsWithEarlySecrets.SingleItem.KeySchedule.EarlySecret.raw,
+                ticketsWithEarlySecrets.SingleItem.KeySchedule.KeyScheduleSecrets.HandshakeSecret,
                 truncatedClientHello,
                 ticketsWithEarlySecrets.SingleItem.RequiredHashAlgorithmId)
             : ticketsWithEarlySecrets.Items.Select(nth =>
-                binderService.CreatePskBinderEntry(nth.KeySchedule.EarlySecret.raw, truncatedClientHello, nth.RequiredHashAlgorithmId)).ToArray();
+                binderService.CreatePskBinderEntry(nth.KeySchedule.KeyScheduleSecrets.HandshakeSecret, truncatedClientHello, nth.RequiredHashAlgorithmId)).ToArray();
 
         var extension = new PreSharedKeyExtension(new PreSharedKey2(identities, binders), HandshakeType2.ClientHello);
 

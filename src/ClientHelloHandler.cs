@@ -32,8 +32,8 @@ internal class ClientHelloHandler : HandshakeConnectionState
 
         // The flight can hold one message or an array, so both shapes are checked.
         bool certificateRequested =
-            (sent.IsSingle && sent.SingleItem.Message.Header.Type == HandshakeType2.CertificateRequest)
-            || (sent.IsArray && sent.AsView.Any(state => state.Message.Header.Type == HandshakeType2.CertificateRequest));
+            (sent.IsSingle && sent.SingleItem.Message.Header.MessageType == HandshakeType2.CertificateRequest)
+            || (sent.IsArray && sent.AsView.Any(state => state.Message.Header.MessageType == HandshakeType2.CertificateRequest));
 
         Certificate2 next = certificateRequested
             ? StateFactory.CreateNextState(this, StateId.WaitClientCertificate, Profile)

@@ -188,7 +188,7 @@ internal class ClientWaitForCertificateVerifyState : HandshakeConnectionState
         var requests = LatestClientHello;
         // A stapled response the ClientHello never asked for ends the handshake with
         // UnsupportedExtension.
-        if (!requests.GetValue().HasExtension(ExtensionType.StatusRequest))
+        if (!requests.GetValue().Contains(ExtensionType.StatusRequest))
         {
             if (statusRequest.IsSome)
                 return (Tls13Result<Unit>)Tls13Error.UnsupportedExtension(

@@ -88,7 +88,7 @@ internal class ClientWaitForFinishedState : HandshakeConnectionState
 
         // Verification uses the client handshake traffic secret from the Handshake key schedule,
         // not the freshly derived master secret in ActiveKeySchedule.
-        if (!_serverVerifyFinishedDataService.VerifyClientData(handshakeKeys.KeyScheduleSecrets.ClientHandshakeTrafficSecret, transcriptHash, clientVerifyData, transcript.HashingAlgorithmId))
+        if (!_serverVerifyFinishedDataService.VerifyClientData(handshakeKeys.KeyScheduleSecrets.ClientSecret, transcriptHash, clientVerifyData, transcript.HashingAlgorithmId))
             return Tls13Error.DecryptError("ClientWaitForFinishedState/checkClientFinished - " + BadFinishedMessage);
 
         return Unit.Value;

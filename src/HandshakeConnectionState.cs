@@ -611,17 +611,17 @@ internal abstract class HandshakeConnectionState : Certificate2, IDisposable, IE
 		if (!handshakeMessage.IsPseudoMessage && !IsHandshakeFinished())
 		{
 			if (transcriptHash.HasValue)
-				transcriptHash.GetValue().Update(handshakeMessage.Payload);
+				transcriptHash.GetValue().AppendData(handshakeMessage.Payload);
 			// The sequence counts Finished messages. IsHandshakeFinished treats 2 (one per side)
 			// as complete.
-			if (handshakeMessage.Header.HandshakeType == HandshakeType2.Finished)
+			if (handshakeMessage.Header.MessageType == HandshakeType2.Finished)
 				context.Sequence++;
 		}
 		// Once IsClient is false, messages are neither sorted into the hello slots nor recorded in
 		// KeyEntries. GetMessage and EnumerateMessages then see nothing new.
 		if (!HandshakeState.IsClient)
 			return handshakeMessage;
-		switch (handshakeMessage.Header.HandshakeType)
+		switch (handshakeMessage.Header.MessageType)
 		{
 			case HandshakeType2.ClientHello:
 				var clientHello = (ClientHelloMessage2)handshakeMessage;
@@ -699,42 +699,42 @@ internal abstract class HandshakeConnectionState : Certificate2, IDisposable, IE
 	/// <summary>
 	/// Returns an error when an unexpected message is received in this handshake state.
 	/// </summary>
-	protected virtual Tls13Result<NextState> DispatchMessage(CertificateRequestMessage2 message) => Tls13Error.UnexpectedMessage(TlsHelpers.GetHandshakeTypeName(message.Header.HandshakeType));
+	protected virtual Tls13Result<NextState> DispatchMessage(CertificateRequestMessage2 message) => Tls13Error.UnexpectedMessage(TlsHelpers.GetHandshakeTypeName(message.Header.MessageType));
 
 	/// <summary>
 	/// Returns an error when an unexpected message is received in this handshake state.
 	/// </summary>
-	protected virtual Tls13Result<NextState> DispatchMessage(CertificateMessage2 message) => Tls13Error.UnexpectedMessage(TlsHelpers.GetHandshakeTypeName(message.Header.HandshakeType));
+	protected virtual Tls13Result<NextState> DispatchMessage(CertificateMessage2 message) => Tls13Error.UnexpectedMessage(TlsHelpers.GetHandshakeTypeName(message.Header.MessageType));
 
 	/// <summary>
 	/// Returns an error when an unexpected message is received in this handshake state.
 	/// </summary>
-	protected virtual Tls13Result<NextState> DispatchMessage(CertificateVerifyMessage2 message) => Tls13Error.UnexpectedMessage(TlsHelpers.GetHandshakeTypeName(message.Header.HandshakeType));
+	protected virtual Tls13Result<NextState> DispatchMessage(CertificateVerifyMessage2 message) => Tls13Error.UnexpectedMessage(TlsHelpers.GetHandshakeTypeName(message.Header.MessageType));
 
 	/// <summary>
 	/// Returns an error when an unexpected message is received in this handshake state.
 	/// </summary>
-	protected virtual Tls13Result<NextState> DispatchMessage(ServerHelloMessage2 message) => Tls13Error.UnexpectedMessage(TlsHelpers.GetHandshakeTypeName(message.Header.HandshakeType));
+	protected virtual Tls13Result<NextState> DispatchMessage(ServerHelloMessage2 message) => Tls13Error.UnexpectedMessage(TlsHelpers.GetHandshakeTypeName(message.Header.MessageType));
 
 	/// <summary>
 	/// Returns an error when an unexpected message is received in this handshake state.
 	/// </summary>
-	protected virtual Tls13Result<NextState> DispatchMessage(FinishedMessage2 message) => Tls13Error.UnexpectedMessage(TlsHelpers.GetHandshakeTypeName(message.Header.HandshakeType));
+	protected virtual Tls13Result<NextState> DispatchMessage(FinishedMessage2 message) => Tls13Error.UnexpectedMessage(TlsHelpers.GetHandshakeTypeName(message.Header.MessageType));
 
 	/// <summary>
 	/// Returns an error when an unexpected message is received in this handshake state.
 	/// </summary>
-	protected virtual Tls13Result<NextState> DispatchMessage(SessionTicketMessage message) => Tls13Error.UnexpectedMessage(TlsHelpers.GetHandshakeTypeName(message.Header.HandshakeType));
+	protected virtual Tls13Result<NextState> DispatchMessage(SessionTicketMessage message) => Tls13Error.UnexpectedMessage(TlsHelpers.GetHandshakeTypeName(message.Header.MessageType));
 
 	/// <summary>
 	/// Returns an error when an unexpected message is received in this handshake state.
 	/// </summary>
-	protected virtual Tls13Result<NextState> DispatchMessage(ClientHelloMessage2 message) => Tls13Error.UnexpectedMessage(TlsHelpers.GetHandshakeTypeName(message.Header.HandshakeType));
+	protected virtual Tls13Result<NextState> DispatchMessage(ClientHelloMessage2 message) => Tls13Error.UnexpectedMessage(TlsHelpers.GetHandshakeTypeName(message.Header.MessageType));
 
 	/// <summary>
 	/// Returns an error when an unexpected message is received in this handshake state.
 	/// </summary>
-	protected virtual Tls13Result<NextState> DispatchMessage(EndOfEarlyDataMessage message) => Tls13Error.UnexpectedMessage(TlsHelpers.GetHandshakeTypeName(message.Header.HandshakeType));
+	protected virtual Tls13Result<NextState> DispatchMessage(EndOfEarlyDataMessage message) => Tls13Error.UnexpectedMessage(TlsHelpers.GetHandshakeTypeName(message.Header.MessageType));
 
 	/// <summary>
 	/// Returns an error when an unexpected message is received in this handshake state.
@@ -744,7 +744,7 @@ internal abstract class HandshakeConnectionState : Certificate2, IDisposable, IE
 	/// <summary>
 	/// Returns an error when an unexpected message is received in this handshake state.
 	/// </summary>
-	protected virtual Tls13Result<NextState> DispatchMessage(KeyUpdateMessage message) => Tls13Error.UnexpectedMessage(TlsHelpers.GetHandshakeTypeName(message.Header.HandshakeType));
+	protected virtual Tls13Result<NextState> DispatchMessage(KeyUpdateMessage message) => Tls13Error.UnexpectedMessage(TlsHelpers.GetHandshakeTypeName(message.Header.MessageType));
 
 	/// <summary>
 	/// Returns an error when an unexpected message is received in this handshake state.
@@ -754,7 +754,7 @@ internal abstract class HandshakeConnectionState : Certificate2, IDisposable, IE
 	/// <summary>
 	/// Returns an error when an unexpected message is received in this handshake state.
 	/// </summary>
-	protected virtual Tls13Result<NextState> DispatchMessage(EncryptedExtensionsMessage message) => Tls13Error.UnexpectedMessage(TlsHelpers.GetHandshakeTypeName(message.Header.HandshakeType));
+	protected virtual Tls13Result<NextState> DispatchMessage(EncryptedExtensionsMessage message) => Tls13Error.UnexpectedMessage(TlsHelpers.GetHandshakeTypeName(message.Header.MessageType));
 
 	/// <summary>
 	/// Returns an error when an unexpected message is received in this handshake state.
@@ -891,7 +891,7 @@ internal abstract class HandshakeConnectionState : Certificate2, IDisposable, IE
 			var message = entry.Message.GetValue();
 			if (!message.IsPseudoMessage)
 				yield return message;
-			if (message.Header.HandshakeType == HandshakeType2.Finished)
+			if (message.Header.MessageType == HandshakeType2.Finished)
 				finishedCount++;
 			if (finishedCount == 2)
 				yield break;
@@ -916,7 +916,7 @@ internal abstract class HandshakeConnectionState : Certificate2, IDisposable, IE
 		if (isClient)
 		{
 			var latestHello = LatestClientHello;
-			var serverNameExtension = latestHello.GetValue().GetExtensions(Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType.ServerName);
+			var serverNameExtension = latestHello.GetValue().Find(Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType.ServerName);
 			if (serverNameExtension.HasValue)
 				serverNames = serverNameExtension.GetValue().AsType<ServerNameListExtension>().ServerNames;
 		} else

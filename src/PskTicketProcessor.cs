@@ -45,7 +45,7 @@ internal class PskTicketProcessor
         // and an output length equal to the hash size. A different nonce gives a different PSK, so
         // each ticket from one connection gets its own key.
         Secret resumptionMasterSecret = KeySchedule2.ExpandLabel(
-              (Secret) keySchedule.KeyScheduleSecrets.ResumptionMasterSecret
+              (Secret) keySchedule.KeyScheduleSecrets.ApplicationSecret
             , Tls13Labels.ResumptionLabel
             , new LabelContext(newSessionTicket.Nonce)
             , (int) keySchedule.HashingAlgorithmId.GetHashSizeInBytes()

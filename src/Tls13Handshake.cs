@@ -253,7 +253,7 @@ internal class Tls13Handshake : EntryNodesFactory, IAsyncDisposable
 
 			// A HelloRequest stops processing of the remaining messages in this record and returns
 			// an inactive holder, so the outer loop goes on to read the next record.
-			if (message.HasValue && message.Value.Header.Type == HandshakeType2.HelloRequest)
+			if (message.HasValue && message.Value.Header.MessageType == HandshakeType2.HelloRequest)
 			{
 				holder.IsActive = false;
 				return holder;

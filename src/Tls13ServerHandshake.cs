@@ -263,7 +263,7 @@ internal class Tls13ServerHandshake : HandshakeConnectionState
     if (!message.HasPskSessionTicket)
       return (Tls13Result<Unit>) Unit.Value;
     ByteSegment<byte> transcript = this.GetBinderTranscript(message);
-    OpaqueValue expectedBinder = this.binderEntryService.CreatePskBinderEntry((Secret) earlySecret.KeyScheduleSecrets.raw, transcript, message.CipherSuiteHashAlgorithmId);
+    OpaqueValue expectedBinder = this.binderEntryService.CreatePskBinderEntry((Secret) earlySecret.KeyScheduleSecrets.HandshakeSecret, transcript, message.CipherSuiteHashAlgorithmId);
     OpaqueValue clientBinder = message.PskSessionTickets.GetValue().Binder;
     int clientLength = clientBinder.Value.Count;
     // The lengths are compared first so that the byte comparison over expectedBinder.Value.Count
