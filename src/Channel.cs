@@ -29,9 +29,9 @@ internal class NetworkChannel : AsyncStreamWrapper, ITransport2 {
   }
 
   /// <summary>
-  /// Always reports open; disposal does not change this value.
+  /// Always reports connected; disposal does not change this value.
   /// </summary>
-  public bool IsOpen => true;
+  public bool IsConnected => true;
 
   public EndPoint LocalEndPoint => _localEndPoint;
 
@@ -83,6 +83,11 @@ internal class ResultAwaiter<TResult> : INotifyCompletion
   public ResultAwaiter() => Reset();
 
   public bool IsSignaled => _continuation == s_completedSentinel;
+
+  /// <summary>
+  /// Lets await read the completion state; the same as IsSignaled.
+  /// </summary>
+  public bool IsCompleted => IsSignaled;
 
   /// <summary>
   /// Throws InvalidOperationException until a result, exception or cancellation is set.
