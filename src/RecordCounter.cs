@@ -84,6 +84,18 @@ internal class RecordCounter : ReadCounter, IRecordCounter, IRecordCounterSplit,
         KeyUpdatePending = false;
     }
 
+    ulong ReadCounter.Value => ReadRecordCount;
+
+    void ReadCounter.Increment() => NextReadRecordNumber();
+
+    ulong IRecordCounter.xym => ReadRecordCount;
+
+    ulong IRecordCounterCopy.Value => WriteRecordCount;
+
+    ulong IRecordCounterCopy.xyn => WriteRecordCount;
+
+    void IRecordCounterSplit.Increment() => NextWriteRecordNumber();
+
     public virtual ulong NextReadRecordNumber()
     {
         // This loop throws on its first pass, so it works as an if: the count is never incremented

@@ -1,0 +1,6 @@
+/// <summary>
+/// Creates the record decryptors of both sides.
+/// </summary>
+internal interface IDecryptorFactory : IAeadSizeProvider, IDefaultCipherFactory
+{
+}

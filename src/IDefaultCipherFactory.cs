@@ -1,0 +1,15 @@
+using Rebex.Net.Tls13;
+
+/// <summary>
+/// Creates record decryptors from the server write key.
+/// </summary>
+internal interface IDefaultCipherFactory
+{
+	IReadCipher CreateDecryptor(StandardCipherSuite cipherSuite, EncryptionKey serverKey, RecordState2 transformParameters);
+
+	IReadCipher CreateDecryptor(StandardCipherSuite cipherSuite, EncryptionKey serverKey);
+
+	AeadDecryptor3 CreateDefaultDecryptor(StandardCipherSuite cipherSuite, EncryptionKey serverKey, RecordState2 transformParameters);
+
+	AeadDecryptor3 CreateDefaultDecryptor(StandardCipherSuite cipherSuite, EncryptionKey serverKey);
+}
