@@ -67,23 +67,23 @@ internal struct CertificateEntry : IEquatable<CertificateEntry>, IExtensionColle
         return CertificateData;
     }
 
-    public IEnumerable<HandshakeExtension> ExtensionItems => _extensions.Extensions;
+    public IEnumerable<HandshakeExtension> Extensions => _extensions.Extensions;
 
-    public Optional<HandshakeExtension> ExtensionGroup => _extensions.Last;
+    public Optional<HandshakeExtension> Last => _extensions.Last;
 
     public int ExtensionCount => _extensions.ExtensionCount;
 
     public IExtensionCollection ExtensionSet => _extensions;
 
-    public Optional<HandshakeExtension> FindExtensions(ExtensionType type) => ExtensionSet.Find(type);
+    public Optional<HandshakeExtension> Find(ExtensionType type) => ExtensionSet.Find(type);
 
-    public int CountExtensions() => ExtensionSet.GetEncodedLength();
+    public int GetEncodedLength() => ExtensionSet.GetEncodedLength();
 
-    public bool HasExtension(ExtensionType src) => ExtensionSet.Contains(src);
+    public bool Contains(ExtensionType src) => ExtensionSet.Contains(src);
 
-    public void AddExtension(HandshakeExtension srl) => _extensions.Replace(srl);
+    public void Replace(HandshakeExtension srl) => _extensions.Replace(srl);
 
-    public void ClearExtensions() => _extensions.InvalidateLength();
+    public void InvalidateLength() => _extensions.InvalidateLength();
 
     public bool Equals(CertificateEntry other)
     {
@@ -103,13 +103,13 @@ internal struct CertificateEntry : IEquatable<CertificateEntry>, IExtensionColle
         }
 
         // The extension sequences are compared with their own Equals, not item by item.
-        return ExtensionItems.Equals(other.ExtensionItems);
+        return Extensions.Equals(other.Extensions);
     }
 
     public override bool Equals(object obj) => obj is CertificateEntry other && Equals(other);
 
     public override int GetHashCode() =>
-        (((((byte)Type * 397) ^ SubjectPublicKeyInfo.GetHashCode()) * 397) ^ CertificateData.GetHashCode()) * 397 ^ ExtensionItems.GetHashCode();
+        (((((byte)Type * 397) ^ SubjectPublicKeyInfo.GetHashCode()) * 397) ^ CertificateData.GetHashCode()) * 397 ^ Extensions.GetHashCode();
 
     public override string ToString() => HandshakeMessageWriter.SerializeCertificateEntry(this, new CodeWriter()).ToString();
 

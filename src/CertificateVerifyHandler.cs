@@ -132,7 +132,7 @@ internal class CertificateVerifyHandler : HandshakeConnectionState
     {
         CertificateRequestMessage2 request = GetMessage<CertificateRequestMessage2>(HandshakeType2.CertificateRequest).GetValue();
         ByteSegment<SignatureScheme3> supportedSignatureAlgorithms = request
-            .FindExtensions(ExtensionType.SignatureAlgorithms)
+            .Find(ExtensionType.SignatureAlgorithms)
             .GetValue()
             .AsType<SignatureAlgorithmsExtension>()
             .SupportedSignatureAlgorithms;

@@ -181,7 +181,7 @@ internal class ClientWaitForCertificateVerifyState : HandshakeConnectionState
     {
         var certEntries = certificateMessage.CertificateEntries;
         var firstEntry = certEntries.First();
-        var statusRequest = firstEntry.FindExtensions(ExtensionType.StatusRequest);
+        var statusRequest = firstEntry.Find(ExtensionType.StatusRequest);
         if (statusRequest.IsNone)
             return (Tls13Result<Unit>)Unit.Default;
 

@@ -11,7 +11,7 @@ class HandshakeContext2
 
     public List<MessageRef> KeyEntries;
 
-    public IDictionary<KeySchedule.KeyScheduleType, TrafficKeyStateBase> KeySchedules;
+    public IDictionary<Rebex.Net.Tls13.CryptoServices.KeySchedule.KeyScheduleType, TrafficKeyStateBase> KeySchedules;
 
     public SynchronizedList<PskTicketWithKeySchedule> Transcript;
 

@@ -57,7 +57,7 @@ internal static class HandshakeMessageWriter
             writer.AppendFieldLine("certificate_type", TlsHelpers.GetCertificateTypeName(entry.Type));
             writer.AppendBytesLine("ASN1_subjectPublicKeyInfo", entry.SubjectPublicKeyInfo, CodeWriter.BinaryFormat.Summary);
             writer.AppendBytesLine("cert_data", entry.CertificateData, CodeWriter.BinaryFormat.Summary);
-            writer.AppendBlock<HandshakeExtension>("extensions", entry.ExtensionItems, x => x.SerializeExtension(writer));
+            writer.AppendBlock<HandshakeExtension>("extensions", entry.Extensions, x => x.SerializeExtension(writer));
         }
         return writer.CloseElement();
     }
@@ -111,7 +111,7 @@ internal static class HandshakeMessageWriter
             writer.AppendFieldLine("ticket_age_add", msg.TicketAgeAdd);
             writer.AppendBytesLine("ticket_nonce", msg.Nonce, CodeWriter.BinaryFormat.Summary);
             writer.AppendBytesLine("ticket", msg.Ticket, CodeWriter.BinaryFormat.Summary);
-            writer.AppendBlock<HandshakeExtension>("extensions", msg.ExtensionList, x => x.SerializeExtension(writer));
+            writer.AppendBlock<HandshakeExtension>("extensions", msg.Extensions, x => x.SerializeExtension(writer));
         }
         return writer.CloseElement();
     }

@@ -16,7 +16,7 @@ internal static class MessageExtensions
             {
                 CertificateEntry entry = cursor.Current;
                 ByteSegment<byte> data = entry.GetCertificateBytes();
-                length += 3 + data.Length + 2 + entry.CountExtensions();
+                length += 3 + data.Length + 2 + entry.GetEncodedLength();
             }
         }
         return length;

@@ -107,7 +107,7 @@ internal class SessionTicketMessage : HandshakeMessage3, IExtensionCollection, I
 		return "NewSessionTicket";
 	}
 
-	public System.Collections.Generic.IEnumerable<HandshakeExtension> ExtensionList
+	public System.Collections.Generic.IEnumerable<HandshakeExtension> Extensions
 	{
 		get
 		{
@@ -116,7 +116,7 @@ internal class SessionTicketMessage : HandshakeMessage3, IExtensionCollection, I
 		}
 	}
 
-	public Optional<HandshakeExtension> FirstExtension
+	public Optional<HandshakeExtension> Last
 	{
 		get
 		{
@@ -134,31 +134,31 @@ internal class SessionTicketMessage : HandshakeMessage3, IExtensionCollection, I
 		}
 	}
 
-	public Optional<HandshakeExtension> GetExtension(Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType extensionType)
+	public Optional<HandshakeExtension> Find(Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType extensionType)
 	{
 		EnsureNotDisposed();
 		return _extensions.Find(extensionType);
 	}
 
-	public int GetExtensionsLength()
+	public int GetEncodedLength()
 	{
 		EnsureNotDisposed();
 		return _extensions.GetEncodedLength();
 	}
 
-	public bool HasExtension(Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType extensionType)
+	public bool Contains(Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType extensionType)
 	{
 		EnsureNotDisposed();
 		return _extensions.Contains(extensionType);
 	}
 
-	public void AddExtension(HandshakeExtension extension)
+	public void Replace(HandshakeExtension extension)
 	{
 		EnsureNotDisposed();
 		_extensions.Replace(extension);
 	}
 
-	public void ClearExtensions()
+	public void InvalidateLength()
 	{
 		EnsureNotDisposed();
 		_extensions.InvalidateLength();
@@ -177,7 +177,7 @@ internal class SessionTicketMessage : HandshakeMessage3, IExtensionCollection, I
 	/// </summary>
 	protected override int GetBodyLength()
 	{
-		return 9 + Nonce.Length + 2 + Ticket.Length + 2 + GetExtensionsLength();
+		return 9 + Nonce.Length + 2 + Ticket.Length + 2 + GetEncodedLength();
 	}
 
 	protected override HandshakeType2 GetMessageType()
