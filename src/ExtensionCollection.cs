@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Collections.ObjectModel;
 using System.Linq;
 using Rebex.Net.Tls13;
 using Rebex.Net.Tls13.HandshakeProtocol.Extensions;
