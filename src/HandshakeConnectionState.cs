@@ -692,7 +692,7 @@ internal abstract class HandshakeConnectionState : Certificate2, IDisposable, IE
 	/// </summary>
 	/// <param name="message">ClientDisconnected message.</param>
 	/// <returns>Next connection state.</returns>
-	protected virtual Tls13Result<NextState> DispatchMessage(ClientDisconnectedMessage message) => StateId == StateId.Closed ? new NextState(this) : new NextState(StateFactory.CreateState(this, StateId.Closed, Profile));
+	protected virtual Tls13Result<NextState> DispatchMessage(ClientDisconnectedMessage message) => StateId == StateId.Closed ? new NextState(this) : new NextState(StateFactory.CreateNextState(this, StateId.Closed, Profile));
 
 	// ------------------------------------- Default handshake message handlers --------------------------------
 
@@ -797,7 +797,7 @@ internal abstract class HandshakeConnectionState : Certificate2, IDisposable, IE
 		// one found.
 		HandshakeExtension unsupported = null;
 		foreach (var extension in offered.Extensions)
-			if (!supported.HasExtension(extension.ExtensionType))
+			if (!supported.Contains(extension.ExtensionType))
 				unsupported = extension;
 		if (unsupported == null)
 			return Unit.Value;

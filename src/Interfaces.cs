@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Net.Sockets;
 using System.Threading.Tasks;
 using Rebex;
+using Rebex.TlsProxy;
 
 public interface IStringMapper
 {
@@ -438,6 +439,24 @@ internal interface IBinaryReader : IDisposable
     int Length { get; }
 
     int Position { get; set; }
+
+    int rhe { get; }
+
+    int rhf { get; set; }
+
+    ByteSegment<byte> hre();
+
+    void hql(int count);
+
+    byte hqm();
+
+    ushort hqx();
+
+    uint hqv();
+
+    byte[] hqo(int count);
+
+    byte[] hqy();
 
     void Skip(int count);
 

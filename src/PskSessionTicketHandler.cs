@@ -15,7 +15,7 @@ internal class PskSessionTicketHandler : HandshakeConnectionState
     /// Initializes a new instance of the <see cref="PskSessionTicketHandler"/> class.
     /// </summary>
     public PskSessionTicketHandler(HandshakeContext3 context, MessageSerializer serializer, ClockSource pskSessionTicketService, int ticketLimit)
-        : base(context, serializer, EndPointRole.Server, StateId.Start, ticketLimit, Optional<HashService>.None)
+        : base(context, serializer, EndPointRole.Server, StateId.ServerStart, ticketLimit, Optional<HashService>.None)
     {
         if (pskSessionTicketService == null)
             throw new ArgumentNullException(nameof(pskSessionTicketService));
@@ -51,7 +51,7 @@ internal class PskSessionTicketHandler : HandshakeConnectionState
             // ClientHello does not create a second state. SingleOrDefault throws if the history
             // holds more than one.
             Certificate2 next = StateHistory.SingleOrDefault(state => state.StateId == StateId.ReceivedClientHello)
-                ?? StateFactory.Create(this, StateId.ReceivedClientHello, Profile);
+                ?? StateFactory.CreateNextState(this, StateId.ReceivedClientHello, Profile);
             return new NextState(next);
         });
     }
