@@ -181,14 +181,14 @@ internal class ClientWaitForCertificateVerifyState : HandshakeConnectionState
     {
         var certEntries = certificateMessage.CertificateEntries;
         var firstEntry = certEntries.First();
-        var statusRequest = firstEntry.FindExtensions(ExtensionType.StatusRequest);
+        var statusRequest = firstEntry.Find(ExtensionType.StatusRequest);
         if (statusRequest.IsNone)
             return (Tls13Result<Unit>)Unit.Default;
 
         var requests = LatestClientHello;
         // A stapled response the ClientHello never asked for ends the handshake with
         // UnsupportedExtension.
-        if (!requests.GetValue().HasExtension(ExtensionType.StatusRequest))
+        if (!requests.GetValue().Contains(ExtensionType.StatusRequest))
         {
             if (statusRequest.IsSome)
                 return (Tls13Result<Unit>)Tls13Error.UnsupportedExtension(
