@@ -101,6 +101,7 @@ internal class YamlConfigLoader {
                 .WithTypeConverter(new CertValidationOptionsConverter())
                 .WithTypeConverter(new HttpHeaderFormatConverter())
                 .WithTypeConverter(new LogEventLevelConverter())
+                .WithTypeConverter(new IPEndPointConverter())
                 .WithNamingConvention(new CamelCaseNamingConvention()) // Turns PropertyName into propertyName.
                 .Build();
         return s;
@@ -114,7 +115,9 @@ internal class YamlConfigLoader {
         .WithTypeConverter(new CertValidationOptionsConverter())
         .WithTypeConverter(new LogEventLevelConverter())
         .WithTypeConverter(new HttpHeaderFormatConverter())
+        .WithTypeConverter(new IPEndPointConverter())
         .WithNamingConvention(new CamelCaseNamingConvention()) // Turns PropertyName into propertyName.
+        .ConfigureDefaultValuesHandling(DefaultValuesHandling.OmitNull) // An absent (null) setting stays absent.
         .Build();
 
 }
