@@ -28,6 +28,14 @@ public partial class CertificateInfo
 	}
 
 	/// <summary>
+	/// Signs the content (hashed with the options' hash) with the certificate's private key.
+	/// </summary>
+	public byte[] SignHash(byte[] content, SignatureOptions options)
+	{
+		return Sign(content, options);
+	}
+
+	/// <summary>
 	/// Verifies a signature of the data with the certificate's public key.
 	/// </summary>
 	public bool Verify(byte[] data, byte[] signature, SignatureOptions options)

@@ -1,4 +1,6 @@
 using System;
+using Rebex.Security.Certificates;
+using Rebex.Security.Cryptography.Pkcs;
 
 namespace Rebex.Security.Cryptography
 {
@@ -44,6 +46,14 @@ namespace Rebex.Security.Cryptography
 		public PublicKeyInfo GetPublicKey()
 		{
 			return new PublicKeyInfo(ExportSubjectPublicKeyInfo());
+		}
+
+		/// <summary>
+		/// The signature algorithm identifier of signatures made with this key and hash.
+		/// </summary>
+		public AlgorithmIdentifier GetSignatureAlgorithmIdentifier(SignatureHashAlgorithm? signatureHashAlgorithm)
+		{
+			return AlgorithmIdentifier.CreateSignatureAlgorithm(GetPublicKey().KeyAlgorithm, signatureHashAlgorithm);
 		}
 	}
 }
