@@ -404,6 +404,8 @@ public class CertificateValidationResult
 	/// </summary>
 	public long ValidationStatusVector { get { return (long)_status; } }
 
+	public long ErrorCode { get { return ValidationStatusVector; } }
+
 	public bool IsValid { get { return _status == 0; } }
 
 	public bool Ok { get { return IsValid; } }

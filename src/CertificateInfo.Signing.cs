@@ -36,6 +36,41 @@ public partial class CertificateInfo
 	}
 
 	/// <summary>
+	/// Whether this certificate's signature verifies with the issuer's public key.
+	/// </summary>
+	public bool VerifySignature(CertificateInfo issuer)
+	{
+		if (issuer == null)
+			throw new ArgumentNullException("issuer");
+
+		try
+		{
+			Rebex.Security.Cryptography.Asn1.Asn1Element certificate = Rebex.Security.Cryptography.Asn1.Asn1Element.Parse(GetRawData());
+			byte[] tbs = certificate[0].GetEncoded();
+			Rebex.Security.Cryptography.Pkcs.AlgorithmIdentifier algorithm = Rebex.Security.Cryptography.Pkcs.AlgorithmIdentifier.Parse(certificate[1].GetEncoded());
+			byte[] signature = certificate[2].BitStringValue;
+
+			PublicKeyInfo key = issuer.GetPublicKeyInfo();
+			string keyOid = key.KeyAlgorithm.Oid.Value;
+			SignatureOptions options = new SignatureOptions();
+			if (keyOid != "1.3.101.112")
+				options.HashAlgorithm = algorithm.GetHashingAlgorithmId(true);
+			if (keyOid == "1.2.840.10045.2.1" || keyOid == "1.2.840.10040.4.1")
+				options.Format = SignatureFormat.Pkcs;
+
+			using (AsymmetricKeyAlgorithm verifier = new AsymmetricKeyAlgorithm())
+			{
+				verifier.ImportKey(key);
+				return verifier.VerifyMessage(tbs, signature, options);
+			}
+		}
+		catch (CryptographicException)
+		{
+			return false;
+		}
+	}
+
+	/// <summary>
 	/// Verifies a signature of the data with the certificate's public key.
 	/// </summary>
 	public bool Verify(byte[] data, byte[] signature, SignatureOptions options)

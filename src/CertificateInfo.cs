@@ -304,6 +304,76 @@ public partial class CertificateInfo : IAsn1Node, IDisposable
 		return null;
 	}
 
+	public string[] GetEnhancedUsage()
+	{
+		return GetExtendedKeyUsages();
+	}
+
+	/// <summary>
+	/// The certificate's extensions.
+	/// </summary>
+	public CertificateExtension[] Extensions
+	{
+		get
+		{
+			List<CertificateExtension> result = new List<CertificateExtension>();
+			foreach (X509Extension extension in Cert.Extensions)
+				result.Add(new CertificateExtension(extension.Oid.Value, extension.Critical, extension.RawData));
+			return result.ToArray();
+		}
+	}
+
+	/// <summary>
+	/// The URIs of the authority information access extension, or null when there is none.
+	/// </summary>
+	public List<string> GetAuthorityInfoAccess()
+	{
+		X509Extension extension = Cert.Extensions["1.3.6.1.5.5.7.1.1"];
+		if (extension == null)
+			return null;
+
+		// SEQUENCE OF AccessDescription { accessMethod OID, accessLocation GeneralName }
+		List<string> result = new List<string>();
+		foreach (Asn1Element description in Asn1Element.Parse(extension.RawData).Children)
+		{
+			if (description.Count > 1 && description[1].ContextTag == 6)
+				result.Add(Encoding.ASCII.GetString(description[1].Content));
+		}
+		return result;
+	}
+
+	/// <summary>
+	/// The URIs of the CRL distribution points extension, or null when there is none.
+	/// </summary>
+	public List<string> GetCrlDistributionPoints()
+	{
+		X509Extension extension = Cert.Extensions["2.5.29.31"];
+		if (extension == null)
+			return null;
+
+		// SEQUENCE OF DistributionPoint { distributionPoint [0] { fullName [0] GeneralNames } ... }
+		List<string> result = new List<string>();
+		foreach (Asn1Element point in Asn1Element.Parse(extension.RawData).Children)
+		{
+			foreach (Asn1Element field in point.Children)
+			{
+				if (field.ContextTag != 0)
+					continue;
+				foreach (Asn1Element name in field.Children)
+				{
+					if (name.ContextTag != 0)
+						continue;
+					foreach (Asn1Element generalName in name.Children)
+					{
+						if (generalName.ContextTag == 6)
+							result.Add(Encoding.ASCII.GetString(generalName.Content));
+					}
+				}
+			}
+		}
+		return result;
+	}
+
 	/// <summary>
 	/// Finds an extension by OID; null when absent.
 	/// </summary>

@@ -17,6 +17,11 @@ internal class OcspResponse : IAsn1Node
 		get { return m_onlineRevocationSourcesStatus; }
 	}
 
+	public OcspResponseStatus OcspStatus
+	{
+		get { return m_onlineRevocationSourcesStatus; }
+	}
+
 	internal BasicOcspResponse BasicResponse
 	{
 		get
@@ -155,6 +160,11 @@ internal class OcspResponse : IAsn1Node
 	/// Only CryptographicException is caught, logged and turned into null; other errors, such as
 	/// stream failures, still propagate.
 	/// </summary>
+	internal static OcspResponse Load(Stream response, IScopedLogger logger = null)
+	{
+		return Parse(response, logger);
+	}
+
 	internal static OcspResponse Parse(Stream response, IScopedLogger logger = null)
 	{
 		try

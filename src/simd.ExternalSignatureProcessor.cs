@@ -36,6 +36,8 @@ internal class SignatureProvider : ISignatureFormatter {
             SignatureFormat.Unspecified : SignatureFormat.Asn1;
     }
 
+    public byte[] Sign(byte[] data) => ComputeSignature(data);
+
     public byte[] ComputeSignature(byte[] contents) {
         SignatureOptions signatureOptions;
 

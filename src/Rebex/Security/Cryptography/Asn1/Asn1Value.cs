@@ -104,13 +104,16 @@ namespace Rebex.Security.Cryptography.Asn1
 			ContentOctets = new BigInteger(value).ToByteArray(false, true);
 		}
 
-		public int Value
+		/// <summary>
+		/// The value, or null when none was read.
+		/// </summary>
+		public int? Value
 		{
 			get
 			{
 				byte[] content = ContentOctets;
 				if (content == null || content.Length == 0)
-					throw new CryptographicException("Enumerated value is missing.");
+					return null;
 				return (int)new BigInteger(content, false, true);
 			}
 		}
