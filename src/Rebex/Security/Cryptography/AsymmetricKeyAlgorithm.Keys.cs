@@ -1,28 +1,19 @@
 using System;
+<<<<<<< HEAD
+=======
+using System.Security.Cryptography;
+>>>>>>> ab8d2803b1052d45b23598279752642b6c37895f
 using Rebex.Security.Certificates;
 using Rebex.Security.Cryptography.Pkcs;
 
 namespace Rebex.Security.Cryptography
 {
 	/// <summary>
-	/// Import and export of keys in their certificate forms: <see cref="AsymmetricPrivateKey"/>
-	/// (PKCS#8) and <see cref="PublicKeyInfo"/> (SubjectPublicKeyInfo).
+	/// Key exchange with the certificate layer: PublicKeyInfo is a SubjectPublicKeyInfo and
+	/// AsymmetricPrivateKey a PKCS#8 PrivateKeyInfo.
 	/// </summary>
 	public partial class AsymmetricKeyAlgorithm
 	{
-		/// <summary>
-		/// Imports a private key.
-		/// </summary>
-		public void ImportKey(AsymmetricPrivateKey privateKey)
-		{
-			if (privateKey == null)
-				throw new ArgumentNullException(nameof(privateKey));
-			ImportPkcs8PrivateKey(privateKey.GetPrivateKeyInfo(), privateKey.AlgorithmId);
-		}
-
-		/// <summary>
-		/// Imports a public key.
-		/// </summary>
 		public void ImportKey(PublicKeyInfo publicKey)
 		{
 			if (publicKey == null)
@@ -30,30 +21,83 @@ namespace Rebex.Security.Cryptography
 			ImportSubjectPublicKeyInfo(publicKey.GetEncoded(), null);
 		}
 
-		/// <summary>
-		/// Exports the private key.
-		/// </summary>
-		public AsymmetricPrivateKey GetPrivateKey()
+		public void ImportKey(AsymmetricPrivateKey privateKey)
 		{
-			AsymmetricPrivateKey privateKey = new AsymmetricPrivateKey();
-			privateKey.ImportFromPrivateKeyInfo(ExportPkcs8PrivateKey(), null);
-			return privateKey;
+			if (privateKey == null)
+				throw new ArgumentNullException(nameof(privateKey));
+			ImportPkcs8PrivateKey(privateKey.GetPrivateKeyInfo(), privateKey.AlgorithmId);
 		}
 
-		/// <summary>
-		/// Exports the public key.
-		/// </summary>
 		public PublicKeyInfo GetPublicKey()
 		{
 			return new PublicKeyInfo(ExportSubjectPublicKeyInfo());
 		}
 
+<<<<<<< HEAD
 		/// <summary>
 		/// The signature algorithm identifier of signatures made with this key and hash.
 		/// </summary>
 		public AlgorithmIdentifier GetSignatureAlgorithmIdentifier(SignatureHashAlgorithm? signatureHashAlgorithm)
 		{
 			return AlgorithmIdentifier.CreateSignatureAlgorithm(GetPublicKey().KeyAlgorithm, signatureHashAlgorithm);
+=======
+		public AsymmetricPrivateKey GetPrivateKey()
+		{
+			var parsed = new AsymmetricPrivateKey();
+			parsed.ImportFromPrivateKeyInfo(ExportPkcs8PrivateKey(), null);
+			return new AsymmetricPrivateKey(parsed.KeyAlgorithm, parsed.GetPrivateKey(), parsed.GetPublicKey(), _algorithm);
+		}
+
+		/// <summary>
+		/// The signature algorithm of this key with the hash (SHA-256 when none is given; EdDSA
+		/// has none).
+		/// </summary>
+		public AlgorithmIdentifier GetSignatureAlgorithmIdentifier(SignatureHashAlgorithm? signatureHashAlgorithm)
+		{
+			EnsureKey();
+			HashingAlgorithmId hash = HashingAlgorithmId.SHA256;
+			if (signatureHashAlgorithm.HasValue && signatureHashAlgorithm.Value != SignatureHashAlgorithm.Unsupported)
+			{
+				if (!Enum.TryParse(signatureHashAlgorithm.Value.ToString(), out hash))
+					throw new CryptographicException("Unsupported hash algorithm (" + signatureHashAlgorithm.Value + ").");
+			}
+
+			switch (_algorithm)
+			{
+				case AsymmetricKeyAlgorithmId.RSA:
+					switch (hash)
+					{
+						case HashingAlgorithmId.MD5: return new AlgorithmIdentifier("1.2.840.113549.1.1.4", new byte[] { 5, 0 });
+						case HashingAlgorithmId.SHA1: return new AlgorithmIdentifier("1.2.840.113549.1.1.5", new byte[] { 5, 0 });
+						case HashingAlgorithmId.SHA224: return new AlgorithmIdentifier("1.2.840.113549.1.1.14", new byte[] { 5, 0 });
+						case HashingAlgorithmId.SHA256: return new AlgorithmIdentifier("1.2.840.113549.1.1.11", new byte[] { 5, 0 });
+						case HashingAlgorithmId.SHA384: return new AlgorithmIdentifier("1.2.840.113549.1.1.12", new byte[] { 5, 0 });
+						case HashingAlgorithmId.SHA512: return new AlgorithmIdentifier("1.2.840.113549.1.1.13", new byte[] { 5, 0 });
+					}
+					break;
+				case AsymmetricKeyAlgorithmId.ECDsa:
+					switch (hash)
+					{
+						case HashingAlgorithmId.SHA1: return new AlgorithmIdentifier("1.2.840.10045.4.1");
+						case HashingAlgorithmId.SHA224: return new AlgorithmIdentifier("1.2.840.10045.4.3.1");
+						case HashingAlgorithmId.SHA256: return new AlgorithmIdentifier("1.2.840.10045.4.3.2");
+						case HashingAlgorithmId.SHA384: return new AlgorithmIdentifier("1.2.840.10045.4.3.3");
+						case HashingAlgorithmId.SHA512: return new AlgorithmIdentifier("1.2.840.10045.4.3.4");
+					}
+					break;
+				case AsymmetricKeyAlgorithmId.DSA:
+					switch (hash)
+					{
+						case HashingAlgorithmId.SHA1: return new AlgorithmIdentifier("1.2.840.10040.4.3");
+						case HashingAlgorithmId.SHA224: return new AlgorithmIdentifier("2.16.840.1.101.3.4.3.1");
+						case HashingAlgorithmId.SHA256: return new AlgorithmIdentifier("2.16.840.1.101.3.4.3.2");
+					}
+					break;
+				case AsymmetricKeyAlgorithmId.EdDsa:
+					return new AlgorithmIdentifier(Ed25519Oid);
+			}
+			throw new CryptographicException("Unsupported signature algorithm.");
+>>>>>>> ab8d2803b1052d45b23598279752642b6c37895f
 		}
 	}
 }
