@@ -1,8 +1,5 @@
 using System;
-<<<<<<< HEAD
-=======
 using System.Security.Cryptography;
->>>>>>> ab8d2803b1052d45b23598279752642b6c37895f
 using Rebex.Security.Certificates;
 using Rebex.Security.Cryptography.Pkcs;
 
@@ -33,14 +30,6 @@ namespace Rebex.Security.Cryptography
 			return new PublicKeyInfo(ExportSubjectPublicKeyInfo());
 		}
 
-<<<<<<< HEAD
-		/// <summary>
-		/// The signature algorithm identifier of signatures made with this key and hash.
-		/// </summary>
-		public AlgorithmIdentifier GetSignatureAlgorithmIdentifier(SignatureHashAlgorithm? signatureHashAlgorithm)
-		{
-			return AlgorithmIdentifier.CreateSignatureAlgorithm(GetPublicKey().KeyAlgorithm, signatureHashAlgorithm);
-=======
 		public AsymmetricPrivateKey GetPrivateKey()
 		{
 			var parsed = new AsymmetricPrivateKey();
@@ -97,7 +86,6 @@ namespace Rebex.Security.Cryptography
 					return new AlgorithmIdentifier(Ed25519Oid);
 			}
 			throw new CryptographicException("Unsupported signature algorithm.");
->>>>>>> ab8d2803b1052d45b23598279752642b6c37895f
 		}
 	}
 }
