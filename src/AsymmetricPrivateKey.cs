@@ -425,6 +425,25 @@ public partial class AsymmetricPrivateKey
 					output.Write(pem, 0, pem.Length);
 					break;
 				}
+			case PrivateKeyFormat.OpenSsh:
+				{
+					byte[] key = GetOpenSshKey(password);
+					output.Write(key, 0, key.Length);
+					break;
+				}
+			case PrivateKeyFormat.NewOpenSsh:
+				{
+					byte[] pem = Encoding.ASCII.GetBytes(GetOpenSshPem(password));
+					output.Write(pem, 0, pem.Length);
+					break;
+				}
+			case PrivateKeyFormat.Putty:
+			case PrivateKeyFormat.PPK3:
+				{
+					byte[] ppk = Encoding.ASCII.GetBytes(GetPuttyKey(password, format == PrivateKeyFormat.Putty ? 2 : 3));
+					output.Write(ppk, 0, ppk.Length);
+					break;
+				}
 			default:
 				throw new NotSupportedException("Private key format " + format + " is not supported.");
 		}
