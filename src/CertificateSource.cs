@@ -19,7 +19,7 @@ public class CertificateSource : IDisposable
 		if (storeName == null)
 			throw new ArgumentNullException("storeName");
 		_store = new X509Store(storeName, ToStoreLocation(location));
-		_store.Open(mode == ConnectionState2.ReadOnly ? OpenFlags.ReadOnly | OpenFlags.OpenExistingOnly : OpenFlags.ReadWrite);
+		_store.Open(mode == ConnectionState2.ReadOnly ? OpenFlags.ReadOnly : OpenFlags.ReadWrite);
 	}
 
 	/// <summary>
