@@ -5,6 +5,32 @@ namespace Rebex.Security.Cryptography.Pkcs
 	public partial class AlgorithmIdentifier
 	{
 		/// <summary>
+		/// The asymmetric algorithm of a key algorithm identifier.
+		/// </summary>
+		public AsymmetricKeyAlgorithmId ToAsymmetricKeyAlgorithmId()
+		{
+			switch (Oid == null ? null : Oid.Value)
+			{
+				case "1.2.840.113549.1.1.1":
+				case "1.2.840.113549.1.1.10":
+					return AsymmetricKeyAlgorithmId.RSA;
+				case "1.2.840.10040.4.1":
+					return AsymmetricKeyAlgorithmId.DSA;
+				case "1.2.840.10045.2.1":
+					return AsymmetricKeyAlgorithmId.ECDsa;
+				case "1.3.101.110":
+					return AsymmetricKeyAlgorithmId.ECDH;
+				case "1.3.101.112":
+					return AsymmetricKeyAlgorithmId.EdDsa;
+				case "1.2.840.113549.1.3.1":
+				case "1.2.840.10046.2.1":
+					return AsymmetricKeyAlgorithmId.DiffieHellman;
+				default:
+					throw new CryptographicException("Unsupported key algorithm '" + ToString() + "'.");
+			}
+		}
+
+		/// <summary>
 		/// The hash algorithm named by a digest or signature algorithm identifier. Unknown ones
 		/// throw when <paramref name="throwOnUnknown"/> is set, else give the default value.
 		/// </summary>
