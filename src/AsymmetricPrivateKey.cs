@@ -284,9 +284,21 @@ public partial class AsymmetricPrivateKey
 	private void Load(byte[] data, string password)
 	{
 		string text = TryGetText(data);
+		if (text != null && text.StartsWith("PuTTY-User-Key-File-", StringComparison.Ordinal))
+		{
+			LoadPuttyKey(text, password);
+			return;
+		}
+
 		if (text != null && text.Contains("-----BEGIN"))
 		{
 			LoadPem(text, password);
+			return;
+		}
+
+		if (data.Length > 15 && Encoding.ASCII.GetString(data, 0, 15) == "openssh-key-v1\0")
+		{
+			LoadOpenSshKey(data);
 			return;
 		}
 
@@ -358,10 +370,11 @@ public partial class AsymmetricPrivateKey
 				string body = text.Substring(labelEnd + 5, end - labelEnd - 5);
 				if (body.Contains("Proc-Type:"))
 					throw new CryptographicException("Legacy encrypted PEM private keys are not supported.");
-				if (label == "OPENSSH PRIVATE KEY")
-					throw new CryptographicException("OpenSSH private keys are not supported.");
 				byte[] der = Convert.FromBase64String(body.Replace("\r", "").Replace("\n", "").Trim());
-				LoadDer(der, password);
+				if (label == "OPENSSH PRIVATE KEY")
+					LoadOpenSshKey(der);
+				else
+					LoadDer(der, password);
 				return;
 			}
 
