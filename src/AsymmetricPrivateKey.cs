@@ -284,9 +284,21 @@ public partial class AsymmetricPrivateKey
 	private void Load(byte[] data, string password)
 	{
 		string text = TryGetText(data);
+		if (text != null && text.StartsWith("PuTTY-User-Key-File-", StringComparison.Ordinal))
+		{
+			LoadPuttyKey(text, password);
+			return;
+		}
+
 		if (text != null && text.Contains("-----BEGIN"))
 		{
 			LoadPem(text, password);
+			return;
+		}
+
+		if (data.Length > 15 && Encoding.ASCII.GetString(data, 0, 15) == "openssh-key-v1\0")
+		{
+			LoadOpenSshKey(data);
 			return;
 		}
 
@@ -358,10 +370,11 @@ public partial class AsymmetricPrivateKey
 				string body = text.Substring(labelEnd + 5, end - labelEnd - 5);
 				if (body.Contains("Proc-Type:"))
 					throw new CryptographicException("Legacy encrypted PEM private keys are not supported.");
-				if (label == "OPENSSH PRIVATE KEY")
-					throw new CryptographicException("OpenSSH private keys are not supported.");
 				byte[] der = Convert.FromBase64String(body.Replace("\r", "").Replace("\n", "").Trim());
-				LoadDer(der, password);
+				if (label == "OPENSSH PRIVATE KEY")
+					LoadOpenSshKey(der);
+				else
+					LoadDer(der, password);
 				return;
 			}
 
@@ -423,6 +436,25 @@ public partial class AsymmetricPrivateKey
 					string label = encrypt ? "ENCRYPTED PRIVATE KEY" : "PRIVATE KEY";
 					byte[] pem = Encoding.ASCII.GetBytes(new string(PemEncoding.Write(label, der)) + "\n");
 					output.Write(pem, 0, pem.Length);
+					break;
+				}
+			case PrivateKeyFormat.OpenSsh:
+				{
+					byte[] key = GetOpenSshKey(password);
+					output.Write(key, 0, key.Length);
+					break;
+				}
+			case PrivateKeyFormat.NewOpenSsh:
+				{
+					byte[] pem = Encoding.ASCII.GetBytes(GetOpenSshPem(password));
+					output.Write(pem, 0, pem.Length);
+					break;
+				}
+			case PrivateKeyFormat.Putty:
+			case PrivateKeyFormat.PPK3:
+				{
+					byte[] ppk = Encoding.ASCII.GetBytes(GetPuttyKey(password, format == PrivateKeyFormat.Putty ? 2 : 3));
+					output.Write(ppk, 0, ppk.Length);
 					break;
 				}
 			default:
