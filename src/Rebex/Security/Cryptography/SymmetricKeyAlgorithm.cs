@@ -17,7 +17,7 @@ namespace Rebex.Security.Cryptography
 				throw new ArgumentNullException(nameof(algorithm));
 			_algorithm = algorithm;
 			_algorithm.Mode = CipherMode.CBC;
-			_algorithm.Padding = PaddingMode.PKCS7;
+			_algorithm.Padding = System.Security.Cryptography.PaddingMode.PKCS7;
 			if (iv != null)
 				_algorithm.IV = iv;
 		}
