@@ -45,6 +45,8 @@ public class KeyDerivationParameters
 
     public int TlsVersion { get => ProtocolVersion; set => ProtocolVersion = value; }
 
+    public int TlsProtocol { get => ProtocolVersion; set => ProtocolVersion = value; }
+
     /// <summary>
     /// Bytes hashed before and after the shared secret by "HASH" and "HMAC".
     /// </summary>
