@@ -343,7 +343,8 @@ namespace Rebex.Security.Cryptography
 
 		/// <summary>
 		/// Signs a message: EdDSA signs the message itself, the others its hash by
-		/// options.HashAlgorithm.
+		/// options.HashAlgorithm. With no hash algorithm (0), as in TLS 1.0 and 1.1, RSA signs the
+		/// MD5 and SHA-1 hashes side by side and DSA/ECDSA the SHA-1 hash.
 		/// </summary>
 		public byte[] SignMessage(byte[] message, SignatureOptions options)
 		{
@@ -354,7 +355,7 @@ namespace Rebex.Security.Cryptography
 			EnsurePrivateKey();
 			if (_algorithm == AsymmetricKeyAlgorithmId.EdDsa)
 				return Curve25519.Ed25519Sign(_rawPrivateKey, _rawPublicKey, message);
-			return SignHash(HashingAlgorithm.ComputeHash(options.HashAlgorithm, message), options);
+			return SignHash(ComputeMessageHash(message, options), options);
 		}
 
 		public bool VerifyMessage(byte[] message, byte[] signature)
@@ -373,7 +374,19 @@ namespace Rebex.Security.Cryptography
 			EnsureKey();
 			if (_algorithm == AsymmetricKeyAlgorithmId.EdDsa)
 				return Curve25519.Ed25519Verify(_rawPublicKey, message, signature);
-			return VerifyHash(HashingAlgorithm.ComputeHash(options.HashAlgorithm, message), signature, options);
+			return VerifyHash(ComputeMessageHash(message, options), signature, options);
+		}
+
+		private byte[] ComputeMessageHash(byte[] message, SignatureOptions options)
+		{
+			if (options.HashAlgorithm != 0)
+				return HashingAlgorithm.ComputeHash(options.HashAlgorithm, message);
+			if (_algorithm != AsymmetricKeyAlgorithmId.RSA)
+				return SHA1.HashData(message);
+			byte[] hash = new byte[36];
+			MD5.HashData(message).CopyTo(hash, 0);
+			SHA1.HashData(message).CopyTo(hash, 16);
+			return hash;
 		}
 
 		/// <summary>
@@ -644,12 +657,27 @@ namespace Rebex.Security.Cryptography
 			string oid;
 			byte[] parameters;
 			byte[] privateKey;
+			byte[] algorithmIdentifier;
 			{
 				var reader = new AsnReader(pkcs8, AsnEncodingRules.BER);
 				var sequence = reader.ReadSequence();
 				sequence.ReadInteger();
+				algorithmIdentifier = sequence.PeekEncodedValue().ToArray();
 				ReadAlgorithmIdentifier(sequence, out oid, out parameters);
 				privateKey = sequence.ReadOctetString();
+			}
+
+			// The platform reads version 0 PrivateKeyInfo only, so a version 1 key (with its public
+			// key attached) is passed on as version, algorithm and private key alone.
+			{
+				var writer = new AsnWriter(AsnEncodingRules.DER);
+				using (writer.PushSequence())
+				{
+					writer.WriteInteger(0);
+					writer.WriteEncodedValue(algorithmIdentifier);
+					writer.WriteOctetString(privateKey);
+				}
+				pkcs8 = writer.Encode();
 			}
 
 			switch (oid)
