@@ -242,8 +242,8 @@ internal partial class BlockStreamCipher : CipherBase
         int outTail = outOff + wordBytes;
         // The byte ranges are reinterpreted as uint spans, so word XOR uses the machine's native
         // byte order on both sides.
-        Span<uint> inputWords = MemoryMarshal.Cast<byte, uint>(input.AsSpan(inOff, remainingBytes));
-        Span<uint> outputWords = MemoryMarshal.Cast<byte, uint>(output.AsSpan(outOff, remainingBytes));
+        Span<uint> inputWords = MemoryMarshal.Cast<byte, uint>(new Span<byte>(input, inOff, remainingBytes));
+        Span<uint> outputWords = MemoryMarshal.Cast<byte, uint>(new Span<byte>(output, outOff, remainingBytes));
         // One block of keystream words is reused on every pass, so no per-block allocation is
         // made.
         Span<uint> keyStream = stackalloc uint[16];

@@ -84,7 +84,7 @@ internal abstract class CryptoBuffer : ICipherTransform, ISimpleEncryptor, ISimp
 		}
 
 		Complete();
-		result.AsSpan().CopyTo(outputBuffer.AsSpan(outputOffset, inputCount));
+		Buffer.BlockCopy(result, 0, outputBuffer, outputOffset, inputCount);
 		return inputCount;
 	}
 
@@ -97,7 +97,7 @@ internal abstract class CryptoBuffer : ICipherTransform, ISimpleEncryptor, ISimp
 
 	protected void ComputeTag(Span<byte> destination)
 	{
-		_tag.AsSpan().CopyTo(destination);
+		new ReadOnlySpan<byte>(_tag).CopyTo(destination);
 	}
 
 	public int TransformSegments(ByteSegment<byte> input, ByteSegment<byte> output, ByteSegment<byte> iv, ByteSegment<byte> tag, ByteSegment<byte> aad)
