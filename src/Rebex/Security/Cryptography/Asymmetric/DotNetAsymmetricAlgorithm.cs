@@ -8,7 +8,7 @@ namespace Rebex.Security.Cryptography.Asymmetric
 	/// Base of keys held by a platform <see cref="AsymmetricAlgorithm"/>; the key is disposed with
 	/// this instance only when it was handed over with ownsAlgorithm.
 	/// </summary>
-	internal abstract class DotNetAsymmetricAlgorithm : IAsymmetricAlgorithm, ISignatureProvider
+	internal abstract partial class DotNetAsymmetricAlgorithm : IAsymmetricAlgorithm
 	{
 		protected readonly AsymmetricAlgorithm _asymmetric;
 		private readonly bool _ownsAlgorithm;

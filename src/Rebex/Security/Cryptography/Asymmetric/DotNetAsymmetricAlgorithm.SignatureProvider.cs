@@ -1,0 +1,9 @@
+namespace Rebex.Security.Cryptography.Asymmetric
+{
+	/// <summary>
+	/// The signing members of DotNetAsymmetricAlgorithm are those of ISignatureProvider.
+	/// </summary>
+	internal abstract partial class DotNetAsymmetricAlgorithm : ISignatureProvider
+	{
+	}
+}
