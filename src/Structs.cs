@@ -16,6 +16,8 @@ public struct KeyMaterial
     public byte[] blu;
     public byte[] blv;
     public byte[] blw;
+
+    public byte[] Prime => blt;
 }
 
 internal struct KeyExchangeResult
