@@ -162,9 +162,10 @@ internal class ClientWaitForCertificateVerifyState : HandshakeConnectionState
         {
             LogWriter.Write(Logger, LogLevel.Debug, "TLS", "Verifying server identity (CertificateVerify message with {0} signature).", TlsHelpers.GetSignatureSchemeName(message.Algorithm));
         }
-        // The signature is checked against the leaf certificate's key over the transcript hash,
-        // with the server as the signing role; a mismatch yields DecryptError.
-        if (!m_certificateService.VerifyTranscriptHash(publicKey.LeafCertificate, message.Signature, message.Algorithm, exportedContext, EndPointRole.Server))
+        // The signature is checked against the leaf certificate's key over the transcript hash;
+        // the verifier passes its own role, so the server's signing context is used. A mismatch
+        // yields DecryptError.
+        if (!m_certificateService.VerifyTranscriptHash(publicKey.LeafCertificate, message.Signature, message.Algorithm, exportedContext, EndPointRole.Client))
         {
             return (Tls13Result<Unit>)Tls13Error.DecryptError($"ClientWaitForCertificateVerifyState/validateSignature - {err_verificationSignatureBad}");
         }
