@@ -34,6 +34,8 @@ internal class Alert
 	public string GetDescription() => FormattableString.Invariant(
 		$"{TlsHelpers.GetAlertLevelName(Level)} {TlsHelpers.GetAlertDescriptionName(Description)} ({TlsHelpers.GetEndpointRoleName(Origin)})");
 
+	public string xsr() => GetDescription();
+
 	public override bool Equals(object obj) =>
 		obj is Alert other && other.Level == Level && other.Description == Description && other.Origin == Origin;
 

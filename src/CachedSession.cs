@@ -1,11 +1,16 @@
 using System;
 
 /// <summary>
-/// Creates the server's PSK session tickets for a finished handshake.
+/// The server's PSK session tickets: creates them for a finished handshake and finds and removes
+/// them by identity.
 /// </summary>
 internal interface CachedSession : IDisposable
 {
 	SessionTicket CreateSession(ResumableSession tlsOriginalSessionData, TrafficKeyStateBase keySchedule);
 
 	SessionTicket CreateSession(ResumableSession tlsOriginalSessionData, TrafficKeyStateBase keySchedule, KeyPolicy policy);
+
+	Optional<SessionTicket> RemoveSession(ByteSegment<byte> sessionId);
+
+	Optional<SessionTicket> FindSession(ByteSegment<byte> sessionId);
 }

@@ -2,7 +2,7 @@
 /// A state of the TLS 1.3 handshake state machine. Each handshake message is dispatched to the
 /// state through the overload for its type (see HandshakeConnectionState).
 /// </summary>
-internal interface Certificate2
+internal interface Certificate2 : System.IDisposable
 {
 	StateId StateId { get; }
 

@@ -1,3 +1,5 @@
+using System.Linq;
+
 internal class ClientHelloHandler : HandshakeConnectionState
 {
     /// <summary>

@@ -64,7 +64,7 @@ internal abstract class HandshakeConnectionState : Certificate2, IDisposable, IE
 		if (transferMe.HasValue)
 		{
 			var transferred = transferMe.GetValue();
-			previousState = (Certificate2)transferred;
+			previousState = new Optional<Certificate2>(transferred);
 			context = transferred.context;
 		} else
 		{
@@ -119,7 +119,7 @@ internal abstract class HandshakeConnectionState : Certificate2, IDisposable, IE
 				while (enumerator.MoveNext())
 				{
 					var message = enumerator.Current;
-					hash.Update(message.Payload);
+					hash.AppendData(message.Payload);
 				}
 			transcriptHash = value;
 		}

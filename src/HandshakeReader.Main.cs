@@ -27,8 +27,8 @@ internal static partial class HandshakeReader
         {
             // A header kept from an earlier record means the body is still incomplete, so only the
             // rest is read against that header.
-            var decodeResult = lastNext.PendingHeader.HasValue
-                ? deserializer.DeserializeWithHeader(origBuf, lastNext.PendingHeader.GetValue())
+            var decodeResult = lastNext.Header.HasValue
+                ? deserializer.DeserializeWithHeader(origBuf, lastNext.Header.GetValue())
                 : deserializer.Deserialize(origBuf);
             lastNext = decodeResult;
 

@@ -5,7 +5,9 @@ using System;
 /// </summary>
 internal class IAlertSerializer
 {
-	public void bee(Alert alert, PacketWriter writer)
+	public void bee(Alert alert, PacketWriter writer) => Write(alert, writer);
+
+	public void Write(Alert alert, PacketWriter writer)
 	{
 		if (alert == null) throw new ArgumentNullException(nameof(alert));
 		if (writer == null) throw new ArgumentNullException(nameof(writer));

@@ -6,10 +6,6 @@ using System.Collections.Concurrent;
 /// </summary>
 internal interface ISessionCache : CachedSession, ClockSource
 {
-	Optional<SessionTicket> RemoveSession(ByteSegment<byte> sessionId);
-
-	Optional<SessionTicket> FindSession(ByteSegment<byte> sessionId);
-
 	ConcurrentDictionary<Guid, SessionTicket> Sessions { get; }
 
 	void StoreSession(byte[] sessionID, TlsSessionCache session);

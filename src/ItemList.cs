@@ -7,20 +7,20 @@ internal struct ItemList<T> where T : HandshakeMessage3
 	public ItemList(Optional<T> message, ByteSegment<byte> remaining)
 	{
 		Message = message;
-		PendingHeader = Optional<MessageHeader>.None;
+		Header = Optional<MessageHeader>.None;
 		Remaining = remaining;
 	}
 
 	public ItemList(Optional<MessageHeader> pendingHeader, ByteSegment<byte> remaining)
 	{
 		Message = Optional<T>.None;
-		PendingHeader = pendingHeader;
+		Header = pendingHeader;
 		Remaining = remaining;
 	}
 
 	public Optional<T> Message { get; }
 
-	public Optional<MessageHeader> PendingHeader { get; }
+	public Optional<MessageHeader> Header { get; }
 
 	public ByteSegment<byte> Remaining { get; }
 }

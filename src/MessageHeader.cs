@@ -18,6 +18,8 @@ internal class MessageHeader
 
     public HandshakeType2 MessageType { get { return messageType; } private set { this.messageType = value; } }
 
+    public HandshakeType2 axt => MessageType;
+
     public UInt24 BodyLength { get { return bodyLength; } private set { this.bodyLength = value; } }
 
     public ByteSegment<byte> LengthBytes

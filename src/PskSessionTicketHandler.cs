@@ -81,7 +81,7 @@ internal class PskSessionTicketHandler : HandshakeConnectionState
         var session = cache as CachedSession;
         if (session != null)
         {
-            settings.CacheBinding.Session = session;
+            settings.CacheBinding.Session = new Optional<CachedSession>(session);
             return Unit.Value;
         }
 

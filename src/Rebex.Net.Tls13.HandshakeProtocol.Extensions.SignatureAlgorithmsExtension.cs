@@ -32,6 +32,12 @@ internal class SignatureAlgorithmsExtension : HandshakeExtension, IEquatable<Sig
         _supportedSignatureAlgorithms = supportedSignatureAlgorithms;
     }
 
+    public SignatureAlgorithmsExtension(ExtensionType extensionType, ByteSegment<byte> rawValue, HandshakeType2 destinationHandshakeType)
+        : base(extensionType, rawValue, destinationHandshakeType)
+    {
+        FromRawValue();
+    }
+
     public ByteSegment<SignatureScheme3> SupportedSignatureAlgorithms => _supportedSignatureAlgorithms;
 
     private void FromRawValue()

@@ -241,7 +241,7 @@ internal class ServerReceivedClientHelloState : HandshakeConnectionState
 		// failing test, so a ticket is marked used only after the hash and validity checks pass.
 		// The binder at the same index and that index are kept for later binder verification.
 		return offeredPsks.Identities
-			.Select((identity, index) => serverPskSessionTicketService.Find(identity.Identity)
+			.Select((identity, index) => serverPskSessionTicketService.FindSession(identity.Identity)
 				.Filter(ticket => ticket.SessionData.HashingAlgorithmId == hashAlgorithm && ticket.IsValid && ticket.MarkUsed())
 				.Map(ticket => new PskTicketBinding(ticket, pskIdentities.OfferedPsks.Binders[index], index, pskModes)))
 			.FirstOrDefault(binding => binding.IsSome)
@@ -250,7 +250,7 @@ internal class ServerReceivedClientHelloState : HandshakeConnectionState
 				// The matched ticket is removed before the server-name check, so each ticket can
 				// resume at most one handshake, even if this one then falls back to a full
 				// handshake.
-				serverPskSessionTicketService.Remove(binding.SessionTicket.Ticket.Id);
+				serverPskSessionTicketService.RemoveSession(binding.SessionTicket.Ticket.Id);
 
 				// This path is reached only when resumption options exist and do not require a
 				// server name, so a ticket may resume without SNI.

@@ -136,7 +136,7 @@ internal class ServerKeySchedule : HandshakeConnectionState
 
     private HandshakeState2 CreateTicketState(TrafficKeyStateBase traffic)
     {
-        var ticket = new SessionTicketMessage(_serverPskSessionTicketService.IssueTicket(Context, traffic, _keyPolicy).Ticket);
+        var ticket = new SessionTicketMessage(_serverPskSessionTicketService.CreateSession(Context, traffic, _keyPolicy).Ticket);
         return new HandshakeState2(
             OutcomeExtensions.SelectMany<HandshakeMessage3, HandshakeMessage3>(SerializeMessage(ticket), HandleMessage).Value,
             traffic,

@@ -325,7 +325,7 @@ internal class Tls13ServerHandshake : HandshakeConnectionState
     extensions.Add2(supportedVersions);
     // A key share is sent for a full handshake. For a resumption it is sent only when the ticket's
     // schedule needs one and the client offered shares.
-    if (!message.HasPskSessionTicket || (message.PskSessionTickets.GetValue().KeySchedule.RequiresKeyShare() && message.ClientKeyShares.HasValue))
+    if (!message.HasPskSessionTicket || (message.PskSessionTickets.GetValue().KeySchedule.HasPskDheKe() && message.ClientKeyShares.HasValue))
     {
       EphemeralKey key = this.keyPairGenerator.GenerateKey(message.SelectedKeyShareGroup);
       // The generated key is stored on the message so that ComputeHandshakeSecrets can find the
