@@ -74,12 +74,12 @@ internal static class ClientHelloBuilder
         if (tickets.IsSingle)
         {
             SessionTicket ticket = tickets.SingleItem;
-            identities = new PskIdentity(ticket.Ticket.Identity, ticket.ObfuscatedAge);
+            identities = new PskIdentity(ticket.Ticket.Ticket, ticket.ObfuscatedAge);
             binders = new OpaqueValue(HashingAlgorithmIdExtensions.GetHashSizePlaceholder(ticket.SessionData.HashingAlgorithmId));
         }
         else
         {
-            identities = tickets.Items.Select(t => new PskIdentity(t.Ticket.Identity, t.ObfuscatedAge)).ToArray();
+            identities = tickets.Items.Select(t => new PskIdentity(t.Ticket.Ticket, t.ObfuscatedAge)).ToArray();
             binders = tickets.Items.Select(t =>
                 new OpaqueValue(HashingAlgorithmIdExtensions.GetHashSizePlaceholder(t.SessionData.HashingAlgorithmId))).ToArray();
         }

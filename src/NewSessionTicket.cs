@@ -43,4 +43,6 @@ internal class NewSessionTicket
         get { return _ticket; }
         private set { _ticket = value; }
     }
+
+    public ByteSegment<byte> yvi => Ticket;
 }

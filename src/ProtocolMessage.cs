@@ -40,6 +40,11 @@ internal class ProtocolMessage
 	private ContentType _type;
 	public ContentType Type { get => _type; private set => _type = value; }
 
+	/// <summary>
+	/// Whether the payload is a handshake record starting with a ClientHello.
+	/// </summary>
+	public bool IsClientHello => Type == ContentType.Handshake && Data.Length > 0 && Data[0] == (byte)HandshakeType2.ClientHello;
+
 	private Optional<object> _extensions;
 	public Optional<object> Extensions { get => _extensions; private set => _extensions = value; }
 }

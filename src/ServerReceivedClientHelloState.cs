@@ -250,7 +250,7 @@ internal class ServerReceivedClientHelloState : HandshakeConnectionState
 				// The matched ticket is removed before the server-name check, so each ticket can
 				// resume at most one handshake, even if this one then falls back to a full
 				// handshake.
-				serverPskSessionTicketService.RemoveSession(binding.SessionTicket.Ticket.Id);
+				serverPskSessionTicketService.RemoveSession(binding.SessionTicket.Ticket.Ticket);
 
 				// This path is reached only when resumption options exist and do not require a
 				// server name, so a ticket may resume without SNI.

@@ -65,6 +65,8 @@ internal class Tls13Error : IEquatable<Tls13Error>
 
     public Optional<Exception> InnerException { get; private set; }
 
+    public Optional<Exception> Exception => InnerException;
+
     public string Message { get; private set; }
 
     public object Data { get; private set; }

@@ -252,7 +252,7 @@ internal class Tls13ServerHandshake : HandshakeConnectionState
     // A resumption seeds the early secret with the ticket's PSK. A full handshake uses the
     // hash-sized placeholder for the hash in use, for example 32 bytes for SHA-256.
     HkdfSalt salt = message.PskSessionTickets.Match<HkdfSalt>(
-      binding => new HkdfSalt(binding.SessionTicket.Psk.Bytes),
+      binding => new HkdfSalt(binding.SessionTicket.Psk.Value),
       () => new HkdfSalt(HashingAlgorithmIdExtensions.GetHashSizePlaceholder(hashService.HashingAlgorithmId)));
     return (Tls13Result<TrafficKeyStateBase>) this.keyScheduleService.DeriveEarlyDataSecrets(this.EndPointRole, salt, hashService, message.StartPseudoMessage.Settings.RecordCounter);
   }
