@@ -98,7 +98,7 @@ internal class ClientWaitForFinishedState : HandshakeConnectionState
     {
         // The key schedule stays empty if either it or the transcript has no value; GetValue below
         // then depends on both being present.
-        ActiveKeySchedule = ActiveKeySchedule.SelectMany(GetTranscript, ApplyTranscript);
+        ActiveKeySchedule = MaybeExtensions.Bind<TrafficKeyStateBase, HashService, TrafficKeyStateBase>(ActiveKeySchedule, GetTranscript, ApplyTranscript);
         return ActiveKeySchedule.GetValue();
     }
 
