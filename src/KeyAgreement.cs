@@ -61,7 +61,7 @@ internal class KeyAgreement : ISecretDeriver, IDisposable {
         var sharedSecret = AsymmetricKeyAlgorithm.GetSharedSecret(peerPublicKey.ToArray());
         // Left-pads the shared secret with zeros to the prime's byte length, so a secret with
         // leading zero bytes keeps the fixed width, for example 256 bytes for ffdhe2048.
-        sharedSecret = ByteArrayHelper.PadLeft(sharedSecret, keyMaterial.Prime.Length);
+        sharedSecret = ByteArrayHelper.PadLeft(sharedSecret, keyMaterial.blt.Length);
         // The previous secret is the first argument and the padded shared secret is wrapped as the
         // salt, with the output as long as the hash, for example 32 bytes for SHA-256.
         return new Secret((ByteSegment<byte>)Hkdf.Extract(
