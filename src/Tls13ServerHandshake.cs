@@ -252,7 +252,7 @@ internal class Tls13ServerHandshake : HandshakeConnectionState
     // A resumption seeds the early secret with the ticket's PSK. A full handshake uses the
     // hash-sized placeholder for the hash in use, for example 32 bytes for SHA-256.
     HkdfSalt salt = message.PskSessionTickets.Match<HkdfSalt>(
-      binding => new HkdfSalt(binding.SessionTicket.Psk.Bytes),
+      binding => new HkdfSalt(binding.SessionTicket.Psk.Value),
       () => new HkdfSalt(HashingAlgorithmIdExtensions.GetHashSizePlaceholder(hashService.HashingAlgorithmId)));
     return (Tls13Result<TrafficKeyStateBase>) this.keyScheduleService.DeriveEarlyDataSecrets(this.EndPointRole, salt, hashService, message.StartPseudoMessage.Settings.RecordCounter);
   }
@@ -325,7 +325,7 @@ internal class Tls13ServerHandshake : HandshakeConnectionState
     extensions.Add2(supportedVersions);
     // A key share is sent for a full handshake. For a resumption it is sent only when the ticket's
     // schedule needs one and the client offered shares.
-    if (!message.HasPskSessionTicket || (message.PskSessionTickets.GetValue().KeySchedule.RequiresKeyShare() && message.ClientKeyShares.HasValue))
+    if (!message.HasPskSessionTicket || (message.PskSessionTickets.GetValue().KeySchedule.HasPskDheKe() && message.ClientKeyShares.HasValue))
     {
       EphemeralKey key = this.keyPairGenerator.GenerateKey(message.SelectedKeyShareGroup);
       // The generated key is stored on the message so that ComputeHandshakeSecrets can find the
