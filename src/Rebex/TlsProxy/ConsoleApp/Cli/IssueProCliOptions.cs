@@ -1,5 +1,6 @@
 namespace Rebex.TlsProxy.ConsoleApp.Cli;
 
+using System;
 using System.Globalization;
 
 using Rebex.CmdParse;
