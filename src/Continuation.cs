@@ -53,10 +53,14 @@ internal abstract class Continuation<T> : IDisposable
         items.Add(item);
     }
 
+    public T Get() => Rent();
+
     /// <summary>
     /// Hands the finished item back to the pool.
     /// </summary>
     public void Run(T item) => Return(item);
+
+    public void Add(T item) => Return(item);
 
     public void Dispose()
     {
