@@ -6,7 +6,7 @@ using System.Threading.Tasks;
 /// A mutual-exclusion lock for async code: await LockAsync, then dispose the result to release.
 /// It is not reentrant.
 /// </summary>
-internal sealed class AsyncLock
+internal sealed class AsyncLock : IDisposable
 {
     private readonly SemaphoreSlim semaphore = new SemaphoreSlim(1, 1);
 
@@ -15,6 +15,8 @@ internal sealed class AsyncLock
         await semaphore.WaitAsync(cancellationToken).ConfigureAwait(false);
         return new Releaser(semaphore);
     }
+
+    public void Dispose() => semaphore.Dispose();
 
     private sealed class Releaser : IDisposable
     {

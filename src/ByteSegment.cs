@@ -65,6 +65,16 @@ internal readonly struct ByteSegment<T> : IEquatable<ByteSegment<T>>, IEnumerabl
     public bool otz => _count == 0;
 
     /// <summary>
+    /// True when the view stands on no array at all.
+    /// </summary>
+    public bool IsNull => _array == null;
+
+    /// <summary>
+    /// True when the view holds at least one item.
+    /// </summary>
+    public bool IsValid => _array != null && _count > 0;
+
+    /// <summary>
     /// True when the view stands on one backing array.
     /// </summary>
     public bool IsContiguous => true;
@@ -103,6 +113,11 @@ internal readonly struct ByteSegment<T> : IEquatable<ByteSegment<T>>, IEnumerabl
         }
     }
 
+    /// <summary>
+    /// The backing array itself, not a copy; the view's offset is not applied.
+    /// </summary>
+    public T[] GetArray() => _array;
+
     public ArraySegment<T> GetSegment() => _array == null ? default : new ArraySegment<T>(_array, _offset, _count);
 
     /// <summary>
@@ -121,6 +136,11 @@ internal readonly struct ByteSegment<T> : IEquatable<ByteSegment<T>>, IEnumerabl
     }
 
     public ByteSegment<T> ogc(int start) => Slice(start);
+
+    /// <summary>
+    /// A view without the first <paramref name="count"/> items.
+    /// </summary>
+    public ByteSegment<T> Skip(int count) => Slice(count);
 
     public ByteSegment<T> ogd(int start, int length) => Slice(start, length);
 
@@ -153,6 +173,8 @@ internal readonly struct ByteSegment<T> : IEquatable<ByteSegment<T>>, IEnumerabl
     /// </summary>
     public ByteSegment<T> ofz() => new ByteSegment<T>(ToArray());
 
+    public ByteSegment<T> Copy() => new ByteSegment<T>(ToArray());
+
     /// <summary>
     /// Copies the items to the start of <paramref name="destination"/>, which must be large enough.
     /// </summary>
@@ -176,6 +198,8 @@ internal readonly struct ByteSegment<T> : IEquatable<ByteSegment<T>>, IEnumerabl
     public static implicit operator ByteSegment<T>(T[] array) => new ByteSegment<T>(array);
 
     public static implicit operator ByteSegment<T>(ArraySegment<T> segment) => segment.Array == null ? default : new ByteSegment<T>(segment.Array, segment.Offset, segment.Count);
+
+    public static implicit operator ArraySegment<T>(ByteSegment<T> segment) => segment.GetSegment();
 
     public static implicit operator Span<T>(ByteSegment<T> segment) => segment._array == null ? default : new Span<T>(segment._array, segment._offset, segment._count);
 

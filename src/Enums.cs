@@ -254,6 +254,10 @@ internal enum ByteKind : byte
     None = 0,
     Single = 1,
     Multiple = 2,
+    Shared = 3,
+    Borrowed = 4,
+    Exclusive = 5,
+    Owned = 6,
 }
 
 internal enum ValueKind : byte

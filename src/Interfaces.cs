@@ -457,6 +457,10 @@ internal interface IBinaryReader : IDisposable
 
     byte[] hqy();
 
+    ByteSegment<byte> GetBuffer();
+
+    ByteSegment<byte> ReadBinary(int count);
+
     void Skip(int count);
 
     byte ReadByte();

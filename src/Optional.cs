@@ -12,6 +12,8 @@ internal readonly struct Optional<T> : IEquatable<Optional<T>>
 
     public static readonly Optional<T> qfw = default;
 
+    public static readonly Optional<T> Zero = default;
+
     private readonly T _value;
     private readonly bool _hasValue;
 
@@ -29,6 +31,12 @@ internal readonly struct Optional<T> : IEquatable<Optional<T>>
 
     public bool IsNone => !_hasValue;
 
+    public bool IsEmpty => !_hasValue;
+
+    public bool IsSome => _hasValue;
+
+    public bool IsPresent => _hasValue;
+
     public T Value => GetValue();
 
     /// <summary>
@@ -44,6 +52,15 @@ internal readonly struct Optional<T> : IEquatable<Optional<T>>
 
     public T Unwrap() => GetValue();
 
+    /// <summary>
+    /// Gives the value; a missing value throws, naming the reason.
+    /// </summary>
+    public T GetValueOrThrow(MissingValueReason reason)
+    {
+        if (!_hasValue) throw new InvalidOperationException(StringFormatter.Format("The optional value is missing ({0}).", reason));
+        return _value;
+    }
+
     public bool TryGetValue(out T value)
     {
         value = _value;
@@ -58,6 +75,8 @@ internal readonly struct Optional<T> : IEquatable<Optional<T>>
 
     public T ValueOr(T defaultValue) => _hasValue ? _value : defaultValue;
 
+    public T jst(T defaultValue) => _hasValue ? _value : defaultValue;
+
     /// <summary>
     /// Gives this instance when it holds a value, else the alternative.
     /// </summary>
@@ -70,6 +89,12 @@ internal readonly struct Optional<T> : IEquatable<Optional<T>>
         if (_hasValue) some(_value);
         else none();
     }
+
+    public TResult jsu<TResult>(Func<T, TResult> some, Func<TResult> none) => Match(some, none);
+
+    public void jsv(Action<T> some, Action none) => Match(some, none);
+
+    public TResult MapOr<TResult>(Func<T, TResult> mapper, Func<TResult> none) => Match(mapper, none);
 
     public Optional<TResult> Map<TResult>(Func<T, TResult> mapper) => _hasValue ? new Optional<TResult>(mapper(_value)) : Optional<TResult>.None;
 
@@ -84,6 +109,15 @@ internal readonly struct Optional<T> : IEquatable<Optional<T>>
         if (_hasValue != other._hasValue) return false;
         return !_hasValue || EqualityComparer<T>.Default.Equals(_value, other._value);
     }
+
+    public bool jsw(Optional<T> other) => Equals(other);
+
+    public bool Matches(Optional<T> other) => Equals(other);
+
+    /// <summary>
+    /// Compares the values themselves rather than the references holding them.
+    /// </summary>
+    public bool ValueEquals(Optional<T> other) => Equals(other);
 
     public override bool Equals(object obj) => obj is Optional<T> other && Equals(other);
 

@@ -122,6 +122,8 @@ internal class PacketWriter : IBinaryReader
     /// </summary>
     public ByteSegment<byte> hre() => new ByteSegment<byte>(_buffer, _origin, _capacity);
 
+    public ByteSegment<byte> GetBuffer() => hre();
+
     /// <summary>
     /// A view of the bytes before the position; it points into the buffer, no copy is made.
     /// </summary>
@@ -313,6 +315,8 @@ internal class PacketWriter : IBinaryReader
     public byte[] hqo(int count) => ReadBytes(count);
 
     public ByteSegment<byte> ReadSegment(int count) => new ByteSegment<byte>(_buffer, Take(count), count);
+
+    public ByteSegment<byte> ReadBinary(int count) => ReadSegment(count);
 
     public ByteSegment<byte> ReadSegmentInto(ByteSegment<byte> target)
     {

@@ -27,6 +27,11 @@ namespace Rebex.Utils.Functional
             }
         }
 
+        public void Set(T newValue)
+        {
+            lock (sync) value = newValue;
+        }
+
         /// <summary>
         /// Stores <paramref name="newValue"/> when <paramref name="condition"/>, given the current
         /// and the new value, returns true; tells whether it was stored.
