@@ -239,6 +239,7 @@ public partial class CertificateInfo : IAsn1Node, IDisposable
 		{
 			chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
 			chain.ChainPolicy.VerificationFlags = X509VerificationFlags.IgnoreNotTimeValid;
+			chain.ChainPolicy.DisableCertificateDownloads = true;
 			return chain.Build(Cert);
 		}
 	}
