@@ -43,7 +43,7 @@ internal sealed class Tls13KeySchedule : IKeyScheduleService, IDisposable
             throw new ArgumentException(nameof(role));
         }
 
-        if (!psk.HasValue)
+        if (!psk.IsInitialized)
         {
             throw new ArgumentException(nameof(psk));
         }
@@ -55,7 +55,7 @@ internal sealed class Tls13KeySchedule : IKeyScheduleService, IDisposable
 
         OptionalInt hashSizeInBytes = hashService.HashSize;
         PreBaseSecret initialSecret = PreBaseSecret.Empty(hashService.HashingAlgorithmId);
-        ByteSegment<byte> pskBytes = psk.Bytes;
+        ByteSegment<byte> pskBytes = psk.Key;
         // An empty PSK is replaced by a placeholder salt sized to the hash, so Extract always gets
         // a salt of the hash length rather than zero bytes.
         HkdfSalt salt = pskBytes.IsEmpty ? new HkdfSalt(HashingAlgorithmIdExtensions.GetHashSizePlaceholder(hashService.HashingAlgorithmId)) : psk;
