@@ -11,7 +11,7 @@ internal interface TlsConnectionInfo
 	int? TicketAge { get; set; }
 
 	/// <summary>
-	/// The certificate chains of the connection.
+	/// The certificate chains of the connection: the client's first, the server's second.
 	/// </summary>
 	Optional<StorePair> ResumptionKey { get; set; }
 

@@ -92,17 +92,17 @@ internal class VerifyState : HandshakeConnectionState
 	}
 
 	/// <summary>
-	/// Records a copy of the chain this side sent as LocalSecret and as the second half of the
-	/// connection's certificate pair.
+	/// Records a copy of the chain this side sent. The connection's certificate pair holds the
+	/// client's chain first and the server's second, so the client's own chain is the first half
+	/// (and RemoteSecret), as on a post-handshake request (see CertificateState).
 	/// </summary>
 	private void StoreLocalCertificate(Optional<CertificateChain> certificate)
 	{
 		if (certificate.IsNone)
 			return;
 
-		LocalSecret = certificate.GetValue().Clone();
-		Optional<StorePair> certificates = _tlsConnectionInfo.ResumptionKey;
-		Optional<CertificateChain> first = MaybeExtensions.Flatten(MaybeExtensions.Map(certificates, pair => pair.First));
-		_tlsConnectionInfo.ResumptionKey = new StorePair(first, LocalSecret.GetValue().Clone());
+		RemoteSecret = certificate.GetValue().Clone();
+		Optional<CertificateChain> previous = MaybeExtensions.Flatten(MaybeExtensions.Map(_tlsConnectionInfo.ResumptionKey, pair => pair.Second));
+		_tlsConnectionInfo.ResumptionKey = new StorePair(RemoteSecret.GetValue().Clone(), previous);
 	}
 }
