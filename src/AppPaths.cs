@@ -1,3 +1,6 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
 using System.Diagnostics;
 using System.Reflection;
 using Rebex.TlsProxy.Util;

@@ -2,6 +2,8 @@
 
 namespace Rebex.TlsProxy.ConsoleApp.Cli;
 
+using System;
+
 using FluentValidation;
 
 using Rebex.CmdParse;
