@@ -265,6 +265,9 @@ internal enum ValueKind : byte
     Null = 0,
     False = 1,
     True = 2,
+    fpy = 0,
+    fpz = 1,
+    fqa = 2,
 }
 
 public enum ErrorSeverity : int
