@@ -1003,7 +1003,7 @@ internal abstract class TlsDataFlowChannelBase : IChannel2, IChannel, IAsyncRead
 		{
 			Alert alert = CreateCloseNotifyAlert();
 			serializer.Write(alert, writer);
-			return new ProtocolMessage((ByteSegment<byte>)writer.GetWrittenSegment(), ContentType.Alert, (Optional<object>)(object)alert);
+			return new ProtocolMessage((ByteSegment<byte>)writer.GetWrittenSegment(), ContentType.Alert, OptionalFactory.Some<object>(alert));
 		}
 		finally
 		{
