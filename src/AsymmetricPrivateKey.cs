@@ -134,7 +134,14 @@ public partial class AsymmetricPrivateKey
 		{
 			if (password == null)
 				throw new CryptographicException("The private key is encrypted and no password was given.");
-			root = Asn1Element.Parse(DecryptPkcs8(root, password));
+			try
+			{
+				root = Asn1Element.Parse(DecryptPkcs8(root, password));
+			}
+			catch (CryptographicException ex)
+			{
+				throw new CryptographicException("Invalid password or corrupted private key.", ex);
+			}
 		}
 
 		if (root.Count < 3 || root[0].Type != Asn1Type.Integer)
@@ -158,12 +165,12 @@ public partial class AsymmetricPrivateKey
 	{
 		Asn1Element alg = encrypted[0];
 		if (alg.Count < 2 || alg[0].OidValue != OidPbes2)
-			throw new CryptographicException("Unsupported private key encryption algorithm.");
+			throw new NotSupportedException("Unsupported private key encryption algorithm.");
 
 		Asn1Element kdf = alg[1][0];
 		Asn1Element scheme = alg[1][1];
 		if (kdf[0].OidValue != OidPbkdf2)
-			throw new CryptographicException("Unsupported private key derivation function.");
+			throw new NotSupportedException("Unsupported private key derivation function.");
 
 		Asn1Element kdfParams = kdf[1];
 		byte[] salt = kdfParams[0].Content;
@@ -198,7 +205,7 @@ public partial class AsymmetricPrivateKey
 					return des.DecryptCbc(encryptedData, iv, System.Security.Cryptography.PaddingMode.PKCS7);
 				}
 			default:
-				throw new CryptographicException("Unsupported private key encryption cipher.");
+				throw new NotSupportedException("Unsupported private key encryption cipher.");
 		}
 	}
 
@@ -210,7 +217,7 @@ public partial class AsymmetricPrivateKey
 			case OidHmacSha256: return HashAlgorithmName.SHA256;
 			case OidHmacSha384: return HashAlgorithmName.SHA384;
 			case OidHmacSha512: return HashAlgorithmName.SHA512;
-			default: throw new CryptographicException("Unsupported private key derivation function.");
+			default: throw new NotSupportedException("Unsupported private key derivation function.");
 		}
 	}
 
