@@ -7,6 +7,8 @@ using System.Security.Cryptography;
 /// </summary>
 internal abstract class KeyedHashBase : HashAlgorithm
 {
+	protected const string KeySizeError = "Key must be 32 bytes long.";
+
 	protected KeyedHashBase()
 	{
 		HashSizeValue = 128;
