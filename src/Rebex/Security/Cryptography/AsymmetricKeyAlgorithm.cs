@@ -428,6 +428,8 @@ namespace Rebex.Security.Cryptography
 			if (options == null)
 				throw new ArgumentNullException(nameof(options));
 			EnsureKey();
+			if (_algorithm != AsymmetricKeyAlgorithmId.RSA && _algorithm != AsymmetricKeyAlgorithmId.DSA && _algorithm != AsymmetricKeyAlgorithmId.ECDsa)
+				throw new CryptographicException("Signing is not supported by this algorithm.");
 
 			try
 			{
@@ -439,13 +441,11 @@ namespace Rebex.Security.Cryptography
 						return ((RSA)_key).VerifyHash(hash, signature, HashingAlgorithm.GetName(options.HashAlgorithm), GetRsaPadding(options));
 					case AsymmetricKeyAlgorithmId.DSA:
 						return ((DSA)_key).VerifySignature(hash, signature, GetDsaFormat(options));
-					case AsymmetricKeyAlgorithmId.ECDsa:
-						return ((ECDsa)_key).VerifyHash(hash, signature, GetDsaFormat(options));
 					default:
-						throw new CryptographicException("Signing is not supported by this algorithm.");
+						return ((ECDsa)_key).VerifyHash(hash, signature, GetDsaFormat(options));
 				}
 			}
-			catch (CryptographicException) when (_algorithm != AsymmetricKeyAlgorithmId.DiffieHellman && _algorithm != AsymmetricKeyAlgorithmId.ECDH)
+			catch (CryptographicException)
 			{
 				// A malformed signature does not verify.
 				return false;
