@@ -1,125 +1,141 @@
 using System;
 using System.Globalization;
-using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 
 /// <summary>
-/// Argument checks and facts about the platform the code runs on. Partial: platform switches
-/// that only one layer reads can be declared beside that layer.
+/// Argument checks shared by the public entry points, and facts about the platform the process
+/// runs on.
 /// </summary>
-internal static partial class ArgumentValidator
+internal static class ArgumentValidator
 {
-	public static readonly bool IsWindows = OperatingSystem.IsWindows();
+    #region platform
 
-	public static readonly bool IsMacOS = OperatingSystem.IsMacOS();
+    public static bool IsWindows => OperatingSystem.IsWindows();
 
-	public static readonly bool IsBsd = OperatingSystem.IsFreeBSD();
+    public static bool IsUnix => !OperatingSystem.IsWindows();
 
-	/// <summary>
-	/// Any platform other than Windows (Linux, macOS, BSD).
-	/// </summary>
-	public static readonly bool IsUnix = !OperatingSystem.IsWindows();
+    public static bool IsMacOS => OperatingSystem.IsMacOS();
 
-	public static readonly bool IsMono = Type.GetType("Mono.Runtime") != null;
+    public static bool IsBsd => OperatingSystem.IsFreeBSD();
 
-	public static readonly bool IsDotNetFramework = RuntimeInformation.FrameworkDescription.StartsWith(".NET Framework", StringComparison.Ordinal);
+    public static bool IsMono => Type.GetType("Mono.Runtime") != null;
 
-	/// <summary>
-	/// The span binary search is missing on .NET Framework, where the array one is used instead.
-	/// </summary>
-	public static readonly bool UseArrayBinarySearch = IsDotNetFramework;
+    public static bool IsDotNetFramework => RuntimeInformation.FrameworkDescription.StartsWith(".NET Framework", StringComparison.Ordinal);
 
-	/// <summary>
-	/// True where the calling assembly cannot be looked up (no dynamic code, e.g. native AOT).
-	/// </summary>
-	public static readonly bool uvq = !RuntimeFeature.IsDynamicCodeSupported;
+    /// <summary>
+    /// True where the Windows crypto and certificate store APIs are not available.
+    /// </summary>
+    public static bool IsUnsupported => !OperatingSystem.IsWindows();
 
-	public static CultureInfo InvariantCulture => CultureInfo.InvariantCulture;
+    /// <summary>
+    /// The runtime's own elliptic curve implementation can be used.
+    /// </summary>
+    public static bool IsPlatformCryptoAvailable => !IsDotNetFramework;
 
-	/// <summary>
-	/// Milliseconds since the system started.
-	/// </summary>
-	public static long TickCount => Environment.TickCount64;
+    public static bool IsPlatformCryptoDisabled => false;
 
-	public static CultureInfo GetCurrentCulture()
-	{
-		return CultureInfo.CurrentCulture;
-	}
+    /// <summary>
+    /// The platform crypto library does not offer the Brainpool curves.
+    /// </summary>
+    public static bool IsBrainpoolRestricted => OperatingSystem.IsMacOS();
 
-	/// <summary>
-	/// Drops the fraction of a second, as times in certificates and OCSP responses carry none.
-	/// </summary>
-	public static DateTime Round(DateTime value)
-	{
-		return new DateTime(value.Ticks - value.Ticks % TimeSpan.TicksPerSecond, value.Kind);
-	}
+    public static bool IsCngSupported => OperatingSystem.IsWindows();
 
-	public static void CheckNotNull(object value, string name)
-	{
-		if (value == null)
-			throw new ArgumentNullException(name);
-	}
+    public static bool IsCngAllowed => OperatingSystem.IsWindows();
 
-	public static void CheckNotEmpty(string value, string name)
-	{
-		if (value == null)
-			throw new ArgumentNullException(name);
-		if (value.Length == 0)
-			throw new ArgumentException("Value cannot be empty.", name);
-	}
+    /// <summary>
+    /// A chain without a root may be built again with the machine chain engine (Windows only).
+    /// </summary>
+    public static bool IsFallbackEnabled => OperatingSystem.IsWindows();
 
-	public static void CheckNotNullOrEmpty(string value, string name)
-	{
-		CheckNotEmpty(value, name);
-	}
+    public static bool IsKeyCleanupEnabled => true;
 
-	public static void CheckPort(int port, string name)
-	{
-		if (port < 1 || port > 65535)
-			throw new ArgumentOutOfRangeException(name, port, "Port must be between 1 and 65535.");
-	}
+    public static bool RsaRequiresBlobExport => OperatingSystem.IsWindows();
 
-	public static void CheckSegment(ArraySegment<byte> segment, string name)
-	{
-		if (segment.Array == null)
-			throw new ArgumentNullException(name);
-	}
+    public static bool RsaSupportsPkcs8Export => !IsDotNetFramework;
 
-	/// <summary>
-	/// Checks that offset and count lie within the buffer.
-	/// </summary>
-	public static void CheckBuffer(byte[] buffer, string bufferName, int offset, string offsetName, int count, string countName)
-	{
-		if (buffer == null)
-			throw new ArgumentNullException(bufferName);
-		if (offset < 0 || offset > buffer.Length)
-			throw new ArgumentOutOfRangeException(offsetName, offset, "Offset is outside the buffer.");
-		if (count < 0 || count > buffer.Length - offset)
-			throw new ArgumentOutOfRangeException(countName, count, "Count exceeds the buffer.");
-	}
+    public static bool UseArrayBinarySearch => false;
 
-	public static void CheckBufferRange(byte[] buffer, int offset, int count)
-	{
-		CheckBuffer(buffer, "buffer", offset, "offset", count, "count");
-	}
+    /// <summary>
+    /// Task continuations can be forced to run asynchronously.
+    /// </summary>
+    public static bool uvm => true;
 
-	public static void ValidateBuffer(byte[] buffer, int offset, int count)
-	{
-		CheckBuffer(buffer, "buffer", offset, "offset", count, "count");
-	}
+    /// <summary>
+    /// Local paths are case sensitive.
+    /// </summary>
+    public static bool uvn => !OperatingSystem.IsWindows() && !OperatingSystem.IsMacOS();
 
-	public static void ValidateBuffer(byte[] buffer, string bufferName, int offset, string offsetName, int count, string countName)
-	{
-		CheckBuffer(buffer, bufferName, offset, offsetName, count, countName);
-	}
+    /// <summary>
+    /// The calling assembly is not to be captured.
+    /// </summary>
+    public static bool uvq => false;
 
-	public static void ValidateOutputBuffer(byte[] buffer, int offset, int count)
-	{
-		CheckBuffer(buffer, "outputBuffer", offset, "outputOffset", count, "outputCount");
-	}
+    public static CultureInfo InvariantCulture => CultureInfo.InvariantCulture;
 
-	public static void ValidateArrayRange(byte[] array, string arrayName, int offset, string offsetName, int count, string countName)
-	{
-		CheckBuffer(array, arrayName, offset, offsetName, count, countName);
-	}
+    public static CultureInfo GetCurrentCulture() => CultureInfo.CurrentCulture;
+
+    /// <summary>
+    /// Milliseconds since the system started.
+    /// </summary>
+    public static long TickCount => Environment.TickCount64;
+
+    /// <summary>
+    /// Drops the fractions of a second, the precision of certificate times.
+    /// </summary>
+    public static DateTime Round(DateTime value) => new DateTime(value.Ticks - value.Ticks % TimeSpan.TicksPerSecond, value.Kind);
+
+    #endregion
+
+    #region checks
+
+    public static void CheckNotNull(object value, string name)
+    {
+        if (value == null) throw new ArgumentNullException(name);
+    }
+
+    public static void CheckNotEmpty(string value, string name)
+    {
+        if (value == null) throw new ArgumentNullException(name);
+        if (value.Length == 0) throw new ArgumentException("Value cannot be empty.", name);
+    }
+
+    public static void CheckNotNullOrEmpty(string value, string name) => CheckNotEmpty(value, name);
+
+    public static void CheckPort(int port, string name)
+    {
+        if (port < 1 || port > 65535) throw new ArgumentOutOfRangeException(name, port, "Port must be between 1 and 65535.");
+    }
+
+    public static void CheckBuffer(byte[] buffer, string bufferName, int offset, string offsetName, int count, string countName)
+        => ValidateArrayRange(buffer, bufferName, offset, offsetName, count, countName);
+
+    public static void CheckBufferRange(byte[] buffer, int offset, int count)
+        => ValidateArrayRange(buffer, "buffer", offset, "offset", count, "count");
+
+    public static void CheckSegment(ArraySegment<byte> segment, string name)
+    {
+        if (segment.Array == null) throw new ArgumentNullException(name);
+    }
+
+    public static void ValidateBuffer(byte[] buffer, int offset, int count)
+        => ValidateArrayRange(buffer, "buffer", offset, "offset", count, "count");
+
+    public static void ValidateBuffer(byte[] buffer, string bufferName, int offset, string offsetName, int count, string countName)
+        => ValidateArrayRange(buffer, bufferName, offset, offsetName, count, countName);
+
+    public static void ValidateOutputBuffer(byte[] buffer, int offset, int count)
+        => ValidateArrayRange(buffer, "outputBuffer", offset, "outputOffset", count, "outputCount");
+
+    /// <summary>
+    /// The array must not be null, and offset and count must lie within it.
+    /// </summary>
+    public static void ValidateArrayRange<T>(T[] array, string arrayName, int offset, string offsetName, int count, string countName)
+    {
+        if (array == null) throw new ArgumentNullException(arrayName);
+        if (offset < 0 || offset > array.Length) throw new ArgumentOutOfRangeException(offsetName);
+        if (count < 0 || count > array.Length - offset) throw new ArgumentOutOfRangeException(countName);
+    }
+
+    #endregion
 }
