@@ -5,14 +5,9 @@
 internal class CipherParameters
 {
 	public CipherParameters()
-		: this(16, 16)
 	{
-	}
-
-	public CipherParameters(int authTagSize, int blockSize)
-	{
-		ppt = authTagSize;
-		ppu = blockSize;
+		ppt = 16;
+		ppu = 16;
 	}
 
 	public int ppt { get; set; }

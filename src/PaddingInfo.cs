@@ -6,20 +6,6 @@ using Rebex.Security.Cryptography;
 /// </summary>
 internal class PaddingInfo
 {
-	public PaddingInfo(EncryptionPadding paddingScheme)
-	{
-		PaddingScheme = paddingScheme;
-		HashAlgorithm = HashingAlgorithmId.SHA1;
-		MaskGenHashAlgorithm = HashingAlgorithmId.SHA1;
-	}
-
-	public PaddingInfo(EncryptionPadding paddingScheme, HashingAlgorithmId hashAlgorithm)
-	{
-		PaddingScheme = paddingScheme;
-		HashAlgorithm = hashAlgorithm;
-		MaskGenHashAlgorithm = hashAlgorithm;
-	}
-
 	public EncryptionPadding PaddingScheme { get; set; }
 
 	public EncryptionPadding PaddingMode

@@ -12,14 +12,6 @@ internal class SignVerifyParameters
 		PaddingScheme = KeyExchangeStatus.None;
 	}
 
-	public SignVerifyParameters(SignatureHashAlgorithm hashAlgorithm, KeyExchangeStatus paddingScheme)
-	{
-		HashAlgorithm = hashAlgorithm;
-		MaskGenHashAlgorithm = hashAlgorithm;
-		PaddingScheme = paddingScheme;
-		SaltSize = -1;
-	}
-
 	public SignatureHashAlgorithm HashAlgorithm { get; set; }
 
 	public SignatureHashAlgorithm MaskGenHashAlgorithm { get; set; }
@@ -45,7 +37,7 @@ internal class SignVerifyParameters
 	}
 
 	/// <summary>
-	/// PSS salt size in bytes; -1 means the size of the hash.
+	/// PSS salt size in bytes.
 	/// </summary>
 	public int SaltSize { get; set; }
 
