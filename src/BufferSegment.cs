@@ -36,6 +36,11 @@ internal class BufferSegment
 
     private long contentLength;
 
+    public BufferSegment(IStreamReader receiver, int bufferSize)
+    {
+        reader = new FrameReader(receiver, bufferSize);
+    }
+
     static BufferSegment()
     {
         BufferSegment.HostPrefix = (ArraySegment<byte>) TextEncodings.Ascii.GetBytes("Host: ");
@@ -74,7 +79,7 @@ internal class BufferSegment
     /// </summary>
     public bool HasBufferedData
     {
-        get { return reader.Buffer.Count > 0; }
+        get { return reader.Buffer.Length > 0; }
     }
 
     public int Receive(ArraySegment<byte> buffer)

@@ -116,6 +116,7 @@ internal enum ShareOptions : uint
 internal enum ForwardMode : int
 {
     None = 0,
+    Initial = None,
     InboundOpened = 1,
     OutboundOpened = 2,
     Established = 3,
@@ -126,6 +127,11 @@ internal enum FrameKind : int
     Data = 0,
     Control = 1,
     Close = 2,
+    // Frames of an HTTP message (FrameReader, BufferSegment).
+    Line = 3,
+    Invalid = 4,
+    EndOfStream = 5,
+    BufferFull = 6,
 }
 
 /// <summary>
@@ -143,6 +149,17 @@ internal enum ChannelState : int
     HandshakeReceived = 103,
     HandshakeCompleted = 104,
     Error = 400,
+    // States of an HTTP data processor (HttpRequestProcessor); a channel starts Idle. Active is
+    // the state in which FinishProcessingAsync runs, that is Failed.
+    Idle = Initial,
+    ReadingHeadline = 4,
+    ReadingHeaders = 5,
+    ReadingBody = 6,
+    Upgrading = 7,
+    Tunneling = 8,
+    Waiting = 9,
+    Failed = 10,
+    Active = Failed,
 }
 
 internal enum TransferEncodingKind : int
@@ -153,11 +170,21 @@ internal enum TransferEncodingKind : int
     Deflate = 3,
     Gzip = 4,
     Identity = 5,
+    // How an HTTP message body is delimited (BufferSegment); the second name of each pair is the
+    // one HttpRequestProcessor uses.
+    ContentLength = 6,
+    InvalidLength = 7,
+    InvalidContentLength = InvalidLength,
+    Ambiguous = 8,
+    Conflict = Ambiguous,
+    Unsupported = 9,
+    InvalidTransferEncoding = Unsupported,
 }
 
 internal enum ConnectionHeaderKind : int
 {
     None = 0,
+    NotSpecified = None,
     KeepAlive = 1,
     Close = 2,
     Upgrade = 3,
@@ -168,6 +195,14 @@ internal enum ConnectionState : int
     Disconnected = 0,
     Connecting = 1,
     Connected = 2,
+    // States of an HTTP request/response pairing (ResponseChannel), which starts Open; a graceful
+    // close (the channel went on tunneling) leaves it Closing, which the other side reads as
+    // Upgraded.
+    Open = 0,
+    Closing = 1,
+    Upgraded = Closing,
+    Closed = 2,
+    Faulted = 3,
 }
 
 internal enum StreamDirection : int

@@ -115,7 +115,7 @@ internal class FrameReader
 
         // Received bytes count as data only after Commit. A zero or negative result leaves the
         // buffer unchanged.
-        int read = await _receiver.ReceiveAsync(_buffer.GetReadableSegment()).ConfigureAwait(false);
+        int read = await _receiver.ReadAsync(_buffer.GetReadableSegment()).ConfigureAwait(false);
         if (read > 0)
             _buffer.Commit(read);
 
@@ -129,7 +129,7 @@ internal class FrameReader
     /// <returns>A task that resolves with the number of bytes read.</returns>
     public Task<int> ReadAsync(ArraySegment<byte> segment)
     {
-        return _receiver.ReceiveAsync(segment);
+        return _receiver.ReadAsync(segment);
     }
 
     /// <summary>

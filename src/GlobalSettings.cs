@@ -10,23 +10,24 @@ internal class GlobalSettings
 	/// The configured value is in minutes, so 5 becomes 300 seconds; when the value is unset the
 	/// result is 0.
 	/// </summary>
-	public virtual long CertificateReloadSeconds => 60 * RuntimeConfigOrDefault.CertificatesReloadMinutes.GetValueOrDefault(0);
+	public virtual long CertificateReloadInterval => 60 * RuntimeConfigOrDefault.CertificatesReloadMinutes.GetValueOrDefault(0);
 
 	/// <summary>
-	/// The session cache stays enabled unless the configuration sets this switch.
+	/// The session cache stays enabled unless the configuration sets this switch; TunnelFactory
+	/// marks the inbound side with ResponseFlags.Extended when it is set.
 	/// </summary>
-	public bool TlsSessionCacheDisabled => RuntimeConfigOrDefault.DisableTlsSessionCache ?? false;
+	public bool ExtendedResponses => RuntimeConfigOrDefault.DisableTlsSessionCache ?? false;
 
-	public int CollectionTimeout => RuntimeConfigOrDefault.GarbageCollectionTimeout ?? 0;
+	public int GarbageCollectionInterval => RuntimeConfigOrDefault.GarbageCollectionTimeout ?? 0;
 
-	public CertValidationOptions? CertValidation => RuntimeConfigOrDefault.ValidationOptions;
+	public CertValidationOptions? DefaultValidationOptions => RuntimeConfigOrDefault.ValidationOptions;
 	/// <summary>
 	/// Starts from an empty section, so the getters return their defaults before any configuration
 	/// is applied.
 	/// </summary>
 	private GlobalSection RuntimeConfigOrDefault = new GlobalSection();
 
-	public void ApplyConfiguration(TlsProxyConfiguration config)
+	public void ghz(TlsProxyConfiguration config)
 	{
 		// A configuration without a global section resets every global option to its default.
 		RuntimeConfigOrDefault = config.Globals ?? new GlobalSection();

@@ -88,7 +88,7 @@ internal abstract class HttpRequestProcessor : TunnelChannel, ITransport, ILogSi
         // Once RequestParser is cleared, the channel forwards raw socket bytes with no HTTP
         // parsing.
         if (RequestParser == null)
-            return Reader.ReadIntoAsync(Buffer);
+            return Reader.ReadAsync(Buffer);
         else
             return ProcessRequestAsync();
     }
@@ -303,7 +303,7 @@ internal abstract class HttpRequestProcessor : TunnelChannel, ITransport, ILogSi
             return;
         }
 
-        var (kind, headline) = await RequestParser.ReadHeadlineAsync(IsSecure).ConfigureAwait(false);
+        var (kind, headline) = await RequestParser.ReadStartLineAsync(IsSecure).ConfigureAwait(false);
 
         // Checked again after the read, because the request can still be open once the headline
         // has arrived.
@@ -365,7 +365,7 @@ internal abstract class HttpRequestProcessor : TunnelChannel, ITransport, ILogSi
     /// </summary>
     private async Task ReadHeaderFieldsAsync()
     {
-        var (kind, field) = await RequestParser.ReadHeaderFieldAsync().ConfigureAwait(false);
+        var (kind, field) = await RequestParser.ReadHeaderAsync().ConfigureAwait(false);
 
         if (kind == FrameKind.EndOfStream)
         {
@@ -480,7 +480,7 @@ internal abstract class HttpRequestProcessor : TunnelChannel, ITransport, ILogSi
     /// </summary>
     private async Task ReadBodyAsync()
     {
-        switch (RequestParser.TransferEncoding)
+        switch (RequestParser.Body)
         {
             case TransferEncodingKind.None:
                 // With no length and no chunking, a body exists only when the connection is to
@@ -496,7 +496,7 @@ internal abstract class HttpRequestProcessor : TunnelChannel, ITransport, ILogSi
                         LogMessage(LogLevel.Debug, "Connection header not specified. Assuming Connection: Close.");
                     }
 
-                    int untilClose = await RequestParser.ReadContentAsync(Buffer.Slice(ParsedLength)).ConfigureAwait(false);
+                    int untilClose = await RequestParser.ReadBodyAsync(Buffer.Slice(ParsedLength)).ConfigureAwait(false);
                     if (untilClose > 0)
                     {
                         ParsedLength += untilClose;
@@ -516,14 +516,14 @@ internal abstract class HttpRequestProcessor : TunnelChannel, ITransport, ILogSi
                 break;
 
             case TransferEncodingKind.ContentLength:
-                if (RequestParser.RemainingContentLength == 0L)
+                if (RequestParser.ContentLength == 0L)
                 {
                     State2 = ChannelState.Idle;
                     LogMessage(LogLevel.Debug, "The content read successfully.");
                     break;
                 }
 
-                int contentRead = await RequestParser.ReadContentAsync(Buffer.Slice(ParsedLength)).ConfigureAwait(false);
+                int contentRead = await RequestParser.ReadBodyAsync(Buffer.Slice(ParsedLength)).ConfigureAwait(false);
                 if (contentRead > 0)
                 {
                     ParsedLength += contentRead;
@@ -536,7 +536,7 @@ internal abstract class HttpRequestProcessor : TunnelChannel, ITransport, ILogSi
                 break;
 
             case TransferEncodingKind.Chunked:
-                int chunkResult = await RequestParser.ReadContentAsync(Buffer.Slice(ParsedLength)).ConfigureAwait(false);
+                int chunkResult = await RequestParser.ReadBodyAsync(Buffer.Slice(ParsedLength)).ConfigureAwait(false);
                 // Chunked reads return a positive byte count, 0 when the stream ended early, -1
                 // when the last chunk was read, and less than -1 on malformed chunk data.
                 if (chunkResult < -1)
@@ -601,7 +601,7 @@ internal abstract class HttpRequestProcessor : TunnelChannel, ITransport, ILogSi
         // discarded, so nothing buffered is lost.
         if (RequestParser.HasBufferedData)
         {
-            ParsedLength += RequestParser.CopyBufferedData(Buffer.Slice(ParsedLength));
+            ParsedLength += RequestParser.Receive(Buffer.Slice(ParsedLength));
         }
 
         if (ParsedLength != 0)
@@ -615,13 +615,13 @@ internal abstract class HttpRequestProcessor : TunnelChannel, ITransport, ILogSi
         if (State2 == ChannelState.Tunneling)
         {
             LogMessage(LogLevel.Debug, "Processing going to finish.");
-            ParsedLength = await Reader.ReadIntoAsync(Buffer).ConfigureAwait(false);
+            ParsedLength = await Reader.ReadAsync(Buffer).ConfigureAwait(false);
         }
     }
 
     private void AddHostHeader()
     {
-        WriteToBuffer(BufferSegment.HostHeaderName);
+        WriteToBuffer(BufferSegment.HostPrefix);
         WriteToBuffer(GetHostHeaderValue());
         WriteToBuffer(CrLf);
         HasHostHeader = true;
@@ -629,7 +629,7 @@ internal abstract class HttpRequestProcessor : TunnelChannel, ITransport, ILogSi
 
     private void AddRealIpHeader()
     {
-        WriteToBuffer(BufferSegment.RealIpHeaderName);
+        WriteToBuffer(BufferSegment.RealIpPrefix);
         WriteToBuffer(GetClientAddressValue());
         WriteToBuffer(CrLf);
         HasRealIpHeader = true;
@@ -637,7 +637,7 @@ internal abstract class HttpRequestProcessor : TunnelChannel, ITransport, ILogSi
 
     private void AddForwardedForHeader()
     {
-        WriteToBuffer(BufferSegment.ForwardedForHeaderName);
+        WriteToBuffer(BufferSegment.ForwardedForPrefix);
         WriteToBuffer(GetClientAddressValue());
         WriteToBuffer(CrLf);
         HasForwardedForHeader = true;
@@ -649,7 +649,7 @@ internal abstract class HttpRequestProcessor : TunnelChannel, ITransport, ILogSi
         // client-sent x-ssl-cert header is dropped.
         if (Options2.HttpXSslCert.Value != HttpHeaderFormat.None)
         {
-            WriteToBuffer(BufferSegment.SslCertHeaderName);
+            WriteToBuffer(BufferSegment.SslCertPrefix);
             WriteToBuffer(GetSslCertValue());
             WriteToBuffer(CrLf);
         }

@@ -225,7 +225,7 @@ public static class TunnelBindingBuilder
 			{
 				if (ex.ErrorCode == StatusCode.NoPrivateKey)
 					AppConstants.Fail($"The specified certificate has no associated private key, which is required for Server Authentication '{tunnel.CertificatePath}'");
-				if (ex.ErrorCode == StatusCode.KeyNotFound || ex.ErrorCode == StatusCode.KeyInvalid)
+				if (ex.ErrorCode == StatusCode.KeyFileNotFound || ex.ErrorCode == StatusCode.KeyLoadFailed)
 					AppConstants.Fail($"{ex.Message.TrimEnd('.')} '{tunnel.CertificateKeyPath}'");
 				if (ex.ErrorCode == StatusCode.NotFound)
 					AppConstants.Fail($"No suitable certificate found '{tunnel.CertificatePath}'");
@@ -264,7 +264,7 @@ public static class TunnelBindingBuilder
 			// is fatal; other references fall through to the deprecated store lookup below.
 			if (CertificateUri.TryParse(tunnel.Certificate, out var parsedRef, null))
 			{
-				if (parsedRef.Mode == ToggleMode.File || Path.IsPathRooted(parsedRef.Source))
+				if (parsedRef.CertificateProvider == ToggleMode.File || Path.IsPathRooted(parsedRef.Source))
 				{
 					if (ex.ErrorCode == StatusCode.NotFound) AppConstants.Fail("No suitable certificate found " + DescribeCertificate(tunnel, mapper));
 					AppConstants.Fail($"{ex.Message.TrimEnd('.')} {DescribeCertificate(tunnel, mapper)}");
@@ -324,7 +324,7 @@ public static class TunnelBindingBuilder
 		// can be tracked for release.
 		ResourceReleaser.TrackHolder(args.ClientCertificate);
 		Log.Information("Certificate '{location:l}' reloaded. Using new certificate {thumb:l}: {cert:l}.",
-			args.Handle.Address.OriginalString,
+			args.Handle.Address.OriginalValue,
 			args.ServerCertificate.LeafCertificate.Thumbprint,
 			args.ServerCertificate.LeafCertificate.GetSubject());
 	}
