@@ -37,23 +37,8 @@ internal static class KeyCheckUtils
     public static CredentialInfo CreateCredential(ProductInfo info)
     {
         Check(info);
-        return new CredentialInfo(info.Label);
+        return default(CredentialInfo);
     }
-}
-
-/// <summary>
-/// The credential that a verified licence key grants.
-/// </summary>
-internal struct CredentialInfo
-{
-    private readonly string label;
-
-    public CredentialInfo(string label)
-    {
-        this.label = label;
-    }
-
-    public override string ToString() => label ?? string.Empty;
 }
 
 /// <summary>
