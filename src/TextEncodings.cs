@@ -17,9 +17,9 @@ internal static class TextEncodings
     public static readonly Encoding Default = Utf8;
 
     /// <summary>
-    /// ASCII, for protocol tokens such as host names.
+    /// ISO-8859-1, one character per byte, for text read off the wire (header lines, host names).
     /// </summary>
-    public static readonly Encoding dqp = Encoding.ASCII;
+    public static readonly Encoding dqp = Encoding.Latin1;
 
     /// <summary>
     /// UTF-8, for names, comments and passwords.
