@@ -62,6 +62,9 @@ using System.Threading.Tasks;
         {
             get { return completionSource.Task; }
         }
+        public Task<T> oyw => Task;
+        public bool awo(T result) => TrySetResult(result);
+        public bool awr() => TrySetCanceled();
         /// <summary>
         /// A pending task is canceled first so awaiters of the old Task are not left waiting. Later
         /// results go only to the new Task.

@@ -145,21 +145,21 @@ internal interface IArrayAllocator<T>
 /// </summary>
 internal interface ICompletionSource<T>
 {
-    bool TrySetResult(T result, TaskCompletionSource<T> source);
+    bool TryComplete(T result, TaskCompletionSource<T> source);
 
-    void SetResult(T result, TaskCompletionSource<T> source);
+    void Complete(T result, TaskCompletionSource<T> source);
 
-    bool TrySetException(IEnumerable<Exception> exceptions, TaskCompletionSource<T> source);
+    bool TryFailMany(IEnumerable<Exception> exceptions, TaskCompletionSource<T> source);
 
-    bool TrySetException(Exception exception, TaskCompletionSource<T> source);
+    bool TryFail(Exception exception, TaskCompletionSource<T> source);
 
-    void SetException(IEnumerable<Exception> exceptions, TaskCompletionSource<T> source);
+    void FailMany(IEnumerable<Exception> exceptions, TaskCompletionSource<T> source);
 
-    void SetException(Exception exception, TaskCompletionSource<T> source);
+    void Fail(Exception exception, TaskCompletionSource<T> source);
 
-    bool TrySetCanceled(TaskCompletionSource<T> source);
+    bool TryCancel(TaskCompletionSource<T> source);
 
-    void SetCanceled(TaskCompletionSource<T> source);
+    void Cancel(TaskCompletionSource<T> source);
 }
 
 internal interface ISignatureCodec
