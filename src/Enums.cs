@@ -79,7 +79,7 @@ internal enum ShareOptions : uint
 
 internal enum ForwardMode : int
 {
-    None = 0,
+    Initial = 0,
     InboundOpened = 1,
     OutboundOpened = 2,
     Established = 3,
