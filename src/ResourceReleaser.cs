@@ -15,7 +15,7 @@ static class ResourceReleaser {
 	static readonly LinkedList<(DateTime expireDate, CertificateInfo cert)> forgettableCerts = new LinkedList<(DateTime, CertificateInfo)>();
 
 	public static void TrackHolder(CertificateChain chain) {
-		TrackCertificate( chain.Certificate );
+		TrackCertificate( chain.LeafCertificate );
 	}
 
 	public static void TrackCertificate(CertificateInfo cert) {
@@ -28,8 +28,8 @@ static class ResourceReleaser {
 			var (expireDate, forgettableCert) = forgettableCerts.First.Value;
 			forgettableCerts.RemoveFirst();
 			Log.Debug("Forgetting unused certificate {thumb:l}: {cert:l}.",
-				forgettableCert.thumb,
-				forgettableCert.GetCertDesc()
+				forgettableCert.Thumbprint,
+				forgettableCert.GetSubject()
 			);
 			forgettableCert.Dispose();
 		}
