@@ -2,67 +2,91 @@ using System;
 using System.Security.Cryptography;
 using System.Text;
 using Rebex.Security.Certificates;
-using Rebex.Security.Cryptography;
 
 /// <summary>
-/// The TLS pseudo-random function as a byte stream: P_hash of the given hash (TLS 1.2), or with
-/// MD5SHA1 the XOR of P_MD5 and P_SHA1 over the two halves of the secret (TLS 1.0 and 1.1).
-/// Successive GetBytes calls continue the stream; Reset starts it over.
+/// The TLS pseudo-random function: PRF(secret, label, seed). With MD5SHA1 it is the TLS 1.0/1.1 PRF
+/// (P_MD5 over the first half of the secret XOR P_SHA1 over the second half, RFC 2246 5); with any
+/// other hash it is the TLS 1.2 PRF, P_hash over the whole secret (RFC 5246 5).
 /// </summary>
 internal class TlsPrfDeriveBytes : DeriveBytes
 {
-	private readonly HashingAlgorithmId _hashAlgorithm;
-	private byte[] _secret;
-	private readonly byte[] _label;
-	private readonly byte[] _seed;
-	private int _position;
+	private readonly SignatureHashAlgorithm _alg;
+	private readonly byte[] _secret;
+	private readonly byte[] _labelSeed;
+	private int _consumed;
 
 	public TlsPrfDeriveBytes(SignatureHashAlgorithm alg, byte[] secret, string label, byte[] seed)
 	{
-		if (secret == null)
-			throw new ArgumentNullException(nameof(secret));
-		if (label == null)
-			throw new ArgumentNullException(nameof(label));
-		if (seed == null)
-			throw new ArgumentNullException(nameof(seed));
-
-		if (alg == SignatureHashAlgorithm.MD5SHA1)
-			_hashAlgorithm = 0;
-		else if (!Enum.TryParse(alg.ToString(), out _hashAlgorithm) || !HashingAlgorithm.IsSupported(_hashAlgorithm))
-			throw new CryptographicException("Unsupported PRF hash algorithm (" + alg + ").");
-
-		_secret = (byte[])secret.Clone();
-		_label = Encoding.ASCII.GetBytes(label);
-		_seed = (byte[])seed.Clone();
-	}
-
-	public override byte[] GetBytes(int cb)
-	{
-		if (cb < 0)
-			throw new ArgumentOutOfRangeException(nameof(cb));
-		if (_secret == null)
-			throw new ObjectDisposedException(GetType().Name);
-
-		byte[] stream = HashKeyMaterialDeriver.TlsPrf(_secret, _label, _seed, _hashAlgorithm, _position + cb);
-		byte[] result = new byte[cb];
-		Buffer.BlockCopy(stream, _position, result, 0, cb);
-		Array.Clear(stream, 0, stream.Length);
-		_position += cb;
-		return result;
+		_alg = alg;
+		_secret = secret;
+		byte[] labelBytes = Encoding.ASCII.GetBytes(label);
+		_labelSeed = new byte[labelBytes.Length + seed.Length];
+		Buffer.BlockCopy(labelBytes, 0, _labelSeed, 0, labelBytes.Length);
+		Buffer.BlockCopy(seed, 0, _labelSeed, labelBytes.Length, seed.Length);
 	}
 
 	public override void Reset()
 	{
-		_position = 0;
+		_consumed = 0;
 	}
 
-	protected override void Dispose(bool disposing)
+	public override byte[] GetBytes(int count)
 	{
-		if (_secret != null)
+		byte[] all = Compute(_consumed + count);
+		byte[] result = new byte[count];
+		Buffer.BlockCopy(all, _consumed, result, 0, count);
+		_consumed += count;
+		return result;
+	}
+
+	private byte[] Compute(int length)
+	{
+		if (_alg != SignatureHashAlgorithm.MD5SHA1)
+			return PHash(GetHashName(_alg), _secret, 0, _secret.Length, _labelSeed, length);
+
+		// The two halves overlap by one byte when the secret has an odd length.
+		int half = (_secret.Length + 1) / 2;
+		byte[] md5 = PHash(HashAlgorithmName.MD5, _secret, 0, half, _labelSeed, length);
+		byte[] sha1 = PHash(HashAlgorithmName.SHA1, _secret, _secret.Length - half, half, _labelSeed, length);
+		for (int i = 0; i < length; i++)
+			md5[i] ^= sha1[i];
+		return md5;
+	}
+
+	internal static HashAlgorithmName GetHashName(SignatureHashAlgorithm alg)
+	{
+		switch (alg)
 		{
-			Array.Clear(_secret, 0, _secret.Length);
-			_secret = null;
+			case SignatureHashAlgorithm.MD5: return HashAlgorithmName.MD5;
+			case SignatureHashAlgorithm.SHA1: return HashAlgorithmName.SHA1;
+			case SignatureHashAlgorithm.SHA384: return HashAlgorithmName.SHA384;
+			case SignatureHashAlgorithm.SHA512: return HashAlgorithmName.SHA512;
+			default: return HashAlgorithmName.SHA256;
 		}
-		base.Dispose(disposing);
+	}
+
+	private static byte[] PHash(HashAlgorithmName hash, byte[] secret, int offset, int count, byte[] labelSeed, int length)
+	{
+		byte[] key = new byte[count];
+		Buffer.BlockCopy(secret, offset, key, 0, count);
+		using (IncrementalHash hmac = IncrementalHash.CreateHMAC(hash, key))
+		{
+			byte[] output = new byte[length];
+			byte[] a = labelSeed;
+			int done = 0;
+			while (done < length)
+			{
+				// A(i) = HMAC(secret, A(i-1)); block i = HMAC(secret, A(i) + label + seed).
+				hmac.AppendData(a);
+				a = hmac.GetHashAndReset();
+				hmac.AppendData(a);
+				hmac.AppendData(labelSeed);
+				byte[] block = hmac.GetHashAndReset();
+				int n = Math.Min(block.Length, length - done);
+				Buffer.BlockCopy(block, 0, output, done, n);
+				done += n;
+			}
+			return output;
+		}
 	}
 }
