@@ -418,13 +418,13 @@ internal sealed class ClassicTlsEngine
 			var r = new Reader(clientHello, 4, clientHello.Length - 4);
 			r.ReadUInt16();
 			_clientRandom = r.ReadBytes(32);
+			AddTranscript(clientHello);
 		}
 		else
 		{
 			clientHello = BuildClientHello();
 			WriteHandshake(clientHello);
 		}
-		AddTranscript(clientHello);
 
 		byte[] msg = ReadHandshake(ServerHello);
 		ParseServerHello(msg);
