@@ -4,12 +4,10 @@ using Rebex.Net;
 
 /// <summary>
 /// The TLS 1.0-1.2 core of the legacy mode. Before negotiation it passes bytes through
-/// unencrypted (see TlsCoreBase); the handshake that secures it belongs to the classic engine.
+/// unencrypted (see TlsCoreBase); Negotiate runs the TLS 1.0-1.2 engine (ClassicTlsEngine).
 /// </summary>
 internal class ClassicTlsCore : TlsCoreBase
 {
-	private const string HandshakeUnavailableMessage = "The TLS 1.0-1.2 handshake is not available in this build.";
-
 	private AccessGate _prepareGate;
 
 	public ClassicTlsCore(ITransport2 transport) : base(transport)
@@ -26,16 +24,16 @@ internal class ClassicTlsCore : TlsCoreBase
 
 	public override void Negotiate()
 	{
-		throw new TlsException(HandshakeUnavailableMessage);
+		NegotiateClassic();
 	}
 
 	public override Tls13Result<TlsVersion> Handshake()
 	{
-		throw new TlsException(HandshakeUnavailableMessage);
+		return NegotiateClassic();
 	}
 
 	public override Task<Tls13Result<TlsVersion>> HandshakeAsync()
 	{
-		return Task.FromException<Tls13Result<TlsVersion>>(new TlsException(HandshakeUnavailableMessage));
+		return Task.Run(() => Handshake());
 	}
 }

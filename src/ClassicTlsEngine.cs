@@ -226,6 +226,22 @@ internal sealed class ClassicTlsEngine
 
 	public int ExchangeKeySize { get; private set; }
 
+	/// <summary>
+	/// The negotiated cipher, or TlsCipher.None before the handshake.
+	/// </summary>
+	public TlsCipher GetCipher()
+	{
+		if (_suite == null || !IsSecure)
+			return TlsCipher.None;
+
+		TlsBulkCipherAlgorithm algorithm = _suite.Cipher == BulkCipher.ChaCha20Poly1305 ? TlsBulkCipherAlgorithm.Chacha20Poly1305 : _suite.Cipher == BulkCipher.TripleDesCbc ? TlsBulkCipherAlgorithm.TripleDES : TlsBulkCipherAlgorithm.AES;
+		TlsBulkCipherMode mode = _suite.Cipher == BulkCipher.AesGcm ? TlsBulkCipherMode.GCM : _suite.Cipher == BulkCipher.ChaCha20Poly1305 ? TlsBulkCipherMode.None : TlsBulkCipherMode.CBC;
+		TlsMacAlgorithm mac = _suite.Mac == SignatureHashAlgorithm.SHA1 ? TlsMacAlgorithm.SHA1 : _suite.Mac == SignatureHashAlgorithm.SHA256 ? TlsMacAlgorithm.SHA256 : _suite.Mac == SignatureHashAlgorithm.SHA384 ? TlsMacAlgorithm.SHA384 : TlsMacAlgorithm.None;
+		TlsKeyExchangeAlgorithm exchange = _suite.KeyExchange == KeyExchange.Rsa ? TlsKeyExchangeAlgorithm.RSA : _suite.KeyExchange == KeyExchange.DheRsa ? TlsKeyExchangeAlgorithm.DHE : TlsKeyExchangeAlgorithm.ECDHE;
+		return new TlsCipher(algorithm, mac, mode, _suite.IsAead ? 0 : _suite.BlockSize, _suite.KeyLength, _suite.KeyLength, _suite.FixedIvLength,
+			_suite.MacLength, _suite.MacLength, ExchangeKeySize, Version, exchange, (TlsCipherSuiteId)_suite.Id, PrfHash, false);
+	}
+
 	public string RequestedServerName { get; private set; }
 
 	public CertificateChain LocalChain { get; private set; }
@@ -264,11 +280,21 @@ internal sealed class ClassicTlsEngine
 	{
 		try
 		{
+			// Bytes another core received: whole records, or handshake messages already taken out of them.
 			if (PendingReceived != null && PendingReceived.Length > 0)
 			{
-				_rawPending = PendingReceived;
-				_rawPendingOffset = 0;
+				if (IsRecordHeader(PendingReceived, 0))
+				{
+					_rawPending = PendingReceived;
+					_rawPendingOffset = 0;
+				}
+				else
+				{
+					_handshakeBuffer.Write(PendingReceived, 0, PendingReceived.Length);
+				}
 			}
+			if (PendingClientHello != null && IsRecordHeader(PendingClientHello, 0))
+				PendingClientHello = StripRecordHeaders(PendingClientHello);
 
 			if (_isServer)
 				RunServer();
@@ -1696,6 +1722,27 @@ internal sealed class ClassicTlsEngine
 		byte[] random = new byte[32];
 		RandomNumberGenerator.Fill(random);
 		return random;
+	}
+
+	private static bool IsRecordHeader(byte[] data, int offset)
+	{
+		return data.Length >= offset + 5 && data[offset] >= ContentChangeCipherSpec && data[offset] <= ContentApplicationData && data[offset + 1] == 3 && data[offset + 2] <= 4;
+	}
+
+	/// <summary>
+	/// The contents of the plaintext records in data, one after the other.
+	/// </summary>
+	private static byte[] StripRecordHeaders(byte[] data)
+	{
+		var output = new MemoryStream();
+		int p = 0;
+		while (p + 5 <= data.Length)
+		{
+			int length = data[p + 3] << 8 | data[p + 4];
+			output.Write(data, p + 5, Math.Min(length, data.Length - p - 5));
+			p += 5 + length;
+		}
+		return output.ToArray();
 	}
 
 	private static bool IsIpAddress(string name) => System.Net.IPAddress.TryParse(name, out _);

@@ -22,6 +22,7 @@ internal abstract class TlsCoreBase : ITlsCore, ISignatureCodec, IDisposable, IA
 	private int _sendBufferSize;
 	private int _receiveBufferSize;
 	private int _timeout;
+	private ClassicTlsEngine _engine;
 
 	protected TlsCoreBase()
 	{
@@ -117,17 +118,20 @@ internal abstract class TlsCoreBase : ITlsCore, ISignatureCodec, IDisposable, IA
 	/// <summary>
 	/// False until a handshake has completed; the plaintext path never is.
 	/// </summary>
-	public virtual bool IsSecure => false;
+	public virtual bool IsSecure => _engine != null && _engine.IsSecure;
 
 	public virtual TlsSessionCache Session => null;
 
-	public virtual TlsCipher Cipher => TlsCipher.None;
+	public virtual TlsCipher Cipher => _engine != null ? _engine.GetCipher() : TlsCipher.None;
 
-	public virtual string ServerName => _tlsSettings.ServerName;
+	/// <summary>
+	/// The name sent in SNI (client), or the one the client asked for (server, once negotiated).
+	/// </summary>
+	public virtual string ServerName => _engine != null && ConnectionEnd == TlsConnectionEnd.Server ? _engine.RequestedServerName : _tlsSettings.ServerName;
 
-	public virtual CertificateChain BytesSent => null;
+	public virtual CertificateChain BytesSent => _engine?.LocalChain;
 
-	public virtual CertificateChain BytesReceived => null;
+	public virtual CertificateChain BytesReceived => _engine?.PeerChain;
 
 	public virtual TlsConnectionEnd ConnectionEnd => _tlsSettings.ConnectionEnd;
 
@@ -188,6 +192,103 @@ internal abstract class TlsCoreBase : ITlsCore, ISignatureCodec, IDisposable, IA
 		throw new InvalidOperationException(NotSecureMessage);
 	}
 
+	/// <summary>
+	/// Runs the TLS 1.0-1.2 handshake over the transport with this core's settings (a ClientHello
+	/// handed over by another core is replayed); from then on data goes through the engine's records.
+	/// </summary>
+	protected TlsVersion NegotiateClassic()
+	{
+		ConnectionTarget settings = _tlsSettings;
+		bool isServer = settings.ConnectionEnd == TlsConnectionEnd.Server;
+		var engine = new ClassicTlsEngine(_transport, isServer)
+		{
+			AllowedVersions = settings.AllowedVersions,
+			AllowedSuites = settings.AllowedSuites,
+			DhKeySize = settings.DhKeySize,
+			Groups = GetGroups(settings.AllowedCurves),
+			RequireEms = settings.RequireEms,
+			ServerName = settings.ServerName,
+			Log = message => LogWriter?.Write(LogLevel.Info, "TLS", message),
+		};
+
+		ClientHelloState pending = settings.PendingClientHello;
+		if (pending != null)
+		{
+			engine.PendingClientHello = pending.ClientHelloRawData.IsNull ? null : pending.ClientHelloRawData.ToArray();
+			engine.PendingReceived = pending.ReceivedData.IsNull ? null : pending.ReceivedData.ToArray();
+		}
+
+		if (isServer)
+		{
+			engine.Certificates = settings.Certificates ?? (settings.Listener != null ? new[] { settings.Listener } : null);
+			if (Owner is RequestTarget target)
+				engine.ClientHelloReceived = name => target.OnClientHelloReceived(name);
+
+			// A server with a validator asks for a client certificate; a client that sends none
+			// is left to the tunnel's own rules.
+			if (settings.CertificateValidator != null)
+			{
+				engine.RequestClientCertificate = true;
+				var validator = new TlsCertificateValidatorProxy(null, settings.CertificateValidator);
+				engine.ValidatePeer = chain => chain.Count == 0 ? null : ToAlert(validator.Evaluate(Owner, null, chain));
+			}
+		}
+		else
+		{
+			var validator = new TlsCertificateValidatorProxy(null, settings.CertificateValidator);
+			engine.ValidatePeer = chain => ToAlert(validator.Evaluate(Owner, settings.ServerName, chain));
+			if (settings.ClientCertificateHandler != null)
+				engine.ClientCertificate = settings.ClientCertificateHandler.Select;
+		}
+
+		engine.Handshake();
+		_engine = engine;
+
+		switch (engine.Version)
+		{
+			case TlsProtocolVersion.Tls10: return TlsVersion.TLS10;
+			case TlsProtocolVersion.Tls11: return TlsVersion.TLS11;
+			default: return TlsVersion.TLS12;
+		}
+	}
+
+	/// <summary>
+	/// The TLS named-group numbers of the allowed curves.
+	/// </summary>
+	private static int[] GetGroups(AlgorithmIds[] curves)
+	{
+		var groups = new System.Collections.Generic.List<int>();
+		foreach (AlgorithmIds curve in curves ?? ConnectionTarget.DefaultCurves)
+		{
+			switch (curve)
+			{
+				case AlgorithmIds.EcdhNistP256: groups.Add(23); break;
+				case AlgorithmIds.EcdhNistP384: groups.Add(24); break;
+				case AlgorithmIds.EcdhNistP521: groups.Add(25); break;
+				case AlgorithmIds.BrainpoolP256r1: groups.Add(26); break;
+				case AlgorithmIds.BrainpoolP384r1: groups.Add(27); break;
+				case AlgorithmIds.BrainpoolP512r1: groups.Add(28); break;
+			}
+		}
+		return groups.ToArray();
+	}
+
+	private static AlertDescription3? ToAlert(TlsCertificateAcceptance acceptance)
+	{
+		switch (acceptance)
+		{
+			case TlsCertificateAcceptance.Accept: return null;
+			case TlsCertificateAcceptance.Revoked: return AlertDescription3.CertificateRevoked;
+			case TlsCertificateAcceptance.Expired: return AlertDescription3.CertificateExpired;
+			case TlsCertificateAcceptance.UnknownAuthority: return AlertDescription3.UnknownCa;
+			case TlsCertificateAcceptance.Unsupported:
+			case TlsCertificateAcceptance.UnsupportedSignatureAlgorithm: return AlertDescription3.UnsupportedCertificate;
+			case TlsCertificateAcceptance.Bad:
+			case TlsCertificateAcceptance.CommonNameMismatch: return AlertDescription3.BadCertificate;
+			default: return AlertDescription3.CertificateUnknown;
+		}
+	}
+
 	#endregion
 
 	#region synchronous send and receive
@@ -202,7 +303,7 @@ internal abstract class TlsCoreBase : ITlsCore, ISignatureCodec, IDisposable, IA
 
 	public int Send(ArraySegment<byte> buffer) => Send(buffer.Array, buffer.Offset, buffer.Count, SocketFlags.None);
 
-	public virtual int Send(byte[] buffer, int offset, int size, SocketFlags socketFlags) => _transport.Send(buffer, offset, size, socketFlags);
+	public virtual int Send(byte[] buffer, int offset, int size, SocketFlags socketFlags) => _engine != null ? _engine.Send(buffer, offset, size) : _transport.Send(buffer, offset, size, socketFlags);
 
 	public int Receive(byte[] buffer) => Receive(buffer, 0, buffer.Length, SocketFlags.None);
 
@@ -214,7 +315,7 @@ internal abstract class TlsCoreBase : ITlsCore, ISignatureCodec, IDisposable, IA
 
 	public int Receive(ArraySegment<byte> buffer) => Receive(buffer.Array, buffer.Offset, buffer.Count, SocketFlags.None);
 
-	public virtual int Receive(byte[] buffer, int offset, int size, SocketFlags socketFlags) => _transport.Receive(buffer, offset, size, socketFlags);
+	public virtual int Receive(byte[] buffer, int offset, int size, SocketFlags socketFlags) => _engine != null ? _engine.Receive(buffer, offset, size) : _transport.Receive(buffer, offset, size, socketFlags);
 
 	/// <summary>
 	/// Nothing is buffered on the plaintext path, so there is nothing to push out.
@@ -223,7 +324,15 @@ internal abstract class TlsCoreBase : ITlsCore, ISignatureCodec, IDisposable, IA
 	{
 	}
 
-	public virtual void Shutdown(SocketShutdown how) => _transport.Shutdown(how);
+	/// <summary>
+	/// A secured connection sends close_notify before its sending side shuts down.
+	/// </summary>
+	public virtual void Shutdown(SocketShutdown how)
+	{
+		if (_engine != null && how != SocketShutdown.Receive)
+			_engine.Close();
+		_transport.Shutdown(how);
+	}
 
 	#endregion
 
@@ -243,14 +352,32 @@ internal abstract class TlsCoreBase : ITlsCore, ISignatureCodec, IDisposable, IA
 
 	public virtual int EndReceive(IAsyncResult asyncResult) => AsyncResultUtils.End<int>(asyncResult);
 
-	public virtual Task<int> ReadAsync(ArraySegment<byte> buffer) => GetChannel().ReadAsync(buffer);
+	/// <summary>
+	/// Once secured, the async calls run the engine's blocking calls on the thread pool.
+	/// </summary>
+	public virtual Task<int> ReadAsync(ArraySegment<byte> buffer)
+	{
+		if (_engine != null)
+			return Task.Run(() => _engine.Receive(buffer.Array, buffer.Offset, buffer.Count));
+		return GetChannel().ReadAsync(buffer);
+	}
 
-	public virtual Task<int> WriteAsync(ArraySegment<byte> buffer) => GetChannel().WriteAsync(buffer);
+	public virtual Task<int> WriteAsync(ArraySegment<byte> buffer)
+	{
+		if (_engine != null)
+			return Task.Run(() => _engine.Send(buffer.Array, buffer.Offset, buffer.Count));
+		return GetChannel().WriteAsync(buffer);
+	}
 
 	/// <summary>
-	/// Ends the sending side of the channel.
+	/// Ends the sending side of the channel (with close_notify once secured).
 	/// </summary>
-	public virtual Task FlushAsync() => GetChannel().FlushAsync();
+	public virtual Task FlushAsync()
+	{
+		if (_engine != null)
+			return Task.Run(() => Shutdown(SocketShutdown.Send));
+		return GetChannel().FlushAsync();
+	}
 
 	private IChannel GetChannel()
 	{
@@ -284,6 +411,7 @@ internal abstract class TlsCoreBase : ITlsCore, ISignatureCodec, IDisposable, IA
 	/// </summary>
 	public virtual void Close()
 	{
+		_engine?.Close();
 		_channel?.Dispose();
 	}
 
