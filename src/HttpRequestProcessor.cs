@@ -177,7 +177,7 @@ internal abstract class HttpRequestProcessor : TunnelChannel, ITransport, ILogSi
                     break;
 
                 case ChannelState.ReadingBody:
-                    // Body bytes already in the buffer are returned first; ReadContentAsync then
+                    // Body bytes already in the buffer are returned first; ReadBodyAsync then
                     // reads into a fresh buffer on the next call.
                     if (ParsedLength > 0)
                         return;
