@@ -8,6 +8,7 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using Rebex.Net;
 using Rebex.Security.Certificates;
+using Rebex.Security.Cryptography;
 
 /// <summary>
 /// The TLS 1.0-1.2 engine both cores run: the handshake from ClientHello to Finished for the
@@ -132,7 +133,12 @@ internal sealed class ClassicTlsEngine
 		S(0x000A, TlsCipherSuite.RSA_WITH_3DES_EDE_CBC_SHA, KeyExchange.Rsa, BulkCipher.TripleDesCbc, 24, Sha1, Sha256, false),
 	};
 
-	/// <summary>The named curves the engine runs (secp256r1, secp384r1, secp521r1, brainpool).</summary>
+	private const int X25519Group = 29;
+
+	/// <summary>X25519 (through the code's Curve25519) or a curve of the platform.</summary>
+	private static bool IsSupportedGroup(int group) => group == X25519Group || GetCurve(group) != null;
+
+	/// <summary>The named curves the platform runs (secp256r1, secp384r1, secp521r1, brainpool).</summary>
 	private static ECCurve? GetCurve(int group)
 	{
 		switch (group)
@@ -159,7 +165,7 @@ internal sealed class ClassicTlsEngine
 		_transport = transport;
 		_isServer = isServer;
 		AllowedVersions = TlsVersion.TLS12;
-		Groups = new[] { 23, 24, 25 };
+		Groups = new[] { X25519Group, 23, 24, 25 };
 	}
 
 	public TlsVersion AllowedVersions { get; set; }
@@ -488,7 +494,7 @@ internal sealed class ClassicTlsEngine
 				if (r.ReadByte() != 3)
 					throw Fail(AlertDescription3.IllegalParameter, "Only named curves are supported.");
 				curve = r.ReadUInt16();
-				if (GetCurve(curve) == null || Array.IndexOf(Groups, curve) < 0)
+				if (!IsSupportedGroup(curve) || Array.IndexOf(Groups, curve) < 0)
 					throw Fail(AlertDescription3.IllegalParameter, "The server chose a curve that was not offered.");
 				ecPoint = r.ReadVector8();
 			}
@@ -569,6 +575,14 @@ internal sealed class ClassicTlsEngine
 			// The leading zero bytes of Z are stripped (RFC 5246 8.1.2).
 			preMaster = FromBig(BigInteger.ModPow(ys, x, p), 0);
 		}
+		else if (curve == X25519Group)
+		{
+			byte[] privateKey = new byte[32];
+			RandomNumberGenerator.Fill(privateKey);
+			ckx.WriteVector8(Curve25519.X25519PublicKey(privateKey));
+			preMaster = X25519Agree(privateKey, ecPoint);
+			ExchangeKeySize = 255;
+		}
 		else
 		{
 			ECCurve ecCurve = GetCurve(curve).Value;
@@ -640,7 +654,7 @@ internal sealed class ClassicTlsEngine
 		var groups = new Writer();
 		foreach (int g in Groups)
 		{
-			if (GetCurve(g) != null)
+			if (IsSupportedGroup(g))
 				groups.WriteUInt16(g);
 		}
 		WriteExtension(ext, ExtSupportedGroups, Prefix16(groups.ToArray()));
@@ -728,7 +742,7 @@ internal sealed class ClassicTlsEngine
 		int curve = 0;
 		foreach (int g in Groups)
 		{
-			if (GetCurve(g) != null && (hello.Groups == null ? g == 23 : Array.IndexOf(hello.Groups, g) >= 0))
+			if (IsSupportedGroup(g) && (hello.Groups == null ? g == 23 : Array.IndexOf(hello.Groups, g) >= 0))
 			{
 				curve = g;
 				break;
@@ -786,6 +800,7 @@ internal sealed class ClassicTlsEngine
 		BigInteger dhX = BigInteger.Zero, dhP = BigInteger.Zero;
 		ECDiffieHellman ecdh = null;
 		ECCurve ecCurve = default(ECCurve);
+		byte[] x25519Key = null;
 		try
 		{
 			if (_suite.KeyExchange != KeyExchange.Rsa)
@@ -803,6 +818,15 @@ internal sealed class ClassicTlsEngine
 					p.WriteVector16(material.blu);
 					p.WriteVector16(FromBig(ys, prime.Length));
 					ExchangeKeySize = prime.Length * 8;
+				}
+				else if (curve == X25519Group)
+				{
+					x25519Key = new byte[32];
+					RandomNumberGenerator.Fill(x25519Key);
+					p.WriteByte(3);
+					p.WriteUInt16(curve);
+					p.WriteVector8(Curve25519.X25519PublicKey(x25519Key));
+					ExchangeKeySize = 255;
 				}
 				else
 				{
@@ -877,6 +901,10 @@ internal sealed class ClassicTlsEngine
 				if (yc <= BigInteger.One || yc >= dhP - BigInteger.One)
 					throw Fail(AlertDescription3.IllegalParameter, "The client's Diffie-Hellman value is not valid.");
 				preMaster = FromBig(BigInteger.ModPow(yc, dhX, dhP), 0);
+			}
+			else if (x25519Key != null)
+			{
+				preMaster = X25519Agree(x25519Key, r.ReadVector8());
 			}
 			else
 			{
@@ -1792,6 +1820,22 @@ internal sealed class ClassicTlsEngine
 	private static byte[] EncodePoint(ECPoint q)
 	{
 		return Concat(new byte[] { 4 }, q.X, q.Y);
+	}
+
+	/// <summary>
+	/// The X25519 shared secret; an all-zero result is refused (RFC 8422 5.11).
+	/// </summary>
+	private static byte[] X25519Agree(byte[] privateKey, byte[] peerKey)
+	{
+		if (peerKey == null || peerKey.Length != 32)
+			throw new TlsException(AlertDescription3.IllegalParameter, "The X25519 public key is not valid.");
+		byte[] shared = Curve25519.X25519(privateKey, peerKey);
+		int bits = 0;
+		foreach (byte b in shared)
+			bits |= b;
+		if (bits == 0)
+			throw new TlsException(AlertDescription3.IllegalParameter, "The X25519 public key is not valid.");
+		return shared;
 	}
 
 	private static ECDiffieHellman ImportPoint(ECCurve curve, byte[] point)

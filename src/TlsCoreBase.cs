@@ -262,6 +262,7 @@ internal abstract class TlsCoreBase : ITlsCore, ISignatureCodec, IDisposable, IA
 		{
 			switch (curve)
 			{
+				case AlgorithmIds.Curve25519: groups.Add(29); break;
 				case AlgorithmIds.EcdhNistP256: groups.Add(23); break;
 				case AlgorithmIds.EcdhNistP384: groups.Add(24); break;
 				case AlgorithmIds.EcdhNistP521: groups.Add(25); break;
