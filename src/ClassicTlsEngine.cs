@@ -1094,7 +1094,7 @@ internal sealed class ClassicTlsEngine
 			throw Fail(AlertDescription3.BadCertificate, "The server sent no certificate.");
 		AlertDescription3? alert = ValidatePeer(PeerChain);
 		if (alert.HasValue)
-			throw Fail(alert.Value, _isServer ? "The client certificate was refused." : "The server certificate was refused.");
+			throw Fail(alert.Value, string.Format(_isServer ? "The client certificate was refused ({0})." : "The server certificate was refused ({0}).", AlertMessage.GetDescriptionName(alert.Value)));
 	}
 
 	private static bool IsEcdsaKey(X509Certificate2 cert) => cert.GetKeyAlgorithm() == "1.2.840.10045.2.1";
