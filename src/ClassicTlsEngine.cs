@@ -484,7 +484,7 @@ internal sealed class ClassicTlsEngine
 				dhP = r.ReadVector16();
 				dhG = r.ReadVector16();
 				dhYs = r.ReadVector16();
-				int minBits = DhKeySize > 0 ? Math.Min(DhKeySize, 2048) : 1024;
+				int minBits = DhKeySize > 0 ? DhKeySize : 1024;
 				if (StripZeros(dhP).Length * 8 < minBits)
 					throw Fail(AlertDescription3.InsufficientSecurity, "The server's Diffie-Hellman group is too small.");
 				ExchangeKeySize = StripZeros(dhP).Length * 8;
