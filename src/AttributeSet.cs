@@ -26,7 +26,7 @@ internal class AttributeSet : Asn1CollectionBase, IAsn1Node {
     /// <summary>
     /// Returns the raw encoded bytes of the entry, not a decoded value.
     /// </summary>
-    public byte[] this[int index] => _entries[index].RawData;
+    public byte[] this[int index] => _entries[index].Data;
 
     public void CopyValuesTo(byte[][] array, int index) {
         if (array == null) throw new ArgumentNullException(nameof(array));
@@ -36,7 +36,7 @@ internal class AttributeSet : Asn1CollectionBase, IAsn1Node {
         if (index + _entries.Count > array.Length) throw new ArgumentException("Not enough space in the array.", nameof(index));
 
         for (int i = 0; i < _entries.Count; i++) {
-            array[index] = _entries[i].RawData;
+            array[index] = _entries[i].Data;
             index++;
         }
     }

@@ -21,7 +21,7 @@ internal struct BaseSecret
         (HkdfKey secret, OptionalInt hashSizeInBytes)
     {
         // The key is validated and the hash size must be present before anything is stored.
-        secret.Validate();
+        secret.EnsureValid();
 
         hashSizeInBytes.ThrowIfNoValue();
 
@@ -29,7 +29,7 @@ internal struct BaseSecret
         hashSize = hashSizeInBytes;
 
         // The secret must be exactly one hash output long, or construction throws.
-        if (secret.Bytes.Count != (int)hashSizeInBytes)
+        if (secret.Key.Count != (int)hashSizeInBytes)
         {
             throw new
                 ArgumentException(
@@ -59,7 +59,7 @@ internal struct BaseSecret
     /// </summary>
     public ByteSegment<byte>
         Secret =>
-        key.Bytes;
+        key.Key;
 
     /// <summary>
     /// The size in bytes of the output of the hash using with key.

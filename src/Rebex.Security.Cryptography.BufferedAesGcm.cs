@@ -113,6 +113,28 @@ internal partial class AesGcmCipherFactory : ICipherFactory
 			return TransformFinalBlock(src.ots, src.ott, src.otu, result.ots, result.ott);
 		}
 
+		public int TransformFinalBlock(byte[] inputBuffer, int inputOffset, int inputCount, byte[] outputBuffer, int outputOffset)
+		{
+			ThrowIfDisposed();
+			ReadOnlySpan<byte> input = new ReadOnlySpan<byte>(inputBuffer, inputOffset, inputCount);
+			Span<byte> output = new Span<byte>(outputBuffer, outputOffset, inputCount);
+			// The engine takes the same buffer for input and output, but not two ranges that only
+			// partly overlap, so such input is copied first.
+			if (inputBuffer == outputBuffer && inputOffset != outputOffset && input.Overlaps(output))
+			{
+				input = input.ToArray();
+			}
+			if (m_encrypt)
+			{
+				m_engine.Encrypt(m_iv, input, output, m_tag, m_aad);
+			}
+			else
+			{
+				m_engine.Decrypt(m_iv, input, m_tag, output, m_aad);
+			}
+			return inputCount;
+		}
+
 		private void ThrowIfDisposed()
 		{
 			if (m_disposed)

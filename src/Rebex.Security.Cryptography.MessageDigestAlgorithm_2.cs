@@ -14,16 +14,16 @@ internal class Sha1Transform : MessageDigestAlgorithm
 	/// </summary>
 	protected override void Update(byte[] buffer, int offset)
 	{
-		uint a = this._a;
-		uint b = this._b;
-		uint c = this._c;
-		uint d = this._d;
-		for (int i = 0; i < this._x.Length; i++)
+		uint a = this._stateA;
+		uint b = this._stateB;
+		uint c = this._stateC;
+		uint d = this._stateD;
+		for (int i = 0; i < this._blockWords.Length; i++)
 		{
-			this._x[i] = MessageDigestAlgorithm.ConvertToUInt32(buffer, offset);
+			this._blockWords[i] = MessageDigestAlgorithm.ConvertToUInt32(buffer, offset);
 			offset += 4;
 		}
-		uint[] x = this._x;
+		uint[] x = this._blockWords;
 
 		// Round one takes the words in order 0..15 with shifts 3, 7, 11, 19; the registers rotate
 		// roles a, d, c, b on every step.
@@ -84,10 +84,10 @@ internal class Sha1Transform : MessageDigestAlgorithm
 
 		// Adding the round output to the chaining state, with uint wraparound, is what links this
 		// block to the next one.
-		this._a += a;
-		this._b += b;
-		this._c += c;
-		this._d += d;
+		this._stateA += a;
+		this._stateB += b;
+		this._stateC += c;
+		this._stateD += d;
 	}
 
 	private static uint F(uint a, uint b, uint c, uint d, uint x, int shift)

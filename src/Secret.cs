@@ -57,9 +57,9 @@ internal struct Secret : IEquatable<Secret>
     /// <summary>
     /// These conversions go through the constructor, so empty key material throws here.
     /// </summary>
-    public static implicit operator Secret(HkdfKey pseudoRandomKey) => new Secret(pseudoRandomKey.Value);
+    public static implicit operator Secret(HkdfKey pseudoRandomKey) => new Secret(pseudoRandomKey.Key);
 
-    public static implicit operator Secret(OutputKeyingMaterial outputKeyingMaterial) => new Secret(outputKeyingMaterial.Value);
+    public static implicit operator Secret(OutputKeyingMaterial outputKeyingMaterial) => new Secret(outputKeyingMaterial.KeyMaterial);
 
 
 }

@@ -240,7 +240,7 @@ public sealed class SignatureScheme2 : IEquatable<SignatureScheme2>
     public SignatureScheme2(string name)
         : this(
             name, 
-            SignatureAlgorithmUtils.FromStringToTls12SignatureAlgorithm(name),
+            SignatureAlgorithmParser.FromStringToTls12SignatureAlgorithm(name),
             TlsHelpers.ParseSignatureScheme(name)
         )
     { }

@@ -77,6 +77,29 @@ namespace Rebex.IO
 		}
 
 		/// <summary>
+		/// Compares with another checksum: first by algorithm, then byte by byte, then by length.
+		/// Anything that is not a checksum sorts after it.
+		/// </summary>
+		/// <param name="obj">The object to be compared.</param>
+		public int CompareTo(object obj)
+		{
+			if (!(obj is Checksum))
+				return 1;
+			Checksum other = (Checksum)obj;
+			int result = ((int)_algorithm).CompareTo((int)other._algorithm);
+			if (result != 0)
+				return result;
+			byte[] a = _checksum ?? new byte[0];
+			byte[] b = other._checksum ?? new byte[0];
+			for (int i = 0; i < a.Length && i < b.Length; i++)
+			{
+				if (a[i] != b[i])
+					return a[i].CompareTo(b[i]);
+			}
+			return a.Length.CompareTo(b.Length);
+		}
+
+		/// <summary>
 		/// Return the hashcode for the checksum, computed by rotating and XOR-ing the checksum bytes.
 		/// </summary>
 		public override int GetHashCode()
@@ -148,8 +171,8 @@ namespace Rebex.IO
 			long? offset, ulong length, uint blockSize)
 		{
 			return Compute(new ReadableSeekable(
-				(origin, idx) => file.ksb((FileSeekOrigin)origin, idx),
-				file.krz
+				(origin, idx) => file.Seek((FileSeekOrigin)origin, idx),
+				file.Read
 				), hashingAlgorithmId, offset, length, blockSize);
 		}
 
