@@ -2,6 +2,7 @@ using System;
 using System.Buffers;
 using System.Diagnostics;
 using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
 using System.Threading;
 
 internal partial class AesGcmTransform<TCipherMode> : CngTransformBase, IEncryptor, ICipherTransform, IDisposable, IDecryptor, ISimpleEncryptor, ISimpleDecryptor
@@ -210,6 +211,87 @@ internal partial class AesGcmTransform<TCipherMode> : CngTransformBase, IEncrypt
         if (outputArray != outputBuffer)
             Array.Copy(outputArray, 0, outputBuffer, outputOffset, inputCount);
         return result;
+    }
+
+    /// <summary>
+    /// Runs one whole message through BCrypt's GCM mode: nonce, associated data and tag travel in a
+    /// BCRYPT_AUTHENTICATED_CIPHER_MODE_INFO. Encrypting writes the tag into AuthTag; decrypting
+    /// checks it and fails on a mismatch.
+    /// </summary>
+    private int ProcessSegments(ByteSegment<byte> input, ByteSegment<byte> output, bool isFinal)
+    {
+        // CNG chains partial GCM calls only with a MAC context; this transform takes each message
+        // in one final call.
+        if (!isFinal)
+            throw new NotSupportedException("AES-GCM transform takes a whole message in one final call.");
+
+        bool encrypting = typeof(TCipherMode) == typeof(BCryptNative.BCRYPT_AUTHENTICATED_CIPHER_MODE_INFO_EncryptALGO);
+        if (encrypting && !IsValidAuthTagSize(authTag))
+            authTag = (ByteSegment<byte>)new byte[preferredAuthTagSize];
+
+        byte[] nonce = Iv ?? new byte[0];
+        byte[] aad = associatedData.Count > 0 ? associatedData.ToArray() : new byte[0];
+        byte[] tag = authTag.Count > 0 ? authTag.ToArray() : new byte[0];
+
+        MarkInUse();
+        PinnedBuffer pinnedNonce = new PinnedBuffer(nonce, 0, nonce.Length);
+        PinnedBuffer pinnedAad = new PinnedBuffer(aad, 0, aad.Length);
+        PinnedBuffer pinnedTag = new PinnedBuffer(tag, 0, tag.Length);
+        PinnedBuffer pinnedInput = new PinnedBuffer(input.Array ?? new byte[0], input.Offset, input.Count);
+        PinnedBuffer pinnedOutput = new PinnedBuffer(output.Array ?? new byte[0], output.Offset, output.Count);
+        try
+        {
+            AuthenticatedCipherModeInfo info = new AuthenticatedCipherModeInfo();
+            info.cbSize = Marshal.SizeOf<AuthenticatedCipherModeInfo>();
+            info.dwInfoVersion = 1;
+            info.pbNonce = pinnedNonce.GetPointer();
+            info.cbNonce = nonce.Length;
+            info.pbAuthData = aad.Length > 0 ? pinnedAad.GetPointer() : IntPtr.Zero;
+            info.cbAuthData = aad.Length;
+            info.pbTag = pinnedTag.GetPointer();
+            info.cbTag = tag.Length;
+
+            using (BCryptNative.SafeNativeHandle paddingInfo = new BCryptNative.SafeNativeHandle(Marshal.AllocHGlobal(info.cbSize)))
+            {
+                Marshal.StructureToPtr(info, paddingInfo.DangerousGetHandle(), false);
+                TCipherMode mode = default(TCipherMode);
+                int written;
+                BCryptNative.CheckStatus(mode.Transform(KeyHandle, pinnedInput.GetPointer(), input.Count, paddingInfo,
+                    null, 0, pinnedOutput.GetPointer(), pinnedOutput.Length, out written, 0u));
+                if (encrypting)
+                    ((ByteSegment<byte>)tag).CopyTo(authTag);
+                return written;
+            }
+        }
+        finally
+        {
+            pinnedNonce.Release();
+            pinnedAad.Release();
+            pinnedTag.Release();
+            pinnedInput.Release();
+            pinnedOutput.Release();
+        }
+    }
+
+    /// <summary>
+    /// BCRYPT_AUTHENTICATED_CIPHER_MODE_INFO.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential)]
+    private struct AuthenticatedCipherModeInfo
+    {
+        public int cbSize;
+        public int dwInfoVersion;
+        public IntPtr pbNonce;
+        public int cbNonce;
+        public IntPtr pbAuthData;
+        public int cbAuthData;
+        public IntPtr pbTag;
+        public int cbTag;
+        public IntPtr pbMacContext;
+        public int cbMacContext;
+        public int cbAAD;
+        public long cbData;
+        public int dwFlags;
     }
 
     private void EnsureAuthTag()

@@ -311,6 +311,7 @@ internal enum AlgorithmSupportResult : int
     Unknown = 0,
     Supported = 1,
     NotSupported = 2,
+    NotRawSharedSecretTruncateSupported = 3,
     wpo = 0,
     wpn = 1,
     wpm = 2,

@@ -345,7 +345,7 @@ namespace Rebex.Security.Cryptography.Cng
 
         protected virtual byte[] DoGetPublicKey()
         {
-            uint cb;
+            int cb;
 
             // Key is mandatory
             TryGenerateKey();
@@ -599,7 +599,7 @@ namespace Rebex.Security.Cryptography.Cng
         private byte[] exportRawPrivateKey()
         {
             EnsurePrivateKeyPresent();
-            uint cb;
+            int cb;
             ThrowIfError(BCryptExportKey(_key, _unusedSafeKeyHandle, getExportPrivateBlobId(), null, 0, out cb, 0));
 
             byte[] blob = new byte[cb];
