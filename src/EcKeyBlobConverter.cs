@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using Rebex.Security.Cryptography.Cng;
 using System.Security.Cryptography;
+using Rebex.Security.Cryptography.Asn1;
 
 internal static class EcKeyBlobConverter
 {

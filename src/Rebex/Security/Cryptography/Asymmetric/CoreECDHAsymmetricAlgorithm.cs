@@ -1,4 +1,4 @@
-using Rebex.Security.Cryptography.AsymmetricKeyAlgorithm;
+using static Rebex.Security.Cryptography.AsymmetricKeyAlgorithm;
 using Rebex.Security.Cryptography.Interfaces;
 using System;
 using System.Reflection;
