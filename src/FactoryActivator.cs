@@ -14,6 +14,35 @@ internal class FactoryActivator : IPublicKeyCodec
     }
 
     /// <summary>
+    /// Reads the legacy public-key blob written by ExportPublicKeyBlob: the 8-byte header, the
+    /// RSA1 magic, bit length and 4-byte exponent, then the modulus, all little-endian.
+    /// </summary>
+    public PublicKeyInfo ImportPublicKey(byte[] data)
+    {
+        if (data == null)
+            throw new ArgumentNullException(nameof(data));
+        if (data.Length < 20 || data[0] != 6 || BitConverter.ToUInt32(data, 8) != 826364754)
+            throw new CryptographicException("Invalid RSA public key blob.");
+
+        int modulusLength = (int)(BitConverter.ToUInt32(data, 12) / 8);
+        if (data.Length < 20 + modulusLength)
+            throw new CryptographicException("Invalid RSA public key blob.");
+
+        RSAParameters parameters = new RSAParameters();
+        parameters.Exponent = ByteArrayHelper.CopyRange(data, 16, 4);
+        Array.Reverse(parameters.Exponent);
+        parameters.Modulus = ByteArrayHelper.CopyRange(data, 20, modulusLength);
+        Array.Reverse(parameters.Modulus);
+        RsaParametersNormalizer.Normalize(ref parameters);
+
+        using (RSA rsa = RSA.Create())
+        {
+            rsa.ImportParameters(parameters);
+            return new PublicKeyInfo(rsa.ExportSubjectPublicKeyInfo());
+        }
+    }
+
+    /// <summary>
     /// Builds the legacy public-key blob: an 8-byte header, an RSA1 magic and bit length, then the
     /// exponent and modulus in little-endian order.
     /// </summary>
@@ -32,7 +61,7 @@ internal class FactoryActivator : IPublicKeyCodec
 
         // The bit length comes from the byte count, so a 256-byte modulus is written as 2048 bits.
         int bitLength = parameters.Modulus.Length * 8;
-        writer.WriteUInt32(bitLength);
+        writer.WriteUInt32((uint)bitLength);
 
         byte[] exponent = new byte[4];
         // The exponent is right-aligned into 4 bytes before reversal, so 01 00 01 becomes 00 01 00
