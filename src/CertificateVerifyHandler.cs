@@ -107,7 +107,7 @@ internal class CertificateVerifyHandler : HandshakeConnectionState
             return Tls13Error.FromMessageAndDescription(
                 "ServerWaitForCertificateVerifyState/verifyCertificate - " + StringFormatter.Format(FailValidatingClientCertificate, acceptance),
                 TlsHelpers.ToAlertDescription(acceptance),
-                CertificateErrors.Describe(acceptance, "client", certificate, null));
+                LogDataExtensions.ToLogData(acceptance, "client", certificate, null));
 
         return Unit.Value;
     }

@@ -35,7 +35,7 @@ internal class ClientKeyShareHandshake : HandshakeConnectionState
 
 	public void ConfigureRecordLimits(int recordSizeLimit, int? maxFragmentLength)
 	{
-		RecordSizeLimit = recordSizeLimit;
+		HandshakeRandom = recordSizeLimit;
 		MaxFragmentLength = maxFragmentLength;
 	}
 

@@ -140,7 +140,7 @@ internal class ClientWaitForCertificateVerifyState : HandshakeConnectionState
         }
         else
         {
-            LogWriter.Write(Logger, LogLevel.Debug, "TLS", "Verifying server certificate ('{0}').", cert.LeafCertificate.GetDisplayName());
+            LogWriter.Write(Logger, LogLevel.Debug, "TLS", "Verifying server certificate ('{0}').", cert.LeafCertificate.GetSubjectName());
         }
 
         var res = certificateService.ValidateServerCertificate(cert, serverName);
@@ -201,7 +201,7 @@ internal class ClientWaitForCertificateVerifyState : HandshakeConnectionState
         if (!response.HasOcspResponse)
             return (Tls13Result<Unit>)Tls13Error.BadCertificateStatusResponse($"ClientWaitForCertificateVerifyState/tryAssociateOcspResponseWithCertificate - {err_ocspResponseNotIncluded}");
         var ocspResponse = response.OcspResponses.GetValue();
-        if (ocspResponse.OcspStatus != OcspStatus.Success)
+        if (ocspResponse.OcspStatus != OcspResponseStatus.Success)
             return (Tls13Result<Unit>)Tls13Error.BadCertificateStatusResponse(
                 $"ClientWaitForCertificateVerifyState/tryAssociateOcspResponseWithCertificate - {StringFormatter.Format(err_ocspResponseNotSuccess, ocspResponse.OcspStatus)}");
 

@@ -48,7 +48,7 @@ internal class ClientWaitForFinishedState : HandshakeConnectionState
         StorePair stored = GetMessage<ServerNegotiatedParams>(HandshakeType2.ClientHello)
             .Where(parameters => parameters.HasPskSessionTicket)
             .Bind(parameters => parameters.PskSessionTickets)
-            .Bind(binding => binding.SessionTicket.Certificates.First)
+            .Bind(binding => binding.SessionTicket.SecurityParameters.First)
             .Map(chain => new StorePair(chain.Clone(), Optional<CertificateChain>.None))
             .ValueOr(StorePair.Empty);
 

@@ -123,6 +123,8 @@ internal class Connection : IContext
 
   public bool IsNull => false;
 
+  public ConnectionStatistics Statistics { get; } = new ConnectionStatistics();
+
   public override string ToString() => StringFormatter.Format("ConnectionId: {0}, NetworkProtocol: {1}, Request: {2}, DataFlowHistory: {3}", (object) this.ConnectionId, (object) this.NetworkProtocol, (object) this.Request, (object) this.DataFlowHistory);
 
   public static IContext Create(int connectionId, string networkProtocol, IScopedLogger log, IDataRequest request) => Connection.CreateWithDataFlowHistory(connectionId, networkProtocol, log, false, request);

@@ -534,8 +534,8 @@ internal enum CompatibilityLevel : int
 public enum ClientRole : int
 {
     None = 0,
-    Client = 1,
-    Server = 2,
+    TlsUnique = 1,
+    TlsServerEndPoint = 2,
 }
 
 [Flags]

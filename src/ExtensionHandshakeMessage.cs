@@ -56,7 +56,7 @@ internal abstract class ExtensionHandshakeMessage : HandshakeMessage2 {
 				byte[] data = reader.ReadBytes(extLen);
 
 				if (includeLength) {
-					return ArrayExtensions.AsSpan(data).Prepend(parsed);
+					return SegmentExtensions.Prepend<byte>(ArrayExtensions.AsSpan(data), parsed);
 				} else {
 					return data;
 				}

@@ -132,7 +132,7 @@ internal abstract class HandshakeConnectionState : Certificate2, IDisposable, IE
 		{
 			var log = context.Log;
 			if (log == null)
-				log = NullLogger.Instance;
+				log = NullScopedLogger.Instance;
 			return log;
 		}
 		internal set => context.Log = value;

@@ -37,7 +37,7 @@ internal static class HandshakeSteps
 
             // The handshake state itself is emitted as the message once it is the only pending
             // request.
-            return DeferredExtensions.CreatePair<Tls13Result<HandshakeMessage4>, Unit>(Unit.Default, OutcomeExtensions.CastValue<HandshakeMessage4>(handshake));
+            return DeferredExtensions.CreatePair<Tls13Result<HandshakeMessage4>, Unit>(Unit.Default, OutcomeExtensions.CastValue<HandshakeMessage4>((HandshakeMessage4)handshake));
         };
     }
 

@@ -10,5 +10,7 @@ internal interface IContext
 
     bool IsNull { get; }
 
+    ConnectionStatistics Statistics { get; }
+
     int Close();
 }

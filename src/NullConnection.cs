@@ -104,6 +104,8 @@ internal class NullConnection : IContext
 
   public bool IsNull => true;
 
+  public ConnectionStatistics Statistics { get; } = new ConnectionStatistics();
+
   /// <summary>
   /// Empty, Closed and Faulted are shared single instances that differ only in the kind of their
   /// request.

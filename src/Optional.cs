@@ -102,6 +102,10 @@ internal readonly struct Optional<T> : IEquatable<Optional<T>>
 
     public Optional<TResult> Bind<TResult>(Func<T, Optional<TResult>> binder) => _hasValue ? binder(_value) : Optional<TResult>.None;
 
+    public Optional<T> Filter(Func<T, bool> predicate) => _hasValue && predicate(_value) ? this : None;
+
+    public Optional<T> Where(Func<T, bool> predicate) => Filter(predicate);
+
     public static implicit operator Optional<T>(T value) => new Optional<T>(value);
 
     public bool Equals(Optional<T> other)

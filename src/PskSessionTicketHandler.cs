@@ -25,7 +25,7 @@ internal class PskSessionTicketHandler : HandshakeConnectionState
 
     public void SetTicketLimits(int ticketLimit, int? maxFragmentLength)
     {
-        TicketLimit = ticketLimit;
+        HandshakeRandom = ticketLimit;
         MaxFragmentLength = maxFragmentLength;
     }
 

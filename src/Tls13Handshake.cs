@@ -117,7 +117,7 @@ internal class Tls13Handshake : EntryNodesFactory, IAsyncDisposable
 			dataFlowChannel,
 			dataFlowChannel.ProcessHandshakeMessage,
 			channelSettings.EndPointRole,
-			channelSettings.ScopedServices.Compressor.ValueOrDefault(),
+			channelSettings.ScopedServices.Compressor.GetValueOrDefault(),
 			true);
 
 		var alertReceiver = TlsReceiver.CreateReceiver(alertDeserializer, log);

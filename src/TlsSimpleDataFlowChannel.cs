@@ -2,6 +2,7 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 using Rebex;
+using Rebex.Net;
 using Rebex.Net.Tls13;
 
 internal class TlsSimpleDataFlowChannel : TlsDataFlowChannelBase
@@ -257,7 +258,7 @@ internal class TlsSimpleDataFlowChannel : TlsDataFlowChannelBase
         // linked to the receive cancellation source.
         CancellationPair pair = CreateCancellationPair(token, ShutdownCancellationSource);
         sendOperation.Initialize(message, ChannelId, sequence, segments, completion, pair.LinkedSource.Token,
-            pair.DataFlowSource, Options.TimeoutMilliseconds, null);
+            pair.DataFlowSource, Options.ReadTimeoutMilliseconds, null);
         return sendOperation;
     }
 

@@ -32,7 +32,7 @@ internal class VariableBuffer : CryptoBuffer, IDecryptor, ICipherTransform, IDis
         Span<byte> computedTag = TagBuffer.Span;
         Span<byte> expectedTag = m_authTag.Span;
         ComputeTag(computedTag);
-        if (!ByteArrayHelper.FixedTimeEquals(computedTag, expectedTag))
+        if (!CryptographicOperations.FixedTimeEquals(computedTag, expectedTag))
         {
             throw new CryptographicException(TagMismatchMessage);
         }
