@@ -53,3 +53,8 @@ internal interface IFileSystem
 
     PathFormat GetPathFormat();
 }
+
+internal interface IConfigurationHost
+{
+    IFileSystem FileSystem { get; }
+}

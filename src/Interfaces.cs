@@ -474,8 +474,3 @@ internal interface IEventBinderExtended : IEventBinder
 {
     Node SetValue<T>(Node node, string name, T value);
 }
-
-internal interface IConfigurationHost
-{
-    IFileSystem FileSystem { get; }
-}
