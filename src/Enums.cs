@@ -535,8 +535,8 @@ internal enum CompatibilityLevel : int
 public enum ClientRole : int
 {
     None = 0,
-    Client = 1,
-    Server = 2,
+    TlsUnique = 1,
+    TlsServerEndPoint = 2,
 }
 
 [Flags]
