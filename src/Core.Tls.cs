@@ -335,7 +335,7 @@ internal static class TlsHelloWriter {
         if (keyInfo == null) return;
         // A missing value, or one whose status field is not zero, is rejected as a bad certificate
         // status response.
-        if (keyInfo.vie == null || keyInfo.vie.tiu != 0)
+        if (keyInfo.vie == null || keyInfo.vie.Status != OcspResponseStatus.Success)
         {
             throw new Rebex.Net.TlsException(AlertDescription3.BadCertificateStatusResponse);
         }
