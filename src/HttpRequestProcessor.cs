@@ -707,9 +707,9 @@ internal abstract class HttpRequestProcessor : TunnelChannel, ITransport, ILogSi
     {
         if (ClientAddressValue == default)
         {
-            // The address comes from the context's LocalEndPoint; a non-IP endpoint yields an
-            // empty header value.
-            var endPoint = Context.LocalEndPoint as IPEndPoint;
+            // The address comes from the context's RemoteEndPoint, the client; a non-IP endpoint
+            // yields an empty header value.
+            var endPoint = Context.RemoteEndPoint as IPEndPoint;
             if (endPoint != null)
                 ClientAddressValue = TextEncodings.Ascii.GetBytes(endPoint.Address.ToString());
             else

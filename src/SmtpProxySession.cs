@@ -24,7 +24,7 @@ internal class SmtpProxySession : TunnelChannel
         var line = await ReadLineForAsync("220", true).ConfigureAwait(false);
         await SendCommandAsync("EHLO Secure-Mail-Relay").ConfigureAwait(false);
         await ReadLineForAsync("250", false).ConfigureAwait(false);
-        await SendCommandAsync("").ConfigureAwait(false);
+        await SendCommandAsync("STARTTLS").ConfigureAwait(false);
 
         await ReadLineForAsync("220", false).ConfigureAwait(false);
         await Context.PrepareAsync().ConfigureAwait(false);
