@@ -197,6 +197,7 @@ internal class CliCommandRouter
 		tunnel.IdleTimeout = op.IdleTimeout;
 		tunnel.ConnectTimeout = op.ConnectTimeout;
 		tunnel.NegotiateTimeout = op.NegotiateTimeout;
+		tunnel.WaitForNegotiate = op.WaitForNegotiate;
 		tunnel.DHKeySize = op.DHKeySize;
 		tunnel.ServerNames = op.ServerNames;
 		tunnel.SniPreserve = op.SniPreserve;

@@ -374,7 +374,7 @@ namespace Rebex.TlsProxy
 				if (!isSni)
 					ReportError($"Cannot activate tunnel definition {definition}. " +
 						$"Multiple tunnel definitions (using {optionNames.GetOptionName("ServerNames")}) " +
-						$"are allowed only for tunnels using {TlsFormatHelpers.JoinSniProtocolNames(" or ")} for inbound protocol.");
+						$"are allowed only for tunnels using {TlsFormatHelpers.JoinSniProtocolNames(" or ")} for inbound protocol");
 
 				CheckSame(definition, definition.InProtocol == FirstDefinition.InProtocol, "inbound 'protocol'");
 				CheckSame(definition, definition.InTlsVersion == FirstDefinition.InTlsVersion, "inbound 'TLS versions'");
