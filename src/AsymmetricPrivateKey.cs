@@ -476,8 +476,9 @@ public partial class AsymmetricPrivateKey
 	{
 		if (path == null)
 			throw new ArgumentNullException("path");
-		using (FileStream output = File.Create(path))
-			ExportPrivateKey(output, password, format);
+		MemoryStream output = new MemoryStream();
+		ExportPrivateKey(output, password, format);
+		File.WriteAllBytes(path, output.ToArray());
 	}
 
 	#endregion
