@@ -13,6 +13,7 @@ internal class ChannelContext : TlsCoreBase
 {
     private readonly HandshakeChannelFactory _factory;
     private Tls13Channel _tlsChannel;
+    private ProviderSet _services;
     private bool _isSecure;
 
     public ChannelContext(HandshakeChannelFactory factory, LogWriter2 logWriter) : base(factory.Transport)
@@ -38,9 +39,14 @@ internal class ChannelContext : TlsCoreBase
     public override async Task<Tls13Result<TlsVersion>> HandshakeAsync()
     {
         if (_tlsChannel == null)
-            _tlsChannel = _factory.CreateChannel(TlsSettings, Timeout);
+        {
+            _services = _factory.CreateServices(TlsSettings);
+            _tlsChannel = _factory.CreateChannel(TlsSettings, Timeout, _services);
+        }
 
-        var handshakeSettings = new ClientHelloMessage { Target = TlsSettings };
+        var handshakeSettings = new ClientHelloMessage { Target = TlsSettings, Providers = _services };
+        if (!string.IsNullOrEmpty(TlsSettings.ServerName))
+            handshakeSettings.ServerName = TlsSettings.ServerName;
         Tls13Result<TlsVersion> result = await _tlsChannel.HandshakeAsync(handshakeSettings).ConfigureAwait(false);
         _isSecure = result.HasValue;
         return result;

@@ -32,13 +32,29 @@ internal class HandshakeChannelFactory
     public TlsSocket Socket => _socket;
 
     /// <summary>
+    /// The services of one TLS 1.3 connection: certificate services and the ClientHello handler
+    /// answer from the socket's settings. The channel's configuration and the handshake settings
+    /// (ClientHelloMessage.Providers) both carry them.
+    /// </summary>
+    public ProviderSet CreateServices(ConnectionTarget settings)
+    {
+        var certificates = new Tls13CertificateService(settings, _socket);
+        return new ProviderSet
+        {
+            Hasher = certificates,
+            Packer = certificates,
+            Padding = new Tls13ClientHelloHandler(settings, _socket),
+        };
+    }
+
+    /// <summary>
     /// The channel for the end the settings name, with the time limit (milliseconds, -1 for none)
     /// for reads, writes and the closing wait.
     /// </summary>
-    public Tls13Channel CreateChannel(ConnectionTarget settings, int timeout)
+    public Tls13Channel CreateChannel(ConnectionTarget settings, int timeout, ProviderSet services)
     {
         EndPointRole role = settings.ConnectionEnd == TlsConnectionEnd.Server ? EndPointRole.Server : EndPointRole.Client;
-        var configuration = new Tls13Configuration(role, new ConnectionTimeouts(timeout, timeout, timeout));
+        var configuration = new Tls13Configuration(role, new ConnectionTimeouts(timeout, timeout, timeout), (OneOrMany<ProtocolVersion3>)ProtocolVersion3.Tls13, services);
         return new Tls13Channel(_channel, _entryNodesFactory, configuration);
     }
 }

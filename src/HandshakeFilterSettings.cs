@@ -39,7 +39,11 @@ internal sealed class HandshakeFilterSettings
 
 	public EndPointRole Role { get; }
 
-	public bool AcceptsIncoming(HandshakeType2 messageType) => Array.IndexOf(_incoming, messageType) >= 0;
+	/// <summary>
+	/// The engine's own pseudo messages (111 to 119) never come from the wire and always pass.
+	/// </summary>
+	public bool AcceptsIncoming(HandshakeType2 messageType) =>
+		(messageType >= HandshakeType2.PseudoClientStartHandshake && messageType <= HandshakeType2.Alert) || Array.IndexOf(_incoming, messageType) >= 0;
 
 	public static HandshakeFilterSettings ForRole(EndPointRole role)
 	{

@@ -10,10 +10,12 @@ internal enum HandshakeRoles
     /// <summary>Send request.</summary>
     Default2 = 2,
     WriteLimitReached = Default2,
+    /// <summary>Handshake request (HandshakeDataRequest): its states go to the handshake controller, and
+    /// with none it ends at once.</summary>
     Other = 3,
-    /// <summary>Handshake read.</summary>
-    Handshake = 4,
+    Handshake = Other,
     Client = Handshake,
-    Renegotiate = 5,
-    Terminated = 6,
+    Terminated = Other,
+    /// <summary>A receive request also carries the states of the records it read.</summary>
+    Renegotiate = ReadLimitReached,
 }

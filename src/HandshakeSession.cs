@@ -176,13 +176,13 @@ internal class HandshakeSession : DataRequest, IHandshakeState, HandshakeMessage
 	bool IHandshakeState.IsCompleted => AllCompleted;
 
 	/// <summary>
-	/// Throws on an empty session because of Last(). Returns the remainder only when the last
-	/// record is ApplicationData and not complete; otherwise it is empty.
+	/// Throws on an empty session because of Last(). Returns the record's payload (Remainder) only
+	/// when the last record is ApplicationData and complete; otherwise it is empty.
 	/// </summary>
 	public ByteSegment<byte> LastPayload => _messages.Last().ContentType == ContentType.ApplicationData
 		? _messages.Last().RecordKind == RecordKind.Complete
-			? ByteSegment<byte>.Empty
-			: _messages.Last().Remainder
+			? _messages.Last().Remainder
+			: ByteSegment<byte>.Empty
 		: ByteSegment<byte>.Empty;
 
 	List<NextState> IHandshakeState.Records => _records;

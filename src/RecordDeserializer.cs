@@ -228,8 +228,10 @@ internal class RecordDeserializer : RecordDeserializerBase
 
 		cipherText = recordBuffer.Slice(0, recordBuffer.Count - (int)cipherKey.TagBuffer);
 
-		// Decryption runs in place on a copy, leaving the caller's buffer unchanged.
-		var resultBufferLease = cipherText.Copy();
+		// Decryption runs in place on a copy, leaving the caller's buffer unchanged. The copy is
+		// leased from the shared pool; the channel returns it once the payload is consumed.
+		var resultBufferLease = new ByteSegment<byte>(System.Buffers.ArrayPool<byte>.Shared.Rent(cipherText.Count), 0, cipherText.Count);
+		cipherText.CopyTo(resultBufferLease);
 
 		try
 		{

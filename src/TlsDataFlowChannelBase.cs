@@ -432,7 +432,7 @@ internal abstract class TlsDataFlowChannelBase : IChannel2, IChannel, IAsyncRead
 
 		await ExecuteAsync(() =>
 		{
-			ReceiveRequest request = CreateSendContext();
+			DataRequest request = CreateSendContext();
 			result = recordConverter(request);
 			AddPendingMessage(request);
 			return CompletedTasks.Completed;
@@ -627,8 +627,11 @@ internal abstract class TlsDataFlowChannelBase : IChannel2, IChannel, IAsyncRead
 	protected virtual void RemovePendingMessage(DataRequest request)
 		=> activeRequests.Remove(request);
 
-	protected virtual ReceiveRequest CreateSendContext()
-		=> new ReceiveRequest(default(ByteSegment<byte>), ChannelId, NextSequenceNumber(), ReceiveCancellationSource);
+	/// <summary>
+	/// The handshake read: a request that is also its own handshake state (HandshakeDataRequest).
+	/// </summary>
+	protected virtual DataRequest CreateSendContext()
+		=> new HandshakeDataRequest(default(ByteSegment<byte>), ChannelId, NextSequenceNumber(), ReceiveCancellationSource);
 
 	/// <summary>
 	/// Generates the next sequence number.
