@@ -43,9 +43,9 @@ internal class ClientWaitForFinishedState : HandshakeConnectionState
 
     private Tls13Result<Unit> RestoreResumedCertificates()
     {
-        // A certificate chain is recovered only when the ClientHello parameters carry a PSK
+        // A certificate chain is recovered only when the negotiated parameters carry a PSK
         // session ticket; otherwise the result is StorePair.Empty and nothing is changed.
-        StorePair stored = GetMessage<ServerNegotiatedParams>(HandshakeType2.ClientHello)
+        StorePair stored = GetMessage<ServerNegotiatedParams>(HandshakeType2.NegotiatedParams)
             .Where(parameters => parameters.HasPskSessionTicket)
             .Bind(parameters => parameters.PskSessionTickets)
             .Bind(binding => binding.SessionTicket.SecurityParameters.First)

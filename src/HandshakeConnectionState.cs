@@ -908,9 +908,10 @@ internal abstract class HandshakeConnectionState : Certificate2, IDisposable, IE
 	private ResumableSession CreateResumableSession()
 	{
 		var isClient = EndPointRole == EndPointRole.Client;
-		// Local chains are kept only on the client side. The chains are cloned so the session
-		// outlives disposal of the state's own chains.
-		var localChains = isClient ? MaybeExtensions.Map<CertificateChain, CertificateChain>(LocalSecret, chain => chain.Clone()) : Optional<CertificateChain>.None;
+		// Local chains are kept on both sides (a server session needs its own, see
+		// ResumableSession). The chains are cloned so the session outlives disposal of the
+		// state's own chains.
+		var localChains = MaybeExtensions.Map<CertificateChain, CertificateChain>(LocalSecret, chain => chain.Clone());
 		// Without a server name extension, the session gets an empty name list.
 		OneOrMany<ServerName2> serverNames = ByteSegment<ServerName2>.Empty;
 		if (isClient)

@@ -1,0 +1,52 @@
+using System;
+using System.Net;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using System.Threading.Tasks;
+using Rebex.Net;
+using Rebex.Security.Certificates;
+using Xunit;
+
+// The TLS 1.3 engine below the socket's key check: a client core and a server core (ChannelContext)
+// run the handshake on a loopback connection and exchange bytes both ways.
+public class Tls13Tests
+{
+    private static ChannelContext CreateCore(Socket socket, ConnectionTarget settings)
+    {
+        var factory = new HandshakeChannelFactory(new SocketChannel(socket), new SocketTransport2(socket), null, Tls13Handshake.Default);
+        return new ChannelContext(factory, null) { TlsSettings = settings, Timeout = 5000 };
+    }
+
+    [Fact]
+    public void ClientCoreAndServerCoreExchangeBytes()
+    {
+        using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        using var cert = new CertificateRequest("CN=localhost", key, HashAlgorithmName.SHA256).CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1));
+        CertificateChain chain = CertificateChain.BuildFrom(new CertificateInfo(cert));
+
+        using var listener = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+        listener.Bind(new IPEndPoint(IPAddress.Loopback, 0));
+        listener.Listen(1);
+        using var clientSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+        clientSocket.Connect(listener.LocalEndPoint);
+        using var serverSocket = listener.Accept();
+
+        ChannelContext server = CreateCore(serverSocket, new ConnectionTarget { ConnectionEnd = TlsConnectionEnd.Server, Certificates = new[] { chain } });
+        ChannelContext client = CreateCore(clientSocket, new ConnectionTarget { ServerName = "localhost", CertificateValidator = CertificateRules.AcceptPolicyInstance });
+
+        Task<Tls13Result<TlsVersion>> serverHandshake = Task.Run(() => server.Handshake());
+        Tls13Result<TlsVersion> clientResult = client.Handshake();
+        Assert.True(serverHandshake.Wait(TimeSpan.FromSeconds(10)));
+        Assert.True(clientResult.HasValue);
+        Assert.True(serverHandshake.Result.HasValue);
+        Assert.True(client.IsSecure && server.IsSecure);
+
+        var buffer = new byte[64];
+        client.Send(Encoding.ASCII.GetBytes("ping"), 0, 4, SocketFlags.None);
+        Assert.Equal("ping", Encoding.ASCII.GetString(buffer, 0, server.Receive(buffer, 0, buffer.Length, SocketFlags.None)));
+        server.Send(Encoding.ASCII.GetBytes("pong!"), 0, 5, SocketFlags.None);
+        Assert.Equal("pong!", Encoding.ASCII.GetString(buffer, 0, client.Receive(buffer, 0, buffer.Length, SocketFlags.None)));
+    }
+}
