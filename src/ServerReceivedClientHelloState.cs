@@ -72,6 +72,10 @@ internal class ServerReceivedClientHelloState : HandshakeConnectionState
 		// negotiated; the cipher suite must be known before ticket lookup, because the ticket's
 		// hash must match it, and the ticket before the group, because PSK-only resumption can
 		// drop the key share and supported-groups requirements.
+		// A client that does not offer TLS 1.3 is handed over to the TLS 1.0-1.2 engine.
+		if (!offersTls13(message))
+			return requireDowngrade(message);
+
 		return checkLegacyVersion(message)
 			.BindThenMap(legacyVersion => checkSupportedVersionExtension(message), (legacyVersion, supportedVersion) => legacyVersion)
 			.BindThenMap(legacyVersion => checkLegacyCompression(message), (legacyVersion, legacyCompressionMethods) => legacyVersion)
@@ -269,6 +273,27 @@ internal class ServerReceivedClientHelloState : HandshakeConnectionState
 
 				return null;
 			});
+	}
+
+	private static bool offersTls13(ClientHelloMessage2 message)
+	{
+		var supportedVersionsExtensions = message.Find(ExtensionType.SupportedVersions);
+		if (supportedVersionsExtensions.IsNone)
+			return false;
+
+		var supportedVersionsExtension = supportedVersionsExtensions.Unwrap().AsType<SupportedVersionsExtension>();
+		return !supportedVersionsExtension.IsRequest || supportedVersionsExtension.ContainsTls13();
+	}
+
+	/// <summary>
+	/// Ends the TLS 1.3 handshake without an alert: the error carries the ClientHello as received
+	/// and the version the client asks for, for the socket to replay with its classic core.
+	/// </summary>
+	private static Tls13Result<NextState> requireDowngrade(ClientHelloMessage2 message)
+	{
+		var version = (ushort)message.LegacyVersion > (ushort)ProtocolVersion3.Tls12 ? ProtocolVersion3.Tls12 : message.LegacyVersion;
+		var downgrade = new Rebex.Net.Tls13.Compatibility.Tls13DowngradeRequiredException(EndPointRole.Client, version, message.RawPayload.Copy(), new ByteSegment<byte>(new byte[0]));
+		return new Tls13Error(Optional<Alert>.None, downgrade, downgrade.Message, true);
 	}
 
 	private static Tls13Result<ProtocolVersion3> checkSupportedVersionExtension(ClientHelloMessage2 message)
