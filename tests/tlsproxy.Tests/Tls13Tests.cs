@@ -6,6 +6,7 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading.Tasks;
 using Rebex.Net;
+using Rebex.Net.Tls13.Compatibility;
 using Rebex.Security.Certificates;
 using Xunit;
 
@@ -48,5 +49,44 @@ public class Tls13Tests
         Assert.Equal("ping", Encoding.ASCII.GetString(buffer, 0, server.Receive(buffer, 0, buffer.Length, SocketFlags.None)));
         server.Send(Encoding.ASCII.GetBytes("pong!"), 0, 5, SocketFlags.None);
         Assert.Equal("pong!", Encoding.ASCII.GetString(buffer, 0, client.Receive(buffer, 0, buffer.Length, SocketFlags.None)));
+    }
+
+    // A client that offers only TLS 1.2: the TLS 1.3 server core ends with a downgrade error that
+    // carries the ClientHello, and the core the socket switches to (Tls13Core) replays it.
+    [Fact]
+    public void ServerCoreHandsTls12ClientOverToClassicCore()
+    {
+        using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        using var cert = new CertificateRequest("CN=localhost", key, HashAlgorithmName.SHA256).CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1));
+
+        using var listener = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+        listener.Bind(new IPEndPoint(IPAddress.Loopback, 0));
+        listener.Listen(1);
+        using var clientSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+        clientSocket.Connect(listener.LocalEndPoint);
+        using var serverSocket = listener.Accept();
+
+        var settings = new ConnectionTarget { ConnectionEnd = TlsConnectionEnd.Server, Certificates = new[] { CertificateChain.BuildFrom(new CertificateInfo(cert)) } };
+        ChannelContext server = CreateCore(serverSocket, settings);
+        var client = new ClassicTlsCore(new SocketTransport2(clientSocket))
+        {
+            TlsSettings = new ConnectionTarget { ServerName = "localhost", AllowedVersions = TlsVersion.TLS12, CertificateValidator = CertificateRules.AcceptPolicyInstance },
+            Timeout = 5000,
+        };
+
+        Task<Tls13Result<TlsVersion>> clientHandshake = Task.Run(() => client.Handshake());
+        Tls13Result<TlsVersion> serverResult = server.Handshake();
+        var downgrade = Assert.IsType<Tls13DowngradeRequiredException>(serverResult.Error.Exception.GetValue());
+        Assert.Equal(ProtocolVersion3.Tls12, downgrade.HandshakeOptions);
+
+        settings.PendingClientHello = new ClientHelloState(downgrade.ClientHelloRawData, downgrade.ReplayReceivedData);
+        var classic = new Tls13Core(new SocketTransport2(serverSocket)) { TlsSettings = settings, Timeout = 5000 };
+        Assert.Equal(TlsVersion.TLS12, classic.Handshake().Value);
+        Assert.True(clientHandshake.Wait(TimeSpan.FromSeconds(10)));
+        Assert.Equal(TlsVersion.TLS12, clientHandshake.Result.Value);
+
+        var buffer = new byte[64];
+        client.Send(Encoding.ASCII.GetBytes("ping"), 0, 4, SocketFlags.None);
+        Assert.Equal("ping", Encoding.ASCII.GetString(buffer, 0, classic.Receive(buffer, 0, buffer.Length, SocketFlags.None)));
     }
 }
