@@ -45,7 +45,9 @@ internal class ChannelContext : TlsCoreBase
         }
 
         var handshakeSettings = new ClientHelloMessage { Target = TlsSettings, Providers = _services };
-        if (!string.IsNullOrEmpty(TlsSettings.ServerName))
+        // The server name goes into SNI unless it is an address literal (RFC 6066, 3), as in the
+        // classic engine.
+        if (!string.IsNullOrEmpty(TlsSettings.ServerName) && !System.Net.IPAddress.TryParse(TlsSettings.ServerName, out _))
             handshakeSettings.ServerName = TlsSettings.ServerName;
         Tls13Result<TlsVersion> result = await _tlsChannel.HandshakeAsync(handshakeSettings).ConfigureAwait(false);
         _isSecure = result.HasValue;
