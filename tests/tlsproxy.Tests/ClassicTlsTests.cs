@@ -106,7 +106,7 @@ public class ClassicTlsTests
         CertificateChain certificate = MakeCertificate("localhost");
         Action<ConnectionTarget> acceptAll = c => c.CertificateValidator = new RuleBasedCertificateValidator(null, CertValidationOptions.AcceptAll);
 
-        // TLS 1.0 with a CBC suite: records carry no explicit IV, the last block chains on.
+        // TLS 1.0 with a CBC suite: each record's IV is the last cipher block of the one before.
         var (client, server, error) = Negotiate(
             c => { acceptAll(c); c.AllowedVersions = TlsVersion.TLS10; c.AllowedSuites = TlsCipherSuite.ECDHE_ECDSA_WITH_AES_128_CBC_SHA; },
             s => { s.Listener = certificate; s.AllowedVersions = TlsVersion.TLS10 | TlsVersion.TLS11 | TlsVersion.TLS12; });
@@ -119,6 +119,10 @@ public class ClassicTlsTests
             for (int i = 0; i < 2; i++)
             {
                 client.Send(Encoding.ASCII.GetBytes("record number " + i));
+                // No explicit IV in TLS 1.0: 15 bytes + 20 of MAC + 13 of padding make 48, not 64.
+                var header = new byte[5];
+                Assert.Equal(5, server.Socket.Receive(header, SocketFlags.Peek));
+                Assert.Equal(48, (header[3] << 8) | header[4]);
                 Assert.Equal("record number " + i, Encoding.ASCII.GetString(buffer, 0, server.Receive(buffer)));
             }
         }
