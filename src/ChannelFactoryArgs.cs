@@ -15,7 +15,8 @@ internal enum ChannelFactoryKind
 
 /// <summary>
 /// A channel made by a factory and then used through this wrapper. Disposing a channel that was
-/// never made does not make it.
+/// never made runs the factory first, so the factory can release what it was to wrap (TlsSocket's
+/// factory closes its transport when it first runs during close).
 /// </summary>
 internal sealed class ChannelFactoryArgs : IChannel, IObjectResolver
 {
@@ -39,13 +40,9 @@ internal sealed class ChannelFactoryArgs : IChannel, IObjectResolver
 
     public Task FlushAsync() => _channel.IsValueCreated ? Channel.FlushAsync() : Task.CompletedTask;
 
-    public void Dispose()
-    {
-        if (_channel.IsValueCreated)
-            _channel.Value.Dispose();
-    }
+    public void Dispose() => _channel.Value.Dispose();
 
-    public ValueTask DisposeAsync() => _channel.IsValueCreated ? _channel.Value.DisposeAsync() : default;
+    public ValueTask DisposeAsync() => _channel.Value.DisposeAsync();
 
     public T As<T>() where T : class
     {
