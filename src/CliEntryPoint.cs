@@ -183,15 +183,9 @@ internal class CliEntryPoint
                 // Since we do not "own" the standard input, we must abandon it and do not dispose it.
                 Task readingConsoleInput = Task.Run(() =>
                 {
-                    while (!ended.Task.IsCompleted)
-                    {
-                        var line = Console.ReadLine();
-                        // A null line means standard input was closed, which also ends the wait.
-                        if (line is null)
-                        {
-                            return;
-                        }
-                    }
+                    // A line entered ends the wait; so does a null line, which means standard
+                    // input was closed.
+                    Console.ReadLine();
                 });
 
                 try
