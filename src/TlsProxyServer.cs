@@ -294,12 +294,13 @@ internal sealed class TlsProxyServer : IDisposable, ITunnelProvider
         {
           socket = listener.EndAccept(result);
         }
-        catch (ObjectDisposedException ex)
+        catch (Exception ex) when (ex is ObjectDisposedException || ex is SocketException)
         {
           if (!state.IsCancelled)
             Log(LogLevel.Error, binding, $"Cannot accept connection due to {ex}");
-          // A disposed listener here normally means Stop or Dispose closed it, so the error is
-          // logged only while the run is still active.
+          // A disposed listener here normally means Stop or Dispose closed it (on Linux the
+          // pending accept then ends with a SocketException), so the error is logged only while
+          // the run is still active.
           return;
         }
       }

@@ -1,0 +1,142 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Threading;
+using System.Threading.Tasks;
+using Xunit;
+
+[Collection("Program")]
+public class RunTests
+{
+    private static readonly TimeSpan Limit = TimeSpan.FromSeconds(5);
+
+    [Fact]
+    public void RunServesThePlainTunnelAndClosesTheConnectionTheComponentKeyCheckRefuses()
+    {
+        RunProxy(deny: null, out string log, out string audit);
+
+        Assert.Contains("accepted on 127.0.0.1:", log);
+        Assert.Contains("Cannot start outbound tunnel due to", log);
+        Assert.Contains("No verified licence key", log);
+        Assert.Contains("closed.", log);
+        Assert.Contains("\"Accepted\"", audit);
+        Assert.Contains("\"Closed\"", audit);
+    }
+
+    [Fact]
+    public void RunClosesAndLogsAConnectionFromADeniedAddress()
+    {
+        RunProxy(deny: "127.0.0.1", out string log, out string audit);
+
+        Assert.Contains("blocked by IP filtering rules", log);
+        Assert.DoesNotContain("Cannot start outbound tunnel", log);
+        Assert.Contains("\"Blocked\"", audit);
+        Assert.DoesNotContain("\"Accepted\"", audit);
+    }
+
+    /// <summary>
+    /// Runs "tlsproxy run" through Main with one plain tunnel on a free loopback port, connects a
+    /// client, checks the proxy closes it, then ends the run with a line on standard input.
+    /// </summary>
+    private static void RunProxy(string deny, out string log, out string audit)
+    {
+        string dir = Path.Combine(Path.GetTempPath(), "tlsproxy-run-" + Guid.NewGuid().ToString("N"));
+        string logs = Path.Combine(dir, "logs");
+        Directory.CreateDirectory(Path.Combine(dir, "config"));
+        int inPort = FreePort(), outPort = FreePort();
+        File.WriteAllText(Path.Combine(dir, "config", "config.yaml"),
+            "tunnels:\n" +
+            "- name: plain\n" +
+            $"  in:\n    protocol: Plain\n    address: 127.0.0.1\n    port: {inPort}\n" +
+            $"  out:\n    protocol: Plain\n    address: 127.0.0.1\n    port: {outPort}\n" +
+            "ipFilter:\n  allow: []\n" + (deny == null ? "  deny: []\n" : $"  deny:\n  - {deny}\n") +
+            $"logging:\n  global:\n    location: {logs}\n    minLevel: Information\n" +
+            $"  access:\n    location: {logs}\n    minLevel: Information\n");
+
+        string oldBase = AppPaths.BaseDirectory;
+        TextReader oldIn = Console.In;
+        TextWriter oldOut = Console.Out;
+        Serilog.ILogger oldAccess = AccessLogger.DefaultLogger;
+        var input = new LineOnRelease();
+        try
+        {
+            AppPaths.BaseDirectory = dir;
+            Console.SetIn(input);
+            Console.SetOut(new StringWriter());
+            MethodInfo main = typeof(CliEntryPoint).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static);
+            Task<object> run = Task.Run(() => main.Invoke(null, new object[] { new[] { "run" } }));
+
+            using (Socket client = ConnectWhenListening(inPort, run))
+            {
+                var buf = new byte[16];
+                client.ReceiveTimeout = (int)Limit.TotalMilliseconds;
+                int read;
+                try { read = client.Receive(buf); }
+                catch (SocketException e) when (e.SocketErrorCode == SocketError.ConnectionReset) { read = 0; }
+                Assert.Equal(0, read);
+            }
+
+            input.Release();
+            Assert.True(run.Wait(Limit), "the run did not end on a line of input");
+            Assert.Equal(0, run.Result);
+
+            log = File.ReadAllText(Directory.GetFiles(logs, "tlsproxy-*.log").Single(f => !f.Contains("-audit-")));
+            audit = File.ReadAllText(Directory.GetFiles(logs, "tlsproxy-audit-*.log").Single());
+        }
+        finally
+        {
+            input.Release();
+            Console.SetIn(oldIn);
+            Console.SetOut(oldOut);
+            AccessLogger.DefaultLogger = oldAccess;
+            Serilog.Log.Logger = Serilog.Core.Logger.None;
+            AppPaths.BaseDirectory = oldBase;
+            try { Directory.Delete(dir, true); } catch (IOException) { }
+        }
+    }
+
+    private static Socket ConnectWhenListening(int port, Task run)
+    {
+        DateTime until = DateTime.UtcNow + Limit;
+        while (true)
+        {
+            var client = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+            try
+            {
+                client.Connect(new IPEndPoint(IPAddress.Loopback, port));
+                return client;
+            }
+            catch (SocketException) when (DateTime.UtcNow < until && !run.IsCompleted)
+            {
+                client.Dispose();
+                Thread.Sleep(50);
+            }
+        }
+    }
+
+    private static int FreePort()
+    {
+        using var s = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+        s.Bind(new IPEndPoint(IPAddress.Loopback, 0));
+        return ((IPEndPoint)s.LocalEndPoint).Port;
+    }
+
+    /// <summary>
+    /// Standard input whose first line arrives only when the test releases it.
+    /// </summary>
+    private sealed class LineOnRelease : TextReader
+    {
+        private readonly ManualResetEventSlim released = new ManualResetEventSlim();
+
+        public void Release() => released.Set();
+
+        public override string ReadLine()
+        {
+            released.Wait();
+            return "";
+        }
+    }
+}
