@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.ServiceProcess;
 using DasMulli.Win32.ServiceUtils;
 using Rebex.TlsProxy.Cli;
@@ -11,6 +12,11 @@ public class ServiceTests
     [Fact]
     public void SvcInstallDefinitionRunsTheProgramAsServiceAndInstallStopsAtTheWindowsElevationCheck()
     {
+        // The "svc" verbs, which CliCommandRouter offers on Windows only, parse the command line.
+        Type[] verbs = CliCommandRouter.OptionTypes.Union(new[] { typeof(SvcInstallCliOptions), typeof(SvcUninstallCliOptions) }).ToArray();
+        var options = (SvcInstallCliOptions)VerbParser.Parse<VerbOptionsBase>(verbs, new[] { "svc", "install", "--su", "LocalService", "--startup", "Manual" });
+        Assert.Equal(("LocalService", ServiceStartMode.Manual), (options.ServiceUser, options.StartMode));
+
         // Built as WindsorRegistrations registers the "svc" verbs' ServiceManager2 on Windows.
         var manager = new ServiceManager2(ServiceRegistration.Definition);
         ServiceDefinition definition = manager.Definition;
@@ -25,7 +31,6 @@ public class ServiceTests
 
         // Install first asks whether the process runs elevated (WindowsIdentity, Windows only), so
         // here it stops before the account and start mode are set or the service manager is called.
-        var options = new SvcInstallCliOptions { ServiceUser = "LocalService", StartMode = ServiceStartMode.Manual };
         Assert.Throws<PlatformNotSupportedException>(() => manager.Install(options));
         Assert.False(Win32ServiceManager.Services.ContainsKey(definition.ServiceName));
         Assert.Equal(Win32ServiceCredentials.LocalSystem, definition.Credentials);
