@@ -1,6 +1,7 @@
 using System;
+using Rebex.IO.FileSystem;
 
-// The file-system interfaces of the virtual file system (they use FileEntry and PathFormat).
+// The file-system interfaces of the virtual file system (they use FileEntry, PathFormat and Node).
 
 internal interface IRandomSource
 {
@@ -57,4 +58,9 @@ internal interface IFileSystem
 internal interface IConfigurationHost
 {
     IFileSystem FileSystem { get; }
+}
+
+internal interface IEventBinderExtended : IEventBinder
+{
+    Node SetValue<T>(Node node, string name, T value);
 }

@@ -469,8 +469,3 @@ internal interface IEventBinder
 
     void SetValue<T>(object target, string name, T value);
 }
-
-internal interface IEventBinderExtended : IEventBinder
-{
-    Node SetValue<T>(Node node, string name, T value);
-}
