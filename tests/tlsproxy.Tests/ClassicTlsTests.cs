@@ -144,7 +144,7 @@ public class ClassicTlsTests
         CertificateChain fallback = MakeCertificate("default.test");
         CertificateChain chosen = MakeCertificate("b.test");
         // Only the socket's settings and ClientHelloReceived event are used; it never negotiates.
-        var owner = new RequestTarget(new SocketTransport2());
+        using var owner = new RequestTarget(new SocketTransport2());
         string askedFor = null;
         owner.ClientHelloReceived += (sender, e) =>
         {
