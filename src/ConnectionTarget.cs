@@ -75,9 +75,10 @@ public class ConnectionTarget
 	internal bool ldu { get; set; }
 
 	/// <summary>
-	/// Extended master secret is required of the peer.
+	/// TlsSocket.IsEmsRequired reads this: with TLS 1.3 among the enabled versions, the socket then
+	/// negotiates through the TLS 1.3 core (SelectCore), handing over to TLS 1.2 when the peer needs it.
 	/// </summary>
-	public bool RequireEms { get; set; }
+	public bool RequireEms { get; set; } = true;
 
 	/// <summary>
 	/// The server name sent in the SNI extension (client) or the name asked for (server).

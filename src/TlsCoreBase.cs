@@ -206,7 +206,6 @@ internal abstract class TlsCoreBase : ITlsCore, ISignatureCodec, IDisposable, IA
 			AllowedSuites = settings.AllowedSuites,
 			DhKeySize = settings.DhKeySize,
 			Groups = GetGroups(settings.AllowedCurves),
-			RequireEms = settings.RequireEms,
 			ServerName = settings.ServerName,
 			Log = message => LogWriter?.Write(LogLevel.Info, "TLS", message),
 		};
