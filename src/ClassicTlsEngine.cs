@@ -1487,6 +1487,12 @@ internal sealed class ClassicTlsEngine
 					_closeReceived = true;
 					return 0;
 				}
+				catch (TlsException ex) when (!ex.IsRemote && ex.Alert != null)
+				{
+					// A record refused (bad_record_mac and the like) is a fatal alert to the peer as well.
+					TrySendAlert((byte)ex.Alert.Level, (byte)ex.Alert.Description);
+					throw;
+				}
 				switch (record.Type)
 				{
 					case ContentApplicationData:
