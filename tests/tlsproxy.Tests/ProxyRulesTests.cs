@@ -99,12 +99,19 @@ public class ProxyRulesTests
     public void ServiceMemoryEndPointAnswersWithTheMemoryReportAndCloses()
     {
         int port = FreePort();
-        string report = RunAndConnect(
-            $"globals:\n  serviceMemoryEndPoint: 127.0.0.1:{port}\n", port);
+        RunAndConnect($"globals:\n  serviceMemoryEndPoint: 127.0.0.1:{port}\n", port, client =>
+        {
+            using var reader = new StreamReader(new NetworkStream(client), Encoding.ASCII);
+            Assert.StartsWith("Managed memory: ", reader.ReadLine());
+            Assert.StartsWith("Working set: ", reader.ReadLine());
+            Assert.Equal("Tunnels: 1", reader.ReadLine());
+            // The one tunnel is this connection, listed with the client's own endpoint.
+            Assert.Contains(" " + client.LocalEndPoint + " ", reader.ReadLine());
 
-        Assert.StartsWith("Managed memory: ", report);
-        Assert.Contains("\r\nWorking set: ", report);
-        Assert.Contains("\r\nTunnels: 1\r\n", report);
+            // Once the client has nothing more to say, the proxy closes the connection.
+            client.Shutdown(SocketShutdown.Send);
+            Assert.Equal("", reader.ReadToEnd());
+        });
     }
 
     [Fact]
@@ -156,10 +163,10 @@ public class ProxyRulesTests
     }
 
     /// <summary>
-    /// Runs "tlsproxy run" through Main with the given config (plus logging to a temp dir), reads
-    /// all a client connecting to the port gets until the proxy closes, then ends the run.
+    /// Runs "tlsproxy run" through Main with the given config (plus logging to a temp dir), hands a
+    /// client connected to the port to the check, then ends the run with a line on standard input.
     /// </summary>
-    private static string RunAndConnect(string config, int port)
+    private static void RunAndConnect(string config, int port, Action<Socket> check)
     {
         string dir = Path.Combine(Path.GetTempPath(), "tlsproxy-rules-" + Guid.NewGuid().ToString("N"));
         string logs = Path.Combine(dir, "logs");
@@ -180,18 +187,15 @@ public class ProxyRulesTests
             MethodInfo main = typeof(CliEntryPoint).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static);
             Task<object> run = Task.Run(() => main.Invoke(null, new object[] { new[] { "run" } }));
 
-            string received;
             using (Socket client = ConnectWhenListening(port, run))
-            using (var stream = new NetworkStream(client))
             {
                 client.ReceiveTimeout = (int)Limit.TotalMilliseconds;
-                received = new StreamReader(stream, Encoding.ASCII).ReadToEnd();
+                check(client);
             }
 
             release.Set();
             Assert.True(run.Wait(Limit), "the run did not end on a line of input");
             Assert.Equal(0, run.Result);
-            return received;
         }
         finally
         {
