@@ -57,6 +57,14 @@ public class ProxyRulesTests
             "GET / HTTP/1.1\r\nHost: backend.example\r\nX-Real-IP: 127.0.0.1\r\nX-SSL-CERT: \r\nAccept: */*\r\n" +
             "X-Forwarded-For: 127.0.0.1\r\n\r\n",
             Encoding.ASCII.GetString(inbound.Buffer.Array, 0, read));
+
+        // The next request on the connection carries none of them: each is added again, once.
+        client.Send(Encoding.ASCII.GetBytes("GET /next HTTP/1.1\r\n\r\n"));
+        read = await inbound.ReadAsync().WaitAsync(Limit);
+        Assert.Equal(
+            "GET /next HTTP/1.1\r\nHost: backend.example\r\nX-Real-IP: 127.0.0.1\r\nX-Forwarded-For: 127.0.0.1\r\n" +
+            "X-SSL-CERT: \r\n\r\n",
+            Encoding.ASCII.GetString(inbound.Buffer.Array, 0, read));
     }
 
     [Fact]
@@ -134,7 +142,8 @@ public class ProxyRulesTests
         Assert.Equal("EHLO Secure-Mail-Relay", fromProxy.ReadLine());
         server.Send(Encoding.ASCII.GetBytes("250-mail.example\r\n250 STARTTLS\r\n"));
         Assert.Equal("STARTTLS", fromProxy.ReadLine());
-        Assert.False(start.IsCompleted);
+        await Task.WhenAny(start, Task.Delay(200));
+        Assert.False(start.IsCompleted, "the session went on before the server's 220");
 
         // On 220 the session starts TLS, which the component key check refuses.
         server.Send(Encoding.ASCII.GetBytes("220 go ahead\r\n"));
