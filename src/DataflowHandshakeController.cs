@@ -482,7 +482,7 @@ internal class DataflowHandshakeController : ControllerBase, IAsyncDisposable, I
 			Optional<Alert> alert = failure.Alert;
 
 			Exception exception = innerException.GetValueOrDefault(
-				new Tls13Exception(alert.Match<string>(a => a.GetDescription(), () => UnknownFailureMessage)));
+				new Tls13Exception(alert.Match<string>(a => a.GetDescription(), () => UnknownFailureMessage), alert));
 
 			if (m_deferredError is not null && m_deferredError.InnerException.HasValue)
 			{

@@ -13,6 +13,8 @@ using Rebex.Net.Tls13.Compatibility;
 using Rebex.Net.Tls13.CryptoServices.Extensions;
 using Rebex.Security.Certificates;
 using Rebex.Security.Cryptography;
+using Rebex.TlsProxy.Util;
+using Rebex;
 using Xunit;
 
 // The rules the TLS 1.3 engine rests on: its key schedule against RFC 8448, a Finished that does
@@ -83,5 +85,101 @@ public class Tls13RulesTests
         transcript.Hash = new TranscriptHash(Hex("209145a96ee8e2a122ff810047cc952684658d6049e86429426db87c54ad143d"), HashingAlgorithmId.SHA256);
         Assert.Equal(Hex("7df235f2031d2a051287d02b0241b0bfdaf86cc856231f2d5aba46c434ec196c"),
             schedule.DeriveApplicationSecrets(application, transcript).KeyScheduleSecrets.ApplicationSecret.Value.ToArray());
+    }
+
+    private static (Socket Client, Socket Server) Connect()
+    {
+        using var listener = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+        listener.Bind(new IPEndPoint(IPAddress.Loopback, 0));
+        listener.Listen(1);
+        var client = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+        client.Connect(listener.LocalEndPoint);
+        return (client, listener.Accept());
+    }
+
+    private static ChannelContext CreateCore(Socket socket, ConnectionTarget settings, EntryNodesFactory engine = null)
+    {
+        var factory = new HandshakeChannelFactory(new SocketChannel(socket), new SocketTransport2(socket), null, engine ?? Tls13Handshake.Default);
+        return new ChannelContext(factory, null) { TlsSettings = settings, Timeout = 5000 };
+    }
+
+    /// <summary>The engine's Finished verifier, except that the verify_data it makes has its first byte changed.</summary>
+    private sealed class LyingFinished : FinishedVerifierBase, HeartbeatSender
+    {
+        private readonly FinishedVerifier _real = new FinishedVerifier(new HashServiceFactory());
+        private static ByteSegment<byte> Spoil(ByteSegment<byte> data) { byte[] bytes = data.ToArray(); bytes[0] ^= 1; return bytes; }
+        public ByteSegment<byte> CalculateClientVerifyData(Secret baseKey, TranscriptHash hash, HashingAlgorithmId id) => Spoil(_real.CalculateClientVerifyData(baseKey, hash, id));
+        public ByteSegment<byte> CalculateServerVerifyData(Secret baseKey, TranscriptHash hash, HashingAlgorithmId id) => Spoil(_real.CalculateServerVerifyData(baseKey, hash, id));
+        public bool VerifyServerData(Secret baseKey, TranscriptHash hash, ByteSegment<byte> data, HashingAlgorithmId id) => _real.VerifyServerData(baseKey, hash, data, id);
+        public bool VerifyClientData(Secret baseKey, TranscriptHash hash, ByteSegment<byte> data, HashingAlgorithmId id) => _real.VerifyClientData(baseKey, hash, data, id);
+        public void Dispose() { }
+    }
+
+    /// <summary>The engine's error carrying the alert: a failed handshake ends with its handshake error, the alert on the error inside.</summary>
+    private static TlsException AlertOf(Exception error) => Assert.IsType<Tls13Exception>(error is Tls13HandshakeException ? error.InnerException : error);
+
+    // One side sends a Finished whose verify_data is off by a bit: the other side's own verifier
+    // refuses it with decrypt_error and tells the liar so. The server's Finished is refused by the
+    // client's handshake; the client's ends its handshake with its Finished, so it hears of the
+    // server's refusal at its next read.
+    [Fact]
+    public void AFinishedThatDoesNotVerifyIsRefusedWithDecryptError()
+    {
+        using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        using var cert = new CertificateRequest("CN=localhost", key, HashAlgorithmName.SHA256).CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1));
+        CertificateChain chain = CertificateChain.BuildFrom(new CertificateInfo(cert));
+        var liar = new Tls13Handshake(new StateFactory(new ProviderSet { Sessions = OptionalFactory.Some<FinishedVerifierBase>(new LyingFinished()), Heartbeats = OptionalFactory.Some<HeartbeatSender>(new LyingFinished()) }));
+
+        foreach (bool serverLies in new[] { true, false })
+        {
+            var (clientSocket, serverSocket) = Connect();
+            using (clientSocket)
+            using (serverSocket)
+            {
+                ChannelContext server = CreateCore(serverSocket, new ConnectionTarget { ConnectionEnd = TlsConnectionEnd.Server, Certificates = new[] { chain } }, serverLies ? liar : null);
+                ChannelContext client = CreateCore(clientSocket, new ConnectionTarget { ServerName = "localhost", CertificateValidator = CertificateRules.AcceptPolicyInstance }, serverLies ? null : liar);
+
+                Task<Tls13Result<TlsVersion>> serverHandshake = Task.Run(() => server.Handshake());
+                Exception clientError = Xunit.Record.Exception(() =>
+                {
+                    client.Handshake();
+                    client.Receive(new byte[16], 0, 16, SocketFlags.None);
+                });
+                Assert.True(Task.WaitAny(new[] { serverHandshake }, 10000) == 0);
+                TlsException refusal = AlertOf(serverLies ? clientError : serverHandshake.Exception?.InnerException);
+                TlsException told = AlertOf(serverLies ? serverHandshake.Exception?.InnerException : clientError);
+                Assert.Equal(AlertDescription3.DecryptError, refusal.Alert.Description);
+                Assert.False(refusal.IsRemote);
+                Assert.Equal(AlertDescription3.DecryptError, told.Alert.Description);
+                Assert.True(told.IsRemote);
+            }
+        }
+    }
+
+    // A client core that allows only TLS 1.3 offers only TLS 1.3 suites; a classic server core that
+    // allows only TLS 1.2 shares none, refuses with handshake_failure, and the client ends at once
+    // with the engine's handshake error carrying that alert.
+    [Fact]
+    public void ATls13OnlyClientFailsAgainstATls12OnlyServer()
+    {
+        var (clientSocket, serverSocket) = Connect();
+        using (clientSocket)
+        using (serverSocket)
+        {
+            CertificateInfo info = CertificateFactory.GenerateCertificate("CN=localhost", Priority.Ecdsa, 256, default, 12, "localhost", out _);
+            var server = new ClassicTlsCore(new SocketTransport2(serverSocket)) { Timeout = 5000 };
+            server.TlsSettings.ConnectionEnd = TlsConnectionEnd.Server;
+            server.TlsSettings.AllowedVersions = TlsVersion.TLS12;
+            server.TlsSettings.Listener = new CertificateChain(info);
+            ChannelContext client = CreateCore(clientSocket, new ConnectionTarget { ServerName = "localhost", AllowedVersions = TlsVersion.TLS13, CertificateValidator = CertificateRules.AcceptPolicyInstance });
+
+            Task serverHandshake = Task.Run(() => server.Negotiate());
+            Task clientHandshake = Task.Run(() => client.Handshake());
+            Assert.True(Task.WaitAll(new[] { serverHandshake, clientHandshake }.Select(t => t.ContinueWith(_ => { })).ToArray(), 10000));
+            TlsException failure = AlertOf(clientHandshake.Exception?.InnerException);
+            Assert.True(failure.IsRemote);
+            Assert.Equal(AlertDescription3.HandshakeFailure, failure.Alert.Description);
+            Assert.Equal("No cipher suite in common with the client.", serverHandshake.Exception?.InnerException.Message);
+        }
     }
 }
