@@ -100,6 +100,12 @@ public class CertificateJobsTests
             string b = Path.Combine(dir, "c");
             Capture(() => Assert.Null(VerbParser.Parse<VerbOptionsBase>(CliCommandRouter.OptionTypes, new[] { "certgen", b, "-t", "DSA" })));
             Assert.Throws<NotSupportedException>(() => CertGen(b, "-t", "ECDSA", "-b", "512"));
+            Assert.Throws<NotSupportedException>(() => CertGen(b, "-t", "RSA", "-b", "3072"));
+            Assert.Throws<NotSupportedException>(() => CertGen(b, "-t", "Ed25519", "-b", "512"));
+
+            // The hash each key type allows: not MD-5 with ECDSA, only SHA-512 with Ed25519.
+            Assert.Throws<NotSupportedException>(() => CertGen(b, "-t", "ECDSA", "-h", "MD-5"));
+            Assert.Throws<NotSupportedException>(() => CertGen(b, "-t", "Ed25519", "-h", "SHA-256"));
             Assert.Empty(Directory.GetFiles(dir));
 
             // Brainpool keys have no SSH form: refused, and no empty .key file is left behind.
