@@ -29,6 +29,14 @@ public class PublicKeyInfo : IAsn1Node
 	}
 
 	/// <summary>
+	/// Creates the key info of an elliptic-curve public key.
+	/// </summary>
+	internal PublicKeyInfo(EcKeyBlob blob)
+		: this(Algorithms.GetEllipticKeyAlgorithmIdentifier(blob.Curve), blob.Q)
+	{
+	}
+
+	/// <summary>
 	/// Reads a DER encoded SubjectPublicKeyInfo.
 	/// </summary>
 	public PublicKeyInfo(byte[] encoded)
@@ -54,6 +62,14 @@ public class PublicKeyInfo : IAsn1Node
 	public byte[] GetPublicKeyBytes()
 	{
 		return GetKeyBytes();
+	}
+
+	/// <summary>
+	/// The curve and point of an elliptic-curve key.
+	/// </summary>
+	internal EcKeyBlob GetBlob()
+	{
+		return new EcKeyBlob { Curve = Algorithms.GetCurveOid(_algorithm), Q = GetKeyBytes() };
 	}
 
 	/// <summary>
