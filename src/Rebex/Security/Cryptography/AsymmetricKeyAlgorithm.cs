@@ -2,6 +2,7 @@ using System;
 using System.Formats.Asn1;
 using System.Numerics;
 using System.Security.Cryptography;
+using Rebex.Security.Cryptography.Asymmetric;
 
 namespace Rebex.Security.Cryptography
 {
@@ -318,9 +319,10 @@ namespace Rebex.Security.Cryptography
 							throw new CryptographicException("Invalid X25519 public key.");
 						return shared;
 					}
-					using (ECDiffieHellman other = ECDiffieHellman.Create(CreatePeerParameters(otherRawPublicKey)))
+					using (var ecdh = CoreECDHAsymmetricAlgorithm.TryCreateFrom(_key, false))
 					{
-						return ((ECDiffieHellman)_key).DeriveRawSecretAgreement(other.PublicKey);
+						return ecdh.TryGetSharedSecret(otherRawPublicKey)
+							?? throw new CryptographicException("Key agreement is not supported on this platform.");
 					}
 				default:
 					throw new CryptographicException("Key agreement is not supported by this algorithm.");
@@ -413,7 +415,11 @@ namespace Rebex.Security.Cryptography
 				case AsymmetricKeyAlgorithmId.DSA:
 					return ((DSA)_key).CreateSignature(hash, GetDsaFormat(options));
 				case AsymmetricKeyAlgorithmId.ECDsa:
-					return ((ECDsa)_key).SignHash(hash, GetDsaFormat(options));
+					using (var ecdsa = CoreECDsaAsymmetricAlgorithm.TryCreateFrom(_key, false))
+					{
+						byte[] signature = ecdsa.SignHash(hash, EcdsaParameters);
+						return GetDsaFormat(options) == DSASignatureFormat.Rfc3279DerSequence ? EncodeDerSignature(signature) : signature;
+					}
 				default:
 					throw new CryptographicException("Signing is not supported by this algorithm.");
 			}
@@ -442,7 +448,12 @@ namespace Rebex.Security.Cryptography
 					case AsymmetricKeyAlgorithmId.DSA:
 						return ((DSA)_key).VerifySignature(hash, signature, GetDsaFormat(options));
 					default:
-						return ((ECDsa)_key).VerifyHash(hash, signature, GetDsaFormat(options));
+						using (var ecdsa = CoreECDsaAsymmetricAlgorithm.TryCreateFrom(_key, false))
+						{
+							if (GetDsaFormat(options) == DSASignatureFormat.Rfc3279DerSequence)
+								signature = DecodeDerSignature(signature, (ecdsa.KeySize + 7) / 8);
+							return ecdsa.VerifyHash(hash, signature, EcdsaParameters);
+						}
 				}
 			}
 			catch (CryptographicException)
@@ -905,18 +916,51 @@ namespace Rebex.Security.Cryptography
 			}
 		}
 
-		private ECParameters CreatePeerParameters(byte[] rawPublicKey)
+		/// <summary>
+		/// The platform ECDSA wrapper takes no padding and gives r | s only.
+		/// </summary>
+		private static SignVerifyParameters EcdsaParameters => new SignVerifyParameters { PaddingScheme = KeyExchangeStatus.NotApplicable };
+
+		/// <summary>
+		/// r | s as DER SEQUENCE { INTEGER r, INTEGER s }.
+		/// </summary>
+		private static byte[] EncodeDerSignature(byte[] signature)
 		{
-			ECParameters own = ExportECParameters(false);
-			int size = GetFieldSize(own);
-			if (rawPublicKey.Length != 1 + 2 * size || rawPublicKey[0] != 4)
-				throw new CryptographicException("Invalid elliptic curve public key.");
-			var point = new ECPoint
+			int half = signature.Length / 2;
+			var writer = new AsnWriter(AsnEncodingRules.DER);
+			using (writer.PushSequence())
 			{
-				X = rawPublicKey.AsSpan(1, size).ToArray(),
-				Y = rawPublicKey.AsSpan(1 + size, size).ToArray(),
-			};
-			return new ECParameters { Curve = own.Curve, Q = point };
+				writer.WriteIntegerUnsigned(signature.AsSpan(0, half));
+				writer.WriteIntegerUnsigned(signature.AsSpan(half));
+			}
+			return writer.Encode();
+		}
+
+		/// <summary>
+		/// DER SEQUENCE { INTEGER r, INTEGER s } as r | s, each of the field size.
+		/// </summary>
+		private static byte[] DecodeDerSignature(byte[] signature, int size)
+		{
+			BigInteger r, s;
+			try
+			{
+				var reader = new AsnReader(signature, AsnEncodingRules.DER);
+				var sequence = reader.ReadSequence();
+				r = sequence.ReadInteger();
+				s = sequence.ReadInteger();
+				sequence.ThrowIfNotEmpty();
+				reader.ThrowIfNotEmpty();
+			}
+			catch (AsnContentException e)
+			{
+				throw new CryptographicException("Invalid signature.", e);
+			}
+			if (r.Sign < 0 || s.Sign < 0)
+				throw new CryptographicException("Invalid signature.");
+			byte[] result = new byte[2 * size];
+			ToBytes(r, size).CopyTo(result, 0);
+			ToBytes(s, size).CopyTo(result, size);
+			return result;
 		}
 
 		private static int GetFieldSize(ECParameters parameters) => parameters.Q.X.Length;
