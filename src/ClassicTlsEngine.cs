@@ -407,11 +407,14 @@ internal sealed class ClassicTlsEngine
 
 	private void ComputeMasterSecret(byte[] preMaster)
 	{
-		if (_ems)
-			_masterSecret = Prf(preMaster, "extended master secret", TranscriptHash(), 48);
-		else
-			_masterSecret = Prf(preMaster, "master secret", Concat(_clientRandom, _serverRandom), 48);
-		CryptographicOperations.ZeroMemory(preMaster);
+		// The deriver zeroes the pre-master secret when it is disposed.
+		using (var deriver = new LegacyMasterSecretDeriver(preMaster))
+		{
+			if (_ems)
+				_masterSecret = deriver.GetMasterSecret(Version, MasterSecretDeriver.ExtendedMasterSecretLabel, PrfHash, TranscriptHash());
+			else
+				_masterSecret = deriver.GetMasterSecret(Version, MasterSecretDeriver.MasterSecretLabel, PrfHash, Concat(_clientRandom, _serverRandom));
+		}
 	}
 
 	private void DeriveKeys(out RecordCipher clientWrite, out RecordCipher serverWrite)
