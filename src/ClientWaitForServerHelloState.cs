@@ -229,7 +229,7 @@ internal class ClientWaitForServerHelloState : HandshakeConnectionState
         return Unit.Value;
     }
 
-    private static Tls13Result<ProtocolVersion3> checkServerHelloVersion(ServerHelloMessage2 serverMessage)
+    private Tls13Result<ProtocolVersion3> checkServerHelloVersion(ServerHelloMessage2 serverMessage)
     {
         //// The Random value of ServerHello or HelloRetryRequest messages could contain the
         //// downgrade protection flag. Therefore we must check this flag first and we must generate
@@ -239,6 +239,11 @@ internal class ClientWaitForServerHelloState : HandshakeConnectionState
                 "ClientWaitForServerHelloState/checkServerHelloVersion - " + UnexpectedServerHelloDowngradeSignalErrorMessage);
 
         var supportedVersionsItem = serverMessage.Find(ExtensionType.SupportedVersions);
+
+        // A server that picks TLS 1.2 (no supported_versions extension) when the settings allow it
+        // too is handed over to the TLS 1.0-1.2 engine.
+        if (supportedVersionsItem.IsNone && !serverMessage.IsRetryRequest && serverMessage.Version == ProtocolVersion3.Tls12 && allowsTls12())
+            return requireDowngrade(serverMessage);
 
         if (supportedVersionsItem.IsNone)
             return Tls13Error.IllegalParameter(
@@ -255,6 +260,28 @@ internal class ClientWaitForServerHelloState : HandshakeConnectionState
                 "ClientWaitForServerHelloState/checkServerHelloVersion - " + UnsupportedSupportedVersionsValueErrorMessage);
 
         return supportedVersions.PreferredVersion;
+    }
+
+    private bool allowsTls12()
+    {
+        var handshakeSettings = GetMessage<ClientStartHandshakeMessage>(HandshakeType2.ClientStartHandshake).GetValue().HandshakeSettings;
+
+        return handshakeSettings.Target.Match((ConnectionTarget target) => (target.Versions & TlsVersionSet.Tls12) != 0, () => false);
+    }
+
+    /// <summary>
+    /// Ends the TLS 1.3 handshake without an alert: the error carries the ClientHello as sent and
+    /// the ServerHello with the handshake bytes after it as received, for the socket to replay
+    /// with its classic core.
+    /// </summary>
+    private Tls13Result<ProtocolVersion3> requireDowngrade(ServerHelloMessage2 serverMessage)
+    {
+        var received = serverMessage.FollowingData.IsNull || serverMessage.FollowingData.IsEmpty
+            ? serverMessage.RawPayload.Copy()
+            : ArrayFactory.Concat(serverMessage.RawPayload, serverMessage.FollowingData);
+        var downgrade = new Rebex.Net.Tls13.Compatibility.Tls13DowngradeRequiredException(EndPointRole.Server,
+            serverMessage.Version, LatestClientHello.GetValue().RawPayload.Copy(), received);
+        return new Tls13Error(Optional<Alert>.None, downgrade, downgrade.Message, true);
     }
 
     private Tls13Result<ClientHelloMessage2> useSynteticClientHello(

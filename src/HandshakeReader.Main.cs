@@ -50,6 +50,11 @@ internal static partial class HandshakeReader
                 // from a fresh header.
                 lastNext = new ItemList<HandshakeMessage3>(Optional<MessageHeader>.None, decodeResult.Remaining);
                 parseSucceeded = true;
+
+                // A ServerHello that selects an older version keeps the bytes after it, for the
+                // engine the connection is handed over to.
+                if (versionsFound && handshakeMessage is ServerHelloMessage2 serverHello)
+                    serverHello.FollowingData = decodeResult.Remaining.Copy();
             }
 
             origBuf = lastNext.Remaining;

@@ -61,6 +61,11 @@ internal class ServerHelloMessage2 : HandshakeMessage3, IExtensionCollection, ID
 		}
 	}
 
+	/// <summary>
+	/// The handshake bytes that followed a ServerHello selecting an older version in its record.
+	/// </summary>
+	public ByteSegment<byte> FollowingData { get; set; }
+
 	public ByteSegment<byte> Random
 	{
 		get

@@ -89,4 +89,47 @@ public class Tls13Tests
         client.Send(Encoding.ASCII.GetBytes("ping"), 0, 4, SocketFlags.None);
         Assert.Equal("ping", Encoding.ASCII.GetString(buffer, 0, classic.Receive(buffer, 0, buffer.Length, SocketFlags.None)));
     }
+
+    // A server that speaks only TLS 1.2: the TLS 1.3 client core, allowed TLS 1.2 too, offers the
+    // classic suites, ends with a downgrade error that carries its ClientHello and the ServerHello,
+    // and the core the socket switches to (Tls13Core) goes on from there.
+    [Fact]
+    public void ClientCoreHandsTls12ServerOverToClassicCore()
+    {
+        using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        using var cert = new CertificateRequest("CN=localhost", key, HashAlgorithmName.SHA256).CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1));
+
+        using var listener = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+        listener.Bind(new IPEndPoint(IPAddress.Loopback, 0));
+        listener.Listen(1);
+        using var clientSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+        clientSocket.Connect(listener.LocalEndPoint);
+        using var serverSocket = listener.Accept();
+
+        var server = new ClassicTlsCore(new SocketTransport2(serverSocket))
+        {
+            TlsSettings = new ConnectionTarget { ConnectionEnd = TlsConnectionEnd.Server, AllowedVersions = TlsVersion.TLS12, Certificates = new[] { CertificateChain.BuildFrom(new CertificateInfo(cert)) } },
+            Timeout = 5000,
+        };
+        var settings = new ConnectionTarget { ServerName = "localhost", AllowedVersions = TlsVersion.TLS12 | TlsVersion.TLS13, CertificateValidator = CertificateRules.AcceptPolicyInstance };
+        SecurityDefaults.ApplyCipherSuites(settings);
+        ChannelContext client = CreateCore(clientSocket, settings);
+
+        Task<Tls13Result<TlsVersion>> serverHandshake = Task.Run(() => server.Handshake());
+        Tls13Result<TlsVersion> clientResult = client.Handshake();
+        var downgrade = Assert.IsType<Tls13DowngradeRequiredException>(clientResult.Error.Exception.GetValue());
+        Assert.Equal(ProtocolVersion3.Tls12, downgrade.HandshakeOptions);
+
+        settings.PendingClientHello = new ClientHelloState(downgrade.ClientHelloRawData, downgrade.ReplayReceivedData);
+        var classic = new Tls13Core(new SocketTransport2(clientSocket)) { TlsSettings = settings, Timeout = 5000 };
+        Assert.Equal(TlsVersion.TLS12, classic.Handshake().Value);
+        Assert.True(serverHandshake.Wait(TimeSpan.FromSeconds(10)));
+        Assert.Equal(TlsVersion.TLS12, serverHandshake.Result.Value);
+
+        var buffer = new byte[64];
+        classic.Send(Encoding.ASCII.GetBytes("ping"), 0, 4, SocketFlags.None);
+        Assert.Equal("ping", Encoding.ASCII.GetString(buffer, 0, server.Receive(buffer, 0, buffer.Length, SocketFlags.None)));
+        server.Send(Encoding.ASCII.GetBytes("pong!"), 0, 5, SocketFlags.None);
+        Assert.Equal("pong!", Encoding.ASCII.GetString(buffer, 0, classic.Receive(buffer, 0, buffer.Length, SocketFlags.None)));
+    }
 }
