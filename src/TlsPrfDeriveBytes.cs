@@ -2,6 +2,7 @@ using System;
 using System.Security.Cryptography;
 using System.Text;
 using Rebex.Security.Certificates;
+using Rebex.Security.Cryptography;
 
 /// <summary>
 /// The TLS pseudo-random function: PRF(secret, label, seed). With MD5SHA1 it is the TLS 1.0/1.1 PRF
@@ -69,24 +70,24 @@ internal class TlsPrfDeriveBytes : DeriveBytes
 	{
 		byte[] key = new byte[count];
 		Buffer.BlockCopy(secret, offset, key, 0, count);
-		using (IncrementalHash hmac = IncrementalHash.CreateHMAC(hash, key))
+		// P_hash is the code's own HMAC PRF: A(i) = HMAC(secret, A(i-1)); block i = HMAC(secret, A(i) + label + seed).
+		HmacPrfDeriveBytes prf = new HmacPrfDeriveBytes(GetHashingAlgorithmId(hash), key, labelSeed);
+		try
 		{
-			byte[] output = new byte[length];
-			byte[] a = labelSeed;
-			int done = 0;
-			while (done < length)
-			{
-				// A(i) = HMAC(secret, A(i-1)); block i = HMAC(secret, A(i) + label + seed).
-				hmac.AppendData(a);
-				a = hmac.GetHashAndReset();
-				hmac.AppendData(a);
-				hmac.AppendData(labelSeed);
-				byte[] block = hmac.GetHashAndReset();
-				int n = Math.Min(block.Length, length - done);
-				Buffer.BlockCopy(block, 0, output, done, n);
-				done += n;
-			}
-			return output;
+			return prf.GetBytes(length);
 		}
+		finally
+		{
+			prf.ReleaseTransform();
+		}
+	}
+
+	private static HashingAlgorithmId GetHashingAlgorithmId(HashAlgorithmName hash)
+	{
+		if (hash == HashAlgorithmName.MD5) return HashingAlgorithmId.MD5;
+		if (hash == HashAlgorithmName.SHA1) return HashingAlgorithmId.SHA1;
+		if (hash == HashAlgorithmName.SHA384) return HashingAlgorithmId.SHA384;
+		if (hash == HashAlgorithmName.SHA512) return HashingAlgorithmId.SHA512;
+		return HashingAlgorithmId.SHA256;
 	}
 }
