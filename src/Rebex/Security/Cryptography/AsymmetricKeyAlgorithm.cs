@@ -613,37 +613,14 @@ namespace Rebex.Security.Cryptography
 			switch (oid)
 			{
 				case RsaOid:
-				{
-					var rsa = RSA.Create();
-					rsa.ImportSubjectPublicKeyInfo(spki, out _);
-					SetKey(AsymmetricKeyAlgorithmId.RSA, rsa, true);
-					break;
-				}
 				case DsaOid:
-				{
-					var dsa = DSA.Create();
-					dsa.ImportSubjectPublicKeyInfo(spki, out _);
-					SetKey(AsymmetricKeyAlgorithmId.DSA, dsa, true);
-					break;
-				}
 				case EcPublicKeyOid:
 				{
-					AsymmetricAlgorithm ec;
-					var id = algorithm == AsymmetricKeyAlgorithmId.ECDH ? AsymmetricKeyAlgorithmId.ECDH : AsymmetricKeyAlgorithmId.ECDsa;
-					if (id == AsymmetricKeyAlgorithmId.ECDH)
-					{
-						var ecdh = ECDiffieHellman.Create();
-						ecdh.ImportSubjectPublicKeyInfo(spki, out _);
-						ec = ecdh;
-					}
-					else
-					{
-						var ecdsa = ECDsa.Create();
-						ecdsa.ImportSubjectPublicKeyInfo(spki, out _);
-						ec = ecdsa;
-					}
-					SetKey(id, ec, true);
-					_curveOid = ReadCurveOid(parameters);
+					AsymmetricAlgorithm key = CreatePlatformKey(oid, algorithm, out AsymmetricKeyAlgorithmId id);
+					key.ImportSubjectPublicKeyInfo(spki, out _);
+					SetKey(id, key, true);
+					if (oid == EcPublicKeyOid)
+						_curveOid = ReadCurveOid(parameters);
 					break;
 				}
 				case X25519Oid:
@@ -694,37 +671,14 @@ namespace Rebex.Security.Cryptography
 			switch (oid)
 			{
 				case RsaOid:
-				{
-					var rsa = RSA.Create();
-					rsa.ImportPkcs8PrivateKey(pkcs8, out _);
-					SetKey(AsymmetricKeyAlgorithmId.RSA, rsa, false);
-					break;
-				}
 				case DsaOid:
-				{
-					var dsa = DSA.Create();
-					dsa.ImportPkcs8PrivateKey(pkcs8, out _);
-					SetKey(AsymmetricKeyAlgorithmId.DSA, dsa, false);
-					break;
-				}
 				case EcPublicKeyOid:
 				{
-					AsymmetricAlgorithm ec;
-					var id = algorithm == AsymmetricKeyAlgorithmId.ECDH ? AsymmetricKeyAlgorithmId.ECDH : AsymmetricKeyAlgorithmId.ECDsa;
-					if (id == AsymmetricKeyAlgorithmId.ECDH)
-					{
-						var ecdh = ECDiffieHellman.Create();
-						ecdh.ImportPkcs8PrivateKey(pkcs8, out _);
-						ec = ecdh;
-					}
-					else
-					{
-						var ecdsa = ECDsa.Create();
-						ecdsa.ImportPkcs8PrivateKey(pkcs8, out _);
-						ec = ecdsa;
-					}
-					SetKey(id, ec, false);
-					_curveOid = ReadCurveOid(parameters) ?? ExportECParameters(false).Curve.Oid?.Value;
+					AsymmetricAlgorithm key = CreatePlatformKey(oid, algorithm, out AsymmetricKeyAlgorithmId id);
+					key.ImportPkcs8PrivateKey(pkcs8, out _);
+					SetKey(id, key, false);
+					if (oid == EcPublicKeyOid)
+						_curveOid = ReadCurveOid(parameters) ?? ExportECParameters(false).Curve.Oid?.Value;
 					break;
 				}
 				case X25519Oid:
@@ -839,6 +793,30 @@ namespace Rebex.Security.Cryptography
 			_curveOid = null;
 			_hasKey = false;
 			_publicOnly = false;
+		}
+
+		/// <summary>
+		/// The platform key object for an RSA, DSA or EC key; an EC key is for ECDH when asked for, else ECDSA.
+		/// </summary>
+		private static AsymmetricAlgorithm CreatePlatformKey(string oid, AsymmetricKeyAlgorithmId? algorithm, out AsymmetricKeyAlgorithmId id)
+		{
+			switch (oid)
+			{
+				case RsaOid:
+					id = AsymmetricKeyAlgorithmId.RSA;
+					return RSA.Create();
+				case DsaOid:
+					id = AsymmetricKeyAlgorithmId.DSA;
+					return DSA.Create();
+				default:
+					if (algorithm == AsymmetricKeyAlgorithmId.ECDH)
+					{
+						id = AsymmetricKeyAlgorithmId.ECDH;
+						return ECDiffieHellman.Create();
+					}
+					id = AsymmetricKeyAlgorithmId.ECDsa;
+					return ECDsa.Create();
+			}
 		}
 
 		private void SetKey(AsymmetricKeyAlgorithmId algorithm, AsymmetricAlgorithm key, bool publicOnly)
