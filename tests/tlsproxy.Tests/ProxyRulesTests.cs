@@ -106,7 +106,7 @@ public class ProxyRulesTests
     [Fact]
     public void ServiceMemoryEndPointAnswersWithTheMemoryReportAndCloses()
     {
-        int port = FreePort();
+        int port = LoopbackRun.FreePort();
         RunAndConnect($"globals:\n  serviceMemoryEndPoint: 127.0.0.1:{port}\n", port, client =>
         {
             using var reader = new StreamReader(new NetworkStream(client), Encoding.ASCII);
@@ -187,76 +187,34 @@ public class ProxyRulesTests
         TextReader oldIn = Console.In;
         TextWriter oldOut = Console.Out;
         Serilog.ILogger oldAccess = AccessLogger.DefaultLogger;
-        var release = new ManualResetEventSlim();
+        var input = new LineOnRelease();
         try
         {
             AppPaths.BaseDirectory = dir;
-            Console.SetIn(new LineOnRelease(release));
+            Console.SetIn(input);
             Console.SetOut(new StringWriter());
             MethodInfo main = typeof(CliEntryPoint).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static);
             Task<object> run = Task.Run(() => main.Invoke(null, new object[] { new[] { "run" } }));
 
-            using (Socket client = ConnectWhenListening(port, run))
+            using (Socket client = LoopbackRun.ConnectWhenListening(port, run, Limit))
             {
                 client.ReceiveTimeout = (int)Limit.TotalMilliseconds;
                 check(client);
             }
 
-            release.Set();
+            input.Release();
             Assert.True(run.Wait(Limit), "the run did not end on a line of input");
             Assert.Equal(0, run.Result);
         }
         finally
         {
-            release.Set();
+            input.Release();
             Console.SetIn(oldIn);
             Console.SetOut(oldOut);
             AccessLogger.DefaultLogger = oldAccess;
             Serilog.Log.Logger = Serilog.Core.Logger.None;
             AppPaths.BaseDirectory = oldBase;
             try { Directory.Delete(dir, true); } catch (IOException) { }
-        }
-    }
-
-    private static Socket ConnectWhenListening(int port, Task run)
-    {
-        DateTime until = DateTime.UtcNow + Limit;
-        while (true)
-        {
-            var client = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-            try
-            {
-                client.Connect(new IPEndPoint(IPAddress.Loopback, port));
-                return client;
-            }
-            catch (SocketException) when (DateTime.UtcNow < until && !run.IsCompleted)
-            {
-                client.Dispose();
-                Thread.Sleep(50);
-            }
-        }
-    }
-
-    private static int FreePort()
-    {
-        using var s = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-        s.Bind(new IPEndPoint(IPAddress.Loopback, 0));
-        return ((IPEndPoint)s.LocalEndPoint).Port;
-    }
-
-    /// <summary>
-    /// Standard input whose first line arrives only when the test releases it.
-    /// </summary>
-    private sealed class LineOnRelease : TextReader
-    {
-        private readonly ManualResetEventSlim released;
-
-        public LineOnRelease(ManualResetEventSlim released) => this.released = released;
-
-        public override string ReadLine()
-        {
-            released.Wait();
-            return "";
         }
     }
 }

@@ -46,7 +46,7 @@ public class RunTests
         string dir = Path.Combine(Path.GetTempPath(), "tlsproxy-run-" + Guid.NewGuid().ToString("N"));
         string logs = Path.Combine(dir, "logs");
         Directory.CreateDirectory(Path.Combine(dir, "config"));
-        int inPort = FreePort(), outPort = FreePort();
+        int inPort = LoopbackRun.FreePort(), outPort = LoopbackRun.FreePort();
         File.WriteAllText(Path.Combine(dir, "config", "config.yaml"),
             "tunnels:\n" +
             "- name: plain\n" +
@@ -69,7 +69,7 @@ public class RunTests
             MethodInfo main = typeof(CliEntryPoint).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static);
             Task<object> run = Task.Run(() => main.Invoke(null, new object[] { new[] { "run" } }));
 
-            using (Socket client = ConnectWhenListening(inPort, run))
+            using (Socket client = LoopbackRun.ConnectWhenListening(inPort, run, Limit))
             {
                 var buf = new byte[16];
                 client.ReceiveTimeout = (int)Limit.TotalMilliseconds;
@@ -95,48 +95,6 @@ public class RunTests
             Serilog.Log.Logger = Serilog.Core.Logger.None;
             AppPaths.BaseDirectory = oldBase;
             try { Directory.Delete(dir, true); } catch (IOException) { }
-        }
-    }
-
-    private static Socket ConnectWhenListening(int port, Task run)
-    {
-        DateTime until = DateTime.UtcNow + Limit;
-        while (true)
-        {
-            var client = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-            try
-            {
-                client.Connect(new IPEndPoint(IPAddress.Loopback, port));
-                return client;
-            }
-            catch (SocketException) when (DateTime.UtcNow < until && !run.IsCompleted)
-            {
-                client.Dispose();
-                Thread.Sleep(50);
-            }
-        }
-    }
-
-    private static int FreePort()
-    {
-        using var s = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-        s.Bind(new IPEndPoint(IPAddress.Loopback, 0));
-        return ((IPEndPoint)s.LocalEndPoint).Port;
-    }
-
-    /// <summary>
-    /// Standard input whose first line arrives only when the test releases it.
-    /// </summary>
-    private sealed class LineOnRelease : TextReader
-    {
-        private readonly ManualResetEventSlim released = new ManualResetEventSlim();
-
-        public void Release() => released.Set();
-
-        public override string ReadLine()
-        {
-            released.Wait();
-            return "";
         }
     }
 }
