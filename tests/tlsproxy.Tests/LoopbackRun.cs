@@ -7,7 +7,7 @@ using System.Threading.Tasks;
 
 /// <summary>
 /// What the tests that run the proxy on loopback share: a free port, a client that connects once the
-/// listener is up, and standard input that gives its first line only when released.
+/// listener is up, a connected socket pair, and standard input that gives its first line only when released.
 /// </summary>
 internal static class LoopbackRun
 {
@@ -28,6 +28,19 @@ internal static class LoopbackRun
                 Thread.Sleep(50);
             }
         }
+    }
+
+    /// <summary>
+    /// Two connected sockets on loopback.
+    /// </summary>
+    public static (Socket Client, Socket Server) ConnectedPair()
+    {
+        using var listener = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+        listener.Bind(new IPEndPoint(IPAddress.Loopback, 0));
+        listener.Listen(1);
+        var client = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+        client.Connect(listener.LocalEndPoint);
+        return (client, listener.Accept());
     }
 
     public static int FreePort()

@@ -87,16 +87,6 @@ public class Tls13RulesTests
             schedule.DeriveApplicationSecrets(application, transcript).KeyScheduleSecrets.ApplicationSecret.Value.ToArray());
     }
 
-    private static (Socket Client, Socket Server) Connect()
-    {
-        using var listener = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-        listener.Bind(new IPEndPoint(IPAddress.Loopback, 0));
-        listener.Listen(1);
-        var client = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-        client.Connect(listener.LocalEndPoint);
-        return (client, listener.Accept());
-    }
-
     private static ChannelContext CreateCore(Socket socket, ConnectionTarget settings, EntryNodesFactory engine = null)
     {
         var factory = new HandshakeChannelFactory(new SocketChannel(socket), new SocketTransport2(socket), null, engine ?? Tls13Handshake.Default);
@@ -132,7 +122,7 @@ public class Tls13RulesTests
 
         foreach (bool serverLies in new[] { true, false })
         {
-            var (clientSocket, serverSocket) = Connect();
+            var (clientSocket, serverSocket) = LoopbackRun.ConnectedPair();
             using (clientSocket)
             using (serverSocket)
             {
@@ -162,7 +152,7 @@ public class Tls13RulesTests
     [Fact]
     public void ATls13OnlyClientFailsAgainstATls12OnlyServer()
     {
-        var (clientSocket, serverSocket) = Connect();
+        var (clientSocket, serverSocket) = LoopbackRun.ConnectedPair();
         using (clientSocket)
         using (serverSocket)
         {

@@ -27,12 +27,9 @@ public class Tls13Tests
         using var cert = new CertificateRequest("CN=localhost", key, HashAlgorithmName.SHA256).CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1));
         CertificateChain chain = CertificateChain.BuildFrom(new CertificateInfo(cert));
 
-        using var listener = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-        listener.Bind(new IPEndPoint(IPAddress.Loopback, 0));
-        listener.Listen(1);
-        using var clientSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-        clientSocket.Connect(listener.LocalEndPoint);
-        using var serverSocket = listener.Accept();
+        var pair = LoopbackRun.ConnectedPair();
+        using var clientSocket = pair.Client;
+        using var serverSocket = pair.Server;
 
         ChannelContext server = CreateCore(serverSocket, new ConnectionTarget { ConnectionEnd = TlsConnectionEnd.Server, Certificates = new[] { chain } });
         ChannelContext client = CreateCore(clientSocket, new ConnectionTarget { ServerName = "localhost", CertificateValidator = CertificateRules.AcceptPolicyInstance });
@@ -59,12 +56,9 @@ public class Tls13Tests
         using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
         using var cert = new CertificateRequest("CN=localhost", key, HashAlgorithmName.SHA256).CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1));
 
-        using var listener = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-        listener.Bind(new IPEndPoint(IPAddress.Loopback, 0));
-        listener.Listen(1);
-        using var clientSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-        clientSocket.Connect(listener.LocalEndPoint);
-        using var serverSocket = listener.Accept();
+        var pair = LoopbackRun.ConnectedPair();
+        using var clientSocket = pair.Client;
+        using var serverSocket = pair.Server;
 
         var settings = new ConnectionTarget { ConnectionEnd = TlsConnectionEnd.Server, Certificates = new[] { CertificateChain.BuildFrom(new CertificateInfo(cert)) } };
         ChannelContext server = CreateCore(serverSocket, settings);
@@ -99,12 +93,9 @@ public class Tls13Tests
         using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
         using var cert = new CertificateRequest("CN=localhost", key, HashAlgorithmName.SHA256).CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1));
 
-        using var listener = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-        listener.Bind(new IPEndPoint(IPAddress.Loopback, 0));
-        listener.Listen(1);
-        using var clientSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-        clientSocket.Connect(listener.LocalEndPoint);
-        using var serverSocket = listener.Accept();
+        var pair = LoopbackRun.ConnectedPair();
+        using var clientSocket = pair.Client;
+        using var serverSocket = pair.Server;
 
         var server = new ClassicTlsCore(new SocketTransport2(serverSocket))
         {
