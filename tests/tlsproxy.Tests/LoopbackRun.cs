@@ -3,7 +3,9 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using System.Reflection;
 using System.Threading.Tasks;
+using Xunit;
 
 /// <summary>
 /// What the tests that run the proxy on loopback share: a free port, a client that connects once the
@@ -41,6 +43,55 @@ internal static class LoopbackRun
         var client = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
         client.Connect(listener.LocalEndPoint);
         return (client, listener.Accept());
+    }
+
+    /// <summary>
+    /// Runs "tlsproxy run" through Main with the given config (plus logging to a temp dir), hands a
+    /// client connected to the port to the check, ends the run with a line on standard input, then
+    /// hands the log folder to readLogs.
+    /// </summary>
+    public static void RunAndConnect(string config, int port, TimeSpan limit, Action<Socket> check, Action<string> readLogs = null)
+    {
+        string dir = Path.Combine(Path.GetTempPath(), "tlsproxy-run-" + Guid.NewGuid().ToString("N"));
+        string logs = Path.Combine(dir, "logs");
+        Directory.CreateDirectory(Path.Combine(dir, "config"));
+        File.WriteAllText(Path.Combine(dir, "config", "config.yaml"), config +
+            $"logging:\n  global:\n    location: {logs}\n  access:\n    location: {logs}\n");
+
+        string oldBase = AppPaths.BaseDirectory;
+        TextReader oldIn = Console.In;
+        TextWriter oldOut = Console.Out;
+        Serilog.ILogger oldAccess = AccessLogger.DefaultLogger;
+        var input = new LineOnRelease();
+        try
+        {
+            AppPaths.BaseDirectory = dir;
+            Console.SetIn(input);
+            Console.SetOut(new StringWriter());
+            MethodInfo main = typeof(CliEntryPoint).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static);
+            Task<object> run = Task.Run(() => main.Invoke(null, new object[] { new[] { "run" } }));
+
+            using (Socket client = ConnectWhenListening(port, run, limit))
+            {
+                client.ReceiveTimeout = (int)limit.TotalMilliseconds;
+                check(client);
+            }
+
+            input.Release();
+            Assert.True(run.Wait(limit), "the run did not end on a line of input");
+            Assert.Equal(0, run.Result);
+            readLogs?.Invoke(logs);
+        }
+        finally
+        {
+            input.Release();
+            Console.SetIn(oldIn);
+            Console.SetOut(oldOut);
+            AccessLogger.DefaultLogger = oldAccess;
+            Serilog.Log.Logger = Serilog.Core.Logger.None;
+            AppPaths.BaseDirectory = oldBase;
+            try { Directory.Delete(dir, true); } catch (IOException) { }
+        }
     }
 
     public static int FreePort()

@@ -107,7 +107,7 @@ public class ProxyRulesTests
     public void ServiceMemoryEndPointAnswersWithTheMemoryReportAndCloses()
     {
         int port = LoopbackRun.FreePort();
-        RunAndConnect($"globals:\n  serviceMemoryEndPoint: 127.0.0.1:{port}\n", port, client =>
+        LoopbackRun.RunAndConnect($"globals:\n  serviceMemoryEndPoint: 127.0.0.1:{port}\n", port, Limit, client =>
         {
             using var reader = new StreamReader(new NetworkStream(client), Encoding.ASCII);
             Assert.StartsWith("Managed memory: ", reader.ReadLine());
@@ -169,52 +169,5 @@ public class ProxyRulesTests
         t.Out.Address = "backend.example";
         t.Out.PortValue = 443;
         return t;
-    }
-
-    /// <summary>
-    /// Runs "tlsproxy run" through Main with the given config (plus logging to a temp dir), hands a
-    /// client connected to the port to the check, then ends the run with a line on standard input.
-    /// </summary>
-    private static void RunAndConnect(string config, int port, Action<Socket> check)
-    {
-        string dir = Path.Combine(Path.GetTempPath(), "tlsproxy-rules-" + Guid.NewGuid().ToString("N"));
-        string logs = Path.Combine(dir, "logs");
-        Directory.CreateDirectory(Path.Combine(dir, "config"));
-        File.WriteAllText(Path.Combine(dir, "config", "config.yaml"), config +
-            $"logging:\n  global:\n    location: {logs}\n  access:\n    location: {logs}\n");
-
-        string oldBase = AppPaths.BaseDirectory;
-        TextReader oldIn = Console.In;
-        TextWriter oldOut = Console.Out;
-        Serilog.ILogger oldAccess = AccessLogger.DefaultLogger;
-        var input = new LineOnRelease();
-        try
-        {
-            AppPaths.BaseDirectory = dir;
-            Console.SetIn(input);
-            Console.SetOut(new StringWriter());
-            MethodInfo main = typeof(CliEntryPoint).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static);
-            Task<object> run = Task.Run(() => main.Invoke(null, new object[] { new[] { "run" } }));
-
-            using (Socket client = LoopbackRun.ConnectWhenListening(port, run, Limit))
-            {
-                client.ReceiveTimeout = (int)Limit.TotalMilliseconds;
-                check(client);
-            }
-
-            input.Release();
-            Assert.True(run.Wait(Limit), "the run did not end on a line of input");
-            Assert.Equal(0, run.Result);
-        }
-        finally
-        {
-            input.Release();
-            Console.SetIn(oldIn);
-            Console.SetOut(oldOut);
-            AccessLogger.DefaultLogger = oldAccess;
-            Serilog.Log.Logger = Serilog.Core.Logger.None;
-            AppPaths.BaseDirectory = oldBase;
-            try { Directory.Delete(dir, true); } catch (IOException) { }
-        }
     }
 }

@@ -43,58 +43,28 @@ public class RunTests
     /// </summary>
     private static void RunProxy(string deny, out string log, out string audit)
     {
-        string dir = Path.Combine(Path.GetTempPath(), "tlsproxy-run-" + Guid.NewGuid().ToString("N"));
-        string logs = Path.Combine(dir, "logs");
-        Directory.CreateDirectory(Path.Combine(dir, "config"));
         int inPort = LoopbackRun.FreePort(), outPort = LoopbackRun.FreePort();
-        File.WriteAllText(Path.Combine(dir, "config", "config.yaml"),
+        string config =
             "tunnels:\n" +
             "- name: plain\n" +
             $"  in:\n    protocol: Plain\n    address: 127.0.0.1\n    port: {inPort}\n" +
             $"  out:\n    protocol: Plain\n    address: 127.0.0.1\n    port: {outPort}\n" +
-            "ipFilter:\n  allow: []\n" + (deny == null ? "  deny: []\n" : $"  deny:\n  - {deny}\n") +
-            $"logging:\n  global:\n    location: {logs}\n    minLevel: Information\n" +
-            $"  access:\n    location: {logs}\n    minLevel: Information\n");
+            "ipFilter:\n  allow: []\n" + (deny == null ? "  deny: []\n" : $"  deny:\n  - {deny}\n");
 
-        string oldBase = AppPaths.BaseDirectory;
-        TextReader oldIn = Console.In;
-        TextWriter oldOut = Console.Out;
-        Serilog.ILogger oldAccess = AccessLogger.DefaultLogger;
-        var input = new LineOnRelease();
-        try
+        string logText = null, auditText = null;
+        LoopbackRun.RunAndConnect(config, inPort, Limit, client =>
         {
-            AppPaths.BaseDirectory = dir;
-            Console.SetIn(input);
-            Console.SetOut(new StringWriter());
-            MethodInfo main = typeof(CliEntryPoint).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static);
-            Task<object> run = Task.Run(() => main.Invoke(null, new object[] { new[] { "run" } }));
-
-            using (Socket client = LoopbackRun.ConnectWhenListening(inPort, run, Limit))
-            {
-                var buf = new byte[16];
-                client.ReceiveTimeout = (int)Limit.TotalMilliseconds;
-                int read;
-                try { read = client.Receive(buf); }
-                catch (SocketException e) when (e.SocketErrorCode == SocketError.ConnectionReset) { read = 0; }
-                Assert.Equal(0, read);
-            }
-
-            input.Release();
-            Assert.True(run.Wait(Limit), "the run did not end on a line of input");
-            Assert.Equal(0, run.Result);
-
-            log = File.ReadAllText(Directory.GetFiles(logs, "tlsproxy-*.log").Single(f => !f.Contains("-audit-")));
-            audit = File.ReadAllText(Directory.GetFiles(logs, "tlsproxy-audit-*.log").Single());
-        }
-        finally
+            var buf = new byte[16];
+            int read;
+            try { read = client.Receive(buf); }
+            catch (SocketException e) when (e.SocketErrorCode == SocketError.ConnectionReset) { read = 0; }
+            Assert.Equal(0, read);
+        }, logs =>
         {
-            input.Release();
-            Console.SetIn(oldIn);
-            Console.SetOut(oldOut);
-            AccessLogger.DefaultLogger = oldAccess;
-            Serilog.Log.Logger = Serilog.Core.Logger.None;
-            AppPaths.BaseDirectory = oldBase;
-            try { Directory.Delete(dir, true); } catch (IOException) { }
-        }
+            logText = File.ReadAllText(Directory.GetFiles(logs, "tlsproxy-*.log").Single(f => !f.Contains("-audit-")));
+            auditText = File.ReadAllText(Directory.GetFiles(logs, "tlsproxy-audit-*.log").Single());
+        });
+        log = logText;
+        audit = auditText;
     }
 }
