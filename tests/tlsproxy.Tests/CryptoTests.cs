@@ -103,6 +103,19 @@ public class CryptoTests
             Assert.False(key.VerifyMessage(tampered, signature, options), algorithm + " " + curve);
         }
 
+        // About one ECDSA signature in 256 has an r or s with a leading zero byte; its DER form (as
+        // TLS and certificates carry it) drops that byte, and the signature still verifies.
+        var der = new SignatureOptions { HashAlgorithm = HashingAlgorithmId.SHA256, Format = SignatureFormat.Asn1 };
+        using (var ec = new AsymmetricKeyAlgorithm())
+        {
+            ec.GenerateKey(AsymmetricKeyAlgorithmId.ECDsa, "1.2.840.10045.3.1.7");
+            for (int i = 0; i < 3000; i++)
+            {
+                byte[] counted = BitConverter.GetBytes(i);
+                Assert.True(ec.VerifyMessage(counted, ec.SignMessage(counted, der), der));
+            }
+        }
+
         // RFC 8032 section 7.1, test 1 (empty message).
         using var ed = new AsymmetricKeyAlgorithm();
         ed.ImportPkcs8PrivateKey(Hex("302e020100300506032b657004220420" + "9d61b19deffd5a60ba844af492ec2cc44449c5697b326919703bac031cae7f60"), null);

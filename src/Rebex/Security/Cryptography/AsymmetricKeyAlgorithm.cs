@@ -908,8 +908,8 @@ namespace Rebex.Security.Cryptography
 			var writer = new AsnWriter(AsnEncodingRules.DER);
 			using (writer.PushSequence())
 			{
-				writer.WriteIntegerUnsigned(signature.AsSpan(0, half));
-				writer.WriteIntegerUnsigned(signature.AsSpan(half));
+				writer.WriteInteger(new BigInteger(signature.AsSpan(0, half), isUnsigned: true, isBigEndian: true));
+				writer.WriteInteger(new BigInteger(signature.AsSpan(half), isUnsigned: true, isBigEndian: true));
 			}
 			return writer.Encode();
 		}
