@@ -4,12 +4,14 @@ using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using System.Reflection;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Threading.Tasks;
 using Xunit;
 
 /// <summary>
 /// What the tests that run the proxy on loopback share: a free port, a client that connects once the
-/// listener is up, a connected socket pair, and standard input that gives its first line only when released.
+/// listener is up, a connected socket pair, a certificate chain for localhost, and standard input that gives its first line only when released.
 /// </summary>
 internal static class LoopbackRun
 {
@@ -92,6 +94,13 @@ internal static class LoopbackRun
             AppPaths.BaseDirectory = oldBase;
             try { Directory.Delete(dir, true); } catch (IOException) { }
         }
+    }
+
+    /// <summary>A self-signed NIST P-256 certificate for CN=localhost, valid from yesterday to tomorrow, as a chain a server serves.</summary>
+    public static CertificateChain LocalhostChain()
+    {
+        using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        return CertificateChain.BuildFrom(new CertificateInfo(new CertificateRequest("CN=localhost", key, HashAlgorithmName.SHA256).CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1))));
     }
 
     public static int FreePort()

@@ -3,7 +3,6 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading.Tasks;
 using Rebex.Net;
@@ -115,9 +114,7 @@ public class Tls13RulesTests
     [Fact]
     public void AFinishedThatDoesNotVerifyIsRefusedWithDecryptError()
     {
-        using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-        using var cert = new CertificateRequest("CN=localhost", key, HashAlgorithmName.SHA256).CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1));
-        CertificateChain chain = CertificateChain.BuildFrom(new CertificateInfo(cert));
+        CertificateChain chain = LoopbackRun.LocalhostChain();
         var liar = new Tls13Handshake(new StateFactory(new ProviderSet { Sessions = OptionalFactory.Some<FinishedVerifierBase>(new LyingFinished()), Heartbeats = OptionalFactory.Some<HeartbeatSender>(new LyingFinished()) }));
 
         foreach (bool serverLies in new[] { true, false })

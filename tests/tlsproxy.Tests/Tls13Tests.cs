@@ -1,8 +1,6 @@
 using System;
 using System.Net;
 using System.Net.Sockets;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading.Tasks;
 using Rebex.Net;
@@ -23,9 +21,7 @@ public class Tls13Tests
     [Fact]
     public void ClientCoreAndServerCoreExchangeBytes()
     {
-        using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-        using var cert = new CertificateRequest("CN=localhost", key, HashAlgorithmName.SHA256).CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1));
-        CertificateChain chain = CertificateChain.BuildFrom(new CertificateInfo(cert));
+        CertificateChain chain = LoopbackRun.LocalhostChain();
 
         var pair = LoopbackRun.ConnectedPair();
         using var clientSocket = pair.Client;
@@ -53,14 +49,13 @@ public class Tls13Tests
     [Fact]
     public void ServerCoreHandsTls12ClientOverToClassicCore()
     {
-        using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-        using var cert = new CertificateRequest("CN=localhost", key, HashAlgorithmName.SHA256).CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1));
+        CertificateChain chain = LoopbackRun.LocalhostChain();
 
         var pair = LoopbackRun.ConnectedPair();
         using var clientSocket = pair.Client;
         using var serverSocket = pair.Server;
 
-        var settings = new ConnectionTarget { ConnectionEnd = TlsConnectionEnd.Server, Certificates = new[] { CertificateChain.BuildFrom(new CertificateInfo(cert)) } };
+        var settings = new ConnectionTarget { ConnectionEnd = TlsConnectionEnd.Server, Certificates = new[] { chain } };
         ChannelContext server = CreateCore(serverSocket, settings);
         var client = new ClassicTlsCore(new SocketTransport2(clientSocket))
         {
@@ -90,8 +85,7 @@ public class Tls13Tests
     [Fact]
     public void ClientCoreHandsTls12ServerOverToClassicCore()
     {
-        using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-        using var cert = new CertificateRequest("CN=localhost", key, HashAlgorithmName.SHA256).CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1));
+        CertificateChain chain = LoopbackRun.LocalhostChain();
 
         var pair = LoopbackRun.ConnectedPair();
         using var clientSocket = pair.Client;
@@ -99,7 +93,7 @@ public class Tls13Tests
 
         var server = new ClassicTlsCore(new SocketTransport2(serverSocket))
         {
-            TlsSettings = new ConnectionTarget { ConnectionEnd = TlsConnectionEnd.Server, AllowedVersions = TlsVersion.TLS12, Certificates = new[] { CertificateChain.BuildFrom(new CertificateInfo(cert)) } },
+            TlsSettings = new ConnectionTarget { ConnectionEnd = TlsConnectionEnd.Server, AllowedVersions = TlsVersion.TLS12, Certificates = new[] { chain } },
             Timeout = 5000,
         };
         var settings = new ConnectionTarget { ServerName = "localhost", AllowedVersions = TlsVersion.TLS12 | TlsVersion.TLS13, CertificateValidator = CertificateRules.AcceptPolicyInstance };
