@@ -74,9 +74,12 @@ public class CertificateChain : IDisposable, IEnumerable<CertificateInfo>
 
 	public CertificateInfo Root { get { return RootCertificate; } }
 
+	/// <summary>
+	/// A copy whose certificates are copies too, so disposing either chain leaves the other usable.
+	/// </summary>
 	public CertificateChain Clone()
 	{
-		return new CertificateChain(_certificates);
+		return new CertificateChain(_certificates.ConvertAll(certificate => certificate.Clone()));
 	}
 
 	public IEnumerator<CertificateInfo> GetEnumerator()

@@ -718,6 +718,14 @@ public partial class CertificateInfo : IAsn1Node, IDisposable
 
 	#endregion
 
+	/// <summary>
+	/// A copy with its own handle to the .NET certificate, sharing the private key.
+	/// </summary>
+	internal CertificateInfo Clone()
+	{
+		return new CertificateInfo(new X509Certificate2(Cert)) { _privateKey = _privateKey };
+	}
+
 	public override string ToString()
 	{
 		return _certificate == null ? "" : GetSubjectName().ToString();

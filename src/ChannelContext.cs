@@ -25,6 +25,19 @@ internal class ChannelContext : TlsCoreBase
 
     public override bool IsSecure => _isSecure;
 
+    /// <summary>
+    /// What the handshake recorded in the connection info of the channel's services.
+    /// </summary>
+    private Optional<TlsConnectionInfo> ConnectionInfo => _services != null ? _services.Compressor : Optional<TlsConnectionInfo>.None;
+
+    public override TlsCipher Cipher => ConnectionInfo.Bind(info => info.Cipher).ValueOr(TlsCipher.None);
+
+    /// <summary>
+    /// The peer's chain: the client's on the server end, the server's on the client end.
+    /// </summary>
+    public override CertificateChain BytesReceived => ConnectionInfo.Bind(info => info.ResumptionKey)
+        .Bind(pair => ConnectionEnd == TlsConnectionEnd.Server ? pair.First : pair.Second).ValueOr(null);
+
     public override void Negotiate()
     {
         Tls13Result<TlsVersion> result = Handshake();

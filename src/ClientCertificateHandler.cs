@@ -29,8 +29,8 @@ internal class ClientCertificateHandler : HandshakeConnectionState
 
     /// <summary>
     /// The request context must be empty, which matches a CertificateRequest sent during the
-    /// handshake. An empty certificate list is rejected with certificate_required when the start
-    /// message reports a selected key share.
+    /// handshake. An empty certificate list is rejected with certificate_required when the target
+    /// requires a client certificate.
     /// </summary>
     Tls13Result<CertificateMessage2> GetHandshakeMessageForVerification(CertificateMessage2 data)
     {

@@ -76,7 +76,7 @@ internal static class ClientHelloExtensions2
 	}
 
 	private static bool AllowsOlderVersions(ConnectionTarget target)
-		=> (target.Versions & (TlsVersionSet.Ssl30 | TlsVersionSet.Tls10 | TlsVersionSet.Tls11 | TlsVersionSet.Tls12)) != 0;
+		=> (target.AllowedVersions & (TlsVersion.SSL30 | TlsVersion.TLS10 | TlsVersion.TLS11 | TlsVersion.TLS12)) != 0;
 
 	private static void AddExtension(ExtensionCollection extensions, ExtensionType type, byte[] data)
 	{

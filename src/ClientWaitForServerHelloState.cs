@@ -266,7 +266,7 @@ internal class ClientWaitForServerHelloState : HandshakeConnectionState
     {
         var handshakeSettings = GetMessage<ClientStartHandshakeMessage>(HandshakeType2.ClientStartHandshake).GetValue().HandshakeSettings;
 
-        return handshakeSettings.Target.Match((ConnectionTarget target) => (target.Versions & TlsVersionSet.Tls12) != 0, () => false);
+        return handshakeSettings.Target.Match((ConnectionTarget target) => (target.AllowedVersions & TlsVersion.TLS12) != 0, () => false);
     }
 
     /// <summary>

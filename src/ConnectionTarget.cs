@@ -44,13 +44,10 @@ public class ConnectionTarget
 	public TlsVersion AllowedVersions { get; set; }
 
 	/// <summary>
-	/// The allowed versions as a version set (the same bits as AllowedVersions).
+	/// Whether a server asks the client for a certificate, and whether it refuses a client that
+	/// sends none (TLS 1.3; see TlsVersionSet).
 	/// </summary>
-	internal TlsVersionSet Versions
-	{
-		get => (TlsVersionSet)AllowedVersions;
-		set => AllowedVersions = (TlsVersion)value;
-	}
+	internal TlsVersionSet Versions { get; set; }
 
 	/// <summary>
 	/// SSL 3.0 is refused unless this is set (RFC 7568).

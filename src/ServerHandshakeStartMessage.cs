@@ -44,8 +44,8 @@ internal class ServerHandshakeStartMessage : HandshakeMessage3
 	}
 
 	/// <summary>
-	/// True when the target allows TLS 1.3 at all, either alone or together with 1.2; false when no
-	/// target is set.
+	/// True when the target asks the client for a certificate, whether or not it requires one; false
+	/// when no target is set.
 	/// </summary>
 	public virtual bool HasCompatibleKeyShare()
 	{
@@ -54,7 +54,7 @@ internal class ServerHandshakeStartMessage : HandshakeMessage3
 	}
 
 	/// <summary>
-	/// Stricter than HasCompatibleKeyShare: only a TLS 1.3-only target counts.
+	/// Stricter than HasCompatibleKeyShare: only a target that requires a client certificate counts.
 	/// </summary>
 	public virtual bool HasSelectedKeyShare()
 	{

@@ -201,7 +201,8 @@ internal class ServerNegotiatedParams : HandshakeMessage3
 	}
 
 	/// <summary>
-	/// A key share is required only when no PSK ticket was chosen and the target allows TLS 1.3.
+	/// A certificate is asked of the client only when no PSK ticket was chosen and the target asks
+	/// for one.
 	/// </summary>
 	public virtual bool RequiresPskKeyShare()
 	{

@@ -76,8 +76,9 @@ internal class ServerReceivedClientHelloState : HandshakeConnectionState
 		if (!offersTls13(message))
 			return requireDowngrade(message);
 
+		// From the supported-versions check on, legacyVersion holds the version negotiated (TLS 1.3).
 		return checkLegacyVersion(message)
-			.BindThenMap(legacyVersion => checkSupportedVersionExtension(message), (legacyVersion, supportedVersion) => legacyVersion)
+			.BindThenMap(legacyVersion => checkSupportedVersionExtension(message), (legacyVersion, supportedVersion) => supportedVersion)
 			.BindThenMap(legacyVersion => checkLegacyCompression(message), (legacyVersion, legacyCompressionMethods) => legacyVersion)
 			.BindThenMap(legacyVersion => parseSniExtension(message), (legacyVersion, sniExtension) => new { legacyVersion, sniExtension })
 			.BindThenMap(x => parseAlpnExtension(message), (x, alpnExtension) => new { x.legacyVersion, x.sniExtension, alpnExtension })

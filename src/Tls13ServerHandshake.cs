@@ -185,8 +185,8 @@ internal class Tls13ServerHandshake : HandshakeConnectionState
 
   private Tls13Result<List<HandshakeState2>> SendCertificateRequest(ServerNegotiatedParams message, List<HandshakeState2> messages, TrafficKeyStateBase handshakeSecrets)
   {
-    // Sent only when the negotiated parameters ask for a PSK key share. Otherwise the list is
-    // returned unchanged.
+    // Sent only when the target asks for a client certificate (and no PSK ticket was chosen).
+    // Otherwise the list is returned unchanged.
     if (!message.RequiresPskKeyShare())
       return (Tls13Result<List<HandshakeState2>>) messages;
     ExtensionCollection extensions = ExtensionCollection.Rent();

@@ -1,19 +1,12 @@
-using System;
-
 /// <summary>
-/// A set of TLS versions, with the same bits as Rebex.Net.TlsVersion, and the named sets the
-/// engines test for.
+/// Whether a TLS server asks the client for a certificate (ConnectionTarget.Versions): None asks for
+/// none; Tls12AndTls13, also named Any, asks and lets a client send none, leaving the choice to the
+/// certificate validator and the caller; Tls13Only asks and refuses a client that sends none.
 /// </summary>
-[Flags]
 public enum TlsVersionSet
 {
 	None = 0,
-	Ssl30 = 1,
-	Tls10 = 2,
-	Tls11 = 4,
-	Tls12 = 8,
-	Tls13 = 16,
-	Tls13Only = Tls13,
-	Tls12AndTls13 = Tls12 | Tls13,
-	Any = Ssl30 | Tls10 | Tls11 | Tls12 | Tls13,
+	Tls12AndTls13 = 1,
+	Any = Tls12AndTls13,
+	Tls13Only = 2,
 }

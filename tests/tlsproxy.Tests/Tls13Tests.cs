@@ -18,23 +18,32 @@ public class Tls13Tests
         return new ChannelContext(factory, null) { TlsSettings = settings, Timeout = 5000 };
     }
 
-    [Fact]
-    public void ClientCoreAndServerCoreExchangeBytes()
+    /// <summary>
+    /// A server core serving the chain with the settings given and a client core with no certificate
+    /// run the TLS 1.3 handshake on a loopback connection.
+    /// </summary>
+    private static (ChannelContext Client, ChannelContext Server, Socket[] Sockets) Handshake(CertificateChain chain, ConnectionTarget serverSettings)
     {
-        CertificateChain chain = LoopbackRun.LocalhostChain();
-
         var pair = LoopbackRun.ConnectedPair();
-        using var clientSocket = pair.Client;
-        using var serverSocket = pair.Server;
-
-        ChannelContext server = CreateCore(serverSocket, new ConnectionTarget { ConnectionEnd = TlsConnectionEnd.Server, Certificates = new[] { chain } });
-        ChannelContext client = CreateCore(clientSocket, new ConnectionTarget { ServerName = "localhost", CertificateValidator = CertificateRules.AcceptPolicyInstance });
+        serverSettings.ConnectionEnd = TlsConnectionEnd.Server;
+        serverSettings.Certificates = new[] { chain };
+        ChannelContext server = CreateCore(pair.Server, serverSettings);
+        ChannelContext client = CreateCore(pair.Client, new ConnectionTarget { ServerName = "localhost", CertificateValidator = CertificateRules.AcceptPolicyInstance });
 
         Task<Tls13Result<TlsVersion>> serverHandshake = Task.Run(() => server.Handshake());
         Tls13Result<TlsVersion> clientResult = client.Handshake();
         Assert.True(serverHandshake.Wait(TimeSpan.FromSeconds(10)));
-        Assert.True(clientResult.HasValue);
-        Assert.True(serverHandshake.Result.HasValue);
+        Assert.True(clientResult.HasValue, clientResult.HasError ? clientResult.Error.Message : null);
+        Assert.True(serverHandshake.Result.HasValue, serverHandshake.Result.HasError ? serverHandshake.Result.Error.Message : null);
+        return (client, server, new[] { pair.Client, pair.Server });
+    }
+
+    [Fact]
+    public void ClientCoreAndServerCoreExchangeBytes()
+    {
+        var (client, server, sockets) = Handshake(LoopbackRun.LocalhostChain(), new ConnectionTarget());
+        using var clientSocket = sockets[0];
+        using var serverSocket = sockets[1];
         Assert.True(client.IsSecure && server.IsSecure);
 
         var buffer = new byte[64];
@@ -42,6 +51,47 @@ public class Tls13Tests
         Assert.Equal("ping", Encoding.ASCII.GetString(buffer, 0, server.Receive(buffer, 0, buffer.Length, SocketFlags.None)));
         server.Send(Encoding.ASCII.GetBytes("pong!"), 0, 5, SocketFlags.None);
         Assert.Equal("pong!", Encoding.ASCII.GetString(buffer, 0, client.Receive(buffer, 0, buffer.Length, SocketFlags.None)));
+    }
+
+    // A tunnel whose tlsVersions is TLS13 alone and that does not set requestClientCertificate: its
+    // server asks for no client certificate, and a client without one is served.
+    [Fact]
+    public void ATls13OnlyServerThatAsksForNoCertificateServesAClientWithout()
+    {
+        var (client, server, sockets) = Handshake(LoopbackRun.LocalhostChain(), new ConnectionTarget { AllowedVersions = TlsVersion.TLS13 });
+        using var clientSocket = sockets[0];
+        using var serverSocket = sockets[1];
+        Assert.Null(server.BytesReceived);
+    }
+
+    // The tunnel checks the version its inbound side negotiated (the socket's cipher) against the
+    // definition's tlsVersions.
+    [Fact]
+    public void ATls13DefinitionsVersionRuleAcceptsTheTls13TheInboundSideNegotiated()
+    {
+        var (client, server, sockets) = Handshake(LoopbackRun.LocalhostChain(), new ConnectionTarget());
+        using var clientSocket = sockets[0];
+        using var serverSocket = sockets[1];
+        Assert.Equal(TlsProtocolVersion.Tls13, server.Cipher.Protocol);
+        Assert.True(TlsFormatHelpers.IsVersionAllowed(server.Cipher.Protocol, TlsFormatHelpers.ParseTlsVersion("TLS13")));
+    }
+
+    // A definition's certificate serves every connection of the run: disposing the socket of the
+    // first leaves it usable for the next handshake.
+    [Fact]
+    public void ADefinitionsCertificateServesASecondHandshakeAfterTheFirstSocketIsDisposed()
+    {
+        CertificateChain chain = LoopbackRun.LocalhostChain();
+        var first = Handshake(chain, new ConnectionTarget());
+        first.Server.DisposeAsync().AsTask().Wait();
+        first.Client.DisposeAsync().AsTask().Wait();
+        foreach (Socket socket in first.Sockets)
+            socket.Dispose();
+
+        var (client, server, sockets) = Handshake(chain, new ConnectionTarget());
+        using var clientSocket = sockets[0];
+        using var serverSocket = sockets[1];
+        Assert.True(server.IsSecure);
     }
 
     // A client that offers only TLS 1.2: the TLS 1.3 server core ends with a downgrade error that
