@@ -26,15 +26,15 @@ internal class AuditLog
 	/// <summary>
 	/// An entry of the Information level.
 	/// </summary>
-	public void Log(string message) => _accessLog.LogInformation(_id, _address, _label, message);
+	public void Log(string message) => _accessLog.LogInformation(_id, _address, message, _label);
 
 	/// <summary>
 	/// An entry of the Verbose level.
 	/// </summary>
-	public void LogVerbose(string message) => _accessLog.LogVerbose(_id, _address, _label, message);
+	public void LogVerbose(string message) => _accessLog.LogVerbose(_id, _address, message, _label);
 
 	/// <summary>
 	/// An entry of the Debug level (protocol details).
 	/// </summary>
-	public void Write(string message) => _accessLog.LogDebug(_id, _address, _label, message);
+	public void Write(string message) => _accessLog.LogDebug(_id, _address, message, _label);
 }

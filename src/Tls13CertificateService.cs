@@ -5,8 +5,8 @@ using Rebex.Security.Certificates;
 /// <summary>
 /// Certificate services of a TlsSocket's TLS 1.3 channel, answered from the socket's settings: the
 /// client validates the server's chain with the configured validator, the server authenticates with
-/// the first of its chains whose key the client can verify. No client certificate is sent and no
-/// certificate authorities are named.
+/// the first of its chains whose key the client can verify; asked for a client certificate, the client
+/// sends the chain of its ClientCertificateHandler, if it has one. No certificate authorities are named.
 /// </summary>
 internal class Tls13CertificateService : TlsCertificateVerify
 {
@@ -43,7 +43,8 @@ internal class Tls13CertificateService : TlsCertificateVerify
 	public override Optional<CertificateChain> ParseCertificateList(ByteSegment<DistinguishedName> certificateAuthorities)
 	{
 		ThrowIfDisposed();
-		return Optional<CertificateChain>.None;
+		CertificateChain chain = _settings.ClientCertificateHandler?.Select();
+		return chain != null ? chain : Optional<CertificateChain>.None;
 	}
 
 	public override ByteSegment<DistinguishedName> GetCertificateRequestExtensions(ServerName2 serverName)

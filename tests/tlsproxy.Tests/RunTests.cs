@@ -22,8 +22,9 @@ public class RunTests
         Assert.Contains("Cannot start outbound tunnel due to", log);
         Assert.Contains("No verified licence key", log);
         Assert.Contains("closed.", log);
-        Assert.Contains("\"Accepted\"", audit);
-        Assert.Contains("\"Closed\"", audit);
+        // The server's entry and the tunnel's entry have one layout: label, client address, event.
+        Assert.Contains(";\"#0 'plain'\";\"127.0.0.1\";\"Accepted\"", audit);
+        Assert.Contains(";\"#0 'plain'\";\"127.0.0.1\";\"Closed\"", audit);
     }
 
     [Fact]

@@ -19,16 +19,16 @@ public class Tls13Tests
     }
 
     /// <summary>
-    /// A server core serving the chain with the settings given and a client core with no certificate
-    /// run the TLS 1.3 handshake on a loopback connection.
+    /// A server core serving the chain with the settings given and a client core (with no certificate
+    /// unless its handler is given) run the TLS 1.3 handshake on a loopback connection.
     /// </summary>
-    private static (ChannelContext Client, ChannelContext Server, Socket[] Sockets) Handshake(CertificateChain chain, ConnectionTarget serverSettings)
+    private static (ChannelContext Client, ChannelContext Server, Socket[] Sockets) Handshake(CertificateChain chain, ConnectionTarget serverSettings, CertificateRequestHandler clientCertificate = null)
     {
         var pair = LoopbackRun.ConnectedPair();
         serverSettings.ConnectionEnd = TlsConnectionEnd.Server;
         serverSettings.Certificates = new[] { chain };
         ChannelContext server = CreateCore(pair.Server, serverSettings);
-        ChannelContext client = CreateCore(pair.Client, new ConnectionTarget { ServerName = "localhost", CertificateValidator = CertificateRules.AcceptPolicyInstance });
+        ChannelContext client = CreateCore(pair.Client, new ConnectionTarget { ServerName = "localhost", CertificateValidator = CertificateRules.AcceptPolicyInstance, ClientCertificateHandler = clientCertificate });
 
         Task<Tls13Result<TlsVersion>> serverHandshake = Task.Run(() => server.Handshake());
         Tls13Result<TlsVersion> clientResult = client.Handshake();
@@ -62,6 +62,19 @@ public class Tls13Tests
         using var clientSocket = sockets[0];
         using var serverSocket = sockets[1];
         Assert.Null(server.BytesReceived);
+    }
+
+    // A tunnel that originates TLS with outClientCertificate: its TLS 1.3 client presents that chain to
+    // a server that asks for one (as a definition with requestClientCertificate does).
+    [Fact]
+    public void ATls13ClientPresentsTheChainOfItsClientCertificateHandler()
+    {
+        CertificateChain clientChain = LoopbackRun.LocalhostChain();
+        var serverSettings = new ConnectionTarget { Versions = TlsVersionSet.Any, CertificateValidator = CertificateRules.AcceptPolicyInstance };
+        var (client, server, sockets) = Handshake(LoopbackRun.LocalhostChain(), serverSettings, CertificateRequestHandler.FromChain(clientChain));
+        using var clientSocket = sockets[0];
+        using var serverSocket = sockets[1];
+        Assert.Equal(clientChain.Leaf.Thumbprint, server.BytesReceived.Leaf.Thumbprint);
     }
 
     // The tunnel checks the version its inbound side negotiated (the socket's cipher) against the
