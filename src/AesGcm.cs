@@ -120,10 +120,10 @@ internal partial class AesGcmTransform<TCipherMode> : CngTransformBase, IEncrypt
             throw new ArgumentOutOfRangeException("offset");
 
         // At most preferredAuthTagSize bytes are copied, and fewer if the buffer has less room
-        // after offset.
-        int count = Math.Min(buffer.Length - offset, preferredAuthTagSize);
+        // after offset or the tag is shorter.
         ByteSegment<byte> tag = AuthTag;
-        tag.CopyTo(ArrayExtensions.AsSpan<byte>(buffer, offset, count));
+        int count = Math.Min(Math.Min(buffer.Length - offset, preferredAuthTagSize), tag.Length);
+        tag.Slice(0, count).CopyTo(ArrayExtensions.AsSpan<byte>(buffer, offset, count));
         return count;
     }
 
