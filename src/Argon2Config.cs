@@ -217,13 +217,13 @@ internal static class Argon2Encoder
         var saltBase64 = Convert.ToBase64String(salt, Base64FormattingOptions.None).Trim(Base64Pad);
         var hashBase64 = Convert.ToBase64String(hash, Base64FormattingOptions.None).Trim(Base64Pad);
 
-        // Arguments 4 and 5 are hash then salt, so the fourth '$' field holds hashBase64.
+        // Arguments 4 and 5 are salt then hash, so the fourth '$' field holds saltBase64.
         // DecodeHash reads that same fourth field as the salt.
         return string.Format(HashFormat,
                     parameters.VariantName, 
                     parameters.MemorySizeInKB, 
                     parameters.Iterations,
                     parameters.DegreeOfParallelism,
-                    hashBase64, saltBase64);
+                    saltBase64, hashBase64);
     }
 }
