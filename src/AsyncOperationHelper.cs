@@ -150,6 +150,8 @@ internal class AsyncOperationHelper
 
         if (invokeSynchronously || this.IsDefaultContext)
             postState.callback(postState.state);
+        else if (this.HasAffineContext())
+            this.affineContext.Post(new System.Threading.SendOrPostCallback(postState.InvokeCallback), null);
         else
             this.asyncOperation.PostOperationCompleted(new System.Threading.SendOrPostCallback(postState.InvokeCallback), null);
     }
