@@ -101,14 +101,14 @@ internal static class CertificateSelection
         CertificateInfo? found;
         var options = choices.Count();
 
-        // A lone candidate is returned without any validity or key-usage check, whatever the flags
-        // are.
+        // A lone candidate goes through the same validity and key-usage checks as several would,
+        // according to the flags.
         switch (options)
         {
             case 0:
                 return null;
             case 1:
-                return choices.First();
+                break;
         }
 
         // is it fit for TLS and valid now?
