@@ -317,13 +317,15 @@ internal class Tls13AeadCipher : Tls13AeadCipherBase {
 		ByteArrayHelper.WriteInt64(additionalData, 0, _sequence);
 		_sequence++;
 
+		buffer[3] = (byte)((count - 5 + 16) >> 8);
+		buffer[4] = (byte)((count - 5 + 16) & 0xff);
 		Array.Copy(buffer, 0, additionalData, 8, 5);
 		key.CopyTo(nonce, 0);
 		for (int i = 0; i < 8; i++) nonce[i + 4] ^= additionalData[i];
 
 		ByteSegment<byte> payload = new ByteSegment<byte>(buffer, 5, count - 5);
 
-		int len = _cipher.TransformSegments(payload, payload, nonceSegment, ArrayExtensions.AsSpan<byte>(buffer, 5 + payload.Length, 16), additionalDataSegment);
+		int len = _cipher.TransformSegments(payload, payload, nonceSegment, ArrayExtensions.AsSpan<byte>(buffer, 5 + payload.Length, 16), new ByteSegment<byte>(additionalData, 8, 5));
 		len += 16;
 		len += 5;
 
