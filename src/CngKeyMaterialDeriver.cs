@@ -74,7 +74,7 @@ internal class CngKeyMaterialDeriver : KeyMaterialDeriver
             // empty slots.
             int count = CountHashAlgorithm(parameters) + CountSecretPrepend(parameters) + CountSecretAppend(parameters) + CountIf(hasHmacKey);
             if (count == 0)
-                return DeriveKey(Memory<ManagedBuffer>.Empty, secret, "HASH");
+                return DeriveKey(Memory<ManagedBuffer>.Empty, secret, "HMAC");
 
             Memory<ManagedBuffer> buffers = new ManagedBuffer[count].AsMemory();
             LightList2<ManagedBuffer, NullAllocator<ManagedBuffer>> list = CollectionFactory.CreateSetFromSpan<ManagedBuffer>(buffers.Span);
