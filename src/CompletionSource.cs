@@ -75,7 +75,7 @@ using System.Threading.Tasks;
             {
                 completionSource.TrySetCanceled();
             }
-            completionSource = new TaskCompletionSource<T>();
+            completionSource = FeatureFlags3.RunContinuationsAsync ? new TaskCompletionSource<T>(TaskCreationOptions.RunContinuationsAsynchronously) : new TaskCompletionSource<T>();
         }
         internal static void ObserveException(Exception exception)
         {
