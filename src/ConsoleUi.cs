@@ -124,11 +124,12 @@ internal static class ConsoleUi
         // Captured after the dots but before the line break, so the spinner and the final tag
         // overwrite this spot even after func has written lines below it.
         var statusPosition = CursorPosition;
+        Task spinnerTask = Task.CompletedTask;
         try
         {
             if (!noSpinner)
             {
-                RunSpinnerAsync(spinnerCancel.Token, statusPosition);
+                spinnerTask = RunSpinnerAsync(spinnerCancel.Token, statusPosition);
             }
 
             T result;
@@ -144,6 +145,7 @@ internal static class ConsoleUi
                 // Cancelled in finally so the spinner stops before the tag is drawn, whether func
                 // returns or throws.
                 spinnerCancel.Cancel();
+                spinnerTask.ContinueWith(_ => { }).Wait();
             }
 
             var (statusColor, statusText) = getStatus(result);
@@ -167,12 +169,12 @@ internal static class ConsoleUi
 
     public static void WriteColored(this ConsoleColor color, string format, params object[] args)
     {
-        WithColor(color, () => Console.Write(format, args));
+        WithColor(color, () => Console.Write(args == null || args.Length == 0 ? format : string.Format(format, args)));
     }
 
     public static void WriteLineColored(this ConsoleColor color, string format, params object[] args)
     {
-        WithColor(color, () => Console.WriteLine(format, args));
+        WithColor(color, () => Console.WriteLine(args == null || args.Length == 0 ? format : string.Format(format, args)));
     }
 
     private static string ReadMasked(char mask)
@@ -217,7 +219,10 @@ internal static class ConsoleUi
         Console.Write("|/-\\"[0]);
         while (!cancelToken.IsCancellationRequested)
         {
-            WriteAt(position, () => Console.Write("|/-\\"[frameIndex]));
+            lock (Console.Out)
+            {
+                WriteAt(position, () => Console.Write("|/-\\"[frameIndex]));
+            }
             // Cycles the index through 0 to 3 over the four spinner frames.
             frameIndex = (frameIndex + 1) % "|/-\\".Length;
             await Task.Delay(100, cancelToken).ConfigureAwait(false);
