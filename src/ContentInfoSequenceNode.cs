@@ -34,8 +34,8 @@ internal class ContentInfoSequenceNode : Asn1Sequence
 
 	public override IAsn1Node CreateNode(Asn1Type type, bool constructed, int position)
 	{
-		// Every child element must be a constructed sequence before the base class handles it.
-		Asn1Encoder.CheckType(Asn1Type.Sequence, type, constructed);
+		// Every child element must be a constructed set before the base class handles it.
+		Asn1Encoder.CheckType(Asn1Type.Set, type, constructed);
 
 		return base.CreateNode(type, constructed, position);
 	}
