@@ -44,7 +44,7 @@ internal class EncryptedContentInfo : IAsn1Node
 		// is duplicated.
 		result._contentInfoType = _contentInfoType;
 		result._contentEncryptionAlgorithm = _contentEncryptionAlgorithm;
-		result._encryptedContent = _encryptedContent.Clone();
+		result._encryptedContent = _encryptedContent != null ? _encryptedContent.Clone() : null;
 
 		return result;
 	}
