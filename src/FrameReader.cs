@@ -77,7 +77,7 @@ internal class FrameReader
 
                 int read = await FillBufferAsync().ConfigureAwait(false);
                 if (read <= 0)
-                    return (FrameKind.EndOfStream, SegmentExtensions.Slice(_buffer.Buffer, frameStart, _buffer.WriteIndex));
+                    return (FrameKind.EndOfStream, SegmentExtensions.Slice(_buffer.Buffer, frameStart, _buffer.WriteIndex - frameStart));
 
                 dataEnd = _buffer.WriteIndex;
             }
