@@ -252,7 +252,7 @@ internal abstract class HandshakeExtension : IEquatable<HandshakeExtension>
         // Subclasses fill their own cached lengths inside ComputeDataLength, and WriteData relies
         // on those, so it must run before WriteData when no length is cached yet.
         if (!this.cachedContentLength.HasValue)
-            this.cachedContentLength = this.ComputeDataLength();
+            this.cachedContentLength = (ushort)(4 + this.ComputeDataLength());
 
         this.WriteData(packetStream);
     }
