@@ -131,9 +131,9 @@ internal static class HandshakeMessageHandler
 		int bytesWritten = awaiter.GetResult();
 		// bytesWritten is a running total: for example, 10 then 6 bytes against 16 gives 16 and
 		// ends the loop.
-		while (bytesWritten < data.otu)
+		while (bytesWritten < state.Bytes.otu)
 		{
-			data = data.ogc(bytesWritten);
+			data = state.Bytes.ogc(bytesWritten);
 			awaiter = cipher.BeginSend(data).GetAwaiter();
 			flag2 = !awaiter.IsSignaled;
 			if (flag2)
