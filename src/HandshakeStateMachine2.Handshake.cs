@@ -57,9 +57,9 @@ internal static class HandshakeStateMachine2
                 if (!handshakeStateMachineDescriptor.IsValid(bestState, candidateState, current))
                 {
                     nextResult = CreateInvalidTransitionError(bestState, candidateState, current);
-                    // Here the failed state is taken from the candidate, not the previous state,
+                    // Here the failed state is taken from the previous state, not the candidate,
                     // because the candidate was produced but not allowed.
-                    bestState = EnterFailedState(nextResult.Error, context, candidateState);
+                    bestState = EnterFailedState(nextResult.Error, context, bestState);
                     break;
                 }
 
