@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 
 public sealed class ISessionItem : IEquatable<ISessionItem>
 {
@@ -46,7 +47,7 @@ public sealed class ISessionItem : IEquatable<ISessionItem>
 			return true;
 
 		if (Specification.Equals(other.Specification))
-			return BindingData.Equals(other.BindingData);
+			return BindingData.SequenceEqual(other.BindingData);
 
 		return false;
 	}
@@ -67,7 +68,18 @@ public sealed class ISessionItem : IEquatable<ISessionItem>
 
 	public override int GetHashCode()
 	{
-		return (Specification.GetHashCode() * 397) ^ BindingData.GetHashCode();
+		return (Specification.GetHashCode() * 397) ^ GetBytesHashCode(BindingData);
+	}
+
+	private static int GetBytesHashCode(byte[] bytes)
+	{
+		unchecked
+		{
+			int hash = 17;
+			foreach (var b in bytes)
+				hash = hash * 31 + b;
+			return hash;
+		}
 	}
 
 	public override string ToString()
