@@ -151,10 +151,13 @@ public class IpAddressRange
 			throw new ArgumentNullException( nameof( s ) );
 
 		s = s.Trim();
-		// Null or blank input throws here instead of returning false, so TryParse and
-		// TryParseRange can still throw.
+		// Blank input returns false; only null input throws.
 		if ( s.Trim() == "" )
-			throw new ArgumentException( "Value cannot be empty.", nameof( s ) );
+		{
+			range = null;
+			message = "Value cannot be empty.";
+			return false;
+		}
 
 		IPAddress? address;
 		int delim;
