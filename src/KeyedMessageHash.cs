@@ -95,9 +95,8 @@ internal class KeyedMessageHash : KeyedHashBase
             return;
 
         cache = input[^remainder..];
-        // The tail always starts at buffer offset 0, because the buffer was either empty or was
-        // just flushed above.
-        cache.CopyTo(_buffer.AsSpan());
+        // The tail is appended after any bytes still pending in the buffer.
+        cache.CopyTo(_buffer.AsSpan(_bufferSize));
 
         if (!padBlock)
         {
