@@ -89,7 +89,7 @@ internal struct LightList<T, TAllocator>
     /// </summary>
     public int Count => _count;
 
-    public bool IsInitialized => !_isInitialized;
+    public bool IsInitialized => _isInitialized;
 
     /// <summary>
     /// Gets the current ownership state of the memory used by this list.
@@ -239,7 +239,7 @@ internal struct LightList<T, TAllocator>
     /// </returns>
     public bool Contains(T item)
     {
-        return Array.IndexOf(_innerSpan, item) > -1;
+        return Array.IndexOf(_innerSpan, item, 0, _count) > -1;
     }
 
     /// <summary>
