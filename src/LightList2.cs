@@ -271,7 +271,8 @@ _span = System.Span<T>.Empty;
 _count = 0;
 _capacity = 0;
 TAllocator allocator = default(TAllocator);
-allocator.Return(_storage);
+if (_storage.Array != null) allocator.Return(_storage);
+_storage = default(ArrayStorage<T>);
 return true;
 }
 
