@@ -25,6 +25,7 @@ internal sealed class NodeContent : IDisposable, INodeContent
 	private readonly ContentKind dataSourceType;
 	private readonly ExtendedProperties properties;
 	private bool ownsStream;
+	private bool detached;
 	private bool modified;
 	private bool disposed;
 
@@ -274,10 +275,11 @@ internal sealed class NodeContent : IDisposable, INodeContent
 
 		// The new content wraps the current working stream, which may already carry the node
 		// wrapper, not BaseStream.
-		NodeContent content = CreateStream(GetStream(), OwnsStream);
-		// Ownership passes to the new content so the stream is disposed only once. Node content
-		// still disposes the working stream in Cleanup whatever this flag says.
+		NodeContent content = CreateStream(GetStream(), OwnsStream || IsNode);
+		// Ownership passes to the new content so the stream is disposed only once. The working
+		// stream now belongs to the new content, so Cleanup leaves it alone.
 		ownsStream = false;
+		detached = true;
 		return content;
 	}
 
@@ -315,9 +317,9 @@ internal sealed class NodeContent : IDisposable, INodeContent
 		if (dataCache == null)
 			return;
 
-		// Node content always disposes its working stream, even when ownsStream is false, so the
-		// node wrapper gets closed.
-		if (ownsStream || dataSourceType == ContentKind.Node)
+		// Node content disposes its working stream, even when ownsStream is false, so the
+		// node wrapper gets closed, unless the stream was handed over by Detach.
+		if (ownsStream || (dataSourceType == ContentKind.Node && !detached))
 			dataCache.Dispose();
 	}
 
