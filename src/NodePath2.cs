@@ -127,10 +127,10 @@ internal static class NodePath2
 		}
 		absolutePath = NodePath2.EnsureTrailingSlash(absolutePath);
 		string[] nodeNames = absolutePath.Split('/');
-		// The loop stops two short of the split length. After the trailing slash is ensured the
-		// last element is always empty, so the final real segment is also skipped: "vol:/a/b"
-		// yields "vol:" and "a" only.
-		for (int i = 0; i < nodeNames.Length - 2; i++)
+		// The loop stops one short of the split length. After the trailing slash is ensured the
+		// last element is always empty, so only that empty element is skipped: "vol:/a/b"
+		// yields "vol:", "a" and "b".
+		for (int i = 0; i < nodeNames.Length - 1; i++)
 		{
 			yield return nodeNames[i];
 		}
