@@ -252,7 +252,7 @@ internal class PathFormat
         // "C:" becomes "C:\" with '\' as separator.
         if (combinedParts.Count == 1 && isRootPath)
         {
-            combinedParts.Insert(0, "");
+            combinedParts.Insert(1, "");
         }
 
         // The output always uses the primary separator, whichever separators the input used.
