@@ -119,9 +119,9 @@ internal partial class CngAsymmetricKey : CngKeyBase
 
         switch (signVerifyParameters.HashAlgorithm)
         {
-            // MD5SHA1 is reported as supported for RSA here, but SignHash still throws for it, so
-            // callers must not rely on this check alone before signing.
+            // MD5SHA1 is reported as unsupported here because SignHash throws for it.
             case SignatureHashAlgorithm.MD5SHA1:
+                return false;
             case SignatureHashAlgorithm.SHA1:
             case SignatureHashAlgorithm.SHA256:
             case SignatureHashAlgorithm.SHA384:
@@ -402,7 +402,6 @@ internal partial class CngAsymmetricKey : CngKeyBase
     {
         byte[] property = ExportKey(silent, "RSAFULLPRIVATEBLOB");
         RSAParameters rsaParameters = SingletonHolder.Primary.ParseBlob(property).ExportRsaParameters();
-        rsaParameters.D = null;
         // The FIPS check happens after parsing, so parsing errors are reported before this one.
         if (CryptoSettings.UseFipsAlgorithmsOnly)
         {
