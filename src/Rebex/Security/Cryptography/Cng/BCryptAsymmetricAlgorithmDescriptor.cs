@@ -154,7 +154,7 @@ namespace Rebex.Security.Cryptography.Cng
 			if (_wellKnowDescriptors != null)
 			{
 				foreach (var descriptor in _wellKnowDescriptors.Values)
-					descriptor.AlgorithmHandle.Dispose();
+					descriptor?.AlgorithmHandle.Dispose();
 			}
 
 			// A fresh dictionary replaces the old one instead of clearing it. Lookups already
