@@ -267,7 +267,7 @@ namespace Rebex.TlsProxy
 			if (Count == 1)
 				Label = FirstDefinition.FullName;
 			else if (HasError)
-				Label = EndPoint.ToString();
+				throw new InvalidOperationException("Group contains errors.");
 			else
 				ForAllSame(definition => definition.ShortName, (first, other) => first == other, value => Label = value, () => Label = EndPoint.ToString());
 			// Guards against an empty or blank short name, which would otherwise leave the label
