@@ -25,6 +25,8 @@ class ReceiveBuffer {
 	public int ReadIndex { get; private set; }
 	public int Length    { get; private set; }
 
+	private int drainedEnd;
+
 	public int Capacity   => Buffer.Length;
 	public int WriteIndex => ReadIndex + Length;
 	public int FreeSpace  => Buffer.Length - WriteIndex;
@@ -47,6 +49,7 @@ class ReceiveBuffer {
 		// Draining everything rewinds both indices to zero, so the whole capacity is writable
 		// again without a copy.
 		if( byteCount == Length ) {
+			drainedEnd = WriteIndex;
 			ReadIndex = 0;
 			Length    = 0;
 			return;
@@ -58,9 +61,10 @@ class ReceiveBuffer {
 
 	public void Unread(int byteCount) {
 		if( ReadIndex < byteCount ) {
-			// On an empty, rewound buffer, putting bytes back marks the first byteCount bytes of
-			// the array as readable again.
-			if(ReadIndex == 0 && Length == 0) {
+			// On an empty, rewound buffer, putting bytes back moves the last byteCount drained
+			// bytes to the start of the array and marks them readable again.
+			if(ReadIndex == 0 && Length == 0 && byteCount <= drainedEnd) {
+				System.Buffer.BlockCopy( Buffer, drainedEnd - byteCount, Buffer, 0, byteCount );
 				Length = byteCount;
 			} else {
 				throw new InvalidOperationException("Cannot put back more data than was read.");
