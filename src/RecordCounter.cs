@@ -283,6 +283,10 @@ internal class RecordCounter : ReadCounter, IRecordCounter, IRecordCounterSplit,
             if (KeyUpdatePending)
                 return;
             base.Dispose(disposing);
+            if (compositeCompletion.oyw.IsCompleted == false)
+            {
+                compositeCompletion.awr();
+            }
             writeCounter.ClearKeyUpdatePending();
             writeCounter.Dispose();
             readCounter.ClearKeyUpdatePending();
@@ -346,9 +350,9 @@ internal class RecordCounter : ReadCounter, IRecordCounter, IRecordCounterSplit,
 
         public override RecordCounter Clone()
         {
-            // The base Clone builds a plain RecordCounter, so a clone of this counter does count
-            // records.
-            return base.Clone();
+            // A clone is a plain RecordCounter with the default limit, so a clone of this counter
+            // does count records.
+            return new RecordCounter();
         }
 
         protected override void Dispose(bool disposing)
