@@ -441,7 +441,7 @@ internal class RecordDeserializer : RecordDeserializerBase
 	/// <returns></returns>
 	[MethodImpl(MethodImplOptions.AggressiveInlining)]
 	private static Tls13Result<DeserializeRecordResult> CreateTlsMessage(RecordPayload payload, RecordHeader header, ByteSegment<byte> remainingData, ByteSegment<byte> recordData)
-		=> new DeserializeRecordResult(RecordKind.Complete, recordData.Slice(0, 5 + payload.Data.Count), payload.Data, remainingData,
+		=> new DeserializeRecordResult(RecordKind.Complete, recordData.Slice(0, 5 + header.Length), payload.Data, remainingData,
 			payload.ContentType, payload.IsDecrypted, header, 0);
 
 	/// <summary>
