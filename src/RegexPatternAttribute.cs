@@ -60,9 +60,10 @@ internal partial class RegexPatternAttribute : ValidationAttribute
 	/// <returns>true if the the specified value matches the pattern of the regular expression; otherwise, false.</returns>
 	public override bool IsValid( object? value )
 	{
-		// A null value is passed through to IsMatch, which throws ArgumentNullException instead of
-		// returning false.
-		return regex.IsMatch( value != null ? value.ToString() ! : null! );
+		// A null value is treated as valid, so optional members pass.
+		if( value == null )
+			return true;
+		return regex.IsMatch( value.ToString() ! );
 	}
 
 
