@@ -88,9 +88,10 @@ internal class ResponseChannel : IDisposable {
     /// <summary>
     /// Takes the next pending response to be received.
     /// </summary>
-    /// <returns>The pending response, or null when the channel is no longer open.</returns>
+    /// <returns>The pending response, or null when the channel is closed or, after a graceful close, once the queue is empty.</returns>
     public async Task<PendingResponse> ReceiveAsync() {
-        if (CurrentState != ConnectionState.Open) {
+        ConnectionState current = CurrentState;
+        if (current != ConnectionState.Open && current != ConnectionState.Closing) {
             return null;
         }
 
