@@ -306,10 +306,10 @@ public sealed class SignatureScheme2 : IEquatable<SignatureScheme2>
         if (!Tls12SignatureScheme.HasValue)
             return false;
 
-        // Keeps only the high byte of the TLS 1.2 code and matches it against 0x02. For a code of
-        // 0x0202 this gives 0x0200, so IsDsa is true; for 0x0401 it gives 0x0400, so IsDsa is
-        // false. The low byte does not affect the result.
-        return ((int)Tls12SignatureScheme.GetValue() & 0xFF00) == 0x0200;
+        // Keeps only the low (signature) byte of the TLS 1.2 code and matches it against 0x02. For
+        // a code of 0x0202 this gives 0x02, so IsDsa is true; for 0x0401 it gives 0x01, so IsDsa is
+        // false. The high (hash) byte does not affect the result.
+        return ((int)Tls12SignatureScheme.GetValue() & 0x00FF) == 0x0002;
     }
 
     private bool CheckHashSupport()
