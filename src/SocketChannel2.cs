@@ -99,8 +99,14 @@ internal sealed class SocketChannel2 : IChannel, IAsyncReadWriter, IBufferedChan
         {
             // Shutdown comes before close so the peer sees the end of sent data before the
             // transport goes away.
-            await ShutdownSendAsync().ConfigureAwait(false);
-            await _gate.CloseAsync(new Func<Task>(CloseSocketAsync)).ConfigureAwait(false);
+            try
+            {
+                await ShutdownSendAsync().ConfigureAwait(false);
+            }
+            finally
+            {
+                await _gate.CloseAsync(new Func<Task>(CloseSocketAsync)).ConfigureAwait(false);
+            }
         }
         catch (Exception)
         {
