@@ -564,9 +564,9 @@ internal abstract class SshAgentClientBase
             do
             {
                 int num = transport.sqs(pending);
-                // A zero-byte read while the length is still incomplete means the agent closed
-                // without a reply; after the header, a zero read just loops again.
-                if (num == 0 && readingHeader)
+                // A zero-byte read before the reply is complete means the agent closed the
+                // connection, so reading stops with an exception.
+                if (num == 0)
                 {
                     throw new SshException("Response from the SSH agent is empty. Cannot read message length.");
                 }
@@ -585,11 +585,11 @@ internal abstract class SshAgentClientBase
                     // length, and the small buffer goes back to the pool.
                     if (curLen + 4 > 8192)
                     {
-                        ByteSegment<byte> array3 = ArrayExtensions.AsSpan<byte>(ArrayPool<byte>.Shared.Rent(num3), 0, num3);
+                        ByteSegment<byte> array3 = ArrayExtensions.AsSpan<byte>(ArrayPool<byte>.Shared.Rent(num3 + 4), 0, num3 + 4);
                         ByteSegment<byte> header = array.ogd(0, 4);
                         header.ogh(array3);
                         ReturnBuffer(array);
-                        array = array3.ogc(4);
+                        array = array3;
                     }
                     // Once the header is complete, the pending window switches to the body, so the
                     // loop ends when the body is full.
