@@ -167,16 +167,16 @@ internal static class TaskExtensions
 	{
 		if (task == null) { throw new ArgumentNullException( "task" ); }
 
-		// Reading IsFaulted on a finished task marks its fault as observed, so no
+		// Reading Exception on a finished task marks its fault as observed, so no
 		// unobserved-exception event is raised for it.
 		if (task.IsCompleted)
 		{
-			_ = task.IsFaulted;
+			_ = task.Exception;
 			return;
 		}
 
 		// For a running task the same read happens in a continuation once the task completes.
-		task.ContinueWithAction( t => { _ = t.IsFaulted; } );
+		task.ContinueWithAction( t => { _ = t.Exception; } );
 	}
 
 	static Task ContinueWithCore( Task task, Action<Task> continuation, System.Threading.CancellationToken cancellationToken, EventThreadingModel continuationOptions )
