@@ -251,9 +251,10 @@ internal class Tls13Handshake : EntryNodesFactory, IAsyncDisposable
 			if (message.HasError)
 				return (Tls13Result<ResourceHolder>)message.Error;
 
-			// A HelloRequest stops processing of the remaining messages in this record and returns
-			// an inactive holder, so the outer loop goes on to read the next record.
-			if (message.HasValue && message.Value.Header.MessageType == HandshakeType2.HelloRequest)
+			// A HelloRequest, or the placeholder for a message not yet complete, stops processing of
+			// the remaining messages in this record and returns an inactive holder, so the outer loop
+			// goes on to read the next record.
+			if (message.HasValue && (message.Value.Header.MessageType == HandshakeType2.HelloRequest || message.Value.Header.MessageType == HandshakeType2.EmptyPseudo))
 			{
 				holder.IsActive = false;
 				return holder;
@@ -268,7 +269,7 @@ internal class Tls13Handshake : EntryNodesFactory, IAsyncDisposable
 
 		// Reached only when every message in the batch left the holder inactive, including a
 		// record that yielded no messages.
-		throw new Tls13Exception("TLS 1.3 - Unexpected error.");
+		return holder;
 	}
 
 	private static async Task<Tls13Result<ResourceHolder>> ProcessAlertAsync(IContext context, Tls13Result<DeserializeRecordResult> record, HandlerPipeline pipeline)
@@ -311,8 +312,10 @@ internal class Tls13Handshake : EntryNodesFactory, IAsyncDisposable
 
 		var collected = pipeline.CollectHandler(nextState, Unit.Default, context);
 		var sent = OutcomeExtensions.MapWithArg<NextState, RecordSender.SenderState, OutputBatch<RecordSender.SenderState, Tls13Result<NextState>>>(collected.Current, pipeline.EmitHandler, holder.Options);
-		if (sent.HasError || sent.Value.Current.HasError)
+		if (sent.HasError)
 			return (Tls13Result<ResourceHolder>)sent.Error;
+		if (sent.Value.Current.HasError)
+			return (Tls13Result<ResourceHolder>)sent.Value.Current.Error;
 
 		holder.Options = sent.Value.Key;
 		// Sends queued by the emit step are awaited before the next state is chosen, and their
@@ -330,6 +333,10 @@ internal class Tls13Handshake : EntryNodesFactory, IAsyncDisposable
 		}
 
 		var selected = OutcomeExtensions.MapWithTwoArgs<NextState, Unit, IContext, OutputBatch<Unit, Tls13Result<HandshakeMessage4>>>(sent.Value.Current, pipeline.SelectHandler, Unit.Default, context);
+		if (selected.HasError)
+			return (Tls13Result<ResourceHolder>)selected.Error;
+		if (selected.Value.Current.HasError)
+			return (Tls13Result<ResourceHolder>)selected.Value.Current.Error;
 		if (selected.HasValue && selected.Value.IsFinal && selected.Value.Current.HasValue)
 		{
 			var result = selected.Value.Current.Value;
