@@ -153,12 +153,16 @@ internal struct Tls13Result<T> : IEquatable<Tls13Result<T>>
     }
 
     /// <summary>
-    /// Only the other side's state is checked. A value compared with an error can therefore be
-    /// equal when this instance's value equals other's stored default value. An error with a
-    /// default value compares by error.
+    /// Both sides' states are checked first, so a value compared with an error is never equal.
+    /// An error with a default value compares by error.
     /// </summary>
     public bool Equals(Tls13Result<T> other)
     {
+        if (HasError != other.HasError)
+        {
+            return false;
+        }
+
         if (!other.HasValue)
         {
             return object.Equals(_error, other._error);
