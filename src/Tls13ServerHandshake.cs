@@ -275,7 +275,7 @@ internal class Tls13ServerHandshake : HandshakeConnectionState
 
   /// <summary>
   /// Builds the bytes the binder covers. The current client hello contributes only its part up to
-  /// the binders list, and every other message contributes message.Payload.
+  /// the binders list, and every other message contributes its own Payload.
   /// </summary>
   private ByteSegment<byte> GetBinderTranscript(ServerNegotiatedParams message)
   {
@@ -285,7 +285,7 @@ internal class Tls13ServerHandshake : HandshakeConnectionState
     {
       if (item.Header.MessageType == HandshakeType2.ClientHello && item.Equals((object) clientHello))
         return ArrayFactory.Concat<byte>(transcript, truncatedBinders);
-      return ArrayFactory.Concat<byte>(transcript, message.Payload);
+      return ArrayFactory.Concat<byte>(transcript, item.Payload);
     });
   }
 
