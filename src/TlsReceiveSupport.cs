@@ -194,12 +194,12 @@ internal static class TlsReceiveSupport
 	}
 
 	/// <summary>
-	/// Reading goes on after an error, while bytes are pending, or until a payload is available.
+	/// Reading stops after an error and goes on while bytes are pending, or until a payload is available.
 	/// </summary>
 	public static bool ShouldContinueReceiving(Tls13Result<HandshakeSession> readTask, IContext readContext)
 	{
 		if (readTask.HasError)
-			return true;
+			return false;
 
 		if (readTask.Value.PendingIndex > 0)
 			return true;
