@@ -16,6 +16,9 @@ internal static class TlsReceiver
         // Every call yields a failure: an alert is never passed on as a value.
         return (source) =>
         {
+            if (source.HasError)
+                return OutcomeExtensions.CastFailure<Alert>(source.Error);
+
             DeserializeRecordResult record = source.Value;
 
             Alert alert;
