@@ -555,6 +555,7 @@ internal class TlsStream : Stream, IInformationSource, ISignatureCodec, IDataSin
         try
         {
             await socket.FlushAsync().ConfigureAwait(false);
+            socket.Shutdown(SocketShutdown.Send);
             sendShutdown = true;
         }
         catch (Rebex.Net.TlsException ex)
