@@ -18,8 +18,8 @@ abstract class TunnelChannel : ITunnelStatus, ITransport, ITunnelSession
 	public TunnelLogger Log { get => (TunnelLogger)Context.TraceSettings; set => Context.TraceSettings = value; }
 	public AuditLog State { get => state; set => state = value; }
 	public ArraySegment<byte> Buffer => buffer;
-	public EndPoint LocalEndPoint => Context.RemoteEndPoint;
-	public EndPoint RemoteEndPoint => Context.LocalEndPoint;
+	public EndPoint LocalEndPoint => Context.LocalEndPoint;
+	public EndPoint RemoteEndPoint => Context.RemoteEndPoint;
 	public Rebex.Net.TlsCipher? Cipher => Context.Cipher;
 	public CertificateChain Options => Context.BytesReceived;
 	public bool CanRead => !Context.IsConnected;
