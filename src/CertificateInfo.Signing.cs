@@ -28,14 +28,6 @@ public partial class CertificateInfo
 	}
 
 	/// <summary>
-	/// Signs the content (hashed with the options' hash) with the certificate's private key.
-	/// </summary>
-	public byte[] SignHash(byte[] content, SignatureOptions options)
-	{
-		return Sign(content, options);
-	}
-
-	/// <summary>
 	/// Whether this certificate's signature verifies with the issuer's public key.
 	/// </summary>
 	public bool VerifySignature(CertificateInfo issuer)

@@ -52,7 +52,7 @@ internal class SignatureProvider : ISignatureFormatter {
         // When a certificate is set it takes precedence. Otherwise the key passed to the other
         // constructor is used.
         if (_certificationAuthority != null) {
-            return _certificationAuthority.SignHash(
+            return _certificationAuthority.SignData(
                 contents,
                 signatureOptions
             );
