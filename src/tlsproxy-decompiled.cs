@@ -232,8 +232,8 @@ internal static class CngNativeHelpers
 	[MethodImpl(MethodImplOptions.AggressiveInlining)]
 	public static int BitsToBytes(int bits)
 	{
-		// Shifting right by 3 divides by 8 and drops leftover bits, e.g. 521 bits gives 65 bytes.
-		return bits >> 3;
+		// Rounds up to whole bytes, e.g. 521 bits gives 66 bytes.
+		return (bits + 7) >> 3;
 	}
 
 	[MethodImpl(MethodImplOptions.AggressiveInlining)]
