@@ -82,8 +82,14 @@ internal class AsyncStreamWrapper : IChannel, IAsyncReadWriter, IBufferedChannel
     {
         try
         {
-            await FuncUtils.RunAsync(new Func<Task>(this.FlushAsync)).ConfigureAwait(false);
-            await FuncUtils.RunAsync(new Func<Task>(this.CloseAsync)).ConfigureAwait(false);
+            try
+            {
+                await FuncUtils.RunAsync(new Func<Task>(this.FlushAsync)).ConfigureAwait(false);
+            }
+            finally
+            {
+                await FuncUtils.RunAsync(new Func<Task>(this.CloseAsync)).ConfigureAwait(false);
+            }
         }
         catch (Exception)
         {

@@ -451,8 +451,14 @@ internal class SocketChannel:
         {
             // The sending side is shut down before the refuse step disposes the socket, so the
             // peer sees an orderly end of stream instead of a reset.
-            await FuncUtils.Invoke(ShutdownInternalSafeAsync).ConfigureAwait(false);
-            await FuncUtils.Invoke(OfferRefuseAsync).ConfigureAwait(false);
+            try
+            {
+                await FuncUtils.Invoke(ShutdownInternalSafeAsync).ConfigureAwait(false);
+            }
+            finally
+            {
+                await FuncUtils.Invoke(OfferRefuseAsync).ConfigureAwait(false);
+            }
         }
         catch (Exception)
         {
