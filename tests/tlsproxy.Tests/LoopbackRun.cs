@@ -97,10 +97,16 @@ internal static class LoopbackRun
     }
 
     /// <summary>A self-signed NIST P-256 certificate for CN=localhost, valid from yesterday to tomorrow, as a chain a server serves.</summary>
-    public static CertificateChain LocalhostChain()
+    public static CertificateChain LocalhostChain(int alternativeNames = 0)
     {
         using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-        return CertificateChain.BuildFrom(new CertificateInfo(new CertificateRequest("CN=localhost", key, HashAlgorithmName.SHA256).CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1))));
+        var request = new CertificateRequest("CN=localhost", key, HashAlgorithmName.SHA256);
+        var names = new SubjectAlternativeNameBuilder();
+        for (int i = 0; i < alternativeNames; i++)
+            names.AddDnsName("host" + i + ".localhost");
+        if (alternativeNames > 0)
+            request.CertificateExtensions.Add(names.Build());
+        return CertificateChain.BuildFrom(new CertificateInfo(request.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1))));
     }
 
     public static int FreePort()

@@ -53,6 +53,17 @@ public class Tls13Tests
         Assert.Equal("pong!", Encoding.ASCII.GetString(buffer, 0, client.Receive(buffer, 0, buffer.Length, SocketFlags.None)));
     }
 
+    // A server certificate of some 1,200 names is a Certificate message longer than one record: the
+    // client waits for the records that complete it.
+    [Fact]
+    public void ACertificateMessageLongerThanOneRecordCompletesTheHandshake()
+    {
+        var (client, server, sockets) = Handshake(LoopbackRun.LocalhostChain(1200), new ConnectionTarget());
+        using var clientSocket = sockets[0];
+        using var serverSocket = sockets[1];
+        Assert.True(client.IsSecure && server.IsSecure);
+    }
+
     // A tunnel whose tlsVersions is TLS13 alone and that does not set requestClientCertificate: its
     // server asks for no client certificate, and a client without one is served.
     [Fact]
