@@ -104,9 +104,9 @@ internal abstract class HttpRequestProcessor : TunnelChannel, ITransport, ILogSi
         }
         catch (Exception ex)
         {
-            // The exception is logged only when the channel can no longer write; either way the
+            // The exception is logged only when the channel is not closing; either way the
             // parser state is dropped and the request ends as ErrorOccurred.
-            if (!CanWrite)
+            if (!IsClosing)
             {
                 LogException(ex, "HTTP " + ProtocolName + " parser failed");
             }

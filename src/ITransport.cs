@@ -32,12 +32,12 @@ internal interface ITransport
 
     Task WaitWithTimeout(Task task, TimeSpan timeout);
 
-    bool CanRead
+    bool IsDisconnected
     {
         get;
     }
 
-    bool CanWrite
+    bool IsClosing
     {
         get;
     }

@@ -23,11 +23,9 @@ internal sealed class ProviderTransport : ITransport
 
     public ArraySegment<byte> Buffer => buffer;
 
-    // Same meaning as in TunnelChannel: CanRead tells that the peer is gone, CanWrite that the
-    // transport is closing.
-    public bool CanRead => false;
+    public bool IsDisconnected => false;
 
-    public bool CanWrite => closed;
+    public bool IsClosing => closed;
 
     /// <summary>
     /// Puts the next part of the report into Buffer; 0 once all of it was read.

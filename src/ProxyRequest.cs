@@ -91,9 +91,9 @@ internal class ProxyRequest : HttpRequestProcessor, IRecordWriter
     if (PreviousRequest != null)
       await PreviousRequest.CompletionTask.WaitAsync(CancellationToken).ConfigureAwait(false);
 
-    // Nothing is written back when the channel can still write, or when the previous request
+    // Nothing is written back when the channel is closing, or when the previous request
     // already failed. A missing previous request or result counts as not failed.
-    if (CanWrite || (PreviousRequest?.Result?.IsFailure).GetValueOrDefault())
+    if (IsClosing || (PreviousRequest?.Result?.IsFailure).GetValueOrDefault())
       return;
 
     if (IsVerboseEnabled())

@@ -22,8 +22,8 @@ abstract class TunnelChannel : ITunnelStatus, ITransport, ITunnelSession
 	public EndPoint RemoteEndPoint => Context.RemoteEndPoint;
 	public Rebex.Net.TlsCipher? Cipher => Context.Cipher;
 	public CertificateChain Options => Context.BytesReceived;
-	public bool CanRead => !Context.IsConnected;
-	public bool CanWrite => cancellation.IsCancellationRequested;
+	public bool IsDisconnected => !Context.IsConnected;
+	public bool IsClosing => cancellation.IsCancellationRequested;
 	public CancellationToken CancellationToken => cancellation.Token;
 
 	public virtual Task<int> ReadAsync()
@@ -48,13 +48,13 @@ abstract class TunnelChannel : ITunnelStatus, ITransport, ITunnelSession
 	}
 
 	/// <summary>
-	/// Runs only once: CanWrite reports a requested cancellation, so a repeat call returns at once.
+	/// Runs only once: IsClosing reports a requested cancellation, so a repeat call returns at once.
 	/// Cancel comes before flush so forwarding stops queuing data, and a failing flush is only
 	/// logged so shutdown still goes on.
 	/// </summary>
 	public virtual async Task WaitWithTimeout(Task? forwardingTask, TimeSpan timeout)
 	{
-		if (CanWrite)
+		if (IsClosing)
 			return;
 
 		try

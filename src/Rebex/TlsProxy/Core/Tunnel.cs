@@ -293,7 +293,7 @@ namespace Rebex.TlsProxy.Core
 					if (received == 0 || IsStopped)
 						break;
 
-					if (writer.CanWrite || writer.CanRead)
+					if (writer.IsClosing || writer.IsDisconnected)
 					{
 						WriteWithParams(LogLevel.Debug, "Received {0} bytes on {1} tunnel, but {2} tunnel is already closed.", received, name.First, name.Second);
 						break;
