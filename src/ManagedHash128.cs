@@ -21,7 +21,7 @@ internal class ManagedHash128 : System.Security.Cryptography.HashAlgorithm
 		if (!skipFipsCheck && CryptoSettings.UseFipsAlgorithmsOnly)
 			throw new CryptographicException("Algorithm not supported in FIPS-compliant mode.");
 		this.HashSizeValue = 128;
-		this._core = new Sha1Transform();
+		this._core = new Md4Transform();
 	}
 
 	/// <summary>When overridden in a derived class, resets an implementation of the <see cref="T:System.Security.Cryptography.HashAlgorithm"></see> class to its initial state.</summary>
