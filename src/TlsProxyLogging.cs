@@ -113,7 +113,7 @@ internal static class TlsProxyLogging
     {
         var logger = new LoggerConfiguration();
         // Only a Windows service writes to the event log, and only errors and above, to keep the
-        // system log quiet; everything else goes to the ftj sink with all levels.
+        // system log quiet; everything else goes to the console sink with all levels.
         if (runningAsService && OperatingSystem.IsWindows())
         {
             // When this scope is active no sink is added, so the returned logger writes nothing.
@@ -125,7 +125,7 @@ internal static class TlsProxyLogging
         }
         else
         {
-            logger.WriteTo.Sink(new ftj(null), LogEventLevel.Verbose);
+            logger.WriteTo.Sink(new ConsoleLogSink(null), LogEventLevel.Verbose);
         }
 
         return logger.CreateLogger();
@@ -141,7 +141,7 @@ internal static class TlsProxyLogging
     {
         var logger = new LoggerConfiguration();
         logger.MinimumLevel.Is(minimumLevel);
-        logger.WriteTo.Sink(new ftj(null));
+        logger.WriteTo.Sink(new ConsoleLogSink(null));
         return logger.CreateLogger();
     }
 

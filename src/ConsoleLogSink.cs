@@ -7,7 +7,7 @@ using Serilog.Events;
 /// Console sink of the command-line logger: writes each event's message, followed by the message of its
 /// exception if any, as one line to standard output; warnings are shown in yellow and errors in red.
 /// </summary>
-internal class ftj : ILogEventSink
+internal class ConsoleLogSink : ILogEventSink
 {
     private static readonly object ConsoleLock = new object();
 
@@ -16,7 +16,7 @@ internal class ftj : ILogEventSink
     /// <summary>
     /// A null <paramref name="formatProvider"/> renders values with the current culture.
     /// </summary>
-    public ftj(IFormatProvider formatProvider)
+    public ConsoleLogSink(IFormatProvider formatProvider)
     {
         this.formatProvider = formatProvider;
     }
