@@ -10,10 +10,10 @@ using Rebex.Net.Tls13;
 /// </summary>
 internal class AeadCipherSuiteRegistry : CipherSuiteProviderBase, IClientEncryptorProvider, IDecryptorFactory, IDisposable, ICipherSuiteCatalog, IAeadSizeProvider, IDefaultCipherFactory {
     private const string UnsupportedAeadMessage = "Unsupported AEAD in the CipherSuite: {0}";
-    private readonly Dictionary<StandardCipherSuite, RecordSequence> _authTagSizes;
-    private readonly Dictionary<StandardCipherSuite, Epoch> _blockSizes;
-    private readonly Dictionary<StandardCipherSuite, Func<StandardCipherSuite, ByteSegment<byte>, RecordState2, AeadDecryptor3>> _decryptorFactories;
-    private readonly Dictionary<StandardCipherSuite, Func<StandardCipherSuite, ByteSegment<byte>, RecordState2, AeadEncryptor3>> _encryptorFactories;
+    private readonly Dictionary<StandardCipherSuite, TagLength> _authTagSizes;
+    private readonly Dictionary<StandardCipherSuite, BlockLength> _blockSizes;
+    private readonly Dictionary<StandardCipherSuite, Func<StandardCipherSuite, ByteSegment<byte>, TransformParameters, AeadDecryptor3>> _decryptorFactories;
+    private readonly Dictionary<StandardCipherSuite, Func<StandardCipherSuite, ByteSegment<byte>, TransformParameters, AeadEncryptor3>> _encryptorFactories;
     private readonly Dictionary<StandardCipherSuite, ByteSize> _ivSizes;
     private readonly Dictionary<StandardCipherSuite, KeySize2> _keySizes;
     private bool _disposed;
@@ -21,8 +21,8 @@ internal class AeadCipherSuiteRegistry : CipherSuiteProviderBase, IClientEncrypt
     public AeadCipherSuiteRegistry() {
         // GCM and ChaCha20-Poly1305 both use a 16-byte tag and a 12-byte nonce, so the two AES
         // suites share these values; the ChaCha20 entries hold equal but separate instances.
-        Epoch blockSize = new Epoch(16);
-        RecordSequence authTagSize = new RecordSequence(16);
+        BlockLength blockSize = new BlockLength(16);
+        TagLength authTagSize = new TagLength(16);
         ByteSize ivSize = new ByteSize(12);
         // Key sizes are in bits: AES-128 takes 16 key bytes, AES-256 and ChaCha20 take 32.
         _keySizes = new Dictionary<StandardCipherSuite, KeySize2>() {
@@ -30,25 +30,25 @@ internal class AeadCipherSuiteRegistry : CipherSuiteProviderBase, IClientEncrypt
             { StandardCipherSuite.TlsAes256GcmSha384, new KeySize2(256) },
             { StandardCipherSuite.TlsChaCha20Poly1305Sha256, new KeySize2(256) }
         };
-        _encryptorFactories = new Dictionary<StandardCipherSuite, Func<StandardCipherSuite, ByteSegment<byte>, RecordState2, AeadEncryptor3>>() {
+        _encryptorFactories = new Dictionary<StandardCipherSuite, Func<StandardCipherSuite, ByteSegment<byte>, TransformParameters, AeadEncryptor3>>() {
                 {StandardCipherSuite.TlsAes128GcmSha256, createAesGcmEncryptor},
                 {StandardCipherSuite.TlsAes256GcmSha384, createAesGcmEncryptor},
                 {StandardCipherSuite.TlsChaCha20Poly1305Sha256, createChaCha20PolyEncryptor}
             };
-        _decryptorFactories = new Dictionary<StandardCipherSuite, Func<StandardCipherSuite, ByteSegment<byte>, RecordState2, AeadDecryptor3>>() {
+        _decryptorFactories = new Dictionary<StandardCipherSuite, Func<StandardCipherSuite, ByteSegment<byte>, TransformParameters, AeadDecryptor3>>() {
                 {StandardCipherSuite.TlsAes128GcmSha256, createAesGcmDecryptor},
                 {StandardCipherSuite.TlsAes256GcmSha384, createAesGcmDecryptor},
                 {StandardCipherSuite.TlsChaCha20Poly1305Sha256, createChaCha20PolyDecryptor}
             };
-        _blockSizes = new Dictionary<StandardCipherSuite, Epoch>() {
+        _blockSizes = new Dictionary<StandardCipherSuite, BlockLength>() {
                 {StandardCipherSuite.TlsAes128GcmSha256, blockSize},
                 {StandardCipherSuite.TlsAes256GcmSha384, blockSize},
-                {StandardCipherSuite.TlsChaCha20Poly1305Sha256, new Epoch(16)}
+                {StandardCipherSuite.TlsChaCha20Poly1305Sha256, new BlockLength(16)}
             };
-        _authTagSizes = new Dictionary<StandardCipherSuite, RecordSequence>() {
+        _authTagSizes = new Dictionary<StandardCipherSuite, TagLength>() {
                 {StandardCipherSuite.TlsAes128GcmSha256, authTagSize},
                 {StandardCipherSuite.TlsAes256GcmSha384, authTagSize},
-                {StandardCipherSuite.TlsChaCha20Poly1305Sha256, new RecordSequence(16)}
+                {StandardCipherSuite.TlsChaCha20Poly1305Sha256, new TagLength(16)}
             };
         _ivSizes = new Dictionary<StandardCipherSuite, ByteSize>() {
                 {StandardCipherSuite.TlsAes128GcmSha256, ivSize},
@@ -81,7 +81,7 @@ internal class AeadCipherSuiteRegistry : CipherSuiteProviderBase, IClientEncrypt
         return _ivSizes[cipherSuite];
     }
 
-    public virtual RecordSequence GetAuthTagSize(StandardCipherSuite cipherSuite) {
+    public virtual TagLength GetAuthTagSize(StandardCipherSuite cipherSuite) {
         EnsureNotDisposed();
         return _authTagSizes[cipherSuite];
     }
@@ -94,7 +94,7 @@ internal class AeadCipherSuiteRegistry : CipherSuiteProviderBase, IClientEncrypt
         return _encryptorFactories.Keys.ToArray();
     }
 
-    public virtual Epoch GetBlockSize(StandardCipherSuite cipherSuite) {
+    public virtual BlockLength GetBlockSize(StandardCipherSuite cipherSuite) {
         EnsureNotDisposed();
         return _blockSizes[cipherSuite];
     }
@@ -115,7 +115,7 @@ internal class AeadCipherSuiteRegistry : CipherSuiteProviderBase, IClientEncrypt
 
     #region IAeadCipher
 
-    public IRecordEncryptor CreateEncryptor(StandardCipherSuite cipherSuite, CipherKey clientKey, RecordState2 transformParameters) {
+    public IRecordEncryptor CreateEncryptor(StandardCipherSuite cipherSuite, CipherKey clientKey, TransformParameters transformParameters) {
         EnsureNotDisposed();
         clientKey.AssertSet();
         return CreateEncryptor(cipherSuite, clientKey.Bytes, transformParameters);
@@ -127,7 +127,7 @@ internal class AeadCipherSuiteRegistry : CipherSuiteProviderBase, IClientEncrypt
         return CreateEncryptor(cipherSuite, clientKey.Bytes);
     }
 
-    public AeadEncryptor3 CreateDefaultEncryptor(StandardCipherSuite cipherSuite, CipherKey clientKey, RecordState2 transformParameters) {
+    public AeadEncryptor3 CreateDefaultEncryptor(StandardCipherSuite cipherSuite, CipherKey clientKey, TransformParameters transformParameters) {
         EnsureNotDisposed();
         clientKey.AssertSet();
         return CreateEncryptor(cipherSuite, clientKey.Bytes, transformParameters);
@@ -139,7 +139,7 @@ internal class AeadCipherSuiteRegistry : CipherSuiteProviderBase, IClientEncrypt
         return CreateEncryptor(cipherSuite, clientKey.Bytes);
     }
 
-    public IServerRecordEncryptor CreateEncryptor(StandardCipherSuite cipherSuite, EncryptionKey serverKey, RecordState2 transformParameters) {
+    public IServerRecordEncryptor CreateEncryptor(StandardCipherSuite cipherSuite, EncryptionKey serverKey, TransformParameters transformParameters) {
         EnsureNotDisposed();
         serverKey.AssertValid();
         return CreateEncryptor(cipherSuite, serverKey.KeyBytes, transformParameters);
@@ -151,7 +151,7 @@ internal class AeadCipherSuiteRegistry : CipherSuiteProviderBase, IClientEncrypt
         return CreateEncryptor(cipherSuite, serverKey.KeyBytes);
     }
 
-    public AeadEncryptor3 CreateDefaultEncryptor(StandardCipherSuite cipherSuite, EncryptionKey serverKey, RecordState2 transformParameters) {
+    public AeadEncryptor3 CreateDefaultEncryptor(StandardCipherSuite cipherSuite, EncryptionKey serverKey, TransformParameters transformParameters) {
         EnsureNotDisposed();
         serverKey.AssertValid();
         return CreateEncryptor(cipherSuite, serverKey.KeyBytes, transformParameters);
@@ -163,7 +163,7 @@ internal class AeadCipherSuiteRegistry : CipherSuiteProviderBase, IClientEncrypt
         return CreateEncryptor(cipherSuite, serverKey.KeyBytes);
     }
 
-    public IReadKeySetter CreateDecryptor(StandardCipherSuite cipherSuite, CipherKey clientKey, RecordState2 transformParameters) {
+    public IReadKeySetter CreateDecryptor(StandardCipherSuite cipherSuite, CipherKey clientKey, TransformParameters transformParameters) {
         EnsureNotDisposed();
         clientKey.AssertSet();
         return CreateDecryptor(cipherSuite, clientKey.Bytes, transformParameters);
@@ -178,7 +178,7 @@ internal class AeadCipherSuiteRegistry : CipherSuiteProviderBase, IClientEncrypt
         return CreateDecryptor(cipherSuite, clientKey.Bytes);
     }
 
-    public AeadDecryptor3 CreateDefaultDecryptor(StandardCipherSuite cipherSuite, CipherKey clientKey, RecordState2 transformParameters) {
+    public AeadDecryptor3 CreateDefaultDecryptor(StandardCipherSuite cipherSuite, CipherKey clientKey, TransformParameters transformParameters) {
         EnsureNotDisposed();
         clientKey.AssertSet();
         return CreateDecryptor(cipherSuite, clientKey.Bytes, transformParameters);
@@ -192,7 +192,7 @@ internal class AeadCipherSuiteRegistry : CipherSuiteProviderBase, IClientEncrypt
         return CreateDecryptor(cipherSuite, clientKey.Bytes);
     }
 
-    public IReadCipher CreateDecryptor(StandardCipherSuite cipherSuite, EncryptionKey serverKey, RecordState2 transformParameters) {
+    public IReadCipher CreateDecryptor(StandardCipherSuite cipherSuite, EncryptionKey serverKey, TransformParameters transformParameters) {
         EnsureNotDisposed();
         serverKey.AssertValid();
         return CreateDecryptor(cipherSuite, serverKey.KeyBytes, transformParameters);
@@ -204,7 +204,7 @@ internal class AeadCipherSuiteRegistry : CipherSuiteProviderBase, IClientEncrypt
         return CreateDecryptor(cipherSuite, serverKey.KeyBytes);
     }
 
-    public AeadDecryptor3 CreateDefaultDecryptor(StandardCipherSuite cipherSuite, EncryptionKey serverKey, RecordState2 transformParameters) {
+    public AeadDecryptor3 CreateDefaultDecryptor(StandardCipherSuite cipherSuite, EncryptionKey serverKey, TransformParameters transformParameters) {
         EnsureNotDisposed();
         serverKey.AssertValid();
         return CreateDecryptor(cipherSuite, serverKey.KeyBytes, transformParameters);
@@ -222,8 +222,8 @@ internal class AeadCipherSuiteRegistry : CipherSuiteProviderBase, IClientEncrypt
     /// <param name="cipherSuite">The cipher suite for encryption an payload.</param> 
     /// <param name="key">The symmetric key or pseudorandom data used to derive encryption key for the cipher.</param>
     /// <param name="transformParameters">Parameters for the tag and padding lengths.</param>
-    protected virtual AeadEncryptor3 CreateEncryptor(StandardCipherSuite cipherSuite, ByteSegment<byte> key, RecordState2 transformParameters) {
-        Func<StandardCipherSuite, ByteSegment<byte>, RecordState2, AeadEncryptor3> encryptorFactory;
+    protected virtual AeadEncryptor3 CreateEncryptor(StandardCipherSuite cipherSuite, ByteSegment<byte> key, TransformParameters transformParameters) {
+        Func<StandardCipherSuite, ByteSegment<byte>, TransformParameters, AeadEncryptor3> encryptorFactory;
 
         // An unknown suite, or any suite after disposal has cleared the map, ends up here as a
         // Tls13Exception.
@@ -252,8 +252,8 @@ internal class AeadCipherSuiteRegistry : CipherSuiteProviderBase, IClientEncrypt
     /// <param name="cipherSuite">The symmetric cipher suite of the incoming payload.</param>
     /// <param name="key">The symmetric key or pseudorandom data used to derive encryption key for the cipher.</param>
     /// <param name="transformParameters">Parameters for the tag and padding lengths.</param>
-    protected virtual AeadDecryptor3 CreateDecryptor(StandardCipherSuite cipherSuite, ByteSegment<byte> key, RecordState2 transformParameters) {
-        Func<StandardCipherSuite, ByteSegment<byte>, RecordState2, AeadDecryptor3> decryptorFactory;
+    protected virtual AeadDecryptor3 CreateDecryptor(StandardCipherSuite cipherSuite, ByteSegment<byte> key, TransformParameters transformParameters) {
+        Func<StandardCipherSuite, ByteSegment<byte>, TransformParameters, AeadDecryptor3> decryptorFactory;
 
         if (!_decryptorFactories.TryGetValue(cipherSuite, out decryptorFactory)) {
             throw new Tls13Exception(StringFormatter.xhg(UnsupportedAeadMessage, cipherSuite));
@@ -303,11 +303,11 @@ internal class AeadCipherSuiteRegistry : CipherSuiteProviderBase, IClientEncrypt
     /// <summary>
     /// Builds the record parameters from the tag size and block size held for the suite.
     /// </summary>
-    private RecordState2 createTransformParams(StandardCipherSuite cipherSuite) {
+    private TransformParameters createTransformParams(StandardCipherSuite cipherSuite) {
         var authTagSize = GetAuthTagSize(cipherSuite);
         var blockSize = GetBlockSize(cipherSuite);
 
-        var transformParams = new RecordState2(authTagSize, blockSize);
+        var transformParams = new TransformParameters(authTagSize, blockSize);
         return transformParams;
     }
 
@@ -315,15 +315,15 @@ internal class AeadCipherSuiteRegistry : CipherSuiteProviderBase, IClientEncrypt
     /// Both AES-GCM suites share this factory; the key length alone tells AES-128 apart from
     /// AES-256.
     /// </summary>
-    private static AeadDecryptor3 createAesGcmDecryptor(StandardCipherSuite cipherSuite, ByteSegment<byte> key, RecordState2 transformParameters) =>
-        new AeadDecryptor3(ged.efr(key.ogg(), (int)transformParameters.Epoch, (int)transformParameters.Sequence));
+    private static AeadDecryptor3 createAesGcmDecryptor(StandardCipherSuite cipherSuite, ByteSegment<byte> key, TransformParameters transformParameters) =>
+        new AeadDecryptor3(ged.efr(key.ogg(), (int)transformParameters.BlockLength, (int)transformParameters.TagLength));
 
-    private static AeadEncryptor3 createAesGcmEncryptor(StandardCipherSuite cipherSuite, ByteSegment<byte> key, RecordState2 transformParameters) =>
-        new AeadEncryptor3(ged.efq(key.ogg(), (int)transformParameters.Epoch, (int)transformParameters.Sequence));
+    private static AeadEncryptor3 createAesGcmEncryptor(StandardCipherSuite cipherSuite, ByteSegment<byte> key, TransformParameters transformParameters) =>
+        new AeadEncryptor3(ged.efq(key.ogg(), (int)transformParameters.BlockLength, (int)transformParameters.TagLength));
 
-    private static AeadEncryptor3 createChaCha20PolyEncryptor(StandardCipherSuite cipherSuite, ByteSegment<byte> key, RecordState2 transformParameters) =>
+    private static AeadEncryptor3 createChaCha20PolyEncryptor(StandardCipherSuite cipherSuite, ByteSegment<byte> key, TransformParameters transformParameters) =>
         new AeadEncryptor3(new Block16Buffer(key.ogg()));
 
-    private static AeadDecryptor3 createChaCha20PolyDecryptor(StandardCipherSuite cipherSuite, ByteSegment<byte> key, RecordState2 transformParameters) =>
+    private static AeadDecryptor3 createChaCha20PolyDecryptor(StandardCipherSuite cipherSuite, ByteSegment<byte> key, TransformParameters transformParameters) =>
         new AeadDecryptor3(new VariableBuffer(key.ogg()));
 }

@@ -2,11 +2,11 @@ using System;
 using System.Diagnostics;
 
 /// <summary>
-/// The tag length must equal the given sequence value, otherwise construction throws.
+/// The tag length must equal the given length, otherwise construction throws.
 /// </summary>
 internal struct AuthenticationTag : IEquatable<AuthenticationTag>
 {
-	public AuthenticationTag(ByteSegment<byte> tag, RecordSequence length)
+	public AuthenticationTag(ByteSegment<byte> tag, TagLength length)
 	{
 		int tagLength = tag.ylo;
 		int expectedLength = length.Value;
@@ -17,7 +17,7 @@ internal struct AuthenticationTag : IEquatable<AuthenticationTag>
 		}
 		// The stored segment is produced by ofz, not the argument as passed in.
 		this.tag = tag.ofz();
-		this.sequence = length;
+		this.length = length;
 		this.isSet = true;
 	}
 
@@ -26,7 +26,7 @@ internal struct AuthenticationTag : IEquatable<AuthenticationTag>
 	/// check.
 	/// </summary>
 	public AuthenticationTag(ByteSegment<byte> data)
-		: this(data, new RecordSequence(data.ylo))
+		: this(data, new TagLength(data.ylo))
 	{
 	}
 
@@ -46,11 +46,11 @@ internal struct AuthenticationTag : IEquatable<AuthenticationTag>
 		}
 	}
 
-	public RecordSequence Sequence
+	public TagLength Length
 	{
 		get
 		{
-			return this.sequence;
+			return this.length;
 		}
 	}
 
@@ -71,7 +71,7 @@ internal struct AuthenticationTag : IEquatable<AuthenticationTag>
 
 	public bool Equals(AuthenticationTag other)
 	{
-		return this.tag.Equals(other.tag) && this.sequence.Equals(other.sequence);
+		return this.tag.Equals(other.tag) && this.length.Equals(other.length);
 	}
 
 	public override bool Equals(object obj)
@@ -82,16 +82,16 @@ internal struct AuthenticationTag : IEquatable<AuthenticationTag>
 
 	public override int GetHashCode()
 	{
-		// Multiplying by 397 before the XOR keeps swapped tag and sequence hashes from cancelling
+		// Multiplying by 397 before the XOR keeps swapped tag and length hashes from cancelling
 		// out.
-		return this.tag.GetHashCode() * 397 ^ this.sequence.GetHashCode();
+		return this.tag.GetHashCode() * 397 ^ this.length.GetHashCode();
 	}
 
 	[SensitiveData]
 	private ByteSegment<byte> tag;
 
 	[SensitiveData]
-	private readonly RecordSequence sequence;
+	private readonly TagLength length;
 
 	[SensitiveData]
 	private bool isSet;

@@ -65,12 +65,12 @@ internal class CipherStateBase : ICipherState, IDisposable
 	}
 
 	/// <summary>
-	/// Gets a new buffer for the authentication tag.
+	/// Gets the length of the authentication tag.
 	/// </summary>
-	public RecordSequence TagBuffer
+	public TagLength TagLength
 	{
 		[MethodImpl(MethodImplOptions.AggressiveInlining)]
-		get => new RecordSequence(16);
+		get => new TagLength(16);
 	}
 
 	/// <summary>

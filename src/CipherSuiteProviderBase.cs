@@ -14,9 +14,9 @@ internal interface CipherSuiteProviderBase : IClientEncryptorProvider, ICipherSu
 
 	ByteSize GetIvSize(StandardCipherSuite cipherSuite);
 
-	RecordSequence GetAuthTagSize(StandardCipherSuite cipherSuite);
+	TagLength GetAuthTagSize(StandardCipherSuite cipherSuite);
 
 	ByteSegment<StandardCipherSuite> GetSupportedCipherSuites();
 
-	Epoch GetBlockSize(StandardCipherSuite cipherSuite);
+	BlockLength GetBlockSize(StandardCipherSuite cipherSuite);
 }

@@ -5,11 +5,11 @@ using Rebex.Net.Tls13;
 /// </summary>
 internal interface IAeadSizeProvider
 {
-	IReadKeySetter CreateDecryptor(StandardCipherSuite cipherSuite, CipherKey clientKey, RecordState2 transformParameters);
+	IReadKeySetter CreateDecryptor(StandardCipherSuite cipherSuite, CipherKey clientKey, TransformParameters transformParameters);
 
 	IReadKeySetter CreateDecryptor(StandardCipherSuite cipherSuite, CipherKey clientKey);
 
-	AeadDecryptor3 CreateDefaultDecryptor(StandardCipherSuite cipherSuite, CipherKey clientKey, RecordState2 transformParameters);
+	AeadDecryptor3 CreateDefaultDecryptor(StandardCipherSuite cipherSuite, CipherKey clientKey, TransformParameters transformParameters);
 
 	AeadDecryptor3 CreateDefaultDecryptor(StandardCipherSuite cipherSuite, CipherKey clientKey);
 }

@@ -15,5 +15,5 @@ internal interface ICipherState : IDisposable
 	/// <summary>
 	/// Size of the authentication tag.
 	/// </summary>
-	RecordSequence TagBuffer { get; }
+	TagLength TagLength { get; }
 }

@@ -5,11 +5,11 @@ using Rebex.Net.Tls13;
 /// </summary>
 internal interface ICipherSuiteCatalog
 {
-	IServerRecordEncryptor CreateEncryptor(StandardCipherSuite cipherSuite, EncryptionKey serverKey, RecordState2 transformParameters);
+	IServerRecordEncryptor CreateEncryptor(StandardCipherSuite cipherSuite, EncryptionKey serverKey, TransformParameters transformParameters);
 
 	IServerRecordEncryptor CreateEncryptor(StandardCipherSuite cipherSuite, EncryptionKey serverKey);
 
-	AeadEncryptor3 CreateDefaultEncryptor(StandardCipherSuite cipherSuite, EncryptionKey serverKey, RecordState2 transformParameters);
+	AeadEncryptor3 CreateDefaultEncryptor(StandardCipherSuite cipherSuite, EncryptionKey serverKey, TransformParameters transformParameters);
 
 	AeadEncryptor3 CreateDefaultEncryptor(StandardCipherSuite cipherSuite, EncryptionKey serverKey);
 }

@@ -5,11 +5,11 @@ using Rebex.Net.Tls13;
 /// </summary>
 internal interface IClientEncryptorProvider
 {
-	IRecordEncryptor CreateEncryptor(StandardCipherSuite cipherSuite, CipherKey clientKey, RecordState2 transformParameters);
+	IRecordEncryptor CreateEncryptor(StandardCipherSuite cipherSuite, CipherKey clientKey, TransformParameters transformParameters);
 
 	IRecordEncryptor CreateEncryptor(StandardCipherSuite cipherSuite, CipherKey clientKey);
 
-	AeadEncryptor3 CreateDefaultEncryptor(StandardCipherSuite cipherSuite, CipherKey clientKey, RecordState2 transformParameters);
+	AeadEncryptor3 CreateDefaultEncryptor(StandardCipherSuite cipherSuite, CipherKey clientKey, TransformParameters transformParameters);
 
 	AeadEncryptor3 CreateDefaultEncryptor(StandardCipherSuite cipherSuite, CipherKey clientKey);
 }

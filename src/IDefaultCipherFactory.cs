@@ -5,11 +5,11 @@ using Rebex.Net.Tls13;
 /// </summary>
 internal interface IDefaultCipherFactory
 {
-	IReadCipher CreateDecryptor(StandardCipherSuite cipherSuite, EncryptionKey serverKey, RecordState2 transformParameters);
+	IReadCipher CreateDecryptor(StandardCipherSuite cipherSuite, EncryptionKey serverKey, TransformParameters transformParameters);
 
 	IReadCipher CreateDecryptor(StandardCipherSuite cipherSuite, EncryptionKey serverKey);
 
-	AeadDecryptor3 CreateDefaultDecryptor(StandardCipherSuite cipherSuite, EncryptionKey serverKey, RecordState2 transformParameters);
+	AeadDecryptor3 CreateDefaultDecryptor(StandardCipherSuite cipherSuite, EncryptionKey serverKey, TransformParameters transformParameters);
 
 	AeadDecryptor3 CreateDefaultDecryptor(StandardCipherSuite cipherSuite, EncryptionKey serverKey);
 }

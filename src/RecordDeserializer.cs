@@ -220,13 +220,13 @@ internal class RecordDeserializer : RecordDeserializerBase
 		var aad = RecordWriter.WriteHeader(recordBuffer.Count, inputContentType, cipherKey.HeaderBuffer());
 
 		tag = new AuthenticationTag(
-			recordBuffer.Slice(recordBuffer.Count - (int)cipherKey.TagBuffer), cipherKey.TagBuffer);
+			recordBuffer.Slice(recordBuffer.Count - (int)cipherKey.TagLength), cipherKey.TagLength);
 
 		// The nonce is derived from the IV and the read sequence number, so the counter must match
 		// the number of records already decrypted.
 		AeadCipherHelper.TransformIv(cipherKey.Iv, cipherKey.NonceCopy, readRecordCounter.Value);
 
-		cipherText = recordBuffer.Slice(0, recordBuffer.Count - (int)cipherKey.TagBuffer);
+		cipherText = recordBuffer.Slice(0, recordBuffer.Count - (int)cipherKey.TagLength);
 
 		// Decryption runs in place on a copy, leaving the caller's buffer unchanged. The copy is
 		// leased from the shared pool; the channel returns it once the payload is consumed.

@@ -290,7 +290,7 @@ internal class RecordSerializer : RecordSerializerBase, IDisposable
         var consts = recordPayloadTlsMessage.End +
                      1 /*Real content type*/;
         var contentTag = consts +
-                         (int)cipherText.TagBuffer;
+                         (int)cipherText.TagLength;
 
         // enough place for the record in buffer?
         requiredSize = bigEndianWriter.Position + 5 + contentTag;
@@ -323,14 +323,14 @@ internal class RecordSerializer : RecordSerializerBase, IDisposable
 
         aad = RecordWriter.WriteHeader(contentTag, ContentType.ApplicationData, cipherText.HeaderBuffer());
 
-        tagBuffer = ReaderExtensions.ReadSegment(bigEndianWriter, 0, (int)cipherText.TagBuffer /*tag length*/);
+        tagBuffer = ReaderExtensions.ReadSegment(bigEndianWriter, 0, (int)cipherText.TagLength /*tag length*/);
 
         // Encryption runs in place over content, type byte and padding, in the writer's buffer.
         cipherText.Encrypt(plainTextBuffer, plainTextBuffer, cipherText.NonceCopy, tagBuffer, aad);
 
         // The writer position is moved past the tag, which the encryptor wrote without advancing
         // it.
-        bigEndianWriter.Position += (int)cipherText.TagBuffer;
+        bigEndianWriter.Position += (int)cipherText.TagLength;
     }
 
     /// <summary>

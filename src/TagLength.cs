@@ -2,16 +2,16 @@ using System;
 using System.Runtime.CompilerServices;
 
 /// <summary>
-/// Wraps an int so sequence values are not mixed up with other integers, while the implicit
+/// Wraps an int so tag lengths are not mixed up with other integers, while the implicit
 /// conversion still lets them be used as numbers.
 /// </summary>
-internal struct RecordSequence : IEquatable<RecordSequence>
+internal struct TagLength : IEquatable<TagLength>
 {
 	private int value;
 
-	public RecordSequence(int value)
+	public TagLength(int value)
 	{
-		this = default(RecordSequence);
+		this = default(TagLength);
 		this.Value = value;
 	}
 
@@ -28,12 +28,12 @@ internal struct RecordSequence : IEquatable<RecordSequence>
 	}
 
 	[MethodImpl(MethodImplOptions.AggressiveInlining)]
-	public static implicit operator int(RecordSequence @this)
+	public static implicit operator int(TagLength @this)
 	{
 		return @this.Value;
 	}
 
-	public bool Equals(RecordSequence other)
+	public bool Equals(TagLength other)
 	{
 		return this.Value == other.Value;
 	}
@@ -41,7 +41,7 @@ internal struct RecordSequence : IEquatable<RecordSequence>
 	public override bool Equals(object obj)
 	{
 		bool flag = obj == null;
-		return !flag && obj is RecordSequence && this.Equals((RecordSequence)obj);
+		return !flag && obj is TagLength && this.Equals((TagLength)obj);
 	}
 
 	public override int GetHashCode()

@@ -1,15 +1,15 @@
 using System;
 
 /// <summary>
-/// Same wrapper pattern as RecordSequence; equality and hash depend only on Number.
+/// Same wrapper pattern as TagLength; equality and hash depend only on Number.
 /// </summary>
-internal struct Epoch : IEquatable<Epoch>
+internal struct BlockLength : IEquatable<BlockLength>
 {
 	private int number;
 
-	public Epoch(int number)
+	public BlockLength(int number)
 	{
-		this = default(Epoch);
+		this = default(BlockLength);
 		this.Number = number;
 	}
 
@@ -25,12 +25,12 @@ internal struct Epoch : IEquatable<Epoch>
 		}
 	}
 
-	public static implicit operator int(Epoch @this)
+	public static implicit operator int(BlockLength @this)
 	{
 		return @this.Number;
 	}
 
-	public bool Equals(Epoch other)
+	public bool Equals(BlockLength other)
 	{
 		return this.Number == other.Number;
 	}
@@ -38,7 +38,7 @@ internal struct Epoch : IEquatable<Epoch>
 	public override bool Equals(object obj)
 	{
 		bool flag = obj == null;
-		return !flag && obj is Epoch && this.Equals((Epoch)obj);
+		return !flag && obj is BlockLength && this.Equals((BlockLength)obj);
 	}
 
 	public override int GetHashCode()
