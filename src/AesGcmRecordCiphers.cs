@@ -4,7 +4,7 @@ using System;
 /// Creates the AES-GCM record ciphers for the TLS 1.3 suites: the managed factory where the
 /// platform offers AES-GCM, else the CNG one.
 /// </summary>
-internal static class ged
+internal static class AesGcmRecordCiphers
 {
 	private static ICipherFactory s_factory;
 
@@ -30,12 +30,12 @@ internal static class ged
 		return parameters;
 	}
 
-	public static ISimpleEncryptor efq(byte[] key, int blockSize, int authTagSize)
+	public static ISimpleEncryptor CreateEncryptor(byte[] key, int blockSize, int authTagSize)
 	{
 		return Factory.CreateSimpleEncryptor(key, CreateParameters(blockSize, authTagSize));
 	}
 
-	public static ISimpleDecryptor efr(byte[] key, int blockSize, int authTagSize)
+	public static ISimpleDecryptor CreateDecryptor(byte[] key, int blockSize, int authTagSize)
 	{
 		return Factory.CreateSimpleDecryptor(key, CreateParameters(blockSize, authTagSize));
 	}
