@@ -307,8 +307,7 @@ internal class AeadCipherSuiteRegistry : CipherSuiteProviderBase, IClientEncrypt
         var authTagSize = GetAuthTagSize(cipherSuite);
         var blockSize = GetBlockSize(cipherSuite);
 
-        var transformParams = new TransformParameters(authTagSize, blockSize);
-        return transformParams;
+        return new TransformParameters(authTagSize, blockSize);
     }
 
     /// <summary>
@@ -316,10 +315,10 @@ internal class AeadCipherSuiteRegistry : CipherSuiteProviderBase, IClientEncrypt
     /// AES-256.
     /// </summary>
     private static AeadDecryptor3 createAesGcmDecryptor(StandardCipherSuite cipherSuite, ByteSegment<byte> key, TransformParameters transformParameters) =>
-        new AeadDecryptor3(AesGcmRecordCiphers.CreateDecryptor(key.ogg(), (int)transformParameters.BlockLength, (int)transformParameters.TagLength));
+        new AeadDecryptor3(AesGcmRecordCiphers.CreateDecryptor(key.ogg(), transformParameters.BlockLength, transformParameters.TagLength));
 
     private static AeadEncryptor3 createAesGcmEncryptor(StandardCipherSuite cipherSuite, ByteSegment<byte> key, TransformParameters transformParameters) =>
-        new AeadEncryptor3(AesGcmRecordCiphers.CreateEncryptor(key.ogg(), (int)transformParameters.BlockLength, (int)transformParameters.TagLength));
+        new AeadEncryptor3(AesGcmRecordCiphers.CreateEncryptor(key.ogg(), transformParameters.BlockLength, transformParameters.TagLength));
 
     private static AeadEncryptor3 createChaCha20PolyEncryptor(StandardCipherSuite cipherSuite, ByteSegment<byte> key, TransformParameters transformParameters) =>
         new AeadEncryptor3(new Block16Buffer(key.ogg()));
