@@ -301,7 +301,9 @@ internal abstract class Tls13AeadCipherBase : RecordCipher {
 		nonce = new byte[12];
 		nonceSegment = (ByteSegment<byte>)nonce;
 		additionalData = new byte[13];
-		additionalDataSegment = (ByteSegment<byte>)additionalData;
+		// The sequence number fills the first 8 bytes (it feeds the nonce); the additional data
+		// itself is the 5-byte record header after it.
+		additionalDataSegment = new ByteSegment<byte>(additionalData, 8, 5);
 	}
 }
 
@@ -325,7 +327,7 @@ internal class Tls13AeadCipher : Tls13AeadCipherBase {
 
 		ByteSegment<byte> payload = new ByteSegment<byte>(buffer, 5, count - 5);
 
-		int len = _cipher.TransformSegments(payload, payload, nonceSegment, ArrayExtensions.AsSpan<byte>(buffer, 5 + payload.Length, 16), new ByteSegment<byte>(additionalData, 8, 5));
+		int len = _cipher.TransformSegments(payload, payload, nonceSegment, ArrayExtensions.AsSpan<byte>(buffer, 5 + payload.Length, 16), additionalDataSegment);
 		len += 16;
 		len += 5;
 
