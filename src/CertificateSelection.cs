@@ -99,17 +99,10 @@ internal static class CertificateSelection
         static bool IsValid(CertificateInfo it) => IsValidPeriod(it) && IsValidSigning(it);
 
         CertificateInfo? found;
-        var options = choices.Count();
-
         // A lone candidate goes through the same validity and key-usage checks as several would,
         // according to the flags.
-        switch (options)
-        {
-            case 0:
-                return null;
-            case 1:
-                break;
-        }
+        if (!choices.Any())
+            return null;
 
         // is it fit for TLS and valid now?
         found = PickNewest(choices.Where(IsValid));
