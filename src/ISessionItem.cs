@@ -68,18 +68,9 @@ public sealed class ISessionItem : IEquatable<ISessionItem>
 
 	public override int GetHashCode()
 	{
-		return (Specification.GetHashCode() * 397) ^ GetBytesHashCode(BindingData);
-	}
-
-	private static int GetBytesHashCode(byte[] bytes)
-	{
-		unchecked
-		{
-			int hash = 17;
-			foreach (var b in bytes)
-				hash = hash * 31 + b;
-			return hash;
-		}
+		var bindingHash = new HashCode();
+		bindingHash.AddBytes(BindingData);
+		return (Specification.GetHashCode() * 397) ^ bindingHash.ToHashCode();
 	}
 
 	public override string ToString()
