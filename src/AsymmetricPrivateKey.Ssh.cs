@@ -181,13 +181,9 @@ public partial class AsymmetricPrivateKey
 		byte[] storedPrivate = priv;
 		if (encrypt)
 		{
-			byte[] pwd = Encoding.UTF8.GetBytes(password);
-			byte[] key = new byte[32];
-			Buffer.BlockCopy(SHA1.HashData(Concat(UInt32(0), pwd)), 0, key, 0, 20);
-			Buffer.BlockCopy(SHA1.HashData(Concat(UInt32(1), pwd)), 0, key, 20, 12);
 			using (Aes aes = Aes.Create())
 			{
-				aes.Key = key;
+				aes.Key = PuttyV2Key(password);
 				storedPrivate = aes.EncryptCbc(priv, new byte[16], System.Security.Cryptography.PaddingMode.None);
 			}
 		}
@@ -243,6 +239,19 @@ public partial class AsymmetricPrivateKey
 		byte[] value = new byte[length + (pad ? 1 : 0)];
 		Buffer.BlockCopy(unsignedValue, start, value, pad ? 1 : 0, length);
 		return SshString(value);
+	}
+
+	/// <summary>
+	/// The AES-256 key of a password-protected PuTTY version 2 key: SHA-1 of a 32-bit counter (0,
+	/// then 1) and the password, the two digests cut to 32 bytes.
+	/// </summary>
+	private static byte[] PuttyV2Key(string password)
+	{
+		byte[] pwd = Encoding.UTF8.GetBytes(password);
+		byte[] key = new byte[32];
+		Buffer.BlockCopy(SHA1.HashData(Concat(UInt32(0), pwd)), 0, key, 0, 20);
+		Buffer.BlockCopy(SHA1.HashData(Concat(UInt32(1), pwd)), 0, key, 20, 12);
+		return key;
 	}
 
 	private static byte[] Concat(params byte[][] parts)

@@ -274,13 +274,9 @@ public partial class AsymmetricPrivateKey
 				throw new CryptographicException("Password-protected PuTTY version 3 keys are not supported.");
 			if (string.IsNullOrEmpty(password))
 				throw new CryptographicException("The private key is encrypted and no password was given.");
-			byte[] pwd = Encoding.UTF8.GetBytes(password);
-			byte[] key = new byte[32];
-			Buffer.BlockCopy(SHA1.HashData(Concat(UInt32(0), pwd)), 0, key, 0, 20);
-			Buffer.BlockCopy(SHA1.HashData(Concat(UInt32(1), pwd)), 0, key, 20, 12);
 			using (Aes aes = Aes.Create())
 			{
-				aes.Key = key;
+				aes.Key = PuttyV2Key(password);
 				privateBlob = aes.DecryptCbc(privateBlob, new byte[16], System.Security.Cryptography.PaddingMode.None);
 			}
 		}
