@@ -8,6 +8,7 @@ using Rebex.TlsProxy.Cli;
 using Rebex.TlsProxy.ConsoleApp.Cli;
 using Serilog;
 using Xunit;
+using static TempDirectories;
 
 // certgen and certinfo (jobs 6 and 7) as the router runs them: options parsed by the program's own
 // parser, then the handler; the handlers log through the command-line logger, captured from Console.Out.
@@ -36,20 +37,6 @@ public class CertificateJobsTests
             Console.SetOut(oldOut);
         }
         return writer.ToString();
-    }
-
-    private static void InTempDir(Action<string> test)
-    {
-        string dir = Path.Combine(Path.GetTempPath(), "tlsproxy-tests-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(dir);
-        try
-        {
-            test(dir);
-        }
-        finally
-        {
-            Directory.Delete(dir, true);
-        }
     }
 
     private static void CertGen(params string[] args)

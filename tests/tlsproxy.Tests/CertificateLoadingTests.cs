@@ -4,6 +4,7 @@ using Rebex.Net;
 using Rebex.Security.Certificates;
 using Rebex.TlsProxy.Util;
 using Xunit;
+using static TempDirectories;
 
 // Certificates made once with openssl (data/): a P-256 CA "Test Root CA" that issued an RSA 2048
 // leaf and a P-256 leaf, an unrelated CA, and a leaf that names "Test Root CA" as issuer but was
@@ -21,20 +22,6 @@ public class CertificateLoadingTests
     private static CertificateChain Load(string path)
     {
         return CertificateUri.Parse(path, CertInfoOptions).Load(CertInfoOptions);
-    }
-
-    private static void InTempDir(Action<string> test)
-    {
-        string dir = Path.Combine(Path.GetTempPath(), "tlsproxy-tests-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(dir);
-        try
-        {
-            test(dir);
-        }
-        finally
-        {
-            Directory.Delete(dir, true);
-        }
     }
 
     [Theory]

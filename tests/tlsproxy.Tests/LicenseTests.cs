@@ -7,6 +7,7 @@ using System.Text;
 using Rebex.TlsProxy.Licensing;
 using Serilog;
 using Xunit;
+using static TempDirectories;
 
 // __issue (job 8) run through the program's Main with a key the test generates, and the licence
 // read back with LicenseData.Parse and the matching public key.
@@ -34,20 +35,6 @@ public class LicenseTests
             Console.SetError(oldError);
             stdout = outWriter.ToString();
             stderr = errorWriter.ToString();
-        }
-    }
-
-    private static void InTempDir(Action<string> test)
-    {
-        string dir = Path.Combine(Path.GetTempPath(), "tlsproxy-tests-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(dir);
-        try
-        {
-            test(dir);
-        }
-        finally
-        {
-            Directory.Delete(dir, true);
         }
     }
 
