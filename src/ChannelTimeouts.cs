@@ -77,11 +77,11 @@ internal class ChannelTimeouts : ConnectionTimeouts
     }
 
 
-    public int NormalizedConnectTimeout
+    public int NormalizedReadTimeout
     {
         get
         {
-            // This getter reads the read timeout and NormalizedReadTimeout reads the write
+            // This getter reads the read timeout and NormalizedWriteTimeout reads the write
             // timeout; both map non-positive values to -1.
             return _overrides != null
                 ? ToSentinelValue(_overrides.ReadTimeoutMilliseconds)
@@ -96,7 +96,7 @@ internal class ChannelTimeouts : ConnectionTimeouts
     }
 
 
-    public int NormalizedReadTimeout
+    public int NormalizedWriteTimeout
     {
         get
         {
