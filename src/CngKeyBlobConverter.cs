@@ -42,7 +42,7 @@ internal class CngKeyBlobConverter : CngKeyConverter, ICertificateCodec, IPublic
 		{
 			byte[] privateKey;
 			byte[] publicKey;
-			EcKeyBlobConverter.ParseEcPrivateKeyBlob(keyBlob, out privateKey, out publicKey);
+			EcKeyBlobConverter.ParseEcPrivateKeyBlob(keyBlob, out publicKey, out privateKey);
 			return new AsymmetricPrivateKey(algorithmIdentifier, privateKey, publicKey, new AsymmetricKeyAlgorithmId?(asymmetricKeyAlgorithmId));
 		}
 		// For other curves the public half is not carried over, so the resulting key holds only

@@ -179,16 +179,15 @@ internal static class EcKeyBlobConverter
                         if (blob.Length != expectedBlobSize)
                             throw new CryptographicException("Unexpected EC key blob length.");
 
-                        // The private key is read from the first field after the header, then one
-                        // field is skipped, and the public key is taken from the third; this order
-                        // is the reverse of the layout written by
-                        // ConvertX25519KeyPairToPrivateKeyBlob.
-                        privateKey = new byte[keySize];
-                        parser.ReadByteArray(privateKey, 0, keySize);
-                        parser.SkipBytes(keySize, _createUnexpectedBlobException);
-
+                        // The public key is read from the first field after the header, then one
+                        // field is skipped, and the private key is taken from the third, as
+                        // ConvertX25519KeyPairToPrivateKeyBlob writes them.
                         publicKey = new byte[keySize];
                         parser.ReadByteArray(publicKey, 0, keySize);
+                        parser.SkipBytes(keySize, _createUnexpectedBlobException);
+
+                        privateKey = new byte[keySize];
+                        parser.ReadByteArray(privateKey, 0, keySize);
 
                         // The raw public coordinate is wrapped into its X.509 encoded form before
                         // being returned.
