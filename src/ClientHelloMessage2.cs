@@ -304,8 +304,9 @@ internal class ClientHelloMessage2 : HandshakeMessage3, IExtensionCollection
                 if (!isInserted)
                     collection.Add2(padding);
 
-                // Builds a new message whose header is reused from this one.
-                return new ClientHelloMessage2(Header, LegacyVersion, Random, SessionId, CipherSuite, LegacyCompressionMethods, collection);
+                // Builds a new message whose header is made from its own length, keeping a
+                // detached PSK extension.
+                return new ClientHelloMessage2(LegacyVersion, Random, SessionId, CipherSuite, LegacyCompressionMethods, collection, preSharedKeyExtension);
             }
         }
 
