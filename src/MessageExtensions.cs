@@ -3,9 +3,9 @@ using System;
 internal static class MessageExtensions
 {
     /// <summary>
-    /// Per entry: 3 length bytes, the certificate bytes, a 2-byte extensions length, plus
-    /// CountExtensions(). For a 100-byte certificate with a count of 0 that is 105. The sum is an
-    /// int with no overflow check.
+    /// Per entry: 3 length bytes, the certificate bytes, a 2-byte extensions length, plus the
+    /// extensions' encoded length. For a 100-byte certificate with no extensions that is 105. The
+    /// sum is an int with no overflow check.
     /// </summary>
     public static int GetTotalLength(this ByteSegment<CertificateEntry> entries)
     {
