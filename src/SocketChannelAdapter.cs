@@ -114,8 +114,8 @@ internal class SocketChannelAdapter : ITransport2, IConnectionStream, IDisposabl
 		EnsureNotDisposed();
 
 		// Buffered bytes left by an earlier Receive count as readable data without touching the
-		// channel.
-		if (!_readBuffer.IsEmpty && _readBuffer.Count != 0) return true;
+		// channel; while a read is pending, _readBuffer is that read's target, not data.
+		if (_readTask == null && _readBuffer.Count != 0) return true;
 
 		// A pending read is reused, never replaced, so bytes are not requested twice.
 		if (_readTask != null)
@@ -129,7 +129,7 @@ internal class SocketChannelAdapter : ITransport2, IConnectionStream, IDisposabl
 
 		if (_readBuffer.IsEmpty)
 		{
-			_readBuffer = ArrayExtensions.AsSpan<byte>(new byte[DefaultBufferSize]);
+			_readBuffer = ArrayExtensions.AsSpan<byte>(_readBuffer.Array ?? new byte[DefaultBufferSize]);
 		}
 		
 		// Starts a background read into the internal buffer; Receive later collects its result.
@@ -257,12 +257,13 @@ internal class SocketChannelAdapter : ITransport2, IConnectionStream, IDisposabl
 	{
 		int c = microSeconds;
 
-		while (c > 0)
+		while (c != 0)
 		{
 			if (_readTask.IsCompleted) return true;
 
-			// Converts microseconds to milliseconds; 2500 microseconds becomes a 2 ms wait.
-			int sleepTime = Convert.ToInt32(microSeconds * 0.001);
+			// Converts microseconds to milliseconds; 2500 microseconds becomes a 2 ms wait, and a
+			// negative time waits without limit, as Socket.Poll does.
+			int sleepTime = microSeconds < 0 ? System.Threading.Timeout.Infinite : Convert.ToInt32(microSeconds * 0.001);
 			_readTask.Wait(sleepTime);
 			break;
 		}
@@ -277,11 +278,11 @@ internal class SocketChannelAdapter : ITransport2, IConnectionStream, IDisposabl
 		ByteSegment<byte> unreadSlice = _readBuffer.Slice(0, readCount);
 		unreadSlice.CopyTo(target);
 
-		// A fully consumed buffer is reset over its whole array so the next poll can reuse it at
-		// full size.
+		// A fully consumed buffer is cleared and left empty over its array, so the next poll can
+		// reuse it at full size.
 		_readBuffer = readCount < _readBuffer.Length
 			? _readBuffer.Slice(readCount)
-			: ArrayFactory.Reset(ArrayExtensions.AsSpan<byte>(_readBuffer.Array));
+			: ArrayFactory.Reset(ArrayExtensions.AsSpan<byte>(_readBuffer.Array)).Slice(0, 0);
 
 		return readCount;
 	}
