@@ -1248,7 +1248,9 @@ public class TlsSocket : ITransport2, IConnectionStream, IAsyncSocket, IChannel,
 			if (result.HasValue)
 				return;
 
-			var downgrade = result.Error.Exception.GetValue() as Tls13DowngradeRequiredException;
+			var downgrade = result.Error.Exception.GetValueOrDefault() as Tls13DowngradeRequiredException;
+			if (downgrade == null)
+				throw result.Error.Exception.Match<Exception>(ex => ex, () => new TlsException(result.Error.Message));
 			if (!TryDowngrade(downgrade))
 				return;
 
@@ -1365,9 +1367,9 @@ public class TlsSocket : ITransport2, IConnectionStream, IAsyncSocket, IChannel,
 
 	/// <summary>
 	/// Runs the handshake and, when the peer demands another version, switches core and recurses
-	/// once per downgrade. A null or non-downgrade error makes TryDowngrade dereference the
-	/// exception, so only downgrade errors are expected here. Tls13 failures are rethrown as
-	/// TlsException named after the alert, or the message when there is no alert.
+	/// once per downgrade. Any other error is thrown as its exception, or as a TlsException with
+	/// its message when it has none. Tls13 failures are rethrown as TlsException named after the
+	/// alert, or the message when there is no alert.
 	/// </summary>
 	private void NegotiateWithDowngrade()
 	{
@@ -1377,7 +1379,9 @@ public class TlsSocket : ITransport2, IConnectionStream, IAsyncSocket, IChannel,
 			if (result.HasValue)
 				return;
 
-			var downgrade = result.Error.Exception.GetValue() as Tls13DowngradeRequiredException;
+			var downgrade = result.Error.Exception.GetValueOrDefault() as Tls13DowngradeRequiredException;
+			if (downgrade == null)
+				throw result.Error.Exception.Match<Exception>(ex => ex, () => new TlsException(result.Error.Message));
 			if (!TryDowngrade(downgrade))
 				return;
 
