@@ -224,22 +224,22 @@ internal class DataflowHandshakeController : ControllerBase, IAsyncDisposable, I
 
 	private async Task<Tls13Result<TlsVersion>> StartHandshakeOperationAsync(ClientHelloMessage handshakeSettings)
 	{
-		IContext context = await m_tlsDataFlowChannel.ReceiveMessageAsync().ConfigureAwait(false);
-
-		HandshakeMessage3 startMessage;
-		if (m_endPointRole != EndPointRole.Client)
-		{
-			startMessage = new ServerHandshakeStartMessage(handshakeSettings);
-		}
-		else
-		{
-			startMessage = new ClientStartHandshakeMessage(handshakeSettings);
-		}
-
-		Tls13Result<HandshakeMessage3> localMessage = OutcomeExtensions.CastValue<HandshakeMessage3>(startMessage);
-
 		try
 		{
+			IContext context = await m_tlsDataFlowChannel.ReceiveMessageAsync().ConfigureAwait(false);
+
+			HandshakeMessage3 startMessage;
+			if (m_endPointRole != EndPointRole.Client)
+			{
+				startMessage = new ServerHandshakeStartMessage(handshakeSettings);
+			}
+			else
+			{
+				startMessage = new ClientStartHandshakeMessage(handshakeSettings);
+			}
+
+			Tls13Result<HandshakeMessage3> localMessage = OutcomeExtensions.CastValue<HandshakeMessage3>(startMessage);
+
 			await m_defaultHandshakeMessageNode(localMessage, context).ConfigureAwait(false);
 		}
 		catch (Exception ex)
@@ -247,8 +247,8 @@ internal class DataflowHandshakeController : ControllerBase, IAsyncDisposable, I
 			ReportHandshakeFail(ex);
 		}
 
-		// When the start node throws, the failure is recorded on the handshake task instead.
-		// Awaiting that task then surfaces it to the caller.
+		// When obtaining the context or the start node throws, the failure is recorded on the
+		// handshake task instead. Awaiting that task then surfaces it to the caller.
 		return await m_handshakeTaskLazy.Value.Task.ConfigureAwait(false);
 	}
 
