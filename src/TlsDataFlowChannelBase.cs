@@ -709,12 +709,12 @@ internal abstract class TlsDataFlowChannelBase : IChannel2, IChannel, IAsyncRead
 			}
 
 			// capacity is destination.Length, taken before the loop. With a 10-byte destination
-			// and a 4-byte chunk followed by a 16-byte chunk, the loop copies 4 and then
-			// min(Count, 16) before this check.
+			// and a 4-byte chunk followed by a 16-byte chunk, the loop copies 4 and then the 6
+			// still free before this check.
 			if (capacity == copied)
 				return copied;
 
-			destination.Slice(0, count);
+			destination = destination.Skip(count);
 			hasData = HasBufferedData();
 		}
 
